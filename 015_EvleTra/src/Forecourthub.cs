@@ -1,0 +1,8 @@
+using Microsoft.AspNet.SignalR;
+
+namespace EvleTra {
+
+    public class Forecourthub : Hub {
+
+    }
+}

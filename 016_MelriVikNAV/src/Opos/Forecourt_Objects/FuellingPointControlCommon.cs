@@ -1,0 +1,80 @@
+namespace MelriVik.NAV.Opos.Forecourt_Objects {
+    //FP
+    public enum FuellingPointState {
+        /// <summary>
+        /// No explicit numbers, so the order of the values fixes each one.
+        /// </summary>
+        Offline, Closed, Idle, Calling, Authorized, Starting, Fuelling, Paused,
+        Error, Unavailable, Unconfigured, Stopped, Prepay, Reserved
+    }
+
+    public enum FuellingPointOperation {
+        /// <summary>
+        /// Numbering starts at 1, so 0 is not a valid operation.
+        /// </summary>
+        Open = 1, Close, Authorize, AuthorizeCancel, ReadError, ClearError, PresetAmount,
+        PresetVolume, Prepay, EmergencyStop, CancelEmergencyStop, PauseFuelling, ResumeFuelling, PrepayTransfer,
+        Unreserve
+    }
+
+    /// <summary>
+    /// Flags counted from 0 as positions, not as bit masks.
+    /// </summary>
+    public enum FuellingPointSubstate {
+        /// <summary>
+        /// If true, the nozzle is not in the cradle.  The value of the NozzleState property does not affect this 
+        /// </summary>
+        NozzleUp,
+        LockedByPos,
+        IsSupervised,
+        IsOnline,
+        IsInEmergencyStop,
+        HasFreeMemory,
+        IsInErrorState,
+        HasActiveGrades,
+        HasPresetAuthorization,
+        PumpTotalsReady,
+        FuellingStoppedByTimeOut,
+        FuellingStoppedAtLimit,
+        FuellingStoppedByOperator,
+        OutdoorAuthorizationFailure
+    }
+
+    /// <summary>
+    /// This TransactionType is a separate enum from the one in Objects; qualify the name where both
+    /// namespaces are imported.
+    /// </summary>
+    public enum TransactionType {
+        PostPay = 0,
+        Prepay = 1,
+        PresetAmount = 2,
+        PresetVol = 3,
+        UnderPump = 4,
+        OverPump = 5
+    }
+
+    /// <summary>
+    /// Lock and Clear apply only to postpay transactions.
+    /// </summary>
+    public enum FuellingPointTransactionOperation {
+        /// <summary>
+        /// Lock the pump for this transaction only: block fuelling until this transaction is completed (driveoff). Only for Postpay
+        /// </summary>
+        Lock = 0,
+
+        /// <summary>
+        /// Unlock the pump for this transaction, and close it (driveoff)
+        /// </summary>
+        Unlock = 1,
+
+        /// <summary>
+        /// Clear Transaction from pending list and unlock pump. Only for Postpay
+        /// </summary>
+        Clear = 2,
+
+        /// <summary>
+        /// Treat this transaction as if the customer drove off with fuel. NOTE - This method is not yet supported in this specification
+        /// </summary>
+        DriveOff = 3
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelriVik.NAV.Opos
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class LSDeviceManager
+    {
+    }
+}

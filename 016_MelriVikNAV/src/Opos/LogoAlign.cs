@@ -1,0 +1,12 @@
+namespace MelriVik.NAV.Opos
+{
+    /// <summary>
+    /// The numbers are fixed; 0 is left alignment.
+    /// </summary>
+    public enum LogoAlign
+    {
+        Left = 0,
+        Center = 1,
+        Right = 2
+    }
+}

@@ -1,0 +1,10 @@
+namespace MelveDex.Plugin.Moneris.Standard.Model.Response
+{
+    /// <summary>
+    /// Wrapper with a single Receipt property for cashback responses.
+    /// </summary>
+    public class CashbackResponse
+    {
+        public CashbackResponseReceipt Receipt { get; set; }
+    }
+}
