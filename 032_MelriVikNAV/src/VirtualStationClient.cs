@@ -84,7 +84,7 @@ namespace MelriVik.NAV
                         returnValue = null;
                     }
                     break;
-                case DeviceTypes.Display:
+                case DeviceTypes.LineDisplay:
                     try
                     {
                         EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/LineDisplay");
@@ -170,7 +170,7 @@ namespace MelriVik.NAV
                     break;
                 // Authenticate has no body of its own, so it falls through to the KeyLock case and
                 // gets the same KeyLock endpoint and callback.
-                case DeviceTypes.Authenticate:
+                case DeviceTypes.AuthenticationDevice:
 
                 case DeviceTypes.KeyLock:
                     try
@@ -205,7 +205,7 @@ namespace MelriVik.NAV
                     }
                     break;
 
-                case DeviceTypes.Pay:
+                case DeviceTypes.EFT:
                     try
                     {
                         EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/EFT");

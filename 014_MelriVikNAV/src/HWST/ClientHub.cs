@@ -34,14 +34,14 @@ namespace MelriVik.NAV.HWST
         public HWSTResponse ReloadDevice(dynamic config)
         {
             LoadDevice(config);
-            return new HWSTResponse(HWSTResponseStatus.SUCCESS, "", null);
+            return new HWSTResponse(HWSTResponseStatus.Success, "", null);
         }
 
         [Obsolete("This function has been replaced with LoadDevice and should not be used", true)]
         public HWSTResponse ReloadDevice(dynamic config, string user, bool takeOver = false)
         {
             LoadDevice(config);
-            return new HWSTResponse(HWSTResponseStatus.SUCCESS, "", null);
+            return new HWSTResponse(HWSTResponseStatus.Success, "", null);
         }
 
         public dynamic DirectIO(DeviceTypes deviceType, string deviceID, int command, int data, string stringData)

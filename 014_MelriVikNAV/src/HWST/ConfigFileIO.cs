@@ -108,10 +108,10 @@ namespace MelriVik.NAV.HWST
                 if (device.Item1 != null)
                 {
                     var winPrinter = false;
-                    // WinPrinter is true only for a printer config whose PrinterType is WinRaw.
+                    // WinPrinter is true only for a printer config whose PrinterType is WinPrinter.
                     // Every other device gets false.
                     if (device.Item1 is PrinterConfig conf)
-                        winPrinter = conf.PrinterType == HardwareStation.Printer.PrinterTypes.WinRaw;
+                        winPrinter = conf.PrinterType == (int)PrinterType.WinPrinter;
 
                     _manifest.AddDevice(device.Item1.DeviceID, device.Item1.DeviceName, device.Item1.DeviceType, device.Item1.IgnoreDevice, device.Item1.Virtual, device.Item2, winPrinter);
                 }
@@ -182,7 +182,7 @@ namespace MelriVik.NAV.HWST
 
             var winPrinter = false;
             if (conf is PrinterConfig printerConfig)
-                winPrinter = printerConfig.PrinterType == HardwareStation.Printer.PrinterTypes.WinRaw;
+                winPrinter = printerConfig.PrinterType == (int)PrinterType.WinPrinter;
 
             // For example, type POSPrinter with ID "Rcpt 1" gives "OPOS_POSPRINTER_RCPT_1.xml".
             var fileName = CreateDeviceConfigFilename(conf.DeviceType, conf.DeviceID);

@@ -31,15 +31,15 @@ namespace MelriVik.NAV.HWST
         {
             switch (_deviceType)
             {
-                case Opos.DeviceTypes.CashDrawer:
+                case Opos.DeviceTypes.Drawer:
                     return new DrawerDriver(_deviceID, _deviceName, _virtual, _isMock);
                 case Opos.DeviceTypes.LineDisplay:
                     return new LineDisplayDriver(_deviceID, _deviceName, _virtual, _isMock);
-                case Opos.DeviceTypes.PosPrinter:
+                case Opos.DeviceTypes.Printer:
                     return new PrinterDriver(_deviceID, _deviceName, _virtual, _isMock);
-                case Opos.DeviceTypes.PosScanner:
+                case Opos.DeviceTypes.Scanner:
                     return new ScannerDriver(_deviceID, _deviceName, _virtual, _isMock);
-                case Opos.DeviceTypes.Serial:
+                case Opos.DeviceTypes.SerialDevice:
                     return new SerialDeviceDriver(_deviceID, _deviceName, _virtual, _isMock);
                 case Opos.DeviceTypes.EFT:
                     return new EFTDriver(_deviceID, _deviceName, _virtual, _isMock);
@@ -58,13 +58,11 @@ namespace MelriVik.NAV.HWST
                     }
                     return new DualDisplayDriver(_deviceID, _deviceName, _virtual);
 
-                // Barcode type yields a DallasKeyDriver, not a scanner driver; PosScanner is the
-                // case that builds ScannerDriver.
-                case Opos.DeviceTypes.Barcode:
+                case Opos.DeviceTypes.DallasKey:
                     return new DallasKeyDriver(_deviceID, _deviceName, _virtual, _isMock);
 
-                // HardTotals shares the KeyLock branch and gets a KeyLockDriver.
-                case Opos.DeviceTypes.HardTotals:
+                // An authentication device shares the KeyLock branch and gets a KeyLockDriver.
+                case Opos.DeviceTypes.AuthenticationDevice:
                 case Opos.DeviceTypes.KeyLock:
                     return new KeyLockDriver(_deviceID, _deviceName, _virtual, _isMock);
                 

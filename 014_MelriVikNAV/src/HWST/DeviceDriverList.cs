@@ -113,11 +113,11 @@ namespace MelriVik.NAV.HWST
         {
             switch (deviceType)
             {
-                case DeviceTypes.CashDrawer:
+                case DeviceTypes.Drawer:
                     return _drawerDrivers;
                 case DeviceTypes.LineDisplay:
                     return _lineDisplayDrivers;
-                case DeviceTypes.POSPrinter:
+                case DeviceTypes.Printer:
                     return _printerDrivers;
                 case DeviceTypes.Scanner:
                     return _scannerDrivers;
@@ -132,16 +132,16 @@ namespace MelriVik.NAV.HWST
                 case DeviceTypes.Scale:
                     return _scaleDrivers;
                 case DeviceTypes.KeyLock:
-                // A PINPad is stored in the same dictionary as KeyLock drivers, so IDs must be
+                // An authentication device is stored in the same dictionary as KeyLock drivers, so IDs must be
                 // unique across both.
-                case DeviceTypes.PINPad:
+                case DeviceTypes.AuthenticationDevice:
                     return _keylockDrivers;
                 case DeviceTypes.DualDisplay:
                     return _dualDisplayDrivers;
                 case DeviceTypes.DallasKey:
                     return _dallasKeyDrivers;
-                // MICROteller has no driver dictionary, and asking for it throws.
-                case DeviceTypes.MICROteller:
+                // A tone indicator has no driver dictionary, and asking for it throws.
+                case DeviceTypes.ToneIndicator:
                     throw new NotSupportedException();
                 case DeviceTypes.None:
                     throw new Exception("Cannot retrieve device driver of type [None]");

@@ -8,11 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using MelriVik.NAV.Exceptions;
 using MelriVik.NAV.Opos;
-#if LS_ONLY
-using MelriVik.NAV.Opos.LS;
-#else
-using MelriVik.NAV.Opos.Manufacturer;
-#endif
 using MelriVik.NAV.Opos.Objects;
 
 namespace MelriVik.NAV.HWST
@@ -353,7 +348,7 @@ namespace MelriVik.NAV.HWST
 
                 }
 
-                LoadingStatus = onError ? LoadingStatus.Failed : LoadingStatus.Succeeded;
+                LoadingStatus = onError ? LoadingStatus.CompletedWithErrors : LoadingStatus.Completed;
                 Log.Instance.Debug("Loading devices finished. " + (onError ? "Some devices failed to load." : "All devices loaded successfully."));
             }
             catch (Exception ex)
@@ -466,7 +461,7 @@ namespace MelriVik.NAV.HWST
         public LoadingStatus LoadingStatus { get; set; }
 
         public DrawerDriver Drawer(string deviceID, string lastConnectionID = "", DrawerConfig config = null) =>
-            (DrawerDriver)GetDriver(DeviceTypes.CashDrawer, deviceID, lastConnectionID, config);
+            (DrawerDriver)GetDriver(DeviceTypes.Drawer, deviceID, lastConnectionID, config);
 
         public LineDisplayDriver LineDisplay(string deviceID, string lastConnectionID = "", DisplayConfig config = null) =>
             (LineDisplayDriver)GetDriver(DeviceTypes.LineDisplay, deviceID, lastConnectionID, config);
@@ -481,7 +476,7 @@ namespace MelriVik.NAV.HWST
             (SerialDeviceDriver)GetDriver(DeviceTypes.SerialDevice, deviceID, lastConnectionID, config);
 
         public DallasKeyDriver DallasKeyDevice(string deviceID, string lastConnectionID = "", DallasKeyConfig config = null) =>
-            (DallasKeyDriver)GetDriver(DeviceTypes.DallasKeyBoard, deviceID, lastConnectionID, config);
+            (DallasKeyDriver)GetDriver(DeviceTypes.DallasKey, deviceID, lastConnectionID, config);
 
         public KeyLockDriver KeyLockDevice(string deviceID, string lastConnectionID = "", KeyLockConfig config = null) =>
             (KeyLockDriver)GetDriver(DeviceTypes.KeyLock, deviceID, lastConnectionID, config);
@@ -517,7 +512,7 @@ namespace MelriVik.NAV.HWST
                         throw new Exception($"[{deviceType}:{deviceID}] device not found. Unable to continue.");
                     if (!string.IsNullOrEmpty(lastConnectionID))
                         driver.LastConnectionID = lastConnectionID;
-                    if (driver.Virtual && driver.DeviceType != DeviceTypes.CashDrawer)
+                    if (driver.Virtual && driver.DeviceType != DeviceTypes.Drawer)
                     {
                         Log.Instance.Debug("Device " + deviceID + " is a virtual device");
                         return driver;  // No need to proceed any further as there is no device to check on
@@ -649,7 +644,7 @@ namespace MelriVik.NAV.HWST
                     statusString = "All devices loaded successfully.";
                 }
 
-                LoadingStatus = onError ? LoadingStatus.Failed : LoadingStatus.Succeeded;
+                LoadingStatus = onError ? LoadingStatus.CompletedWithErrors : LoadingStatus.Completed;
                 Log.Instance.Info("Loading devices finished. " + statusString);
 
                 if (loadTask.Exception != null)
@@ -795,7 +790,7 @@ namespace MelriVik.NAV.HWST
 
             if (!virtualDeviceList.Exists(x => x.DeviceID == "VIRTUAL_CD1"))
             {
-                CreateDevice(DeviceTypes.CashDrawer, "VIRTUAL_CD1", "VIRTUAL_CD1", false, true);
+                CreateDevice(DeviceTypes.Drawer, "VIRTUAL_CD1", "VIRTUAL_CD1", false, true);
             }
             if (!virtualDeviceList.Exists(x => x.DeviceID == "VIRTUAL_LD1"))
             {
@@ -815,7 +810,7 @@ namespace MelriVik.NAV.HWST
             }
             if (!virtualDeviceList.Exists(x => x.DeviceID == "VIRTUAL_DK1"))
             {
-                CreateDevice(DeviceTypes.DallasKeyBoard, "VIRTUAL_DK1", "VIRTUAL_DK1", false, true);
+                CreateDevice(DeviceTypes.DallasKey, "VIRTUAL_DK1", "VIRTUAL_DK1", false, true);
             }
             if (!virtualDeviceList.Exists(x => x.DeviceID == "VIRTUAL_MSR1"))
             {

@@ -40,7 +40,7 @@ namespace MelriVik.NAV.HWST
 
         #region IForecourt/IOposDevice members
 
-        public Forecourt GetForecourt()
+        public Opos.Forecourt_Objects.Forecourt GetForecourt()
         {
             // Reading the forecourt state takes no device lock, so it can run while a locked pump
             // command is in progress.

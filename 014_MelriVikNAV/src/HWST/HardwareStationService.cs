@@ -3,7 +3,6 @@ using System.Linq;
 using System.ServiceProcess;
 using System.ComponentModel;
 using System.Diagnostics;
-using MelriVik.NAV.Core;
 using System.Reflection;
 
 namespace MelriVik.NAV.HWST

@@ -15,7 +15,7 @@ namespace MelriVik.NAV.HWST
         private IDisplay LineDisplay => (IDisplay)Device;
 
         public LineDisplayDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock) 
-            : base(DeviceTypes.DISPLAY, deviceID, deviceName, virtualDevice, isMock)
+            : base(DeviceTypes.LineDisplay, deviceID, deviceName, virtualDevice, isMock)
         {
         }
 
@@ -92,7 +92,7 @@ namespace MelriVik.NAV.HWST
             }
         }
 
-        public void DisplayText(string text, int attributes)
+        public void DisplayText(string text, int attributes = 0)
         {
             Log.Instance.Debug("");
             try
@@ -115,7 +115,7 @@ namespace MelriVik.NAV.HWST
         /// Writes two lines, row 0 and row 1, both starting at column 0. If the first write fails,
         /// the second line is not written.
         /// </summary>
-        public void DisplayTextEx(string text, string text2, int attributes)
+        public void DisplayTextEx(string text, string text2, int attributes = 0)
         {
             Log.Instance.Debug("");
             try

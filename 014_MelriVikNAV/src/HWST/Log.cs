@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using NLog;
-using MelriVik.NAV.Core;
 using MelriVik.NAV.Opos;
 using NLog.Targets;
 using NLog.Config;

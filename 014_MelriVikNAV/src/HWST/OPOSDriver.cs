@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using System.Reflection;
-using MelriVik.NAV.Opos.Helpers;
 using NLog;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -1,4 +1,3 @@
-using LSOPOSCTLLib;
 using MelriVik.NAV.Exceptions;
 using MelriVik.NAV.Opos;
 using MelriVik.NAV.Opos.Objects;
@@ -167,11 +166,11 @@ namespace MelriVik.NAV.HWST
         private IPrinter Printer => (IPrinter)Device;
         private PrinterConfig DeviceConfig => (PrinterConfig)Config;
 
-        public bool WinPrinter => ((PrinterConfig)Config).PrinterType == (int)PrinterType.Win;
+        public bool WinPrinter => ((PrinterConfig)Config).PrinterType == (int)PrinterType.WinPrinter;
 
         #region Constructor
 
-        public PrinterDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock) : base(DeviceTypes.PosPrinter, deviceID, deviceName, virtualDevice, isMock)
+        public PrinterDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock) : base(DeviceTypes.Printer, deviceID, deviceName, virtualDevice, isMock)
         {
         }
 
@@ -695,7 +694,7 @@ namespace MelriVik.NAV.HWST
                     }
                     else if (lineType == (int)HarwareStationCommand.Bitmap)
                     {
-                        if (DeviceConfig.LogoType == (int)LogoType.Bitmap)
+                        if (DeviceConfig.LogoType == (int)LogoType.EpsonFlash)
                         {
                             Int32 nDefLogo = HardwareProfileTable.ReadInt(buffer.Rows[i], "Text");
                             if (nDefLogo == 0)
@@ -707,7 +706,7 @@ namespace MelriVik.NAV.HWST
                                 Log.Instance.Warn(Printer.GetLastError());
                             }
                         }
-                        else if (DeviceConfig.LogoType == (int)LogoType.File)
+                        else if (DeviceConfig.LogoType == (int)LogoType.POSImage)
                         {
                             if (!String.IsNullOrEmpty(DeviceConfig.LogoDownloadPath))
                             {

@@ -21,7 +21,7 @@ namespace MelriVik.NAV.HWST
 
 
         public ScaleDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock)
-            : base(DeviceTypes.SCALE, deviceID, deviceName, virtualDevice, isMock)
+            : base(DeviceTypes.Scale, deviceID, deviceName, virtualDevice, isMock)
         {
         }
 

@@ -17,7 +17,7 @@ namespace MelriVik.NAV.HWST
 
 
         public ScannerDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock) 
-            : base(DeviceTypes.SCANNER, deviceID, deviceName, virtualDevice, isMock)
+            : base(DeviceTypes.Scanner, deviceID, deviceName, virtualDevice, isMock)
         {
         }
 

@@ -20,7 +20,7 @@ namespace MelriVik.NAV.HWST
         }
 
         public SerialDeviceDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock)
-            : base(DeviceTypes.SERIALDEVICE, deviceID, deviceName, virtualDevice, isMock)
+            : base(DeviceTypes.SerialDevice, deviceID, deviceName, virtualDevice, isMock)
         {
         }
 

@@ -240,12 +240,12 @@ namespace MelriVik.NAV.Opos
         /// <summary>
         /// OPOS power capabilities
         /// </summary>
-        public virtual int CapPowerReporting { get { return OposConstants.OPOS_PR_NONE; } }
+        public virtual int CapPowerReporting { get { return (int)OposConstants.OPOS_PR_NONE; } }
 
         /// <summary>
         /// OPOS power notification properties
         /// </summary>
-        public virtual int PowerNotify { get { return OposConstants.OPOS_PN_DISABLED; } }
+        public virtual int PowerNotify { get { return (int)OposConstants.OPOS_PN_DISABLED; } }
 
         /// <summary>
         /// OPOS power state
@@ -255,7 +255,7 @@ namespace MelriVik.NAV.Opos
         /// <summary>
         /// The base class always reports the closed state. Subclasses override it.
         /// </summary>
-        public virtual int State { get { return OposConstants.OPOS_S_CLOSED; } }
+        public virtual int State { get { return (int)OposConstants.OPOS_S_CLOSED; } }
 
         /// <summary>
         /// Returns human readable form of enum value

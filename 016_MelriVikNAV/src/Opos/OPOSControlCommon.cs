@@ -2,6 +2,7 @@ using System.ServiceModel;
 using MelriVik.NAV.Opos.Objects;
 
 namespace MelriVik.NAV.Opos {
+#if OPOS_CONTROL_COMMON_IDEVICE // IDevice.cs holds the fuller IDevice that is built
     /// <summary>
     /// Base contract for all devices; host, https, client id and timeouts must be set before Open.
     /// </summary>
@@ -31,6 +32,7 @@ namespace MelriVik.NAV.Opos {
         bool UseForCheckDevice { get; set; }
         bool IsCaps { get; set; }
     }
+#endif
 
     /// <summary>
     /// Only these members and their overrides are exposed remotely; the IDevice members are not

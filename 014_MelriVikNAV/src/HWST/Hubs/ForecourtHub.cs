@@ -19,7 +19,7 @@ namespace MelriVik.NAV.HWST.Hubs
             _hardwareStation = hardwareStation;
         }
 
-        public Forecourt GetForecourt(string deviceID)
+        public Opos.Forecourt_Objects.Forecourt GetForecourt(string deviceID)
         {
             return _hardwareStation.DeviceService.Forecourt(deviceID, "").GetForecourt();
         }

@@ -10,6 +10,8 @@ namespace MelriVik.NAV.Opos.Objects
         FinishSessionUnsuccessful = 2,
         SessionAlreadyStarted = 3,
         NoSessionStarted = 4,
+        ACCEPTED = 5,
+        CANCELED = 6,
         NotSupported = 100
     }
 }
