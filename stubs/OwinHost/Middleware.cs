@@ -6,8 +6,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Dispatcher;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.AspNet.SignalR.Infrastructure;
@@ -126,7 +128,28 @@ namespace Microsoft.Owin.Hosting
         public WebApiMiddleware(OwinMiddleware next, HttpConfiguration configuration) : base(next)
         {
             _configuration = configuration;
+            _configuration.Services.Replace(typeof(IAssembliesResolver), new LoadableAssembliesResolver());
             _invoker = new HttpMessageInvoker(new HttpServer(configuration));
+        }
+
+        /// <summary>
+        /// Web API looks for controllers in the loaded assemblies whose references all load: SignalR.Core and
+        /// Microsoft.Owin refer to Owin and Microsoft.Owin.Security, which are not here, and their types fail to load.
+        /// </summary>
+        private class LoadableAssembliesResolver : DefaultAssembliesResolver
+        {
+            public override ICollection<Assembly> GetAssemblies() => base.GetAssemblies().Where(ReferencesLoad).ToList();
+
+            private static bool ReferencesLoad(Assembly assembly)
+            {
+                try
+                {
+                    foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+                        Assembly.Load(reference);
+                    return true;
+                }
+                catch (Exception) { return false; }
+            }
         }
 
         public override async Task Invoke(IOwinContext context)

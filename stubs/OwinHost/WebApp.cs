@@ -83,8 +83,9 @@ namespace Microsoft.Owin.Hosting
             {
                 await _pipeline.Invoke(new OwinContext(env));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex);
                 if (!body.HeadersSent)
                     env["owin.ResponseStatusCode"] = 500;
             }

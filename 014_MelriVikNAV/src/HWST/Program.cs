@@ -88,8 +88,13 @@ namespace MelriVik.NAV.HWST
         private static bool IsServiceRunning()
         {
             ServiceController controller = new ServiceController("LS Hardware Station");
-            if (controller.Status == ServiceControllerStatus.Running)
-                return true;
+            try
+            {
+                if (controller.Status == ServiceControllerStatus.Running)
+                    return true;
+            }
+            // A service that is not installed, or a system without a service control manager, has no running service.
+            catch (Exception ex) when (ex is InvalidOperationException || ex is NotImplementedException) { }
 
             return false;
         }
