@@ -15,6 +15,9 @@ namespace HWST.Tests
     public class HardwareStationFixture : IDisposable
     {
         private readonly HardwareStationWebApp _webApp = new HardwareStationWebApp();
+        private readonly HardwareStationWebApp _whitelistedWebApp = new HardwareStationWebApp();
+        private readonly ManagementPortalWebApp _portal = new ManagementPortalWebApp();
+        private readonly ManagementPortalWebApp _blacklistedPortal = new ManagementPortalWebApp();
 
         public HardwareStationFixture()
         {
@@ -23,11 +26,23 @@ namespace HWST.Tests
             HardwareStation.SetInstance(new ConfigFileIO(DataFolder), true);
             Url = "http://localhost:" + FreePort();
             _webApp.Start(Url, "", "", "en");
+            // The web apps add their hub modules when they start, which SignalR allows only before the first hub call.
+            PortalUrl = "http://localhost:" + FreePort();
+            _portal.Start(PortalUrl, "", "", "en");
+            WhitelistedUrl = "http://localhost:" + FreePort();
+            _whitelistedWebApp.Start(WhitelistedUrl, "", "203.0.113.5", "en");
+            BlacklistedPortalUrl = "http://localhost:" + FreePort();
+            _blacklistedPortal.Start(BlacklistedPortalUrl, "127.0.0.1", "", "en");
             HardwareStation.Instance.Start(false);
         }
 
         public string DataFolder { get; }
         public string Url { get; }
+        public string PortalUrl { get; }
+        /// <summary>The HWST web app that admits only 203.0.113.5.</summary>
+        public string WhitelistedUrl { get; }
+        /// <summary>The management portal that refuses 127.0.0.1.</summary>
+        public string BlacklistedPortalUrl { get; }
 
         public HubConnection Connect(string hubName, out IHubProxy hub)
         {
@@ -46,7 +61,14 @@ namespace HWST.Tests
             return port;
         }
 
-        public void Dispose() => _webApp.Stop();
+        public void Dispose()
+        {
+            _webApp.Stop();
+            _whitelistedWebApp.Stop();
+            _portal.Stop();
+            _blacklistedPortal.Stop();
+            Directory.Delete(DataFolder, true);
+        }
     }
 
     [CollectionDefinition("HWST")]
