@@ -113,6 +113,33 @@ namespace MelriVik.NAV.Opos
             return true;
         }
 
+        // The content lives in memory and in a file, so there is no hardware to claim, enable or check.
+        public bool ClaimDevice()
+        {
+            return true;
+        }
+
+        public bool ReleaseDevice()
+        {
+            return true;
+        }
+
+        public bool EnableDevice()
+        {
+            return true;
+        }
+
+        public bool DisableDevice()
+        {
+            return true;
+        }
+
+        public bool CheckHealth(int level, out string result)
+        {
+            result = "";
+            return true;
+        }
+
         public void Dispose()
         {
             CloseDevice();

@@ -1,3 +1,5 @@
+using ControlState = MelriVik.NAV.Opos.OposConstants.DeviceState;
+
 namespace MelriVik.NAV.Opos
 {
     using System;

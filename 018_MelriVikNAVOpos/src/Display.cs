@@ -8,7 +8,7 @@ namespace MelriVik.NAV.Opos
     /// <summary>
     /// https://www.nrf-arts.org/devices/line-display
     /// </summary>
-    public class Display : Device, System.IDisposable, IDisplay
+    public class Display : Device, System.IDisposable, IDisplay, ICustomProperty
     {
         #region Opos service
 

@@ -16,6 +16,12 @@ namespace MelriVik.NAV.Opos
         private int m_deviceSharing;
         public event EventHandler OnDataEvent;
 
+        public Scale()
+        {
+            m_scale = new OposScale_CCO.OPOSScale();
+            m_scale.DataEvent += m_Scale_dataEvent;
+        }
+
         /// <summary>
         /// Raises OnDataEvent with empty event args. The status value from the device is not passed
         /// on.
@@ -148,7 +154,7 @@ namespace MelriVik.NAV.Opos
         private bool CheckHealth(out string result)
         {
             result = "";
-            if (CheckHealth(OposConstants.OPOS_CH_INTERNAL, out result) && result.Equals("Internal CheckHealth is not supported.") && CheckHealth(OposConstants.OPOS_CH_EXTERNAL, out result) && result.Equals("External CheckHealth is not supported.")) return false;
+            if (CheckHealth((int)OposConstants.OPOS_CH_INTERNAL, out result) && result.Equals("Internal CheckHealth is not supported.") && CheckHealth((int)OposConstants.OPOS_CH_EXTERNAL, out result) && result.Equals("External CheckHealth is not supported.")) return false;
             return true;
         }
 

@@ -163,6 +163,12 @@ namespace MelriVik.NAV.Opos
         }
 
 
+        public Scanner()
+        {
+            m_scanner = new OposScanner_CCO.OPOSScanner();
+            m_scanner.DataEvent += m_scanner_DataEvent;
+        }
+
         private void m_scanner_DataEvent(int Status)
         {
             if (OnDataEvent != null)
@@ -254,7 +260,7 @@ namespace MelriVik.NAV.Opos
         public void Dispose()
         {
             // Close is called only in the idle state. The COM object is released in every state.
-            if (State == (int)DeviceState.eOPOS_S_IDLE)
+            if (State == (int)OposConstants.DeviceState.Idle)
                 CloseDevice();
 
             System.Runtime.InteropServices.Marshal.ReleaseComObject(m_scanner);

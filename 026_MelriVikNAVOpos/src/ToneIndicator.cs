@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using MelriVik.NAV.Opos.Objects;
 using OposToneIndicator_CCO;
-using OposToneIndicator_CCO_Constants;
 
 namespace MelriVik.NAV.Opos
 {

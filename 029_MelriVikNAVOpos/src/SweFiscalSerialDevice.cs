@@ -1,3 +1,5 @@
+using OposState = MelriVik.NAV.Opos.OposConstants;
+
 namespace MelriVik.NAV.Opos
 {
     using System;

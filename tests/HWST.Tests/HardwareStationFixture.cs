@@ -9,7 +9,7 @@ using Xunit;
 namespace HWST.Tests
 {
     /// <summary>
-    /// One Hardware Station for the test run: its configuration in a folder of its own, mock devices, and its
+    /// One Hardware Station for the test run: its configuration in a folder of its own, the devices built here over their stand-ins, and its
     /// web app on a free port of this machine.
     /// </summary>
     public class HardwareStationFixture : IDisposable
@@ -23,7 +23,7 @@ namespace HWST.Tests
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "hwst-tests-" + Guid.NewGuid().ToString("N"));
             Log.SetLogger(Path.Combine(DataFolder, "log"));
-            HardwareStation.SetInstance(new ConfigFileIO(DataFolder), true);
+            HardwareStation.SetInstance(new ConfigFileIO(DataFolder), false);
             Url = "http://localhost:" + FreePort();
             _webApp.Start(Url, "", "", "en");
             // The web apps add their hub modules when they start, which SignalR allows only before the first hub call.

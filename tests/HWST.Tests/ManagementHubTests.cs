@@ -77,16 +77,16 @@ namespace HWST.Tests
         }
 
         [Fact]
-        public async Task EFTAndForecourtConfigurationsAreCreated()
+        public async Task ForecourtConfigurationIsCreatedAndAnEFTDeviceNeedsItsImplementation()
         {
             using (var connection = _hwst.Connect("ManagementHub", out IHubProxy hub))
             {
-                await hub.Invoke("CreateEFTDevice", "eft1", EFTConfig.EFTType.Custom, "", "", 0);
                 await hub.Invoke("CreateForecourtDevice", "FC1");
-                Assert.True(File.Exists(DeviceFile("OPOS_EFT_EFT1.xml")));
                 Assert.True(File.Exists(DeviceFile("OPOS_FORECOURT_FC1.xml")));
                 var reloaded = await hub.Invoke<List<JObject>>("ReloadDevices");
-                Assert.Contains(reloaded, d => (string)d["ID"] == "EFT1");
+                Assert.Contains(reloaded, d => (string)d["ID"] == "FC1");
+                var error = await Assert.ThrowsAsync<System.InvalidOperationException>(() => hub.Invoke("CreateEFTDevice", "eft1", EFTConfig.EFTType.Custom, "", "", 0));
+                Assert.Equal("Implementation DLL and type name must not be empty", error.Message);
             }
         }
 

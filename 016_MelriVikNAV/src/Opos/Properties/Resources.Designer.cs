@@ -658,5 +658,131 @@ namespace MelriVik.NAV.Opos.Properties {
                 return ResourceManager.GetString("UnknownExtendedError", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to End sentinel error..
+        /// </summary>
+        internal static string EndSentinelError {
+            get {
+                return ResourceManager.GetString("EndSentinelError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Error when reading from the scale.
+        /// </summary>
+        internal static string ErrorWhenReadingFromScale {
+            get {
+                return ResourceManager.GetString("ErrorWhenReadingFromScale", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Extended result code.
+        /// </summary>
+        internal static string ExtendedErrorText {
+            get {
+                return ResourceManager.GetString("ExtendedErrorText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Invalid weight unit of measure: {0} was asked for, the scale weighs in {1}.
+        /// </summary>
+        internal static string InvalidWeightUnitOfMeasure {
+            get {
+                return ResourceManager.GetString("InvalidWeightUnitOfMeasure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LRC error..
+        /// </summary>
+        internal static string LSRCError {
+            get {
+                return ResourceManager.GetString("LSRCError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to MSR device authentication failed..
+        /// </summary>
+        internal static string MSRDeviceAuthenticationFailed {
+            get {
+                return ResourceManager.GetString("MSRDeviceAuthenticationFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to MSR device deauthorization failed..
+        /// </summary>
+        internal static string MSRDeviceDeAuthorizationFailed {
+            get {
+                return ResourceManager.GetString("MSRDeviceDeAuthorizationFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Parity error..
+        /// </summary>
+        internal static string ParityError {
+            get {
+                return ResourceManager.GetString("ParityError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The printer queue is in error after printing:.
+        /// </summary>
+        internal static string QueueInErrorAfterPrint {
+            get {
+                return ResourceManager.GetString("QueueInErrorAfterPrint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The printer queue is in error before printing:.
+        /// </summary>
+        internal static string QueueInErrorBeforePrint {
+            get {
+                return ResourceManager.GetString("QueueInErrorBeforePrint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Result code.
+        /// </summary>
+        internal static string ResultCode {
+            get {
+                return ResourceManager.GetString("ResultCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The scale could not display the item description.
+        /// </summary>
+        internal static string ScaleCouldNotDisplayTheItemDescription {
+            get {
+                return ResourceManager.GetString("ScaleCouldNotDisplayTheItemDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The scale is not initialized or loaded..
+        /// </summary>
+        internal static string ScaleIsNotInitializedOrLoaded {
+            get {
+                return ResourceManager.GetString("ScaleIsNotInitializedOrLoaded", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Start sentinel error..
+        /// </summary>
+        internal static string StartSentinelError {
+            get {
+                return ResourceManager.GetString("StartSentinelError", resourceCulture);
+            }
+        }
     }
 }

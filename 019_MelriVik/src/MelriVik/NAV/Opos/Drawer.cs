@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelriVik.NAV.Opos.Interfaces;
 using System.Runtime.InteropServices;
 using OposCashDrawer_CCO;
 using System.Reflection;
@@ -24,6 +23,12 @@ namespace MelriVik.NAV.Opos
         private DrawerAlertType m_drawerAlertType;
 
         public event EventHandler<DrawerEventArgs> OnStatusUpdateEvent;
+
+        public Drawer()
+        {
+            m_drawer = new OPOSCashDrawer();
+            m_drawer.StatusUpdateEvent += m_drawer_StatusUpdateEvent;
+        }
 
         /// <summary>
         /// Handler for the control's status update, passing its position code on to subscribers
@@ -257,14 +262,14 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// With DrawerStatus set to Inverted the hardware reading is negated. This is for drawers
+        /// With DrawerStatus set to Invert the hardware reading is negated. This is for drawers
         /// whose sensor reports the opposite state.
         /// </summary>
         public bool DrawerOpened
         {
             get
             {
-                if (DrawerStatus == DrawerStatusEnum.Inverted)
+                if (DrawerStatus == DrawerStatusEnum.Invert)
                 {
                     return !m_drawer.DrawerOpened;
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using OposKeylock_CCO;
-using LSOposControls;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Reflection;
@@ -42,6 +41,12 @@ namespace MelriVik.NAV.Opos
         public override int CapPowerReporting { get { return m_keylock.CapPowerReporting; } }
         [DataMember]
         public override int State { get { return m_keylock.State; } }
+
+        public Keylock()
+        {
+            m_keylock = new OPOSKeylock();
+            m_keylock.StatusUpdateEvent += keylock_dataEvent;
+        }
 
         /// <summary>
         /// Handles a key change. Does nothing when no handler is attached, so ElectronicKeyString

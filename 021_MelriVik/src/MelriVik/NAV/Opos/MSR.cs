@@ -25,6 +25,12 @@ namespace MelriVik.NAV.Opos
 
         public event EventHandler<MSREventArgs> OnDataEvent;
 
+        public MSR()
+        {
+            m_msr = new OposMSR_CCO.OPOSMSR();
+            m_msr.DataEvent += msr_OnDataEvent;
+        }
+
         private void msr_OnDataEvent(int status)
         {
             // The handler is raised only when there is at least one subscriber. The event
@@ -49,13 +55,13 @@ namespace MelriVik.NAV.Opos
                 m_lastErrorExtended = Resources.MSRDeviceAuthenticationFailed;
             else if (errorNoExtended == 206)
                 m_lastErrorExtended = Resources.MSRDeviceDeAuthorizationFailed;
-            else if (errorNoExtended == OposConstants.OPOS_EMSR_END_SENTINEL)
+            else if (errorNoExtended == OPOSMSR.OPOS_EMSR_END)
                 m_lastErrorExtended = Resources.EndSentinelError;
-            else if (errorNoExtended == OposConstants.OPOS_EMSR_LRC)
+            else if (errorNoExtended == OPOSMSR.OPOS_EMSR_LRC)
                 m_lastErrorExtended = Resources.LSRCError;
-            else if (errorNoExtended == OposConstants.OPOS_EMSR_PARITY)
+            else if (errorNoExtended == OPOSMSR.OPOS_EMSR_PARITY)
                 m_lastErrorExtended = Resources.ParityError;
-            else if (errorNoExtended == OposConstants.OPOS_EMSR_START_SENTINEL)
+            else if (errorNoExtended == OPOSMSR.OPOS_EMSR_START)
                 m_lastErrorExtended = Resources.StartSentinelError;
         }
 
