@@ -33,7 +33,7 @@ namespace MelriVik.NAV
         /// </summary>
         protected override string DefaultImplType
         {
-            get { return "MelriVik.NAV.Opos.SerialDevice"; }
+            get { return "MelriVik.NAV.Opos.SweFiscalSerialDevice"; }
         }
 
         public SerialDeviceConfig()

@@ -1228,7 +1228,7 @@ namespace MelriVik.NAV.Opos
 
                 //Set properties. If you override a  Port prop, you need to set back local prompr to make effect
                 m_lastAction = DeviceAction.PORTNAME_SET;
-                m_serialPort.PortName = "COM1";
+                m_serialPort.PortName = PortName;
                 m_lastAction = DeviceAction.BAUD_RATE_SET;
                 m_serialPort.BaudRate = BaudRate;
                 m_lastAction = DeviceAction.PARITY_SET;
@@ -1245,6 +1245,7 @@ namespace MelriVik.NAV.Opos
                 m_serialPort.DtrEnable = DTREnable;
 
                 m_lastAction = DeviceAction.OPEN;
+                m_serialPort.Open();
                 m_state = OposState.OPOS_S_IDLE;
             }
             catch (System.IO.IOException ex)

@@ -23,6 +23,8 @@ namespace HWST.Tests
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "hwst-tests-" + Guid.NewGuid().ToString("N"));
             Log.SetLogger(Path.Combine(DataFolder, "log"));
+            // The OPOS control stand-ins keep their files here.
+            Environment.SetEnvironmentVariable("OPOS_DEVICES_DIR", Path.Combine(DataFolder, "opos"));
             HardwareStation.SetInstance(new ConfigFileIO(DataFolder), false);
             Url = "http://localhost:" + FreePort();
             _webApp.Start(Url, "", "", "en");
@@ -51,6 +53,13 @@ namespace HWST.Tests
             connection.Start().Wait(TimeSpan.FromSeconds(30));
             return connection;
         }
+
+        /// <summary>A line of input to an OPOS stand-in device, as a person would give it.</summary>
+        public void Input(string deviceName, string line) =>
+            File.AppendAllText(Path.Combine(DataFolder, "opos", deviceName + ".in"), line + "\n");
+
+        /// <summary>What an OPOS stand-in device was given.</summary>
+        public string Output(string deviceName) => File.ReadAllText(Path.Combine(DataFolder, "opos", deviceName + ".out"));
 
         private static int FreePort()
         {

@@ -1,0 +1,82 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using MelriVik.NAV;
+using MelriVik.NAV.HWST;
+using MelriVik.NAV.Opos;
+using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace HWST.Tests
+{
+    /// <summary>The serial devices over a pseudo-terminal pair, the scale and its certification, the dual display.</summary>
+    [Collection("HWST")]
+    public class SerialAndScaleTests
+    {
+        private readonly HardwareStationFixture _hwst;
+
+        public SerialAndScaleTests(HardwareStationFixture hwst) { _hwst = hwst; }
+
+        /// <summary>Creates the device as the program does, then points it at the pseudo-terminal as a client's configuration would.</summary>
+        private static async Task Load(IHubProxy hub, DeviceTypes type, string id, string portField, string port)
+        {
+            HardwareStation.Instance.DeviceService.CreateDevice(type, id, id);
+            var config = JObject.FromObject(HardwareStation.Instance.DeviceService.GetConfig(type, id));
+            config[portField] = port;
+            await hub.Invoke("LoadDevice", config);
+        }
+
+        [Fact]
+        public async Task SerialDeviceIsOpenedWrittenToAndClosed()
+        {
+            using (var pty = new PtyPair(_hwst.DataFolder, "ttySER1"))
+            using (var connection = _hwst.Connect("clientHub", out IHubProxy hub))
+            {
+                await Load(hub, DeviceTypes.SerialDevice, "SER1", "SerialPortName", pty.Port);
+                await hub.Invoke("OpenSerialPort", "SER1");
+                await hub.Invoke("WriteToSerialPort", "SER1", "TOTAL 12.50");
+                Assert.Equal("TOTAL 12.50", pty.ReadPeer(11));
+                await hub.Invoke("CloseSerialPort", "SER1");
+            }
+        }
+
+        [Fact]
+        public async Task DallasKeyReaderOpensAndClosesItsPort()
+        {
+            using (var pty = new PtyPair(_hwst.DataFolder, "ttyDK1"))
+            using (var connection = _hwst.Connect("clientHub", out IHubProxy hub))
+            {
+                await Load(hub, DeviceTypes.DallasKey, "DK1", "PortName", pty.Port);
+                await hub.Invoke("OpenDallasKeyDevice", "DK1");
+                Assert.Equal("", await hub.Invoke<string>("CheckHealth", DeviceTypes.DallasKey, "DK1", 1));
+                await hub.Invoke("CloseDallasKeyDevice", "DK1");
+            }
+        }
+
+        [Fact]
+        public async Task ScaleReadsNoWeightWhenItsCertificationFails()
+        {
+            HardwareStation.Instance.DeviceService.CreateDevice(DeviceTypes.Scale, "SCALE1", "SCALE1");
+            _hwst.Input("SCALE1", "1.250");
+            using (var connection = _hwst.Connect("scaleHub", out IHubProxy hub))
+            {
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => hub.Invoke<int>("ReadWeight", "SCALE1"));
+                Assert.Contains("has not been loaded", error.Message);
+                Assert.False(await hub.Invoke<bool>("IsReady", "SCALE1"));
+            }
+        }
+
+        [Fact]
+        public async Task DualDisplayContentIsSetAndReadThroughTheWebApi()
+        {
+            HardwareStation.Instance.DeviceService.CreateDevice(DeviceTypes.DualDisplay, "DD1", "DD1");
+            var http = new HttpClient();
+            var set = await http.PostAsync(_hwst.Url + "/api/dualdisplay/DD1", new StringContent("\"<h1>Total 9.90</h1>\"", Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.NoContent, set.StatusCode);
+            Assert.Equal("\"<h1>Total 9.90</h1>\"", await http.GetStringAsync(_hwst.Url + "/api/dualdisplay/DD1"));
+        }
+    }
+}
