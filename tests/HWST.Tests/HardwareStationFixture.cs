@@ -54,6 +54,15 @@ namespace HWST.Tests
             return connection;
         }
 
+        /// <summary>A file of the repository, found from the test's own folder.</summary>
+        public string RepositoryFile(string path)
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "MelriVik.slnx")))
+                folder = folder.Parent;
+            return Path.Combine(folder.FullName, path);
+        }
+
         /// <summary>A line of input to an OPOS stand-in device, as a person would give it.</summary>
         public void Input(string deviceName, string line) =>
             File.AppendAllText(Path.Combine(DataFolder, "opos", deviceName + ".in"), line + "\n");
@@ -61,7 +70,7 @@ namespace HWST.Tests
         /// <summary>What an OPOS stand-in device was given.</summary>
         public string Output(string deviceName) => File.ReadAllText(Path.Combine(DataFolder, "opos", deviceName + ".out"));
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -44,6 +44,38 @@ namespace HWST.Tests
         }
 
         [Fact]
+        public async Task FiscalControlUnitAnswersTheSerialDevicesDirectIO()
+        {
+            string folder = System.IO.Path.Combine(_hwst.DataFolder, "fcu");
+            int port = HardwareStationFixture.FreePort();
+            var unit = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+                $"{_hwst.RepositoryFile("stubs/FiscalControlUnit/fiscal_control_unit.py")} --port {port} --dir {folder}") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                Assert.Equal("ready", unit.StandardOutput.ReadLine());
+                string pfx = Convert.ToBase64String(System.IO.File.ReadAllBytes(System.IO.Path.Combine(folder, "client.pfx")));
+                string Request(string receipt) => $"<ConnectionSettings><HOST>localhost:{port}</HOST><URL>https://localhost:{port}/posconnexion</URL>" +
+                    $"<Cert pwd=\"fiscal\">{pfx}</Cert><posConneXionRequest><posConnexionServiceList><posConnexionService>" +
+                    $"<ServiceData>{receipt}</ServiceData></posConnexionService></posConnexionServiceList></posConneXionRequest></ConnectionSettings>";
+                using (var pty = new PtyPair(_hwst.DataFolder, "ttySER2"))
+                using (var connection = _hwst.Connect("clientHub", out IHubProxy hub))
+                {
+                    await Load(hub, DeviceTypes.SerialDevice, "SER2", "SerialPortName", pty.Port);
+                    var answer = await hub.Invoke<JObject>("DirectIO", DeviceTypes.SerialDevice, "SER2", 1, 0, Request("R1;100.00"));
+                    Assert.Equal(1, (int)answer["data"]);
+                    Assert.Contains("<ControlCode>21FCBD7DA5372A08</ControlCode>", (string)answer["stringData"]);
+                    var refused = await hub.Invoke<JObject>("DirectIO", DeviceTypes.SerialDevice, "SER2", 1, 0, Request(""));
+                    Assert.Equal(991, (int)refused["data"]);
+                    Assert.Contains("The request has no ServiceData", (string)refused["stringData"]);
+                }
+            }
+            finally
+            {
+                unit.Kill();
+            }
+        }
+
+        [Fact]
         public async Task DallasKeyReaderOpensAndClosesItsPort()
         {
             using (var pty = new PtyPair(_hwst.DataFolder, "ttyDK1"))
