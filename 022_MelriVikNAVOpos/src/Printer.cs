@@ -82,9 +82,9 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         public Printer() : base()
         {
-            // The OPOS POS printer control is created from its COM class ID. This throws if the
-            // control is not registered on the machine.
-            m_printer =(OPOSPOSPrinter)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("CCB90152-B81E-11D2-AB74-0040054C3719")));
+            // The OPOS POS printer control is created from its COM class (CCB90152-B81E-11D2-AB74-0040054C3719),
+            // as the other devices create theirs. This throws if the control is not registered on the machine.
+            m_printer = new OPOSPOSPrinter();
             m_logo = "";
             m_bitmapNo = 1;
             m_logoAlign = LogoAlign.Center;
@@ -293,7 +293,7 @@ namespace MelriVik.NAV.Opos
             m_logos.Clear();
             m_characterSet = 0;
             m_mapMode = OposPrinter.MapMode.None;
-            m_logoType = LogoType.Normal;
+            m_logoType = LogoType.None;
             m_logoAlign = LogoAlign.Center;
             m_logoSize = LogoSize.Normal;
             return true;
@@ -464,9 +464,9 @@ namespace MelriVik.NAV.Opos
 
         public Boolean PrintNormal(int station, String text, FontType fontType, String design)
         {
-            // FontType.Other text is sent exactly as given, with no margin, no style tags and no
+            // FontType.CustomESC text is sent exactly as given, with no margin, no style tags and no
             // decimal encoding, even when BinaryConversion is on.
-            if (fontType == FontType.Other)
+            if (fontType == FontType.CustomESC)
             {
                 m_lastAction = DeviceAction.PrintNormal;
                 m_printer.PrintNormal(station, text);

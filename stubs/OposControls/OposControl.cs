@@ -105,12 +105,12 @@ namespace OposStandIn
             return ResultCode;
         }
 
-        /// <summary>No vendor commands: every DirectIO command is written to the output file and refused.</summary>
+        /// <summary>A vendor command: it is written to the output file and its data are handed back as they came.</summary>
         public int DirectIO(int command, ref int data, ref string dataString)
         {
             if (Fails(State == OPOS_S_CLOSED, OPOS_E_CLOSED)) return ResultCode;
             Write("DirectIO " + command + " " + data + " " + dataString);
-            return ResultCode = OPOS_E_ILLEGAL;
+            return ResultCode;
         }
 
         /// <summary>Appends a line to the device's output file.</summary>

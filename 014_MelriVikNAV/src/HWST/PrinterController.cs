@@ -76,9 +76,9 @@ namespace MelriVik.NAV.HWST
                     throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.UnsupportedMediaType, "Multipart form-data expected"));
                 }
 
-                // The whole body is read as one byte array, multipart boundaries and part headers
-                // included, and handed to the printer as it arrives.
-                var buffer = await Request.Content.ReadAsByteArrayAsync();
+                // The first part of the body, the file, is handed to the printer as it arrives.
+                var parts = await Request.Content.ReadAsMultipartAsync();
+                var buffer = await parts.Contents[0].ReadAsByteArrayAsync();
                 var pdfStream = new MemoryStream(buffer);
 
                 var printer = _hardwareStation.DeviceService.Printer(id, "", null);

@@ -265,7 +265,13 @@ namespace MelriVik.NAV.Opos
 		Forecourt = 11,
 		DualDisplay = 12,
 		AuthenticationDevice = 13,
-		None = 14
+		None = 14,
+
+		// The types that some device classes report as their own.
+		SlipPrinter = 15,
+		FiscalPrinter = 16,
+		EFTInterface = 17,
+		Diamond = 18
 	}
 
 	public enum FontType
@@ -278,7 +284,17 @@ namespace MelriVik.NAV.Opos
 		Italic = 5,
 		CustomESC = 6,
 		Image = 7,
-		Barcode = 8
+		Barcode = 8,
+
+		// The names that the Windows printer gives the same font types.
+		FONT_TYPE_NORMAL = Normal,
+		FONT_TYPE_BOLD = Bold,
+		FONT_TYPE_WIDE = Wide,
+		FONT_TYPE_HIGH = High,
+		FONT_TYPE_WIDE_HIGH = WideHigh,
+		FONT_TYPE_ITALIC = Italic,
+		FONT_TYPE_BITMAP = Image,
+		FONT_TYPE_BARCODE = Barcode
 	}
 
 	/// <summary>

@@ -7,6 +7,9 @@ namespace MelriVik.NAV.Opos
     {
         Left = 0,
         Center = 1,
-        Right = 2
+        Right = 2,
+
+        LOGO_ALIGN_CENTER = Center,
+        LOGO_ALIGN_RIGHT = Right
     }
 }

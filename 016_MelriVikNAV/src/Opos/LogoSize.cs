@@ -8,7 +8,11 @@ namespace MelriVik.NAV.Opos
         Normal = 0,
         DoubleWide = 1,
         DoubleHigh = 2,
-        DoubleWideAndHigh = 3
+        DoubleWideAndHigh = 3,
+
+        LOGO_SIZE_DOUBLE_WIDTH = DoubleWide,
+        LOGO_SIZE_DOUBLE_HEIGHT = DoubleHigh,
+        LOGO_SIZE_DOUBLE = DoubleWideAndHigh
 
     }
 

@@ -68,7 +68,7 @@ namespace MelriVik.NAV.Opos
     public const long PTR_EL_RECOVERABLE = 2;
     public const long PTR_EL_FATAL = 3;
 
-    public enum MapMode { PTR_MM_DOTS = 1, PTR_MM_TWIPS = 2, PTR_MM_ENGLISH = 3, PTR_MM_METRIC = 4 }
+    public enum MapMode { None = 0, PTR_MM_DOTS = 1, PTR_MM_TWIPS = 2, PTR_MM_ENGLISH = 3, PTR_MM_METRIC = 4 }
     public const long PTR_MM_DOTS = (long) MapMode.PTR_MM_DOTS;
     public const long PTR_MM_TWIPS = (long) MapMode.PTR_MM_TWIPS;
     public const long PTR_MM_ENGLISH = (long) MapMode.PTR_MM_ENGLISH ;
