@@ -142,7 +142,7 @@ namespace MelriVik.NAV.Opos
 
             var result = new EFTResponse 
             { 
-                ResultCode = ResultCode.Failed,
+                ResultCode = ResultCode.Error,
                 AuthorizationStatus = authStatus,
                 ClientId = transactionId,
                 Message = msg
@@ -197,7 +197,7 @@ namespace MelriVik.NAV.Opos
                     transactionId = "DEMO" + _nextDemoNumber++.ToString("D4");
                     var result = new EFTResponse();
                     result.ClientId = transactionId;
-                    result.ResultCode = ResultCode.MoreInfoNeeded; 
+                    result.ResultCode = ResultCode.InfoNeeded; 
                     result.AuthorizationStatus = AuthorizationStatus.FatalError;
                     result.Message = "More info needed"; 
                     result.AmountBreakdown = amountBreakdown;
@@ -221,7 +221,7 @@ namespace MelriVik.NAV.Opos
                     transactionId = "DEMO" + _nextDemoNumber++.ToString("D4");
                     var result = new EFTResponse();
                     result.ClientId = transactionId;
-                    result.ResultCode = ResultCode.PedSigNeeded; 
+                    result.ResultCode = ResultCode.SignNeed; 
                     result.AuthorizationStatus = AuthorizationStatus.FatalError;
                     result.Message = "Signature verification needed"; 
                     result.AmountBreakdown = amountBreakdown;
@@ -295,7 +295,7 @@ namespace MelriVik.NAV.Opos
             }
             else if (transactionCompleted)
             {
-                authStatus = AuthorizationStatus.Success;
+                authStatus = AuthorizationStatus.Approved;
                 verificationMessage = "Approved";
             }
             else
@@ -326,7 +326,7 @@ namespace MelriVik.NAV.Opos
             if (requestType.Equals("OfflinePurchase"))
                 response.VerificationMethod = EFTVerificationMethod.OfflinePIN; 
             else
-                response.VerificationMethod = EFTVerificationMethod.PIN;
+                response.VerificationMethod = EFTVerificationMethod.OnlinePIN;
             
             response.MerchantReceipt = new Dictionary<int, string>();
             response.MerchantReceipt.Add(1, "");
@@ -369,7 +369,7 @@ namespace MelriVik.NAV.Opos
 
         public EFTResponse Purchase(AmountBreakdown amountBreakdown, String clientId, EFTResponse originalResponse)
         {
-			return ProcessRequest(REQUESTTYPE_PURCHASE, amountBreakdown, clientId, TenderType.Card, "", originalResponse);
+			return ProcessRequest(REQUESTTYPE_PURCHASE, amountBreakdown, clientId, TenderType.Credit, "", originalResponse);
         }
 
         public EFTResponse Refund(AmountBreakdown amountBreakdown, TenderType tenderType, string transactionId, string eftTransactionId)
@@ -441,9 +441,9 @@ namespace MelriVik.NAV.Opos
             {
                 new MelriVik.NAV.Setting {Key="TerminalID", Description="Terminal ID", Type=MelriVik.NAV.Setting.DataType.String, Required=true, Value=terminalID},
                 new MelriVik.NAV.Setting {Key="MerchantID", Description="Merchant ID", Type=MelriVik.NAV.Setting.DataType.String, Required=true, Value=merchantID},
-                new MelriVik.NAV.Setting {Key="RequestTimeout", Description="Req. Timeout (seconds)", Type=MelriVik.NAV.Setting.DataType.Integer, Value=requestTimeoutSeconds},
-                new MelriVik.NAV.Setting {Key="UseEncryption", Description="Use Encryption", Type=MelriVik.NAV.Setting.DataType.Boolean, Value=useEncryption},
-                new MelriVik.NAV.Setting {Key="EncryptionType", Description="Encryption Type", Type=MelriVik.NAV.Setting.DataType.PickList, Options=EncryptionOptionCaption, Value=encryptionOption},
+                new MelriVik.NAV.Setting {Key="RequestTimeout", Description="Req. Timeout (seconds)", Type=MelriVik.NAV.Setting.DataType.Int, Value=requestTimeoutSeconds},
+                new MelriVik.NAV.Setting {Key="UseEncryption", Description="Use Encryption", Type=MelriVik.NAV.Setting.DataType.Bool, Value=useEncryption},
+                new MelriVik.NAV.Setting {Key="EncryptionType", Description="Encryption Type", Type=MelriVik.NAV.Setting.DataType.Option, Options=EncryptionOptionCaption, Value=encryptionOption},
                 new MelriVik.NAV.Setting {Key="VersionNo", Description="Version No", Type=MelriVik.NAV.Setting.DataType.Decimal, Value=versionNo}
             };
 			return settings;
@@ -479,7 +479,7 @@ namespace MelriVik.NAV.Opos
         public EFTResponse OfflinePurchase(AmountBreakdown amountBreakDown, string clientId)
         {
             LogDebug(MethodInfo.GetCurrentMethod().Name);
-            return ProcessRequest("OfflinePurchase", amountBreakDown, clientId, TenderType.Card, "DEMO" + (_nextDemoNumber++).ToString("D4"));
+            return ProcessRequest("OfflinePurchase", amountBreakDown, clientId, TenderType.Credit, "DEMO" + (_nextDemoNumber++).ToString("D4"));
         }
         
         public ReportResponse GetXReport()
@@ -503,7 +503,7 @@ namespace MelriVik.NAV.Opos
             if (!confirm)
             {
                 _waitingForSignature = false;
-                _lastTransaction.ResultCode = ResultCode.Failed;
+                _lastTransaction.ResultCode = ResultCode.Error;
                 _lastTransaction.AuthorizationStatus = AuthorizationStatus.Cancelled;
                 _lastTransaction.Message = "Signature verification failed.";
                 return _lastTransaction;
@@ -553,24 +553,24 @@ namespace MelriVik.NAV.Opos
             response.Receipt.Type = Receipt.ReceiptType.Report;
 
             var i = 1;
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " *****  DEMO  ***** ", TextSize = TextSize.DoubleHeightWidth, TextWeight = TextWeight.Emphasized});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "      " + reportType + "     ", TextSize = TextSize.DoubleHeightWidth, TextWeight = TextWeight.Emphasized});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " ------------------------------------ ", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " *****  DEMO  ***** ", TextSize = TextSize.LARGE, TextWeight = TextWeight.BOLD});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "      " + reportType + "     ", TextSize = TextSize.LARGE, TextWeight = TextWeight.BOLD});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " ------------------------------------ ", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
 
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "Terminal ID:         " + terminalID, TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Emphasized});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "Terminal ID:         " + terminalID, TextSize = TextSize.MEDIUM, TextWeight = TextWeight.BOLD});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
 
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " ------------------------------------ ", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " ------------------------------------ ", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
 
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "   Tender Summary             Amount", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Emphasized});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Amex                       €500.35", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Debit                      €220.10", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Gift Card                   €50.00", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " MasterCard               €1,555.00", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "   Tender Total           €2,325.45", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Emphasized});
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "", TextSize = TextSize.MediumHeightWidth, TextWeight = TextWeight.Normal});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "   Tender Summary             Amount", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.BOLD});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Amex                       €500.35", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Debit                      €220.10", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " Gift Card                   €50.00", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " MasterCard               €1,555.00", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "   Tender Total           €2,325.45", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.BOLD});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = "", TextSize = TextSize.MEDIUM, TextWeight = TextWeight.NORMAL});
 
-            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " *****  DEMO  ***** ", TextSize = TextSize.DoubleHeightWidth, TextWeight = TextWeight.Emphasized});
+            response.Receipt.Lines.Add(i++, new ReceiptLine{Line = " *****  DEMO  ***** ", TextSize = TextSize.LARGE, TextWeight = TextWeight.BOLD});
 
             return response;
         }
@@ -579,13 +579,13 @@ namespace MelriVik.NAV.Opos
         {
             switch (request.RequestType)
             {
-                case RequestType.Purchase:
+                case RequestType.PURCHASE:
                     return Purchase(request.AmountBreakdown, transactionId, request.Response); 
-                case RequestType.OfflinePurchase:
+                case RequestType.OFFLINEPURCHASE:
                     return OfflinePurchase (request.AmountBreakdown, transactionId); 
-                case RequestType.Refund: 
+                case RequestType.REFUND: 
                     return Refund(request.AmountBreakdown, request.TenderType, transactionId, request.TransactionID); 
-                case RequestType.Void: 
+                case RequestType.VOID: 
                     return Void(request.AmountBreakdown, request.TenderType, transactionId, request.TransactionID);
                 default:
                     return ErrorResponse("Unknown TransactionType in EFT Request.", transactionId);
@@ -767,7 +767,7 @@ namespace MelriVik.NAV.Opos
             return new EFTTransactionResponse(request)
             {
                 ResultCode = ResultCode.Success,
-                AuthorizationStatus = AuthorizationStatus.Success
+                AuthorizationStatus = AuthorizationStatus.Approved
             };
         }
 
@@ -786,7 +786,7 @@ namespace MelriVik.NAV.Opos
         public EFTTransactionResponse ReprintLast(BaseRequest request)
         {
             LogDebug(MethodInfo.GetCurrentMethod().Name);
-            return new EFTTransactionResponse(request) {ResultCode = ResultCode.Success, AuthorizationStatus = AuthorizationStatus.Success};
+            return new EFTTransactionResponse(request) {ResultCode = ResultCode.Success, AuthorizationStatus = AuthorizationStatus.Approved};
         }
 
         EFTTransactionResponse IPay2.IsPaired(BaseRequest request)
@@ -825,7 +825,7 @@ namespace MelriVik.NAV.Opos
             var response = new EFTTransactionResponse(request)
             {
                 ResultCode = ResultCode.Success,
-                AuthorizationStatus = AuthorizationStatus.Success,
+                AuthorizationStatus = AuthorizationStatus.Approved,
                 Data = new List<string>
                 {
                     "PED", 
@@ -859,7 +859,7 @@ namespace MelriVik.NAV.Opos
 
             var result = new EFTTransactionResponse(request)
             { 
-                ResultCode = ResultCode.Failed,
+                ResultCode = ResultCode.Error,
                 AuthorizationStatus = authStatus,
                 Message = msg
             };
@@ -908,7 +908,7 @@ namespace MelriVik.NAV.Opos
             if (offline)
                 response.VerificationMethod = EFTVerificationMethod.OfflinePIN;
             else
-                response.VerificationMethod = EFTVerificationMethod.PIN;
+                response.VerificationMethod = EFTVerificationMethod.OnlinePIN;
 
             if (_waitingForMoreInfo)
             {
@@ -918,7 +918,7 @@ namespace MelriVik.NAV.Opos
             {
                 if (request.TransactionType == TransactionType.Purchase && request.AmountBreakdown.TotalAmount.ToString().StartsWith("7"))
                 {
-                    response.ResultCode = ResultCode.MoreInfoNeeded;
+                    response.ResultCode = ResultCode.InfoNeeded;
                     response.AuthorizationStatus = AuthorizationStatus.FatalError;
                     response.Message = "More info needed";
                     response.VerificationMethod = EFTVerificationMethod.None;
@@ -929,7 +929,7 @@ namespace MelriVik.NAV.Opos
                 
                 if (request.TransactionType == TransactionType.Purchase && request.AmountBreakdown.TotalAmount.ToString().StartsWith("8"))
                 {
-                    response.ResultCode = ResultCode.PedSigNeeded;
+                    response.ResultCode = ResultCode.SignNeed;
                     response.AuthorizationStatus = AuthorizationStatus.FatalError;
                     response.Message = "Signature verification needed";
                     response.VerificationMethod = EFTVerificationMethod.None;
@@ -937,7 +937,7 @@ namespace MelriVik.NAV.Opos
 
                     response.MerchantReceipt = new Receipt();
 		            response.MerchantReceipt.Lines.Add(1, new ReceiptLine{Line = ""});
-		            response.MerchantReceipt.Lines.Add(2, new ReceiptLine{Line = "DEMO MERCH. RECEIPT", TextSize = TextSize.DoubleHeightWidth});                    
+		            response.MerchantReceipt.Lines.Add(2, new ReceiptLine{Line = "DEMO MERCH. RECEIPT", TextSize = TextSize.LARGE});                    
 		            response.MerchantReceipt.Lines.Add(3, new ReceiptLine{Line = String.Format("  Amount              {0}", request.AmountBreakdown.TotalAmount)});
 		            response.MerchantReceipt.Lines.Add(4, new ReceiptLine{Line = ""});
 		            response.MerchantReceipt.Lines.Add(5, new ReceiptLine{Line = ""});
@@ -953,20 +953,20 @@ namespace MelriVik.NAV.Opos
 
                 if (request.TransactionType == TransactionType.Purchase && request.AmountBreakdown.TotalAmount.ToString().StartsWith("93"))
                 {
-	                response.ResultCode = ResultCode.PedSigNeeded;
-	                response.AuthorizationStatus = AuthorizationStatus.Prompt;
+	                response.ResultCode = ResultCode.SignNeed;
+	                response.AuthorizationStatus = AuthorizationStatus.WaitingForInput;
 	                response.Message = "Verify Signature";
 	                response.VerificationMethod = EFTVerificationMethod.Signature;
 	                response.Verification.Add(new Verification
 	                {
-		                DataType = DataType.Boolean,
+		                DataType = DataType.Bool,
 		                DisplayText = "Verify Signature",
 		                Value = "",
 		                VerificationType = VerificationType.Signature
 	                });
 	                response.MerchantReceipt = new Receipt();
 	                response.MerchantReceipt.Lines.Add(1, new ReceiptLine{Line = ""});
-	                response.MerchantReceipt.Lines.Add(2, new ReceiptLine{Line = "DEMO MERCH. RECEIPT", TextSize = TextSize.DoubleHeightWidth});                    
+	                response.MerchantReceipt.Lines.Add(2, new ReceiptLine{Line = "DEMO MERCH. RECEIPT", TextSize = TextSize.LARGE});                    
 	                response.MerchantReceipt.Lines.Add(3, new ReceiptLine{Line = String.Format("  Amount              {0}", request.AmountBreakdown.TotalAmount)});
 	                response.MerchantReceipt.Lines.Add(4, new ReceiptLine{Line = ""});
 	                response.MerchantReceipt.Lines.Add(5, new ReceiptLine{Line = ""});
@@ -982,13 +982,13 @@ namespace MelriVik.NAV.Opos
 
                 if (request.TransactionType == TransactionType.Purchase && request.AmountBreakdown.TotalAmount.ToString().StartsWith("94"))
                 {
-	                response.ResultCode = ResultCode.PedSigNeeded;
-	                response.AuthorizationStatus = AuthorizationStatus.Prompt;
+	                response.ResultCode = ResultCode.SignNeed;
+	                response.AuthorizationStatus = AuthorizationStatus.WaitingForInput;
 	                response.Message = "Verify Signature";
 	                response.VerificationMethod = EFTVerificationMethod.Signature;
 	                response.Verification.Add(new Verification
 	                {
-		                DataType = DataType.Boolean,
+		                DataType = DataType.Bool,
 		                DisplayText = "Verify Signature",
 		                Value = "",
 		                VerificationType = VerificationType.Signature
@@ -1056,7 +1056,7 @@ namespace MelriVik.NAV.Opos
             }
             else if (transactionCompleted)
             {
-                authStatus = AuthorizationStatus.Success;
+                authStatus = AuthorizationStatus.Approved;
                 verificationMessage = "Approved";
             }
             else
@@ -1071,7 +1071,7 @@ namespace MelriVik.NAV.Opos
             response.ResultCode = ResultCode.Success;
             response.AuthorizationStatus = authStatus;
             response.Message = String.Format("{0} by Kestrel EFT Demo {1}", verificationMessage, versionNo);
-            if (request.TransactionType == TransactionType.PreAuthUpdate ||
+            if (request.TransactionType == TransactionType.UpdatePreAuth ||
                 request.TransactionType == TransactionType.FinalizePreAuth)
             {
                 response.Token = request.Token;
@@ -1151,7 +1151,7 @@ namespace MelriVik.NAV.Opos
             LogDebug(MethodInfo.GetCurrentMethod().Name + ": " + (request.TransactionId == null ? "TransactionID NULL!" : request.TransactionId));
             var response = new EFTTransactionResponse(request)
             {
-                SessionResponse = SessionResponse.SessionOk,
+                SessionResponse = SessionResponse.Success,
                 ResultCode = ResultCode.Success,
                 Message = "Session Started"
             };
@@ -1163,9 +1163,9 @@ namespace MelriVik.NAV.Opos
             LogDebug(MethodInfo.GetCurrentMethod().Name);
             var response = new EFTTransactionResponse(request)
             {
-                SessionResponse = SessionResponse.SessionFinished,
+                SessionResponse = SessionResponse.Success,
                 ResultCode = ResultCode.Success,
-                AuthorizationStatus = AuthorizationStatus.Success,
+                AuthorizationStatus = AuthorizationStatus.Approved,
                 Message = "Session Finished"
             };
             return response;
@@ -1305,7 +1305,7 @@ namespace MelriVik.NAV.Opos
                 return _lastTransactionResponse;
             }
             _lastTransactionResponse.ResultCode = ResultCode.Success;
-            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Success;
+            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Approved;
             _lastTransactionResponse.VerificationMethod = EFTVerificationMethod.Signature;
             return FinalizeResponse(MethodInfo.GetCurrentMethod().Name, _lastTransactionRequest, _lastTransactionResponse);
         }
@@ -1343,7 +1343,7 @@ namespace MelriVik.NAV.Opos
                 return _lastTransactionResponse;
             }
             _lastTransactionResponse.ResultCode = ResultCode.Success;
-            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Success;
+            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Approved;
             _lastTransactionResponse.VerificationMethod = EFTVerificationMethod.Signature;
             return FinalizeResponse(MethodInfo.GetCurrentMethod().Name, _lastTransactionRequest, _lastTransactionResponse);
         }
@@ -1361,8 +1361,8 @@ namespace MelriVik.NAV.Opos
                 return _lastTransactionResponse;
             }
             _lastTransactionResponse.ResultCode = ResultCode.Success;
-            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Success;
-            _lastTransactionResponse.VerificationMethod = EFTVerificationMethod.Voice;
+            _lastTransactionResponse.AuthorizationStatus = AuthorizationStatus.Approved;
+            _lastTransactionResponse.VerificationMethod = EFTVerificationMethod.VoiceAuthentication;
             LogDebug("AuthorizationCode: " + request.GetData<string>());
             
             return FinalizeResponse(MethodInfo.GetCurrentMethod().Name, _lastTransactionRequest, _lastTransactionResponse);

@@ -12,6 +12,7 @@ namespace MelriVik.NAV.Opos.Objects
         TerminalOffline = 4,
         None = 5,
         WaitingForInput = 6,
-        Pending = 7    
+        Pending = 7,
+        FatalError = 8
     }
 }

@@ -228,7 +228,8 @@ namespace MelriVik.NAV.Opos.Objects
             Customer,
             XReport,
             ZReport,
-            Additional
+            Additional,
+            Report
         }
     }
 
