@@ -35,7 +35,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
         internal async Task ConnectAsync()
         {
             // IP and port are read on every connect, so changed settings apply at the next one.
-            if (await DAL.ConnectAsync(settingsService.GetValueString(SettingType.IP), settingsService.GetValueInt(SettingType.Port)))
+            if (await DAL.ConnectAsync(settingsService.GetValueString(SettingType.Address), settingsService.GetValueInt(SettingType.MainPort)))
             {
                 OnConnectionStatusChanged(ConnectionStatus.Connected);
                 return;

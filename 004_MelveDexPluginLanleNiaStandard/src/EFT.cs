@@ -138,7 +138,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
                 // transaction type.
                 DataValidation.ValidateReturnValues(purchaseResponse, purchaseRequest);
 
-                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, TransactionType.Purchase, this, PluginLogger.GetLogHandle());
+                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, MelveDex.Domain.EFT.TransactionType.Purchase, this, PluginLogger.GetLogHandle());
 
                 return purchaseResponse;
             }
@@ -200,7 +200,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
 
                 DataValidation.ValidateReturnValues(refundResponse, refundRequest);
 
-                TransactionResponseValidationService.ValidateTransactionResponse(refundResponse, TransactionType.Refund, this, PluginLogger.GetLogHandle());
+                TransactionResponseValidationService.ValidateTransactionResponse(refundResponse, MelveDex.Domain.EFT.TransactionType.Refund, this, PluginLogger.GetLogHandle());
 
                 return refundResponse;
             }
@@ -255,7 +255,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
 
                 DataValidation.ValidateReturnValues(voidResponse, voidRequest);
 
-                TransactionResponseValidationService.ValidateTransactionResponse(voidResponse, TransactionType.Void, this, PluginLogger.GetLogHandle());
+                TransactionResponseValidationService.ValidateTransactionResponse(voidResponse, MelveDex.Domain.EFT.TransactionType.Void, this, PluginLogger.GetLogHandle());
 
                 return voidResponse;
             }
@@ -318,7 +318,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
 
                 DataValidation.ValidateReturnValues(purchaseResponse, purchaseRequest);
 
-                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, TransactionType.PreAuth, this, PluginLogger.GetLogHandle());
+                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, MelveDex.Domain.EFT.TransactionType.PreAuth, this, PluginLogger.GetLogHandle());
 
                 return purchaseResponse;
             }
@@ -382,7 +382,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
 
                 DataValidation.ValidateReturnValues(purchaseResponse, finalizePreAuthRequest);
 
-                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, TransactionType.FinalizePreAuth, this, PluginLogger.GetLogHandle());
+                TransactionResponseValidationService.ValidateTransactionResponse(purchaseResponse, MelveDex.Domain.EFT.TransactionType.FinalizePreAuth, this, PluginLogger.GetLogHandle());
 
                 return purchaseResponse;
             }

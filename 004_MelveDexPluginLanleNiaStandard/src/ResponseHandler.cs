@@ -12,7 +12,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
         /// Parses a reply field by field. The currency defaults to the request's and is replaced
         /// only by a DCC currency field; unrecognised fields are ignored.
         /// </summary>
-        public static TransactionResponse CreateResponse(string gpResponse, CurrencyCode requestCurrencyCode)
+        public static TransactionResponse CreateResponse(string gpResponse, CurrencyCode requestCurrencyCode = CurrencyCode.Unknown)
         {
             var response = new TransactionResponse();
             response.AmountBreakdown = new AmountBreakdown();

@@ -25,6 +25,8 @@ namespace HWST.Tests
             Log.SetLogger(Path.Combine(DataFolder, "log"));
             // The OPOS control stand-ins keep their files here.
             Environment.SetEnvironmentVariable("OPOS_DEVICES_DIR", Path.Combine(DataFolder, "opos"));
+            // The payment plug-ins keep their settings and values here.
+            Environment.SetEnvironmentVariable("MELVEDEX_DATA_DIR", Path.Combine(DataFolder, "melvedex"));
             HardwareStation.SetInstance(new ConfigFileIO(DataFolder), false);
             Url = "http://localhost:" + FreePort();
             _webApp.Start(Url, "", "", "en");

@@ -784,5 +784,32 @@ namespace MelriVik.NAV.Opos.Properties {
                 return ResourceManager.GetString("StartSentinelError", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No code available..
+        /// </summary>
+        internal static string NoCodeAvailable {
+            get {
+                return ResourceManager.GetString("NoCodeAvailable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter the code {0} on the device..
+        /// </summary>
+        internal static string PleaseEnterTheCodeOnTheDevice {
+            get {
+                return ResourceManager.GetString("PleaseEnterTheCodeOnTheDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unknown request type in the EFT request..
+        /// </summary>
+        internal static string UnknownRequestTypeInEFTRequest {
+            get {
+                return ResourceManager.GetString("UnknownRequestTypeInEFTRequest", resourceCulture);
+            }
+        }
     }
 }

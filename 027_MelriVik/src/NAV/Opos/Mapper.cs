@@ -28,16 +28,16 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        private static bool IsBasicSettingDataType(MelveDex.Domain.ExternalAccessoryManagement.DataType type)
+        private static bool IsBasicSettingDataType(global::MelveDex.Domain.ExternalAccessoryManagement.DataType type)
         {
             // Values of these types pass through unchanged in a setting conversion. Any other
             // DataType is an enum-backed setting, and its value is cast to int with its option
             // names filled from reflection.
-            return type == MelveDex.Domain.ExternalAccessoryManagement.DataType.WholeNumber ||
-                type == MelveDex.Domain.ExternalAccessoryManagement.DataType.Decimal ||
-                type == MelveDex.Domain.ExternalAccessoryManagement.DataType.String ||
-                type == MelveDex.Domain.ExternalAccessoryManagement.DataType.Boolean ||
-                type == MelveDex.Domain.ExternalAccessoryManagement.DataType.Negative;
+            return type == global::MelveDex.Domain.ExternalAccessoryManagement.DataType.WholeNumber ||
+                type == global::MelveDex.Domain.ExternalAccessoryManagement.DataType.Decimal ||
+                type == global::MelveDex.Domain.ExternalAccessoryManagement.DataType.String ||
+                type == global::MelveDex.Domain.ExternalAccessoryManagement.DataType.Boolean ||
+                type == global::MelveDex.Domain.ExternalAccessoryManagement.DataType.Negative;
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        private static List<string> GetDataTypeOptions(MelveDex.Domain.ExternalAccessoryManagement.DataType type)
+        private static List<string> GetDataTypeOptions(global::MelveDex.Domain.ExternalAccessoryManagement.DataType type)
         {
             // Builds the type name MelveDex.Domain.ExternalAccessoryManagement.<DataType member
             // name> and lists that enum's names. This relies on a same-named enum existing in the
@@ -54,7 +54,7 @@ namespace MelriVik.NAV.Opos
             try
             {
                 //reflection used to get the data from the data type
-                return Enum.GetNames(Assembly.GetAssembly(typeof(MelveDex.Domain.ExternalAccessoryManagement.DataType)).GetType($"MelveDex.Domain.ExternalAccessoryManagement.{Enum.GetName(typeof(MelveDex.Domain.ExternalAccessoryManagement.DataType), type)}")).ToList();
+                return Enum.GetNames(Assembly.GetAssembly(typeof(global::MelveDex.Domain.ExternalAccessoryManagement.DataType)).GetType($"MelveDex.Domain.ExternalAccessoryManagement.{Enum.GetName(typeof(global::MelveDex.Domain.ExternalAccessoryManagement.DataType), type)}")).ToList();
             }
             catch (Exception e)
             {
@@ -68,7 +68,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="receiptLines"></param>
         /// <returns></returns>
-        private static Dictionary<int, string> GetReceipt(IReadOnlyCollection<MelveDex.Domain.EFT.ReceiptLine> receiptLines)
+        private static Dictionary<int, string> GetReceipt(IReadOnlyCollection<global::MelveDex.Domain.EFT.ReceiptLine> receiptLines)
         {
             // Keys are 1-based line positions, so three lines give keys 1, 2 and 3. A null input
             // gives an empty dictionary, not null, so callers can always enumerate the result.
@@ -94,7 +94,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="amountBreakdown"></param>
         /// <returns></returns>
-        public static Object.AmountBreakdown Convert(MelveDex.Domain.EFT.AmountBreakdown amountBreakdown)
+        public static Object.AmountBreakdown Convert(global::MelveDex.Domain.EFT.AmountBreakdown amountBreakdown)
         {
             try
             {
@@ -105,7 +105,7 @@ namespace MelriVik.NAV.Opos
                     {
                         TotalAmount = amountBreakdown.TotalAmount,
                         CashbackAmount = amountBreakdown.CashbackAmount,
-                        CurrencyCode = Enum.GetName(typeof(MelveDex.Domain.CurrencyCode), amountBreakdown.CurrencyCode),
+                        CurrencyCode = Enum.GetName(typeof(global::MelveDex.Domain.CurrencyCode), amountBreakdown.CurrencyCode),
                         SurchargeAmount = amountBreakdown.SurchargeAmount,
                         TaxAmount = amountBreakdown.TaxAmount,
                         TipAmount = amountBreakdown.TipAmount,
@@ -129,7 +129,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="cardDetails"></param>
         /// <returns></returns>
-        private static Object.CardDetails Convert(MelveDex.Domain.EFT.CardDetails cardDetails)
+        private static Object.CardDetails Convert(global::MelveDex.Domain.EFT.CardDetails cardDetails)
         {
             try
             {
@@ -157,7 +157,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
-        private static Object.TransactionIdentification Convert(MelveDex.Domain.EFT.TransactionIdentification ids)
+        private static Object.TransactionIdentification Convert(global::MelveDex.Domain.EFT.TransactionIdentification ids)
         {
             try
             {
@@ -189,7 +189,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="signature"></param>
         /// <returns></returns>
-        public static Object.Signature Convert(MelveDex.Domain.EFT.Signature signature)
+        public static Object.Signature Convert(global::MelveDex.Domain.EFT.Signature signature)
         {
             try
             {
@@ -213,7 +213,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="setting"></param>
         /// <returns></returns>
-        public static MelriVik.NAV.Setting Convert(MelveDex.Domain.ExternalAccessoryManagement.Setting setting)
+        public static MelriVik.NAV.Setting Convert(global::MelveDex.Domain.ExternalAccessoryManagement.Setting setting)
         {
             try
             {
@@ -225,7 +225,7 @@ namespace MelriVik.NAV.Opos
                 {
                     DefaultValue = IsBasicSettingDataType(setting.Type) ? setting.DefaultValue : (object)(int)setting.DefaultValue,
                     Description = setting.Description,
-                    Key = Enum.GetName(typeof(MelveDex.Domain.ExternalAccessoryManagement.SettingType), setting.Key),
+                    Key = Enum.GetName(typeof(global::MelveDex.Domain.ExternalAccessoryManagement.SettingType), setting.Key),
                     Required = setting.Required,
                     SensitiveData = setting.SensitiveData,
                     Type = IsBasicSettingDataType(setting.Type) ? (Setting.DataType)setting.Type : (Setting.DataType)(-1),
@@ -238,7 +238,7 @@ namespace MelriVik.NAV.Opos
                 // Logs the key and raw value before the exception, so the failing setting can be
                 // identified. If the setting itself is null, this line throws inside the catch
                 // block.
-                Logger.Error($"{Enum.GetName(typeof(MelveDex.Domain.ExternalAccessoryManagement.SettingType), setting.Key)}={setting.Value}");
+                Logger.Error($"{Enum.GetName(typeof(global::MelveDex.Domain.ExternalAccessoryManagement.SettingType), setting.Key)}={setting.Value}");
                 Logger.Error(e, "[MelveDex] => [Opos] Setting");
                 throw;
             }
@@ -249,13 +249,13 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="settings"></param>
         /// <returns></returns>
-        public static List<MelriVik.NAV.Setting> Convert(List<MelveDex.Domain.ExternalAccessoryManagement.Setting> settings)
+        public static List<MelriVik.NAV.Setting> Convert(List<global::MelveDex.Domain.ExternalAccessoryManagement.Setting> settings)
         {
             try
             {
                 // DefaultIfEmpty means an empty input list yields a list holding one null entry,
                 // not an empty list. Consumers must skip null elements. A null input list throws.
-                return settings.Select((MelveDex.Domain.ExternalAccessoryManagement.Setting setting) =>
+                return settings.Select((global::MelveDex.Domain.ExternalAccessoryManagement.Setting setting) =>
                 {
                     return Convert(setting);
                 }).DefaultIfEmpty().ToList();
@@ -273,7 +273,7 @@ namespace MelriVik.NAV.Opos
         /// <param name="res"></param>
         /// <param name="resType"></param>
         /// <returns></returns>
-        public static Object.ReportResponse Convert(MelveDex.Domain.EFT.ReportResponse res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Report)
+        public static Object.ReportResponse Convert(global::MelveDex.Domain.EFT.ReportResponse res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Report)
         {
             try
             {
@@ -297,7 +297,7 @@ namespace MelriVik.NAV.Opos
         /// <param name="res"></param>
         /// <param name="resType"></param>
         /// <returns></returns>
-        public static Object.Receipt Convert(MelveDex.Domain.EFT.Receipt res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Customer)
+        public static Object.Receipt Convert(global::MelveDex.Domain.EFT.Receipt res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Customer)
         {
             try
             {
@@ -312,7 +312,7 @@ namespace MelriVik.NAV.Opos
                 // When a receipt is present, its own ReceiptType is used and resType is ignored.
                 var receipt = new Object.Receipt()
                 {
-                    Type = res.ReceiptType,
+                    Type = (MelriVik.NAV.Opos.Objects.Receipt.ReceiptType)res.ReceiptType,
                 };
 
                 // Lines are keyed from 1 in input order. Add throws if Lines already holds a key,
@@ -323,8 +323,8 @@ namespace MelriVik.NAV.Opos
                     receipt.Lines.Add(i++, new Object.ReceiptLine()
                     {
                         Line = line.Line,
-                        TextSize = line.TextSize,
-                        TextWeight = line.TextWeight,
+                        TextSize = (MelriVik.NAV.Opos.Objects.TextSize)line.TextSize,
+                        TextWeight = (MelriVik.NAV.Opos.Objects.TextWeight)line.TextWeight,
                     });
                 }
 
@@ -345,7 +345,7 @@ namespace MelriVik.NAV.Opos
         /// <param name="response"></param>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static Object.EFTTransactionResponse Convert(MelveDex.Domain.EFT.TransactionResponse response, Object.IHWSTCommObject request)
+        public static Object.EFTTransactionResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response, Object.IHWSTCommObject request)
         {
             try
             {
@@ -357,16 +357,16 @@ namespace MelriVik.NAV.Opos
                 {
                     IDs = Convert(response.Ids),
                     CardDetails = Convert(response.CardDetails),
-                    AuthorizationStatus = response.AuthorizationStatus,
+                    AuthorizationStatus = (MelriVik.NAV.Opos.Objects.AuthorizationStatus)response.AuthorizationStatus,
                     Message = response.EftMessage,
-                    ResultCode = response.ResultCode,
+                    ResultCode = (MelriVik.NAV.Opos.Objects.ResultCode)response.ResultCode,
                     AmountBreakdown = Convert(response.AmountBreakdown),
 
-                    VerificationMethod = response.VerificationMethod,
+                    VerificationMethod = (MelriVik.NAV.Opos.Objects.EFTVerificationMethod)response.VerificationMethod,
                     CustomerReceipt = Convert(response.CustomerReceipt, Object.Receipt.ReceiptType.Customer),
                     MerchantReceipt = Convert(response.MerchantReceipt, Object.Receipt.ReceiptType.Merchant),
-                    TenderType = response.TenderType,
-                    TransactionType = response.TransactionType,
+                    TenderType = (MelriVik.NAV.Opos.Objects.TenderType)response.TenderType,
+                    TransactionType = (MelriVik.NAV.Opos.Objects.TransactionType)response.TransactionType,
                     Token = response.Token,
                     Verification = Convert(response.VerificationInfo),
                     AdditionalData = response.AdditionalData?.Select(x => new Object.KeyValue<string, string>()
@@ -394,7 +394,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="verification"></param>
         /// <returns></returns>
-        public static Object.Verification Convert(MelveDex.Domain.EFT.Verification verification)
+        public static Object.Verification Convert(global::MelveDex.Domain.EFT.Verification verification)
         {
             try
             {
@@ -403,10 +403,10 @@ namespace MelriVik.NAV.Opos
                 // null.
                 return new Object.Verification()
                 {
-                    DataType = verification.DataType,
+                    DataType = (MelriVik.NAV.Opos.Objects.DataType)verification.DataType,
                     DisplayText = verification.DisplayText,
                     Value = verification.Value,
-                    VerificationType = verification.VerificationType,
+                    VerificationType = (MelriVik.NAV.Opos.Objects.VerificationType)verification.VerificationType,
                     AcceptedValues = verification.AcceptedValues?.Select(x => new Object.KeyValue<int, string>()
                     {
                         Key = x.Value,
@@ -426,7 +426,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="verifications"></param>
         /// <returns></returns>
-        public static List<Object.Verification> Convert(List<MelveDex.Domain.EFT.Verification> verifications)
+        public static List<Object.Verification> Convert(List<global::MelveDex.Domain.EFT.Verification> verifications)
         {
             try
             {
@@ -449,7 +449,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="crd"></param>
         /// <returns></returns>
-        public static Object.CardReadDetails Convert(MelveDex.Domain.EFT.CardReadDetails crd)
+        public static Object.CardReadDetails Convert(global::MelveDex.Domain.EFT.CardReadDetails crd)
         {
             // Has no try/catch or null guard. A null crd throws straight to the caller without
             // being logged.
@@ -458,9 +458,9 @@ namespace MelriVik.NAV.Opos
                 CardExpiryDate = crd.CardExpiryDate,
                 CardIssuer = crd.CardIssuer,
                 CardNumber = crd.CardNumber,
-                EntryMethod = crd.EntryMethod,
+                EntryMethod = (MelriVik.NAV.Opos.Objects.EntryMethod)crd.EntryMethod,
                 KeyValuePairs = crd.KeyValuePairs,
-                ResultCode = crd.ResultCode,
+                ResultCode = (MelriVik.NAV.Opos.Objects.ResultCode)crd.ResultCode,
             };
         }
 
@@ -469,7 +469,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="response"></param>
         /// <returns></returns>
-        public static Object.EFTResponse Convert(MelveDex.Domain.EFT.TransactionResponse response)
+        public static Object.EFTResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response)
         {
             try
             {
@@ -484,10 +484,10 @@ namespace MelriVik.NAV.Opos
                 // empty here.
                 var eftTransaction = new Object.EFTResponse()
                 {
-                    AuthorizationStatus = response.AuthorizationStatus,
+                    AuthorizationStatus = (MelriVik.NAV.Opos.Objects.AuthorizationStatus)response.AuthorizationStatus,
                     Message = response.EftMessage,
-                    ResultCode = response.ResultCode,
-                    TenderType = response.TenderType,
+                    ResultCode = (MelriVik.NAV.Opos.Objects.ResultCode)response.ResultCode,
+                    TenderType = (MelriVik.NAV.Opos.Objects.TenderType)response.TenderType,
                     CardNumber = response.CardDetails.CardNumber,
                     CardTypeName = response.CardDetails.CardIssuer,
                     MerchantId = "",
@@ -504,8 +504,8 @@ namespace MelriVik.NAV.Opos
                 eftTransaction.CustomerReceiptIsMandatory = (response.CustomerReceipt != null) ? response.CustomerReceipt.Mandatory : false;
                 eftTransaction.MerchantReceiptIsMandatory = (response.MerchantReceipt != null) ? response.MerchantReceipt.Mandatory : false;
 
-                eftTransaction.VerificationMethod = response.VerificationMethod;
-                eftTransaction.TransactionType = response.TransactionType;
+                eftTransaction.VerificationMethod = (MelriVik.NAV.Opos.Objects.EFTVerificationMethod)response.VerificationMethod;
+                eftTransaction.TransactionType = (MelriVik.NAV.Opos.Objects.TransactionType)response.TransactionType;
                 eftTransaction.Token = response.Token;
                 eftTransaction.TransactionDateTime = response.Ids.TransactionDateTime;
                 eftTransaction.BatchNumber = response.Ids.BatchNumber;
@@ -525,7 +525,7 @@ namespace MelriVik.NAV.Opos
                     CashbackAmount = response.AmountBreakdown.CashbackAmount,
                     SurchargeAmount = response.AmountBreakdown.SurchargeAmount,
                     TipAmount = response.AmountBreakdown.TipAmount,
-                    CurrencyCode = Enum.GetName(typeof(MelveDex.Domain.CurrencyCode), response.AmountBreakdown.CurrencyCode)
+                    CurrencyCode = Enum.GetName(typeof(global::MelveDex.Domain.CurrencyCode), response.AmountBreakdown.CurrencyCode)
                 } : null;
 
                 // Also attaches the full EFTTransactionResponse form, built with no request
@@ -549,7 +549,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="amountBreakdown"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.AmountBreakdown Convert(Object.AmountBreakdown amountBreakdown)
+        public static global::MelveDex.Domain.EFT.AmountBreakdown Convert(Object.AmountBreakdown amountBreakdown)
         {
             try
             {
@@ -561,13 +561,13 @@ namespace MelriVik.NAV.Opos
                 }
                 // Set on every path that reaches the return. A failed TryParse leaves it at the
                 // default value, but that path throws.
-                MelveDex.Domain.CurrencyCode tempCurrCode;
+                global::MelveDex.Domain.CurrencyCode tempCurrCode;
 
 
                 //if the currency code is an empty string, set the default value
                 if (amountBreakdown.CurrencyCode == "")
                 {
-                    tempCurrCode = MelveDex.Domain.CurrencyCode.Unknown;
+                    tempCurrCode = global::MelveDex.Domain.CurrencyCode.Unknown;
                     Logger.Warn($"Currency code empty. Defaulting to [{tempCurrCode}].");
                 }
                 else if (!Enum.TryParse(amountBreakdown.CurrencyCode, true, out tempCurrCode) || int.TryParse(amountBreakdown.CurrencyCode, out _))
@@ -575,7 +575,7 @@ namespace MelriVik.NAV.Opos
                     throw new Exception($"Currency code [{amountBreakdown.CurrencyCode}] not recognized.");
                 }
 
-                return new MelveDex.Domain.EFT.AmountBreakdown()
+                return new global::MelveDex.Domain.EFT.AmountBreakdown()
                 {
                     TotalAmount = amountBreakdown.TotalAmount,
                     CashbackAmount = amountBreakdown.CashbackAmount,
@@ -598,12 +598,12 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="transactionDetails"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.TransactionDetails Convert(Object.TransactionDetails transactionDetails)
+        public static global::MelveDex.Domain.EFT.TransactionDetails Convert(Object.TransactionDetails transactionDetails)
         {
             try
             {
                 // No null guard. A null input throws, which is logged and rethrown.
-                return new MelveDex.Domain.EFT.TransactionDetails()
+                return new global::MelveDex.Domain.EFT.TransactionDetails()
                 {
                     City = transactionDetails.City,
                     Country = transactionDetails.Country,
@@ -628,13 +628,13 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.TransactionIdentification Convert(Object.TransactionIdentification ids)
+        public static global::MelveDex.Domain.EFT.TransactionIdentification Convert(Object.TransactionIdentification ids)
         {
             try
             {
                 // MerchantOrderId is not copied in this direction.
                 if (ids != null)
-                    return new MelveDex.Domain.EFT.TransactionIdentification()
+                    return new global::MelveDex.Domain.EFT.TransactionIdentification()
                     {
                         AdditionalId = ids.AdditionalId,
                         EFTTransactionId = ids.EFTTransactionId,
@@ -658,12 +658,12 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="cardDetails"></param>
         /// <returns></returns>
-        private static MelveDex.Domain.EFT.CardDetails Convert(Object.CardDetails cardDetails)
+        private static global::MelveDex.Domain.EFT.CardDetails Convert(Object.CardDetails cardDetails)
         {
             try
             {
                 if (cardDetails != null)
-                    return new MelveDex.Domain.EFT.CardDetails()
+                    return new global::MelveDex.Domain.EFT.CardDetails()
                     {
                         CardExpiryDate = cardDetails.CardExpiryDate,
                         CardIssuer = cardDetails.CardIssuer,
@@ -685,30 +685,30 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(Object.EFTTransactionRequest request)
         {
             try
             {
                 // A null AdditionalData becomes an empty list here. A missing Installments object
                 // becomes a count of 0, not null.
-                return new MelveDex.Domain.EFT.PurchaseRequest()
+                return new global::MelveDex.Domain.EFT.PurchaseRequest()
                 {
                     AmountBreakdown = Convert(request.AmountBreakdown),
                     AskGratuity = request.AskGratuity,
                     ManualEntry = request.ManualEntry,
                     OriginalIds = Convert(request.OriginalTransactionIds),
-                    TenderType = request.TenderType,
+                    TenderType = (global::MelveDex.Domain.EFT.TenderType)request.TenderType,
                     Token = request.Token,
                     TransactionId = request.TransactionId,
                     QRCode = request.QRCode,
                     EnablePLB = request.EnablePLB,
                     ForceFlag = request.ForceFlag,
-                    AdditionalData = request.AdditionalData?.Select(x => new MelveDex.Domain.EFT.AdditionalData()
+                    AdditionalData = request.AdditionalData?.Select(x => new global::MelveDex.Domain.EFT.AdditionalData()
                     {
                         Key = x.Key,
                         Value = x.Value
-                    }).ToList() ?? new List<MelveDex.Domain.EFT.AdditionalData>(),
-                    Installments = new MelveDex.Domain.EFT.Installments()
+                    }).ToList() ?? new List<global::MelveDex.Domain.EFT.AdditionalData>(),
+                    Installments = new global::MelveDex.Domain.EFT.Installments()
                     {
                         NumberOfInstallments = request.Installments?.NumberOfInstallments ?? 0
                     },
@@ -728,21 +728,21 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.EFTTransactionRequest request)
         {
             try
             {
                 // Unlike PurchaseRequest, a null AdditionalData stays null here.
-                return new MelveDex.Domain.EFT.VoidRequest()
+                return new global::MelveDex.Domain.EFT.VoidRequest()
                 {
                     AmountBreakdown = Convert(request.AmountBreakdown),
                     CardDetails = Convert(request.CardDetails),
                     ManualEntry = request.ManualEntry,
                     OriginalIds = Convert(request.OriginalTransactionIds),
-                    TenderType = request.TenderType,
+                    TenderType = (global::MelveDex.Domain.EFT.TenderType)request.TenderType,
                     Token = request.Token,
                     TransactionId = request.TransactionId,
-                    AdditionalData = request.AdditionalData?.Select(x => new MelveDex.Domain.EFT.AdditionalData()
+                    AdditionalData = request.AdditionalData?.Select(x => new global::MelveDex.Domain.EFT.AdditionalData()
                     {
                         Key = x.Key,
                         Value = x.Value
@@ -763,21 +763,21 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.EFTTransactionRequest request)
         {
             try
             {
                 // Carries no CardDetails. A null AdditionalData stays null.
-                return new MelveDex.Domain.EFT.RefundRequest()
+                return new global::MelveDex.Domain.EFT.RefundRequest()
                 {
                     AmountBreakdown = Convert(request.AmountBreakdown),
                     ManualEntry = request.ManualEntry,
                     OriginalIds = Convert(request.OriginalTransactionIds),
-                    TenderType = request.TenderType,
+                    TenderType = (global::MelveDex.Domain.EFT.TenderType)request.TenderType,
                     Token = request.Token,
                     TransactionId = request.TransactionId,
                     ForceFlag = request.ForceFlag,
-                    AdditionalData = request.AdditionalData?.Select(x => new MelveDex.Domain.EFT.AdditionalData()
+                    AdditionalData = request.AdditionalData?.Select(x => new global::MelveDex.Domain.EFT.AdditionalData()
                     {
                         Key = x.Key,
                         Value = x.Value
@@ -798,12 +798,12 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.EFTTransactionRequest request)
         {
             try
             {
                 // Has no TenderType. A null AdditionalData stays null.
-                return new MelveDex.Domain.EFT.FinalizePreAuthRequest()
+                return new global::MelveDex.Domain.EFT.FinalizePreAuthRequest()
                 {
                     AmountBreakdown = Convert(request.AmountBreakdown),
                     CardDetails = Convert(request.CardDetails),
@@ -811,7 +811,7 @@ namespace MelriVik.NAV.Opos
                     OriginalIds = Convert(request.OriginalTransactionIds),
                     Token = request.Token,
                     TransactionId = request.TransactionId,
-                    AdditionalData = request.AdditionalData?.Select(x => new MelveDex.Domain.EFT.AdditionalData()
+                    AdditionalData = request.AdditionalData?.Select(x => new global::MelveDex.Domain.EFT.AdditionalData()
                     {
                         Key = x.Key,
                         Value = x.Value
@@ -849,7 +849,7 @@ namespace MelriVik.NAV.Opos
                         FontColor = offer.FontColor,
                         ID = offer.ID,
                         OfferAmount = offer.OfferAmount,
-                        OfferType = offer.OfferType,
+                        OfferType = (global::MelveDex.Domain.ExternalAccessoryManagement.OfferType)offer.OfferType,
                         SKU = offer.SKU
                     });
                 });
@@ -880,15 +880,15 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="receiptLine"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.ReceiptLine Convert(Object.ReceiptLine receiptLine)
+        public static global::MelveDex.Domain.EFT.ReceiptLine Convert(Object.ReceiptLine receiptLine)
         {
             try
             {
-                return new MelveDex.Domain.EFT.ReceiptLine()
+                return new global::MelveDex.Domain.EFT.ReceiptLine()
                 {
                     Line = receiptLine.Line,
-                    TextSize = receiptLine.TextSize,
-                    TextWeight = receiptLine.TextWeight
+                    TextSize = (global::MelveDex.Domain.EFT.TextSize)receiptLine.TextSize,
+                    TextWeight = (global::MelveDex.Domain.EFT.TextWeight)receiptLine.TextWeight
                 };
             }
             catch (Exception e)
@@ -939,18 +939,18 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="verification"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.Verification Convert(Object.Verification verification)
+        public static global::MelveDex.Domain.EFT.Verification Convert(Object.Verification verification)
         {
             try
             {
                 // Unlike the other direction, a null AcceptedValues stays null.
-                return new MelveDex.Domain.EFT.Verification()
+                return new global::MelveDex.Domain.EFT.Verification()
                 {
-                    DataType = verification.DataType,
+                    DataType = (global::MelveDex.Domain.EFT.DataType)verification.DataType,
                     DisplayText = verification.DisplayText,
                     Value = verification.Value,
-                    VerificationType = verification.VerificationType,
-                    AcceptedValues = verification.AcceptedValues?.Select(x => new MelveDex.Domain.EFT.AcceptedValue(x.Key, x.Value)).ToList()
+                    VerificationType = (global::MelveDex.Domain.EFT.VerificationType)verification.VerificationType,
+                    AcceptedValues = verification.AcceptedValues?.Select(x => new global::MelveDex.Domain.EFT.AcceptedValue(x.Key, x.Value)).ToList()
                 };
             }
             catch (Exception e)
@@ -965,7 +965,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="verifications"></param>
         /// <returns></returns>
-        public static List<MelveDex.Domain.EFT.Verification> Convert(List<Object.Verification> verifications)
+        public static List<global::MelveDex.Domain.EFT.Verification> Convert(List<Object.Verification> verifications)
         {
             try
             {
@@ -990,16 +990,16 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         /// <param name="notification"></param>
         /// <returns></returns>
-        public static MelveDex.Domain.EFT.Notification Convert(Object.Notification notification)
+        public static global::MelveDex.Domain.EFT.Notification Convert(Object.Notification notification)
         {
             try
             {
-                return new MelveDex.Domain.EFT.Notification()
+                return new global::MelveDex.Domain.EFT.Notification()
                 {
                     DisplayText = notification.DisplayText,
                     DisplayTextDetails1 = notification.DisplayTextDetails1,
                     DisplayTextDetails2 = notification.DisplayTextDetails2,
-                    EntryMethod = notification.EntryMethod,
+                    EntryMethod = (global::MelveDex.Domain.EFT.EntryMethod)notification.EntryMethod,
 
                 };
             }
@@ -1020,7 +1020,7 @@ namespace MelriVik.NAV.Opos
             List<global::MelveDex.Domain.ExternalAccessoryManagement.Setting> result = new List<global::MelveDex.Domain.ExternalAccessoryManagement.Setting>();
             foreach (var setting in settings)
             {
-                if (!Enum.TryParse(setting.Key, true, out MelveDex.Domain.ExternalAccessoryManagement.SettingType key))
+                if (!Enum.TryParse(setting.Key, true, out global::MelveDex.Domain.ExternalAccessoryManagement.SettingType key))
                 {
                     Logger.Warn(
                         $"Failed to parse SettingType [{setting.Key}], value skipped");
@@ -1028,7 +1028,7 @@ namespace MelriVik.NAV.Opos
                 }
 
                 // Value is assigned after construction, so it is not taken from the constructor.
-                var temp = new MelveDex.Domain.ExternalAccessoryManagement.Setting(key, setting.Description, setting.DefaultValue, setting.Type, null, setting.Required, setting.SensitiveData, setting.IsReadOnly)
+                var temp = new global::MelveDex.Domain.ExternalAccessoryManagement.Setting(key, setting.Description, setting.DefaultValue, (global::MelveDex.Domain.ExternalAccessoryManagement.DataType)setting.Type, null, setting.Required, setting.SensitiveData, setting.IsReadOnly)
                 {
                     Value = setting.Value
                 };
@@ -1042,26 +1042,26 @@ namespace MelriVik.NAV.Opos
         /// Minimal purchase request holding only the id and amount. Currency code rules from the
         /// AmountBreakdown converter apply.
         /// </summary>
-        public static MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(MelriVik.NAV.Opos.Objects.AmountBreakdown amountBreakdown, string transactionId)
+        public static global::MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(MelriVik.NAV.Opos.Objects.AmountBreakdown amountBreakdown, string transactionId)
         {
-            return new MelveDex.Domain.EFT.PurchaseRequest()
+            return new global::MelveDex.Domain.EFT.PurchaseRequest()
             {
                 TransactionId = transactionId,
                 AmountBreakdown = Convert(amountBreakdown)
             };
         }
 
-        public static MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
+        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
         {
             // The nested OriginalIds initializer assigns into the object the constructor creates,
             // without replacing it. It relies on VoidRequest creating OriginalIds itself; if that
             // is null, this throws NullReferenceException. The original TransactionId is set to
             // the new transactionId.
-            return new MelveDex.Domain.EFT.VoidRequest()
+            return new global::MelveDex.Domain.EFT.VoidRequest()
             {
                 TransactionId = transactionId,
                 AmountBreakdown = Convert(amountBreakdown),
-                TenderType = tenderType,
+                TenderType = (global::MelveDex.Domain.EFT.TenderType)tenderType,
                 OriginalIds =
                 {
                     TransactionId = transactionId,
@@ -1071,15 +1071,15 @@ namespace MelriVik.NAV.Opos
 
 
         }
-        public static MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
+        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
         {
             // As in VoidRequest, OriginalIds must already be created by the RefundRequest
             // constructor, and it reuses transactionId as the original id.
-            return new MelveDex.Domain.EFT.RefundRequest()
+            return new global::MelveDex.Domain.EFT.RefundRequest()
             {
                 TransactionId = transactionId,
                 AmountBreakdown = Convert(amountBreakdown),
-                TenderType = tenderType,
+                TenderType = (global::MelveDex.Domain.EFT.TenderType)tenderType,
                 OriginalIds =
                 {
                     TransactionId = transactionId,
@@ -1092,9 +1092,9 @@ namespace MelriVik.NAV.Opos
         /// OriginalIds is filled in place, so FinalizePreAuthRequest must create it. The new
         /// request gets no TransactionId of its own.
         /// </summary>
-        public static MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.AmountBreakdown amountBreakdown, string token, string originalTransactionId, string originalEFTTransactionId)
+        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.AmountBreakdown amountBreakdown, string token, string originalTransactionId, string originalEFTTransactionId)
         {
-            return new MelveDex.Domain.EFT.FinalizePreAuthRequest()
+            return new global::MelveDex.Domain.EFT.FinalizePreAuthRequest()
             {
                 AmountBreakdown = Convert(amountBreakdown),
                 Token = token,

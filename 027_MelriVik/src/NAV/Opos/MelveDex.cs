@@ -8,17 +8,14 @@ using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Factory.Standard2;
 using MelriVik.NAV.Opos.Objects;
-using MelriVik.NAV.Opos.Objects.BarcodeReader;
-using MelriVik.NAV.Opos.Objects.EventHandlers;
-using MelriVik.NAV.Opos.Objects.GiftCard;
-using MelriVik.NAV.Opos.Objects.LineItems;
-using MelriVik.NAV.Opos.Objects.Printer;
-using MelriVik.NAV.Opos.Objects.Reader;
 using MelriVik.NAV.Opos.Properties;
 using MelriVik.Pay;
 using NLog;
 using AmountBreakdown = MelriVik.NAV.Opos.Objects.AmountBreakdown;
-using DisplayText = MelriVik.NAV.Opos.Objects.DisplayText;
+using AuthorizationStatus = MelriVik.NAV.Opos.Objects.AuthorizationStatus;
+using BaseRequest = MelriVik.NAV.Opos.Objects.BaseRequest;
+using Receipt = MelriVik.NAV.Opos.Objects.Receipt;
+using ResultCode = MelriVik.NAV.Opos.Objects.ResultCode;
 using ReportResponse = MelriVik.NAV.Opos.Objects.ReportResponse;
 using SessionResponse = MelriVik.NAV.Opos.Objects.SessionResponse;
 using Setting = MelriVik.NAV.Setting;
@@ -207,13 +204,13 @@ namespace MelriVik.NAV.Opos
             // response and does not throw.
             switch (request.RequestType)
             {
-                case RequestType.Purchase:
+                case RequestType.PURCHASE:
                     return Purchase(request.AmountBreakdown, transactionId);
-                case RequestType.OfflinePurchase:
+                case RequestType.OFFLINEPURCHASE:
                     return OfflinePurchase(request.AmountBreakdown, transactionId);
-                case RequestType.Refund:
+                case RequestType.REFUND:
                     return Refund(request.AmountBreakdown, request.TenderType, transactionId, request.TransactionID);
-                case RequestType.Void:
+                case RequestType.VOID:
                     return Void(request.AmountBreakdown, request.TenderType, transactionId, request.TransactionID);
                 default:
                     return new EFTResponse
@@ -221,7 +218,7 @@ namespace MelriVik.NAV.Opos
                         ResultCode = ResultCode.Error,
                         Message = Resources.UnknownRequestTypeInEFTRequest,
                         ClientId = transactionId,
-                        AuthorizationStatus = AuthorizationStatus.Unknown
+                        AuthorizationStatus = AuthorizationStatus.None
                     };
             }
         }
@@ -522,7 +519,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IReprintLast service)
                     {
@@ -633,12 +630,12 @@ namespace MelriVik.NAV.Opos
                             new ReaderRequest
                             {
                                 DisplayText = request.DisplayText,
-                                ReadType = request.ReadType
+                                ReadType = (global::MelveDex.Domain.ExternalAccessoryManagement.ReadType)request.ReadType
                             }));
                         return new EFTReaderResponse(request)
                         {
                             StringData = readerResponse.Data,
-                            ReadType = readerResponse.ReadType
+                            ReadType = (MelriVik.NAV.Opos.Objects.ReadType)readerResponse.ReadType
                         };
 
                     default:
@@ -858,7 +855,7 @@ namespace MelriVik.NAV.Opos
                     case ILineItems eam:
                         return new EFTTransactionResponse(request)
                         {
-                            LineItemResult = AsyncContext.Run(async () =>
+                            LineItemResult = (MelriVik.NAV.Opos.Objects.LineItemResult)AsyncContext.Run(async () =>
                             {
                                 var lineItemsService = eam.GetLineItemsService();
                                 // The running totals are passed along with the items so the
@@ -904,7 +901,7 @@ namespace MelriVik.NAV.Opos
                     case ILineItems eam:
                         return new EFTTransactionResponse(request)
                         {
-                            LineItemResult = AsyncContext.Run(async () =>
+                            LineItemResult = (MelriVik.NAV.Opos.Objects.LineItemResult)AsyncContext.Run(async () =>
                             {
                                 // Clears the whole basket on the terminal; there is no call to
                                 // remove a single line.
@@ -941,7 +938,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is ILineFeedPrinting service)
                     {
@@ -977,7 +974,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is ILineFeedPrinting service)
                     {
@@ -1012,7 +1009,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IPrinterFontHandle service)
                     {
@@ -1045,7 +1042,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IPrinterFontHandle service)
                     {
@@ -1082,7 +1079,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is ITextPrinting service)
                     {
@@ -1122,7 +1119,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IReceiptPrinting service)
                     {
@@ -1162,7 +1159,7 @@ namespace MelriVik.NAV.Opos
             _logger.Debug(request);
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IBitmapPrinting service)
                     {
@@ -1170,7 +1167,7 @@ namespace MelriVik.NAV.Opos
                         {
                             Data = AsyncContext.Run(async () =>
                             {
-                                return await service.PrintAsync(request.Bitmap, request.BitmapType);
+                                return await service.PrintAsync(request.Bitmap, (global::MelveDex.Domain.ExternalAccessoryManagement.BitmapType)request.BitmapType);
                             })
                         };
                     }
@@ -1201,7 +1198,7 @@ namespace MelriVik.NAV.Opos
 
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IReprintReceipt service)
                     {
@@ -1238,7 +1235,7 @@ namespace MelriVik.NAV.Opos
             _logger.Debug(request);
             try
             {
-                if (_payService.EAM is IPrinter printerAccessory)
+                if (_payService.EAM is global::MelveDex.Domain.ExternalAccessoryManagement.IPrinter printerAccessory)
                 {
                     if (printerAccessory.GetPrinterService() is IReprintLast service)
                     {
@@ -2374,7 +2371,7 @@ namespace MelriVik.NAV.Opos
                 {
                     AsyncContext.Run(async () =>
                     {
-                        await eam.SetPropertyAsync(request.Property.Key, request.Property.Value);
+                        await eam.SetPropertyAsync((global::MelveDex.Domain.ExternalAccessoryManagement.EAMProperties)request.Property.Key, request.Property.Value);
                     });
                     return new EFTTransactionResponse(request);
                 }
@@ -2643,7 +2640,7 @@ namespace MelriVik.NAV.Opos
                     case ITransactionDetails eft:
                         AsyncContext.Run(async () =>
                         {
-                            await eft.SetTransactionType(request.TransactionType);
+                            await eft.SetTransactionType((global::MelveDex.Domain.EFT.TransactionType)request.TransactionType);
                         });
                         break;
                 }
@@ -2673,7 +2670,7 @@ namespace MelriVik.NAV.Opos
                 switch (_payService.EFT)
                 {
                     case ISession eft:
-                        response = AsyncContext.Run(async () => await eft.StartSessionAsync(request.TransactionId));
+                        response = (MelriVik.NAV.Opos.Objects.SessionResponse)AsyncContext.Run(async () => await eft.StartSessionAsync(request.TransactionId));
                         break;
                     default:
                         // A terminal without sessions gets NotSupported and no exception, so the
@@ -2711,7 +2708,7 @@ namespace MelriVik.NAV.Opos
                 switch (_payService.EFT)
                 {
                     case ISession eft:
-                        response = AsyncContext.Run(async () => await eft.FinishSessionAsync());
+                        response = (MelriVik.NAV.Opos.Objects.SessionResponse)AsyncContext.Run(async () => await eft.FinishSessionAsync());
                         break;
                     default:
                         response = SessionResponse.NotSupported;

@@ -1,0 +1,115 @@
+using System;
+
+namespace MelveDex.Domain.ExternalAccessoryManagement
+{
+    /// <summary>An error of the accessory: its connection, settings or state.</summary>
+    public class EAException : EngineException
+    {
+        /// <summary>What went wrong.</summary>
+        public enum EAErrorCode
+        {
+            AccessDenied,
+            AccessoryNotConnected,
+            AuthenticationFailed,
+            AuthTokenMissing,
+            BaxiNotFound,
+            CannotStart,
+            CardReaderFailure,
+            CommError,
+            CommunicationError,
+            CommunicationTimeout,
+            Config,
+            ConfigurationSettingsError,
+            CONNECTION_CLOSED,
+            ConnectionError,
+            ConnectionFail,
+            ConnectionFailed,
+            ConnectionFailure,
+            ConnectionLost,
+            ConnectionTimeout,
+            CouldNotConnect,
+            CouldNotPrint,
+            CouldNotUpdate,
+            couldnotupdate,
+            DeviceBusy,
+            DeviceOffline,
+            EA_HostUnavailable,
+            EA_NoCommunication,
+            EA_NotConnected,
+            EA_RequestRejected,
+            EA_SDK_ERROR,
+            EA_Timeout,
+            EA_UnexpectedResponse,
+            EA_Unknown,
+            EA_VersionNotSupported,
+            EAConfiguration,
+            EaErrorApplicationNotRunning,
+            EaErrorConfigurationProfileIsMissing,
+            EaErrorPaymentDeviceIsBusy,
+            EAMFunctionNotSupported,
+            EANotAvailable,
+            ErrorReadingResponse,
+            Fail,
+            FailedToOpenConnection,
+            FailedToReadData,
+            FailedToSetProperty,
+            FailReprint,
+            FailWithRetry,
+            General,
+            GeneralError,
+            GENERIC,
+            Indeterminate,
+            Internal,
+            InvalidRequest,
+            InvalidSetting,
+            InvalidTerminal,
+            LostConnection,
+            NO_INTERFACE,
+            noconnection,
+            NoConnection,
+            NoDevice,
+            nopendingupdate,
+            NoResponse,
+            NoRouteToDevice,
+            NotConnected,
+            NotInitialized,
+            NotSupported,
+            OperationTimedOut,
+            Pair,
+            PairFailed,
+            PairingError,
+            PairingFailed,
+            PluginBusy,
+            PluginTerminación,
+            propertymissingvalue,
+            propertynotsupported,
+            RequestTimeout,
+            ResourceInvalidNotSpecific,
+            ResponseTimeout,
+            SdkBreach,
+            SETTINGS_ERROR,
+            SynchronisationFailure,
+            TERMINAL_CONNECTION_ERROR,
+            TerminalBusy,
+            TerminalIsBusy,
+            Timeout,
+            Token,
+            UnexpectedState,
+            Unknown,
+            UnknownConnectionType,
+            UnknownError,
+            UnsupportedFeature,
+            UpdateError,
+            updatenotdue,
+            WrongParameters
+        }
+
+        public EAException(string message) : base(message) { }
+
+        public EAException(EAErrorCode errorCode, string message) : base(message) { ErrorCode = errorCode; }
+
+        public EAException(EAErrorCode errorCode, string message, Exception innerException) : base(message, innerException) { ErrorCode = errorCode; }
+
+        public EAErrorCode ErrorCode { get; }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using MelveDex.Domain.ExternalAccessoryManagement;
+
+namespace MelveDex.Factory.Standard2
+{
+    /// <summary>
+    /// Creates the accessory (payment plug-in) of a payment provider for a device. "None" gives the accessory without
+    /// payments; a provider that no plug-in here serves is an error.
+    /// </summary>
+    public class PluginFactory
+    {
+        private static readonly Dictionary<ExternalAccessoryType, Func<string, IEAManagement>> Plugins = new Dictionary<ExternalAccessoryType, Func<string, IEAManagement>>
+        {
+            { ExternalAccessoryType.None, id => new NoPaymentEAManagement(id) },
+            { ExternalAccessoryType.NoPayment, id => new NoPaymentEAManagement(id) },
+            { ExternalAccessoryType.LanleNia, id => new Plugin.LanleNia.Standard.EAManagement(id) },
+        };
+
+        public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
+        {
+            if (!Plugins.TryGetValue(type, out var create))
+                throw new EAException(EAException.EAErrorCode.NotSupported, $"There is no payment plug-in for {type}.");
+            return create(deviceId);
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using MelriVik.NAV;
+using MelriVik.NAV.HWST;
+using MelriVik.NAV.Opos;
+using MelriVik.NAV.Opos.Objects;
+using Microsoft.AspNet.SignalR.Client;
+using Xunit;
+
+namespace HWST.Tests
+{
+    /// <summary>
+    /// Payments through the EFT device over the payment framework (027) with the LanleNia Standard plug-in (004), against
+    /// its stand-in terminal: purchases over 1000.00 are declined.
+    /// </summary>
+    [Collection("HWST")]
+    public class PluginTests : IDisposable
+    {
+        private const string MelveDexDll = @"\MelriVik\LSHardwareStation\Devices\MelveDex\MelveDex.dll";
+        private const int LanleNia = 27;
+        private readonly HardwareStationFixture _hwst;
+        private readonly Process _terminal;
+        private readonly int _port = HardwareStationFixture.FreePort();
+
+        public PluginTests(HardwareStationFixture hwst)
+        {
+            _hwst = hwst;
+            _terminal = Process.Start(new ProcessStartInfo("python3", $"{hwst.RepositoryFile("stubs/LanleNiaTerminal/lanlenia_terminal.py")} --port {_port}")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal("ready", _terminal.StandardOutput.ReadLine());
+        }
+
+        public void Dispose() => _terminal.Kill();
+
+        /// <summary>The EFT device as the management portal creates it, its terminal's port set in its settings.</summary>
+        private void CreateDevice(string id)
+        {
+            HardwareStation.Instance.DeviceService.CreateEFTDevice(id, EFTConfig.EFTType.MelveDex, MelveDexDll, "MelriVik.NAV.Opos.MelveDex", LanleNia);
+            var config = (EFTConfig)HardwareStation.Instance.DeviceService.GetConfig(DeviceTypes.EFT, id);
+            config.Settings.Single(s => s.Key == "MainPort").Value = _port;
+            HardwareStation.Instance.DeviceService.ReloadDevice(config);
+        }
+
+        private static AmountBreakdown Amount(decimal total) => new AmountBreakdown { TotalAmount = total, CurrencyCode = "EUR" };
+
+        [Fact]
+        public async Task PurchaseRefundVoidAndDeclineGoThroughThePlugin()
+        {
+            CreateDevice("LANLENIA1");
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            {
+                var purchase = await hub.Invoke<EFTResponse>("Purchase", "LANLENIA1", Amount(42.50m), "P1", "");
+                Assert.Equal(AuthorizationStatus.Approved, purchase.AuthorizationStatus);
+                Assert.Equal(42.50m, purchase.AmountBreakdown.TotalAmount);
+                Assert.Equal("A00001", purchase.TransactionId);
+
+                var declined = await hub.Invoke<EFTResponse>("Purchase", "LANLENIA1", Amount(1500m), "P2", "");
+                Assert.Equal(AuthorizationStatus.Declined, declined.AuthorizationStatus);
+
+                var refund = await hub.Invoke<EFTResponse>("Refund", "LANLENIA1", Amount(10m), TenderType.Credit, "P3", "", "");
+                Assert.Equal(AuthorizationStatus.Approved, refund.AuthorizationStatus);
+
+                var voided = await hub.Invoke<EFTResponse>("Void", "LANLENIA1", Amount(42.50m), TenderType.Credit, "P4", purchase.TransactionId, "");
+                Assert.Equal(AuthorizationStatus.Approved, voided.AuthorizationStatus);
+
+                var z = await hub.Invoke<ReportResponse>("GetZReport", "LANLENIA1");
+                Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "501:3");
+                Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "502:-1000");
+            }
+        }
+    }
+}
