@@ -49,8 +49,10 @@ namespace HWST.Tests
         public async Task PurchaseRefundVoidAndDeclineGoThroughThePlugin()
         {
             CreateDevice("LANLENIA1");
+            var progress = new System.Collections.Concurrent.ConcurrentBag<string>();
             using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
             {
+                hub.On<Newtonsoft.Json.Linq.JObject, Newtonsoft.Json.Linq.JObject>("eftDataEvent", (sender, e) => progress.Add(e.ToString()));
                 var purchase = await hub.Invoke<EFTResponse>("Purchase", "LANLENIA1", Amount(42.50m), "P1", "");
                 Assert.Equal(AuthorizationStatus.Approved, purchase.AuthorizationStatus);
                 Assert.Equal(42.50m, purchase.AmountBreakdown.TotalAmount);
@@ -65,9 +67,33 @@ namespace HWST.Tests
                 var voided = await hub.Invoke<EFTResponse>("Void", "LANLENIA1", Amount(42.50m), TenderType.Credit, "P4", purchase.TransactionId, "");
                 Assert.Equal(AuthorizationStatus.Approved, voided.AuthorizationStatus);
 
+                Assert.Contains(progress, p => p.Contains("Waiting for response"));
+
                 var z = await hub.Invoke<ReportResponse>("GetZReport", "LANLENIA1");
                 Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "501:3");
                 Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "502:-1000");
+            }
+        }
+
+        [Fact]
+        public async Task SessionPurchaseThroughTheHardwareHub()
+        {
+            CreateDevice("LANLENIA2");
+            using (var connection = _hwst.Connect("HardwareHub", out IHubProxy hub))
+            {
+                EFTTransactionRequest Request(decimal amount) => new EFTTransactionRequest
+                {
+                    DeviceID = "LANLENIA2", ClientID = "POS9", TransactionId = "H1", AmountBreakdown = Amount(amount), ManualSessionControl = true
+                };
+                // The plug-in has no sessions of its own: the device says so, and the session of the HWST holds.
+                var session = await hub.Invoke<EFTTransactionResponse>("StartSession", Request(0));
+                Assert.Equal(SessionResponse.NotSupported, session.SessionResponse);
+                var purchase = await hub.Invoke<EFTTransactionResponse>("Purchase", Request(19.90m));
+                Assert.Equal(AuthorizationStatus.Approved, purchase.AuthorizationStatus);
+                Assert.Equal(19.90m, purchase.AmountBreakdown.TotalAmount);
+                var last = await hub.Invoke<EFTTransactionResponse>("GetLastTransaction", Request(0));
+                Assert.Equal(purchase.IDs.EFTTransactionId, last.IDs.EFTTransactionId);
+                await hub.Invoke<EFTTransactionResponse>("FinishSession", Request(0));
             }
         }
     }
