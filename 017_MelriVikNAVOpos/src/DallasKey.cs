@@ -125,6 +125,21 @@ namespace MelriVik.NAV.Opos
                 }
             }
         }
+        private void WatchPort(object serialPort)
+        {
+            var port = (SerialPort)serialPort;
+            try
+            {
+                while (port.IsOpen)
+                {
+                    if (port.BytesToRead > 0)
+                        DallasKey_DataReceived(port, null);
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
+            catch (Exception) { /* The port was closed. */ }
+        }
+
         public bool SetProperty(string key, object value)
         {
             LogDebug(string.Format("Setting property {0}: {1}", key, value));
@@ -254,6 +269,9 @@ namespace MelriVik.NAV.Opos
 
                 m_lastAction = DeviceAction.Open;
                 m_dallasKey.Open();
+                // Mono's SerialPort never raises DataReceived; there the port is watched for data instead.
+                if (Type.GetType("Mono.Runtime") != null)
+                    new System.Threading.Thread(WatchPort) { IsBackground = true }.Start(m_dallasKey);
                 m_state = (long)ControlState.Idle;
             }
             catch (System.IO.IOException e)

@@ -36,6 +36,16 @@ namespace HWST.Tests
             }
         }
 
+        /// <summary>Sends text from the device end.</summary>
+        public void WritePeer(string text)
+        {
+            using (var peer = new FileStream(Peer, FileMode.Open, FileAccess.Write))
+            {
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
+                peer.Write(bytes, 0, bytes.Length);
+            }
+        }
+
         public void Dispose()
         {
             _socat.Kill();

@@ -76,14 +76,18 @@ namespace HWST.Tests
         }
 
         [Fact]
-        public async Task DallasKeyReaderOpensAndClosesItsPort()
+        public async Task DallasKeyReadOnItsPortReachesTheClient()
         {
             using (var pty = new PtyPair(_hwst.DataFolder, "ttyDK1"))
             using (var connection = _hwst.Connect("clientHub", out IHubProxy hub))
             {
+                var read = new TaskCompletionSource<string>();
+                hub.On<JObject, string>("dallasKeyDataEvent", (sender, key) => read.TrySetResult(key));
                 await Load(hub, DeviceTypes.DallasKey, "DK1", "PortName", pty.Port);
                 await hub.Invoke("OpenDallasKeyDevice", "DK1");
-                Assert.Equal("", await hub.Invoke<string>("CheckHealth", DeviceTypes.DallasKey, "DK1", 1));
+                pty.WritePeer("01A2B3C4D5E6F708\r\n");
+                Assert.Same(read.Task, await Task.WhenAny(read.Task, Task.Delay(TimeSpan.FromSeconds(10))));
+                Assert.Equal("01A2B3C4D5E6F708", read.Task.Result);
                 await hub.Invoke("CloseDallasKeyDevice", "DK1");
             }
         }
