@@ -252,7 +252,9 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
 
     /// <summary>
     /// The payment accessories that the factory creates a plug-in for; None (-1) is the configuration's "no payment
-    /// provider". The plug-ins of this repository follow the accessories that the HWST names.
+    /// provider". Velletix (Optomany) is Staticoptomatic, Nets Standard is Nets, Sybeno Turkey IDP is Sybeno, Ixdara
+    /// Israel is IxdaraNet and Ixdara UK is IxdaraIp; the other plug-ins of this repository follow the accessories
+    /// that the HWST names.
     /// </summary>
     public enum ExternalAccessoryType
     {
@@ -284,7 +286,21 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
         Nets,
         Pensio,
         Napas,
-        LanleNia
+        LanleNia,
+        EFTPosNZ,
+        LanleNiaPAX,
+        LinklyCloud,
+        UnionPay,
+        Moneris,
+        NetsBaxi,
+        NetworkInternational,
+        PayWorks,
+        LorsaDexPAX,
+        Shift4,
+        Transbank,
+        DalmeroWeblinkPax,
+        Worldpay,
+        SytaRen
     }
 
     /// <summary>What a reader reads.</summary>
