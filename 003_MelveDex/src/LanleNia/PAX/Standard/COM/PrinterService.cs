@@ -35,7 +35,7 @@ namespace LanleNia.PAX.Standard.COM
         {
             // The terminal's reply is awaited but not inspected, so a failed print does not
             // surface as an exception here.
-            await this.eam.DAL.SendAndReceive(RequestHandler.CreatePrintLastTransactionRequest(this.eam.GetSettingsService().GetValueString(SettingType.MerchantId), this.eam.GetSettingsService().GetValueString(SettingType.SecretKey)));
+            await this.eam.DAL.SendAndReceive(RequestHandler.CreatePrintLastTransactionRequest(this.eam.GetSettingsService().GetValueString(SettingType.LanleNiaPAXMerchantId), this.eam.GetSettingsService().GetValueString(SettingType.LanleNiaPAXMerchantSecretKey)));
         }
     }
 }

@@ -50,8 +50,8 @@ namespace MelveDex.Plugin.LanleNia.PAX.Standard
             try
             {
                 await DAL.ConnectAsync(
-                    settingsService.GetValueString(SettingType.IP),
-                    settingsService.GetValueInt(SettingType.Port),
+                    settingsService.GetValueString(SettingType.IpAddress),
+                    settingsService.GetValueInt(SettingType.PortNumber),
                     settingsService.GetValueInt(SettingType.Timeout));
                 OnConnectionStatusChanged(EAManagementDomain.ConnectionStatus.Connected);
             }

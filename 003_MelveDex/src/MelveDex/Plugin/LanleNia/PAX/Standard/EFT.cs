@@ -13,7 +13,7 @@ namespace MelveDex.Plugin.LanleNia.PAX.Standard
     /// it. Errors that are not EngineException are logged and rethrown as EFTException with
     /// InternalError, with the original exception kept as the inner exception.
     /// </summary>
-    public class EFT : IEFT
+    public class EFT : IEFT, IPED, IGetTransaction, ISession
     {
         private readonly EAManagement eam;
 

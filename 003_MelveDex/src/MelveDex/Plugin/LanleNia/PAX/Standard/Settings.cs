@@ -33,7 +33,7 @@ namespace MelveDex.Plugin.LanleNia.PAX.Standard
                 new DateTime(2020, 04, 07),
                 DataType.DateTime,
                 SettingsService.ValidateDate,
-                isVisible: true, isSecure: false, isReadOnly: true));
+                true, false, true));
 
             // IP Address
             settingsService.AddSetting(new Setting(SettingType.IpAddress,
