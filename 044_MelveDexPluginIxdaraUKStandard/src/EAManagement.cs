@@ -6,9 +6,6 @@ using MelveDex.Plugin.Ixdara.UK.Standard.Communication.Constants;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using static MelveDex.Domain.EFT.EFT;
-using static MelveDex.Domain.ExternalAccessoryManagement.EAManagement;
-using static MelveDex.Domain.ExternalAccessoryManagement.ExternalAccessoryManager;
 
 namespace MelveDex.Plugin.Ixdara.UK.Standard
 {

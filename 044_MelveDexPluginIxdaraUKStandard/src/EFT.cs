@@ -5,7 +5,7 @@ using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.Ixdara.UK.Standard.Communication;
-using static MelveDex.Plugin.Ixdara.UK.Standard.Communication.Constants;
+using MelveDex.Plugin.Ixdara.UK.Standard.Communication.Constants;
 
 namespace MelveDex.Plugin.Ixdara.UK.Standard
 {
@@ -14,7 +14,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
     /// host what the POS may send and what the terminal handles itself, so flipping one changes
     /// what the host offers.
     /// </summary>
-    public class EFT : IPED
+    public class EFT : IPED, IReport, ISession, ISignatureVerification, IVoiceAuthentication, IVerification
     {
         private readonly EAManagement eam;
         private readonly PrinterService printerService;

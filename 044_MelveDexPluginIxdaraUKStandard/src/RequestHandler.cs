@@ -46,7 +46,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             }
         }
 
-        public static string CreatePurchaseRequest(EFT.PurchaseRequest request, int accountOnFileSetting)
+        public static string CreatePurchaseRequest(PurchaseRequest request, int accountOnFileSetting)
         {
             var array = CreateBaseTransactionRequest(request, accountOnFileSetting);
             // Index 2 is the processing code; the base array leaves it null for the caller to
@@ -55,7 +55,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             return string.Join(",", array);
         }
 
-        public static string CreateRefundRequest(EFT.RefundRequest request, int accountOnFileSetting)
+        public static string CreateRefundRequest(RefundRequest request, int accountOnFileSetting)
         {
             var array = CreateBaseTransactionRequest(request, accountOnFileSetting);
             array[2] = "02";
@@ -104,7 +104,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             if (request.AmountBreakdown == null || request.AmountBreakdown.TotalAmount <= 0)
             {
                 PluginLogger.Log( LoggingLevel.Error, "Amount is missing" );
-                throw new EFTArgumentException(EFT.EFTException.EFTErrorCode.GeneralArgumentFailure,
+                throw new EFTArgumentException(EFTException.EFTErrorCode.GeneralArgumentFailure,
                     ParamName.Amount, "Amount is missing" );
             }
 

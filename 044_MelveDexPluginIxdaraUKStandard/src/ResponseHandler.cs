@@ -6,6 +6,7 @@ using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.Ixdara.UK.Standard.Communication;
 using MelveDex.Plugin.Ixdara.UK.Standard.Communication.Constants;
+using DataType = MelveDex.Domain.EFT.DataType;
 
 namespace MelveDex.Plugin.Ixdara.UK.Standard
 {

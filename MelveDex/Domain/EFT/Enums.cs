@@ -237,7 +237,7 @@ namespace MelveDex.Domain.EFT
         EodReport = 3,
         EndOfShift = 3,
         BATCH_CLOSE = 3,
-        Daily = 3,
+        Daily = 6,
         Promotional = 4,
         Report = 5,
         ReportReceipt = 5,
