@@ -16,6 +16,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.NoPayment, id => new NoPaymentEAManagement(id) },
             { ExternalAccessoryType.LanleNia, id => new Plugin.LanleNia.Standard.EAManagement(id) },
             { ExternalAccessoryType.LanleNiaPAX, id => new Plugin.LanleNia.PAX.Standard.EAManagement(id) },
+            { ExternalAccessoryType.IxdaraIp, id => new Plugin.Ixdara.UK.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
