@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
+using ExternalAccessoryManagement = MelveDex.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Plugin.EFTPosNZ
 {
@@ -16,9 +17,9 @@ namespace MelveDex.Plugin.EFTPosNZ
         private readonly ISettingsService settingsService;
         private readonly MelveDexTcpClient client;
 
-        private int timeout => settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.TerminalIdentifier);
-        private int port => settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.IpPort);
-        private string ip => settingsService.GetValueString(ExternalAccessoryManagement.SettingType.IpAddress);
+        private int timeout => settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.TIMEOUT);
+        private int port => settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.PORT_NUMBER);
+        private string ip => settingsService.GetValueString(ExternalAccessoryManagement.SettingType.EFTPOSNZ_IP_ADDRESS);
         
         public DAL(ISettingsService ss)
         {

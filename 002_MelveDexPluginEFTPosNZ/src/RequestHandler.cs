@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
+using ExternalAccessoryManagement = MelveDex.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Plugin.EFTPosNZ
 {
@@ -17,7 +18,7 @@ namespace MelveDex.Plugin.EFTPosNZ
         {
             var message = new List<string>();
             int paymentAppId = ss.GetValueInt(ExternalAccessoryManagement.SettingType.MerchantId);
-            bool receiptFlag = ss.GetValueBool(ExternalAccessoryManagement.SettingType.SuppressCustomerReceipt);
+            bool receiptFlag = !ss.GetValueBool(ExternalAccessoryManagement.SettingType.EFTPOSNZ_PRINT_ON_TERMINAL);
 
             message.Add(request.TransactionId);
             
@@ -64,7 +65,7 @@ namespace MelveDex.Plugin.EFTPosNZ
         
         public static string CreateRefundRequest(RefundRequest request, ISettingsService ss)
         {
-            bool receiptFlag = ss.GetValueBool(ExternalAccessoryManagement.SettingType.SuppressCustomerReceipt);
+            bool receiptFlag = !ss.GetValueBool(ExternalAccessoryManagement.SettingType.EFTPOSNZ_PRINT_ON_TERMINAL);
             int paymentAppId = ss.GetValueInt(ExternalAccessoryManagement.SettingType.MerchantId);
 
             var message = new List<string>();

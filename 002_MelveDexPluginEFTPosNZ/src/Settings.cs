@@ -20,7 +20,7 @@ namespace MelveDex.Plugin.EFTPosNZ
             settingsService.AddSetting(new Setting(SettingType.EFTPOSNZ_IP_ADDRESS, "IP Address", "10.160.244.144", DataType.String, SettingsService.ValidateIP, true, false, false));
             settingsService.AddSetting(new Setting(SettingType.PORT_NUMBER, "Port Number", 4444, DataType.Int, SettingsService.ValidatePort, true, false, false));
             settingsService.AddSetting(new Setting(SettingType.TIMEOUT, "Timeout in seconds", 90, DataType.Int, SettingsService.ValidateTimeout, true, false, false));
-            settingsService.AddSetting(new Setting(SettingType.EFTPOSNZ_MERCHANT_NUMBER, "Merchant Number (1-8)", 1, DataType.Int, ValidateMerchantID, true, false, false));
+            settingsService.AddSetting(new Setting(SettingType.MerchantId, "Merchant Number (1-8)", 1, DataType.Int, ValidateMerchantID, true, false, false));
             // This setting decides IsReceiptInResponse. When it is true, receipts print on the
             // terminal and are not sent back to the POS.
             settingsService.AddSetting(new Setting(SettingType.EFTPOSNZ_PRINT_ON_TERMINAL, "Print on terminal", true, DataType.Bool, SettingsService.ValidateBool, true, false, false));
