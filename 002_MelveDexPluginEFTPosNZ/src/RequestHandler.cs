@@ -45,8 +45,8 @@ namespace MelveDex.Plugin.EFTPosNZ
 
             message.Add(string.Empty); // Merch Ref
             
-            // Only the first flag letter changes when the customer receipt is suppressed. The
-            // other five letters are the same either way.
+            // Only the first flag letter changes when the customer receipt is suppressed (printing
+            // on the terminal turned off). The other five letters are the same either way.
             if (!receiptFlag)
             {
                 message.Add("YYYNYY");
