@@ -17,6 +17,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.LanleNia, id => new Plugin.LanleNia.Standard.EAManagement(id) },
             { ExternalAccessoryType.LanleNiaPAX, id => new Plugin.LanleNia.PAX.Standard.EAManagement(id) },
             { ExternalAccessoryType.IxdaraIp, id => new Plugin.Ixdara.UK.Standard.EAManagement(id) },
+            { ExternalAccessoryType.EFTPosNZ, id => new Plugin.EFTPosNZ.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
