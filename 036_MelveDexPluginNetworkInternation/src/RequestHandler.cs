@@ -1,7 +1,6 @@
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
-using MelveDex.Domain.LPLink;
 using Newtonsoft.Json;
 
 namespace MelveDex.Plugin.NetworkInternational

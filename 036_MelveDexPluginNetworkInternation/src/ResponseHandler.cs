@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using DataType = MelveDex.Domain.EFT.DataType;
 
 namespace MelveDex.Plugin.NetworkInternational
 {
