@@ -72,9 +72,7 @@ namespace MelveDex.Core
 
         private static void ValidateAmounts(BaseRequest request, IEFT eft)
         {
-            if (request.AmountBreakdown == null)
-                throw new EFTArgumentException(EFTException.EFTErrorCode.MissingParameter, ParamName.AmountBreakdown, "The amounts are missing.");
-            AmountService.ValidateIsMissing(ParamName.TotalAmount, request.AmountBreakdown.TotalAmount);
+            // A request without an amount (a recall by its reference) is the terminal's to answer.
             AmountService.ValidateAmountNotNegative(ParamName.TotalAmount, request.AmountBreakdown.TotalAmount);
         }
     }

@@ -18,6 +18,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.LanleNiaPAX, id => new Plugin.LanleNia.PAX.Standard.EAManagement(id) },
             { ExternalAccessoryType.IxdaraIp, id => new Plugin.Ixdara.UK.Standard.EAManagement(id) },
             { ExternalAccessoryType.EFTPosNZ, id => new Plugin.EFTPosNZ.EAManagement(id) },
+            { ExternalAccessoryType.NetworkInternational, id => new Plugin.NetworkInternational.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)

@@ -140,15 +140,13 @@ namespace HWST.Tests
             var again = await eft.PurchaseAsync(Purchase("G1", 99m));
             Assert.Equal(33m, again.AmountBreakdown.TotalAmount);
             Assert.Equal(purchase.MerchantReceipt.GetReceiptText(), again.MerchantReceipt.GetReceiptText());
+            // The last or a given transaction is recalled by sending its reference again: the terminal answers its first answer.
+            var last = await eft.GetLastTransactionAsync();
+            Assert.Equal(33m, last.AmountBreakdown.TotalAmount);
+            var get = (IGetTransaction)eft;
+            Assert.Equal(33m, (await get.GetTransactionAsync(new TransactionIdentification { TransactionId = "G1", AdditionalId = "PUR" })).AmountBreakdown.TotalAmount);
             var otherType = await Assert.ThrowsAsync<EFTException>(() => eft.RefundAsync(new RefundRequest { TransactionId = "G1", AmountBreakdown = Amount(33m) }));
             Assert.Equal(EFTException.EFTErrorCode.ValidationError, otherType.ErrorCode);
-
-            // The replay of the last or a given transaction sends the reference alone; the framework's request check
-            // stops it before the terminal, for it carries no amounts.
-            var last = await Assert.ThrowsAsync<EFTArgumentException>(() => eft.GetLastTransactionAsync());
-            Assert.Equal(EFTException.EFTErrorCode.MissingParameter, last.ErrorCode);
-            var get = (IGetTransaction)eft;
-            await Assert.ThrowsAsync<EFTArgumentException>(() => get.GetTransactionAsync(new TransactionIdentification { TransactionId = "G1", AdditionalId = "PUR" }));
             var unknown = await Assert.ThrowsAsync<EFTException>(() => get.GetTransactionAsync(new TransactionIdentification { TransactionId = "G1", AdditionalId = "XYZ" }));
             Assert.Equal(EFTException.EFTErrorCode.OnGetTransactionUnableToGetTransactionType, unknown.ErrorCode);
         }

@@ -60,10 +60,10 @@ namespace MelveDex.Domain.EFT
         public override string ToString() => JsonConvert.SerializeObject(this);
     }
 
-    /// <summary>A request to the terminal; its original identifiers are always there to be filled in.</summary>
+    /// <summary>A request to the terminal; its amounts and original identifiers are always there to be filled in.</summary>
     public class BaseRequest
     {
-        public AmountBreakdown AmountBreakdown { get; set; }
+        public AmountBreakdown AmountBreakdown { get; set; } = new AmountBreakdown();
         public string TransactionId { get; set; }
         public TransactionIdentification OriginalIds { get; set; } = new TransactionIdentification();
         public TenderType TenderType { get; set; }
