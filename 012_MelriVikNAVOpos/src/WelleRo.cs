@@ -33,7 +33,7 @@ namespace MelriVik.NAV.Opos
         /// The forecourt is static, so every instance shares it, and each Initialize replaces the
         /// whole simulated forecourt.
         /// </summary>
-        private static Forecourt forecourt;
+        private static Forecourt_Objects.Forecourt forecourt;
         List<Grade> Grades;
          
         #endregion
@@ -73,6 +73,59 @@ namespace MelriVik.NAV.Opos
 
         public void Connect(string hostName, int port)
         {
+        }
+
+        // The simulator has no controller to open, claim or check, and its pumps report no errors.
+        public bool OpenDevice()
+        {
+            return true;
+        }
+
+        public bool ClaimDevice()
+        {
+            return true;
+        }
+
+        public bool ReleaseDevice()
+        {
+            return true;
+        }
+
+        public bool EnableDevice()
+        {
+            return true;
+        }
+
+        public bool DisableDevice()
+        {
+            return true;
+        }
+
+        public bool CheckHealth(int level, out string result)
+        {
+            result = "";
+            return true;
+        }
+
+        public string FpReadError(int fpId)
+        {
+            return "";
+        }
+
+        public void FpClearError(int fpId)
+        {
+        }
+
+        /// <summary>
+        /// Gives a pump reserved for a prepay back, as cancelling the prepay does.
+        /// </summary>
+        public void Unreserve(int fpId)
+        {
+            FuellingPoint fp = forecourt.GetFuellingPointById(fpId);
+            fp.State = FuellingPointState.IdleLocked;
+            fp.AvailableOperations.Clear();
+            fp.AvailableOperations = GetAvailableOperations(fp.State);
+            PumpStatusChange(fp);
         }
 
         public void Dispose()
@@ -253,7 +306,7 @@ namespace MelriVik.NAV.Opos
             PumpStatusChange(fp);
         }
 
-        public Forecourt GetForecourt()
+        public Forecourt_Objects.Forecourt GetForecourt()
         {
            return forecourt;
         }
@@ -265,7 +318,7 @@ namespace MelriVik.NAV.Opos
         public void Initialize()
         {
             Grades = new List<Grade>();
-            forecourt = new Forecourt();
+            forecourt = new Forecourt_Objects.Forecourt();
             MockForecourtTree();
 
             var t = new Thread(MockFuellings) {IsBackground = true}; t.Start();

@@ -3,6 +3,8 @@ using System.Threading;
 using MelriVik.NAV.Exceptions;
 using MelriVik.NAV.Opos;
 using MelriVik.NAV.Opos.Forecourt_Objects;
+using MelriVik.NAV.HWST.Hubs;
+using Microsoft.AspNet.SignalR;
 
 namespace MelriVik.NAV.HWST
 {
@@ -33,9 +35,31 @@ namespace MelriVik.NAV.HWST
 
         public override bool LoadDevice()
         {
-            // Always reports failure, so this driver never loads a device of its own through this
-            // path; the device must be supplied elsewhere before any command is used.
-            return false;
+            // The controller that the configuration names is set to its address and started; a controller is
+            // not opened as an OPOS device.
+            var config = (ForecourtConfig)Config;
+            var forecourt = (IForecourt)CreateOPOSDeviceInstance(config);
+            if (forecourt == null)
+                return false;
+            forecourt.IPAddress = config.IPAddress;
+            forecourt.Port = config.Port;
+            forecourt.HardwareStationId = config.HardwareStationId;
+            Device = forecourt;
+            RegisterEvent();
+            forecourt.Initialize();
+            Loaded = true;
+            return true;
+        }
+
+        /// <summary>
+        /// The controller's pump and transaction events go to every client of the forecourt hub, with the id of the forecourt.
+        /// </summary>
+        public override void RegisterEvent()
+        {
+            var clients = GlobalHost.ConnectionManager.GetHubContext<ForecourtHub>().Clients;
+            Forecourt.OnPumpStatusChange += (sender, e) => clients.All.pumpStatusChangeEvent(DeviceID, e);
+            Forecourt.OnNewTransaction += (sender, e) => clients.All.newTransactionEvent(DeviceID, e);
+            Forecourt.OnTransactionChange += (sender, e) => clients.All.transactionChangeEvent(DeviceID, e);
         }
 
         #region IForecourt/IOposDevice members

@@ -5,7 +5,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         /// No explicit numbers, so the order of the values fixes each one.
         /// </summary>
         Offline, Closed, Idle, Calling, Authorized, Starting, Fuelling, Paused,
-        Error, Unavailable, Unconfigured, Stopped, Prepay, Reserved
+        Error, Unavailable, Unconfigured, Stopped, Prepay, Reserved,
+
+        // The names that the WelleRo simulator gives its states.
+        IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved
     }
 
     public enum FuellingPointOperation {
@@ -14,7 +17,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         /// </summary>
         Open = 1, Close, Authorize, AuthorizeCancel, ReadError, ClearError, PresetAmount,
         PresetVolume, Prepay, EmergencyStop, CancelEmergencyStop, PauseFuelling, ResumeFuelling, PrepayTransfer,
-        Unreserve
+        Unreserve,
+
+        // The names that the WelleRo simulator gives its operations.
+        AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume
     }
 
     /// <summary>
@@ -50,7 +56,11 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         PresetAmount = 2,
         PresetVol = 3,
         UnderPump = 4,
-        OverPump = 5
+        OverPump = 5,
+
+        // The names that the WelleRo simulator gives its transactions.
+        Fuelling,
+        PresetVolume
     }
 
     /// <summary>
@@ -75,6 +85,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         /// <summary>
         /// Treat this transaction as if the customer drove off with fuel. NOTE - This method is not yet supported in this specification
         /// </summary>
-        DriveOff = 3
+        DriveOff = 3,
+
+        // The name that the WelleRo simulator gives a drive-off.
+        DriveoffRemove
     }
 }
