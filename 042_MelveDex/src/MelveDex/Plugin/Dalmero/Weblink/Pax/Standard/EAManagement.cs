@@ -58,7 +58,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
             {
                 await Task.Run(() =>
                 {
-                    if (keyValueStoreService.GetString(SettingType.POSAuthToken.ToString(), "") == String.Empty)
+                    if (keyValueStoreService.GetString(SettingType.DalmeroAuthToken.ToString(), "") == String.Empty)
                     {
                         PluginLogger.Log(LoggingLevel.Warning, "Initialization finished, pair with device to get Auth Token. Cloud connected devices only need one pair to be active.");
                     }
@@ -179,7 +179,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
                 string authToken = ResponseHandler.ProcessPairResponse(response);
                 PluginLogger.Log(LoggingLevel.Verbose, "AuthToken received");
 
-                 keyValueStoreService.AddOrUpdateString(SettingType.POSAuthToken.ToString(), authToken);
+                 keyValueStoreService.AddOrUpdateString(SettingType.DalmeroAuthToken.ToString(), authToken);
 
                 PluginLogger.Log(LoggingLevel.Information, String.Format("Terminal paired successfully"));
                 OnConnectionStatusChanged(ConnectionStatus.Connected);
@@ -208,7 +208,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
 
             try
             {                        
-                if (keyValueStoreService.GetString(SettingType.POSAuthToken.ToString(), "") == String.Empty)
+                if (keyValueStoreService.GetString(SettingType.DalmeroAuthToken.ToString(), "") == String.Empty)
                 {
                     PluginLogger.Log(LoggingLevel.Verbose, "No Auth Token present, please perform pair");
                     return Task.Run(() =>
@@ -246,7 +246,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
 
             try
             {
-                if (keyValueStoreService.AddOrUpdateString(SettingType.POSAuthToken.ToString(), String.Empty))
+                if (keyValueStoreService.AddOrUpdateString(SettingType.DalmeroAuthToken.ToString(), String.Empty))
                 {
                     PluginLogger.Log(LoggingLevel.Verbose, "Auth Token has been cleard, terminal no longer paired");
                     OnConnectionStatusChanged(ConnectionStatus.Disconnected);

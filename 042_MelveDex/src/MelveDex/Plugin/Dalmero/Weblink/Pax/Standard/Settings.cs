@@ -34,7 +34,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
             // URI
             //-------------------------------------
 
-            settingsService.AddSetting(new Setting(SettingType.WeblinkEndpoint,
+            settingsService.AddSetting(new Setting(SettingType.DalmeroUrl,
                                                    "Endpoint",
                                                    "POSitiveWebLink/1.0.0/rest/",
                                                    DataType.String,
@@ -64,7 +64,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
             // Special numbers..
             //-------------------------------------
 
-            settingsService.AddSetting(new Setting(SettingType.PaxBranchTerminalId,
+            settingsService.AddSetting(new Setting(SettingType.TerminalId,
                                                    "Terminal Id",
                                                    "0000000000",
                                                    DataType.String,
@@ -77,7 +77,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
             // Misc.
             //-------------------------------------
 
-            settingsService.AddSetting(new Setting(SettingType.DisableNoneReceipts,
+            settingsService.AddSetting(new Setting(SettingType.DisablePrinting,
                                                    "Disable printing",
                                                     true,
                                                     DataType.Bool,

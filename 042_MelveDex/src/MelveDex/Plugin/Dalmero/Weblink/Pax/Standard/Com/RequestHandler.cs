@@ -4,7 +4,6 @@ using RestSharp;
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
-using MelveDex.Core.Enums;
 using SettingType = MelveDex.Domain.ExternalAccessoryManagement.SettingType;
 
 namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard.Com
@@ -141,7 +140,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard.Com
         /// </summary>
         private static string GetLanguage(ISettingsService settingsService)
         {
-            var pluginLanguage = settingsService.GetValueString(SettingType.DalmeroAppLanguage);
+            var pluginLanguage = settingsService.GetValueString(SettingType.Language);
             foreach (var language in LanguageService.GetLangList())
             {
                 if (pluginLanguage == language.Name || pluginLanguage == language.Code)
