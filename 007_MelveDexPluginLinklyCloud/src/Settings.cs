@@ -29,18 +29,18 @@ namespace MelveDex.Plugin.Linkly.Cloud
             settingsService.AddSetting(new Setting(SettingType.PosId, "POS ID", "", DataType.String, ValidatePOSID, isVisible: true, isPassword: false, isReadOnly: false));
             settingsService.AddSetting(new Setting(SettingType.Username, "Username", "", DataType.String, ValidateUsername, isVisible: true, isPassword: false, isReadOnly: false));
             settingsService.AddSetting(new Setting(SettingType.Password, "Password", "", DataType.String, ValidatePassword, isVisible: true, isPassword: true, isReadOnly: false));
-            settingsService.AddSetting(new Setting(SettingType.AuthenticationEndpoint, "Authentication endpoint", "https://auth.sandbox.cloud.pceftpos.com/v1/", DataType.String, SettingsService.ValidatePath, isVisible: true, isPassword: false, isReadOnly: false));
-            settingsService.AddSetting(new Setting(SettingType.TransactionEndpoint, "Transaction endpoint", "https://rest.pos.sandbox.cloud.pceftpos.com/v1/", DataType.String, SettingsService.ValidatePath, isVisible: true, isPassword: false, isReadOnly: false));
+            settingsService.AddSetting(new Setting(SettingType.AuthenticationUrl, "Authentication endpoint", "https://auth.sandbox.cloud.pceftpos.com/v1/", DataType.String, SettingsService.ValidatePath, isVisible: true, isPassword: false, isReadOnly: false));
+            settingsService.AddSetting(new Setting(SettingType.ApiUrl, "Transaction endpoint", "https://rest.pos.sandbox.cloud.pceftpos.com/v1/", DataType.String, SettingsService.ValidatePath, isVisible: true, isPassword: false, isReadOnly: false));
             // Merchant and Application default to the two-digit code "00".
             settingsService.AddSetting(new Setting(SettingType.Merchant, "Merchant", "00", DataType.String, ValidateMerchant, isVisible: true, isPassword: false, isReadOnly: false));
-            settingsService.AddSetting(new Setting(SettingType.Application, "Application", "00", DataType.String, ValidateApplication, isVisible: true, isPassword: false, isReadOnly: false));
+            settingsService.AddSetting(new Setting(SettingType.ApplicationName, "Application", "00", DataType.String, ValidateApplication, isVisible: true, isPassword: false, isReadOnly: false));
             // Hidden flags accept any value.
             settingsService.AddSetting(new Setting(SettingType.EnableTip, "Enable Tip", false, DataType.Bool, value => true, isVisible: false, isPassword: false, isReadOnly: false));
             // Receipt Auto Print accepts only "0", "1" or "9". Reprint Type accepts only "1" or
             // "2".
-            settingsService.AddSetting(new Setting(SettingType.ReceiptAutoPrint, "Receipt Auto Print", "9", DataType.String, ValidateReceiptAutoPrint, isVisible: true, isPassword: false, isReadOnly: false));
+            settingsService.AddSetting(new Setting(SettingType.PrintMerchantReceipt, "Receipt Auto Print", "9", DataType.String, ValidateReceiptAutoPrint, isVisible: true, isPassword: false, isReadOnly: false));
             settingsService.AddSetting(new Setting(SettingType.ReprintType, "Reprint Type", "2", DataType.String, ValidateReprintType, isVisible: true, isPassword: false, isReadOnly: false));
-            settingsService.AddSetting(new Setting(SettingType.CutReceipt, "Cut Receipt", false, DataType.Bool, value => true, isVisible: false, isPassword: false, isReadOnly: false));
+            settingsService.AddSetting(new Setting(SettingType.PrintToCustomerReceipt, "Cut Receipt", false, DataType.Bool, value => true, isVisible: false, isPassword: false, isReadOnly: false));
 
             return settingsService;
         }

@@ -1,4 +1,3 @@
-using Handlers;
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
@@ -263,7 +262,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         PluginLogger.Log(LoggingLevel.Info, "Unauthorized token");
-                        keyValueStore.AddOrUpdateString(SettingType.Token.ToString(), string.Empty);
+                        keyValueStore.AddOrUpdateString(SettingType.ConnectionToken.ToString(), string.Empty);
 
                         return "401";
                     }

@@ -8,7 +8,7 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
         public Setting() { }
 
         public Setting(SettingType key, string description, object defaultValue, DataType type, Func<object, bool> verifyValue,
-            bool required = false, bool sensitiveData = false, bool isReadOnly = false)
+            bool required = false, bool sensitiveData = false, bool isReadOnly = false, bool isVisible = true, bool isPassword = false)
         {
             Key = key;
             Description = description;
@@ -17,8 +17,9 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
             Type = type;
             VerifyValue = verifyValue;
             Required = required;
-            SensitiveData = sensitiveData;
+            SensitiveData = sensitiveData || isPassword;
             IsReadOnly = isReadOnly;
+            IsVisible = isVisible;
         }
 
         public SettingType Key { get; set; }
@@ -29,6 +30,7 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
         public bool Required { get; set; }
         public bool SensitiveData { get; set; }
         public bool IsReadOnly { get; set; }
+        public bool IsVisible { get; set; } = true;
         public object Value { get; set; }
     }
 
