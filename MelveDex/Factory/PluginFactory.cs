@@ -20,6 +20,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.EFTPosNZ, id => new Plugin.EFTPosNZ.EAManagement(id) },
             { ExternalAccessoryType.NetworkInternational, id => new Plugin.NetworkInternational.EAManagement(id) },
             { ExternalAccessoryType.DalmeroWeblinkPax, id => new Plugin.Dalmero.Weblink.Pax.Standard.EAManagement(id) },
+            { ExternalAccessoryType.LinklyCloud, id => new Plugin.Linkly.Cloud.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
