@@ -3,6 +3,7 @@ using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.Shift4.Standard;
+using DataType = MelveDex.Domain.EFT.DataType;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -345,7 +345,7 @@ namespace MelveDex.Plugin.Shift4.Standard
         /// The gateway invoice has to be numeric, so a non-integer id is refused before any request
         /// is built.
         /// </summary>
-        private void ValidateRequest(BaseRequest request)
+        private void ValidateRequest(MelveDex.Domain.EFT.BaseRequest request)
         {
             if(!int.TryParse(request.TransactionId, out int transactionId))
             {

@@ -9,6 +9,7 @@ using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.Shift4.Standard.JSON.Response;
 using MelveDex.Core;
+using DataType = MelveDex.Domain.EFT.DataType;
 
 namespace MelveDex.Plugin.Shift4.Standard
 {
@@ -23,7 +24,7 @@ namespace MelveDex.Plugin.Shift4.Standard
 
         public ResponseHandler(ISettingsService settingsService)
         {
-            receiptWidth = settingsService.GetValueInt(SettingType.ReceiptWidth);
+            receiptWidth = settingsService.GetValueInt(SettingType.ReceiptLineWidth);
             currencyCode = CurrencyCodeService.Instance.GetCurrencyCode(settingsService.GetValueString(SettingType.CurrencyCode));
         }
 
