@@ -21,6 +21,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.NetworkInternational, id => new Plugin.NetworkInternational.EAManagement(id) },
             { ExternalAccessoryType.DalmeroWeblinkPax, id => new Plugin.Dalmero.Weblink.Pax.Standard.EAManagement(id) },
             { ExternalAccessoryType.LinklyCloud, id => new Plugin.Linkly.Cloud.EAManagement(id) },
+            { ExternalAccessoryType.Shift4, id => new Plugin.Shift4.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
