@@ -59,7 +59,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             // Default is 10; the validator accepts zero and any non-negative integer.
             settingsService.AddSetting(
              new Setting(
-                    SettingType.TimeOut,
+                    SettingType.MonerisTimeout,
                     "Connection timeout in milliseconds",
                     10,
                     DataType.Integer,
@@ -82,7 +82,7 @@ namespace MelveDex.Plugin.Moneris.Standard
 
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.Merchant,
+                    SettingType.MonerisStoreId,
                     "Store ID",
                     "",
                     DataType.String,
@@ -93,7 +93,7 @@ namespace MelveDex.Plugin.Moneris.Standard
 
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.TID,
+                    SettingType.MonerisTerminalId,
                     "Terminal No.",
                     "",
                     DataType.String,
@@ -106,7 +106,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             // is replaced.
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.Password,
+                    SettingType.MonerisApiToken,
                     "API Token for cloud connection",
                     "<API_TOKEN>",
                     DataType.String,
@@ -117,7 +117,7 @@ namespace MelveDex.Plugin.Moneris.Standard
 
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.HostAddress,
+                    SettingType.MonerisHostIpPort,
                     "Moneris Host Address",
                     "https://ippostest.moneris.com/Terminal/",
                     DataType.String,
@@ -130,7 +130,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             // included.
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.TipOption,
+                    SettingType.MonerisTipOption,
                     "Tip Options",
                     TipOption.ByAmountOrPercentage.ToString(),
                     DataType.String,
@@ -143,7 +143,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             // fails if the URL was validated as blank.
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.IntegrationMethod,
+                    SettingType.MonerisIntegrationMethod,
                     "Integration Method",
                     MelveDex.Plugin.Moneris.Standard.Model.Enum.IntegrationMethod.Polling.ToString(),
                     DataType.String,
@@ -154,7 +154,7 @@ namespace MelveDex.Plugin.Moneris.Standard
 
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.PostbackUrl,
+                    SettingType.MonerisPostbackUrl,
                     "Postback Url",
                     "http://localdev.example/melvedex//paymentresponse.aspx",
                     DataType.String,
@@ -167,7 +167,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             // is accepted.
             settingsService.AddSetting(
                 new Setting(
-                    SettingType.EntryMethod,
+                    SettingType.MonerisEntryMethod,
                     "Entry Method (Leave this field empty to allow all card entry methods)",
                     "",
                     DataType.String,

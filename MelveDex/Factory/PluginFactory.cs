@@ -19,6 +19,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.IxdaraIp, id => new Plugin.Ixdara.UK.Standard.EAManagement(id) },
             { ExternalAccessoryType.EFTPosNZ, id => new Plugin.EFTPosNZ.EAManagement(id) },
             { ExternalAccessoryType.NetworkInternational, id => new Plugin.NetworkInternational.EAManagement(id) },
+            { ExternalAccessoryType.Moneris, id => new Plugin.Moneris.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)

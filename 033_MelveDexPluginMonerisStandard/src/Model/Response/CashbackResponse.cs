@@ -7,4 +7,7 @@ namespace MelveDex.Plugin.Moneris.Standard.Model.Response
     {
         public CashbackResponseReceipt Receipt { get; set; }
     }
+    public class CashbackResponseReceipt : MonerisBaseResponseReceipt
+    {
+    }
 }

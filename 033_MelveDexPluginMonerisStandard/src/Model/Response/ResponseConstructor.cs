@@ -18,7 +18,7 @@ namespace MelveDex.Plugin.Moneris.Standard.Model.Response
         /// Read from settings on every access, so a changed terminal width applies to the next
         /// receipt built without recreating this object.
         /// </summary>
-        private int receiptWidth => this.settingsService.GetValueInt(Domain.ExternalAccessoryManagement.SettingType.TerminalCharacterWidth);
+        private int receiptWidth => this.settingsService.GetValueInt(Domain.ExternalAccessoryManagement.SettingType.MaxCharactersPerReceiptLine);
         public ResponseConstructor(ISettingsService settings)
         {
             this.settingsService = settings; 

@@ -7,4 +7,7 @@ namespace MelveDex.Plugin.Moneris.Standard.Model.Response
     {
         public SurchargeResponseReceipt Receipt { get; set; }
     }
+    public class SurchargeResponseReceipt : MonerisBaseResponseReceipt
+    {
+    }
 }
