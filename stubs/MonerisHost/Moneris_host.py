@@ -9,10 +9,11 @@ with a TLS handshake (the host address setting is a URL of either scheme), and p
 
 Every POST (any path; the plug-in posts to its host address setting) is a JSON request with storeId, apiToken,
 terminalId, txnType and a nested request. It is first answered {"receipt": {"Error": "false", "ResponseCode": "001",
-"ReceiptUrl": ...}} (of the request's scheme), or with ResponseCode 902 (wrong store ID / API token, unknown txnType, bad amount) or 903 (the
-terminal is not paired). The result is then polled with GET on the ReceiptUrl: it reads Completed "false" for the
-first two polls, then the result:
-  pair / unpair          Paired "true" when pairingToken equals --pairing-code (else Error "true", ErrorCode 101)
+"ReceiptUrl": ...}} (a URL of the request's own scheme), or with ResponseCode 902 (wrong store ID or API token,
+unknown txnType, bad amount) or 903 (the terminal is not paired). The result is then polled with GET on the
+ReceiptUrl: it reads Completed "false" for the first two polls, then the result:
+  pair                   Paired "true" when pairingToken equals --pairing-code (else Error "true", ErrorCode 101)
+  unpair                 Paired "false"
   initialization         InitRequired "false"
   purchase, preauth, refund
                          the amount echoed; over 1000.00 declined (ResponseCode 051, no TransId), otherwise approved
