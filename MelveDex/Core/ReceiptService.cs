@@ -38,12 +38,12 @@ namespace MelveDex.Core
                 CreateLine(line.Substring(at, System.Math.Min(width, line.Length - at)), ref receipt, ref text);
         }
 
-        /// <summary>The customer must get a receipt of an approved transaction, and of any other that has one.</summary>
+        /// <summary>The customer must get the receipt of an approved transaction.</summary>
         public static bool CheckIfMandatoryToPrintCustomerReceipt(TransactionResponse response) =>
-            response.CustomerReceipt != null && (response.CustomerReceipt.Mandatory || response.AuthorizationStatus == AuthorizationStatus.Approved);
+            response.AuthorizationStatus == AuthorizationStatus.Approved;
 
-        /// <summary>The merchant keeps a receipt of a transaction the cardholder signed for.</summary>
+        /// <summary>The merchant must keep the receipt of a transaction the cardholder signed for.</summary>
         public static bool CheckIfMandatoryToPrintMerchantReceipt(TransactionResponse response) =>
-            response.MerchantReceipt != null && (response.MerchantReceipt.Mandatory || response.VerificationMethod == EFTVerificationMethod.Signature);
+            response.AuthorizationStatus == AuthorizationStatus.Approved && response.VerificationMethod == EFTVerificationMethod.Signature;
     }
 }

@@ -22,6 +22,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.DalmeroWeblinkPax, id => new Plugin.Dalmero.Weblink.Pax.Standard.EAManagement(id) },
             { ExternalAccessoryType.LinklyCloud, id => new Plugin.Linkly.Cloud.EAManagement(id) },
             { ExternalAccessoryType.Shift4, id => new Plugin.Shift4.Standard.EAManagement(id) },
+            { ExternalAccessoryType.Moneris, id => new Plugin.Moneris.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
