@@ -81,8 +81,8 @@ namespace MelveDex.Plugin.LorsaDex.PAX
             requestBody.currency = lsRequest.AmountBreakdown.CurrencyCode.ToString();
             // Amounts are sent as whole ints in minor units; ValidateAmount caps them at the uint
             // range, but values above int.MaxValue still overflow in the cast.
-            requestBody.requestAmount = (int) lsRequest.AmountBreakdown.TotalAmount;
-            requestBody.totalAmount = (int) lsRequest.AmountBreakdown.TotalAmount;
+            requestBody.requestAmount = (int) (lsRequest.AmountBreakdown.TotalAmount * 100);
+            requestBody.totalAmount = (int) (lsRequest.AmountBreakdown.TotalAmount * 100);
             requestBody.transactionType = "payment";
             requestBody.originalTransactionId = null;
             return await StartBasicTransactionAsync(requestBody, loginInfo);
@@ -97,9 +97,9 @@ namespace MelveDex.Plugin.LorsaDex.PAX
             requestBody.posTransactionId = lsRequest.TransactionId;
             requestBody.currency = lsRequest.AmountBreakdown.CurrencyCode.ToString();
             // The tip is taken out of the requested amount while totalAmount keeps it, e.g. total
-            // 1200 and tip 200 give requestAmount 1000 and totalAmount 1200.
-            requestBody.requestAmount = (int) lsRequest.AmountBreakdown.TotalAmount - (int) lsRequest.AmountBreakdown.TipAmount;
-            requestBody.totalAmount = (int) lsRequest.AmountBreakdown.TotalAmount;
+            // 12.00 and tip 2.00 give requestAmount 1000 and totalAmount 1200 (minor units).
+            requestBody.requestAmount = (int) (lsRequest.AmountBreakdown.TotalAmount * 100) - (int) (lsRequest.AmountBreakdown.TipAmount * 100);
+            requestBody.totalAmount = (int) (lsRequest.AmountBreakdown.TotalAmount * 100);
             requestBody.transactionType = "refund";
 
             // A refund without an original EFT id is sent as an unreferenced refund, leaving
