@@ -11,8 +11,8 @@ point at it (e.g. AuthenticatingEndpoint http://127.0.0.1:PORT/auth and Endpoint
   POST .../terminals/<guid>/transactions {posTransactionId,currency,totalAmount,tipAmount,requestAmount (minor units),
        transactionType payment|refund,originalTransactionId?}: 200 {transactionDetails:{transactionId,...,
        state:"Pending"}}, the request echoed. The terminal takes the card (--card seconds, "Pending" meanwhile); then a
-       payment or refund over 1000.00 (totalAmount > 100000) is "Declined", the rest "Approved" with an auth code,
-       terminal and switch ids and the card acceptor's and cardholder's receipts. A referenced refund must name an
+       payment or refund over 1000.00 (totalAmount > 100000) is "Declined", the rest "Approved" with an auth code and
+       a switch id of its own; both get the card and the card acceptor's and cardholder's receipts. A referenced refund must name an
        approved payment of that terminal (else 400 {code:111}) and stay within what is left of it (else 400
        {code:27}); another transaction while one is pending on the terminal is 409 {code:149}; another
        transactionType is 400 {code:176}.
