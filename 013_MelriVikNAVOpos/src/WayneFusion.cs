@@ -1,5 +1,3 @@
-using MelriVik.NAV.Opos.Controls;
-using MelriVik.NAV.Opos.Eventside;
 using MelriVik.NAV.Opos.Forecourt_Objects;
 using NLog;
 using System;
@@ -34,7 +32,7 @@ namespace MelriVik.NAV.Opos
         int terminalId;
         int requestId;
         int sendMessageErrorCount;
-        Forecourt forecourt;
+        Forecourt_Objects.Forecourt forecourt;
         DateTime lastReceivedHeartbeat;
         object clientLock;
         protected object forecourtLock;
@@ -263,14 +261,14 @@ namespace MelriVik.NAV.Opos
             SendMessage(xmlDoc);
         }
 
-        public Forecourt GetForecourt()
+        public Forecourt_Objects.Forecourt GetForecourt()
         {
             return forecourt;
         }
 
         public void Initialize()
         {
-            forecourt = new Forecourt();
+            forecourt = new Forecourt_Objects.Forecourt();
             requestId = 0;
             sendMessageErrorCount = 0;
             stopThreads = false;

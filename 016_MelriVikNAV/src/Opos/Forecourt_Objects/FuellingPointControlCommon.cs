@@ -8,7 +8,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         Error, Unavailable, Unconfigured, Stopped, Prepay, Reserved,
 
         // The names that the WelleRo simulator gives its states.
-        IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved
+        IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved,
+
+        // The names that the Wayne Fusion controller gives its states.
+        Available, Started, Pumping, Suspended, ErrorRecoveryClose, Unknown
     }
 
     public enum FuellingPointOperation {
@@ -20,7 +23,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         Unreserve,
 
         // The names that the WelleRo simulator gives its operations.
-        AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume
+        AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume,
+
+        // The names that the Wayne Fusion controller gives its operations.
+        Asign, Unasign, TransCorrection, FinalCorrection, LinkTransaction, CorrectionContinue, ErrorRecoveryOpen, ErrorRecoveryClose
     }
 
     /// <summary>
@@ -43,7 +49,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         FuellingStoppedByTimeOut,
         FuellingStoppedAtLimit,
         FuellingStoppedByOperator,
-        OutdoorAuthorizationFailure
+        OutdoorAuthorizationFailure,
+
+        // The name that the Wayne Fusion controller gives a pump waiting for payment.
+        PaymentRequired
     }
 
     /// <summary>
