@@ -21,6 +21,8 @@ namespace MelriVik.NAV.HWST
             get { return (IForecourt)Device; }
         }
 
+        private IForecourt _eventsOf; // the controller whose events go to the clients
+
         public ForecourtDriver(string deviceID, string deviceName, bool virtualDevice, bool isMock) :
             base(DeviceTypes.Forecourt, deviceID, deviceName, virtualDevice, isMock)
         {
@@ -56,6 +58,11 @@ namespace MelriVik.NAV.HWST
         /// </summary>
         public override void RegisterEvent()
         {
+            // LoadDevice registers before the controller starts, so that its first events reach the clients, and the
+            // device service registers again once it is loaded: a controller's events are handed on once.
+            if (_eventsOf == Forecourt)
+                return;
+            _eventsOf = Forecourt;
             var clients = GlobalHost.ConnectionManager.GetHubContext<ForecourtHub>().Clients;
             Forecourt.OnPumpStatusChange += (sender, e) => clients.All.pumpStatusChangeEvent(DeviceID, e);
             Forecourt.OnNewTransaction += (sender, e) => clients.All.newTransactionEvent(DeviceID, e);
