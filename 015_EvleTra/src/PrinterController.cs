@@ -32,7 +32,7 @@ namespace EvleTra {
         [Route("printlabel")]
         [Route("printpdf")]
         [HttpPost]
-        public async void PrintRaw(string printer) {
+        public async System.Threading.Tasks.Task PrintRaw(string printer) {
 
             if (!Request.Content.IsMimeMultipartContent()) {
 
@@ -40,7 +40,9 @@ namespace EvleTra {
                     "Multipart form-data expected"));
             }
 
-            byte[] file = await Request.Content.ReadAsByteArrayAsync();
+            // the first part of the body, the file, is printed
+            var parts = await Request.Content.ReadAsMultipartAsync();
+            byte[] file = await parts.Contents[0].ReadAsByteArrayAsync();
             var ms = new MemoryStream(file);
             _context.PrintStream(printer, ms);
         }

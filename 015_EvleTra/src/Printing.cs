@@ -24,8 +24,7 @@ namespace EvleTra {
         public void PrintStream(string printer, MemoryStream stream) {
 
             string filePath = SaveStream(stream);
-            string printerName = GetValidPrinter(printer, ConfigFilePath);
-            Print(printerName, filePath);
+            Print(printer, filePath);
 
             Cleanup(filePath);
         }
