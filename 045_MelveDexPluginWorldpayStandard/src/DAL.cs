@@ -25,13 +25,13 @@ namespace MelveDex.Plugin.Worldpay.Standard
         /// Port numbers are read from settings on every access, and incoming messages are routed by
         /// comparing against them.
         /// </summary>
-        private int ReceiptPortNumber => settingsService.GetValueInt(SettingType.TCPReceiptPort);
+        private int ReceiptPortNumber => settingsService.GetValueInt(SettingType.ReceiptPort);
 
-        private int MainPortNumber => settingsService.GetValueInt(SettingType.TCPCommunicationPort);
+        private int MainPortNumber => settingsService.GetValueInt(SettingType.DevicePort);
 
-        private int MsgPortNumber => settingsService.GetValueInt(SettingType.TCPMessagePort);
+        private int MsgPortNumber => settingsService.GetValueInt(SettingType.IntraPortNumber);
 
-        private bool WaitForReceipts => !settingsService.GetValueBool(SettingType.DisablePrint);
+        private bool WaitForReceipts => !settingsService.GetValueBool(SettingType.ReceiptsHandledOutsideMelveDex);
 
         private CommPorts receiptPort;
 

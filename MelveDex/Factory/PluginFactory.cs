@@ -15,6 +15,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.None, id => new NoPaymentEAManagement(id) },
             { ExternalAccessoryType.NoPayment, id => new NoPaymentEAManagement(id) },
             { ExternalAccessoryType.LanleNia, id => new Plugin.LanleNia.Standard.EAManagement(id) },
+            { ExternalAccessoryType.Worldpay, id => new Plugin.Worldpay.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
