@@ -16,8 +16,10 @@ authorisation code, EFT transaction id and token of its own. An amount ending in
 .88 for voice authorisation (2=400), a cashback for its confirmation (2=405), and .99 waits for a card until the POS
 cancels (status 9). A void (3) is approved for a known EFT transaction id whose card ends the same (else 25, or 22
 for another card); a completion (2) of a known pre-sale answers status 20 (else 21). 35 recalls the last
-transaction, 22 the transaction of a POS transaction id and 23 its receipt (3=42 merchant); 36/37 report the count
-and total of sales and refunds (37 closes the batch); 24 answers the pinpad status 3=45.
+transaction and 22 the transaction of a POS transaction id (each as its own record, receipts first), 23 its receipt
+(3=42 merchant, else customer); 36/37 report the count and total of sales and refunds in key 48 (37 closes the
+batch); 24 answers the pinpad status 3=45. A request it cannot serve (nothing to cancel, unknown transaction) gets
+"info:InvalidReq" on the message port.
 
     python3 worldpay_terminal.py --main-port 10000 --message-port 9000 --receipt-port 20000
 """
@@ -28,6 +30,7 @@ import threading
 import time
 
 HOLD_SECONDS = 60
+RECEIPT_GAP = 0.5          # the plug-in reads receipts on another thread; they must be in before the record
 
 
 def record(fields):
@@ -140,7 +143,7 @@ class Terminal:
 
     def finish(self, send, stored, approved, card=False):
         self.send_receipts(stored)
-        time.sleep(0.2)
+        time.sleep(RECEIPT_GAP)
         send(stored['record'])
         time.sleep(0.05)
         self.info(*((['R_approved'] if approved else []) + (['plsRemoveCard', 'CardRemoved'] if card else [])))
@@ -199,12 +202,12 @@ class Terminal:
             self.finish(send, stored, approved=False)
         elif code == '22':
             self.send_receipts(stored, combined=True)
-            time.sleep(0.2)
-            send(stored['record'] + record([('2', '22'), ('98', req.get('98'))]))
+            time.sleep(RECEIPT_GAP)
+            send(stored['record'])
         else:
             owner = 'merchant' if req.get('3') == '42' else 'customer'
             self.receipt_conn.sendall((stored[owner] + '\n').encode('ascii'))
-            time.sleep(0.2)
+            time.sleep(RECEIPT_GAP)
             send(record([('2', '23'), ('98', req.get('98'))]))
 
     def answer(self, send, req):

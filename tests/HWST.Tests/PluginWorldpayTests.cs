@@ -26,6 +26,26 @@ namespace HWST.Tests
         private readonly ConcurrentQueue<string> _progress = new ConcurrentQueue<string>();
         private IEAManagement _eam;
 
+        /// <summary>
+        /// The plug-in keeps its three port listeners and its wait loop spinning on pool threads. Mono's pool starts
+        /// with a thread a core and adds one each half second, so the receipt listener would start after the result
+        /// it should precede: the pool is grown once, before the first test.
+        /// </summary>
+        static PluginWorldpayTests()
+        {
+            const int threads = 12;
+            System.Threading.ThreadPool.GetMinThreads(out int workers, out int ports);
+            System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, threads), ports);
+            using (var started = new System.Threading.CountdownEvent(threads))
+            using (var go = new System.Threading.ManualResetEventSlim())
+            {
+                var tasks = Enumerable.Range(0, threads).Select(_ => Task.Run(() => { started.Signal(); go.Wait(); })).ToArray();
+                started.Wait(TimeSpan.FromSeconds(30));
+                go.Set();
+                Task.WaitAll(tasks);
+            }
+        }
+
         public PluginWorldpayTests(HardwareStationFixture hwst)
         {
             _terminal = Process.Start(new ProcessStartInfo("python3",
@@ -175,7 +195,7 @@ namespace HWST.Tests
         }
 
         [Fact]
-        public async Task CancelEndsAWaitingPurchaseAndConnectionIsChecked()
+        public async Task CancelEndsAWaitingPurchase()
         {
             var eft = await Eft("WP5");
             var waiting = eft.PurchaseAsync(Purchase(9.99m, "C1"));
@@ -189,6 +209,19 @@ namespace HWST.Tests
             await Assert.ThrowsAsync<EFTException>(() => ((ICancel)eft).CancelAsync());
 
             Assert.Equal(SessionResponse.SUCCESS, await ((ISession)eft).FinishSessionAsync());
+        }
+
+        [Fact]
+        public async Task ConnectionStatusIsAskedWithAPing()
+        {
+            // A plug-in of its own: a port listener that meets the stream closed under it dies still marked as running,
+            // so a session opened after a closed one may get no listener.
+            _eam = new PluginFactory().GetEAM(ExternalAccessoryType.Worldpay, "WP6");
+            var settings = _eam.GetSettingsService();
+            settings.UpdateValue(SettingType.DevicePort, _mainPort);
+            settings.UpdateValue(SettingType.IntraPortNumber, _messagePort);
+            settings.UpdateValue(SettingType.ReceiptPort, _receiptPort);
+            await _eam.InitAsync();
             Assert.Equal(ConnectionStatus.Connected, await _eam.GetConnectionStatusAsync());
         }
     }
