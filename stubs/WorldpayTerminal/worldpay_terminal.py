@@ -69,7 +69,7 @@ class Terminal:
             self.receipt_conn.sendall((merchant + '\r\n' + customer + '\n').encode('ascii'))
             return
         self.receipt_conn.sendall((merchant + '\n').encode('ascii'))
-        time.sleep(0.05)
+        time.sleep(0.1)
         self.receipt_conn.sendall((customer + '\n').encode('ascii'))
 
     # ---- transactions --------------------------------------------------------------------------------------------
@@ -211,6 +211,11 @@ class Terminal:
             send(record([('2', '23'), ('98', req.get('98'))]))
 
     def answer(self, send, req):
+        # The message and receipt connections are made with the main one, but their handlers may not have run yet.
+        for _ in range(100):
+            if self.msg_conn and self.receipt_conn:
+                break
+            time.sleep(0.02)
         code = req.get('2')
         if code == '24':
             send(record([('2', '24'), ('3', '45')]))

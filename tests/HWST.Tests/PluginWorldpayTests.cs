@@ -20,9 +20,7 @@ namespace HWST.Tests
     public class PluginWorldpayTests : IDisposable
     {
         private readonly Process _terminal;
-        private readonly int _mainPort = HardwareStationFixture.FreePort();
-        private readonly int _messagePort = HardwareStationFixture.FreePort();
-        private readonly int _receiptPort = HardwareStationFixture.FreePort();
+        private readonly int _mainPort, _messagePort, _receiptPort;
         private readonly ConcurrentQueue<string> _progress = new ConcurrentQueue<string>();
         private IEAManagement _eam;
 
@@ -33,7 +31,7 @@ namespace HWST.Tests
         /// </summary>
         static PluginWorldpayTests()
         {
-            const int threads = 12;
+            const int threads = 16;
             System.Threading.ThreadPool.GetMinThreads(out int workers, out int ports);
             System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, threads), ports);
             using (var started = new System.Threading.CountdownEvent(threads))
@@ -48,6 +46,10 @@ namespace HWST.Tests
 
         public PluginWorldpayTests(HardwareStationFixture hwst)
         {
+            var ports = new HashSet<int>();
+            while (ports.Count < 3)
+                ports.Add(HardwareStationFixture.FreePort());
+            (_mainPort, _messagePort, _receiptPort) = (ports.ElementAt(0), ports.ElementAt(1), ports.ElementAt(2));
             _terminal = Process.Start(new ProcessStartInfo("python3",
                 $"{hwst.RepositoryFile("stubs/WorldpayTerminal/worldpay_terminal.py")} --main-port {_mainPort} --message-port {_messagePort} --receipt-port {_receiptPort}")
             { UseShellExecute = false, RedirectStandardOutput = true });
@@ -75,6 +77,14 @@ namespace HWST.Tests
             return eft;
         }
 
+        /// <summary>Whether the plug-in has passed on this progress text, within 5 s.</summary>
+        private async Task<bool> Progress(string text)
+        {
+            for (int i = 0; i < 100 && !_progress.Contains(text); i++)
+                await Task.Delay(50);
+            return _progress.Contains(text);
+        }
+
         private static AmountBreakdown Amount(decimal total, decimal cashback = 0) =>
             new AmountBreakdown { TotalAmount = total, CashbackAmount = cashback, CurrencyCode = CurrencyCode.GBP };
 
@@ -100,8 +110,8 @@ namespace HWST.Tests
             Assert.Contains(purchase.CustomerReceipt.Lines, l => l.Line == "TOTAL GBP 42.50");
             Assert.Contains(purchase.MerchantReceipt.Lines, l => l.Line == "WORLDPAY STAND-IN");
             Assert.Equal("TKN" + purchase.Ids.EFTTransactionId, purchase.Token);
-            Assert.Contains("PresentCard", _progress);
-            Assert.Contains("chipCardInserted", _progress);
+            Assert.True(await Progress("PresentCard"), string.Join("|", _progress));
+            Assert.True(await Progress("chipCardInserted"), string.Join("|", _progress));
 
             var refund = await eft.RefundAsync(new RefundRequest { AmountBreakdown = Amount(10m), TransactionId = "P2" });
             Assert.Equal(AuthorizationStatus.Approved, refund.AuthorizationStatus);
@@ -199,13 +209,12 @@ namespace HWST.Tests
         {
             var eft = await Eft("WP5");
             var waiting = eft.PurchaseAsync(Purchase(9.99m, "C1"));
-            for (int i = 0; i < 100 && !_progress.Contains("PresentCard"); i++)
-                await Task.Delay(50);
+            Assert.True(await Progress("PresentCard"));
             await ((ICancel)eft).CancelAsync();
             var cancelled = await waiting;
             Assert.Equal("Cancelled", cancelled.EftMessage);
             Assert.NotEqual(AuthorizationStatus.Approved, cancelled.AuthorizationStatus);
-            Assert.Contains("cancelled", _progress);
+            Assert.True(await Progress("cancelled"));
             await Assert.ThrowsAsync<EFTException>(() => ((ICancel)eft).CancelAsync());
 
             Assert.Equal(SessionResponse.SUCCESS, await ((ISession)eft).FinishSessionAsync());
