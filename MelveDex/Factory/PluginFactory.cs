@@ -23,6 +23,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.LinklyCloud, id => new Plugin.Linkly.Cloud.EAManagement(id) },
             { ExternalAccessoryType.Shift4, id => new Plugin.Shift4.Standard.EAManagement(id) },
             { ExternalAccessoryType.Moneris, id => new Plugin.Moneris.Standard.EAManagement(id) },
+            { ExternalAccessoryType.Worldpay, id => new Plugin.Worldpay.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
