@@ -8,7 +8,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         Error, Unavailable, Unconfigured, Stopped, Prepay, Reserved,
 
         // The names that the WelleRo simulator gives its states.
-        IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved
+        IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved,
+
+        // The names that the PSS5000 controller gives its states.
+        PreAuthorized, IdleCover, PrepayBlock, PrepayBlockAuthorized
     }
 
     public enum FuellingPointOperation {
@@ -20,7 +23,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         Unreserve,
 
         // The names that the WelleRo simulator gives its operations.
-        AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume
+        AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume,
+
+        // The names that the PSS5000 controller gives its operations.
+        Start, Stop, Unauthorize, PrepayReserve, PausingResume, EnableKeyboard, UnblockProdCmd, BlockProdCmdUnauthorize
     }
 
     /// <summary>
@@ -43,7 +49,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         FuellingStoppedByTimeOut,
         FuellingStoppedAtLimit,
         FuellingStoppedByOperator,
-        OutdoorAuthorizationFailure
+        OutdoorAuthorizationFailure,
+
+        // The names that the PSS5000 controller gives its substates.
+        Cover, FuellingNotAllowed, SelectedGradeUnavailable
     }
 
     /// <summary>
@@ -60,7 +69,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
 
         // The names that the WelleRo simulator gives its transactions.
         Fuelling,
-        PresetVolume
+        PresetVolume,
+
+        // The names that the PSS5000 controller gives its transactions.
+        Normal, MoneyPreset, VolumePreset
     }
 
     /// <summary>
@@ -88,6 +100,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         DriveOff = 3,
 
         // The name that the WelleRo simulator gives a drive-off.
-        DriveoffRemove
+        DriveoffRemove,
+
+        // The name that the PSS5000 controller gives a cleared transaction.
+        Delete
     }
 }
