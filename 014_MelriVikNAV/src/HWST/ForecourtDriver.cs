@@ -45,7 +45,6 @@ namespace MelriVik.NAV.HWST
             forecourt.Port = config.Port;
             forecourt.HardwareStationId = config.HardwareStationId;
             Device = forecourt;
-            RegisterEvent();
             forecourt.Initialize();
             Loaded = true;
             return true;
