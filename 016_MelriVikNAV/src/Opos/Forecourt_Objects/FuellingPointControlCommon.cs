@@ -11,7 +11,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         IdleLocked, CallingAuthorized, CallingNotAuthorized, EmergencyStop, PaymentRequested, PrepayAmountSet, PrepayReserved,
 
         // The names that the Wayne Fusion controller gives its states.
-        Available, Started, Pumping, Suspended, ErrorRecoveryClose, Unknown
+        Available, Started, Pumping, Suspended, ErrorRecoveryClose, Unknown,
+        // The names that the PSS5000 controller gives its states.
+        PreAuthorized, IdleCover, PrepayBlock, PrepayBlockAuthorized
     }
 
     public enum FuellingPointOperation {
@@ -26,7 +28,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         AuthcancelAmount, Clear, Emergencystop, EmergencystopRecall, PrepayCancel, PrepayReserveClear, PrepayReserveSet, Resume,
 
         // The names that the Wayne Fusion controller gives its operations.
-        Asign, Unasign, TransCorrection, FinalCorrection, LinkTransaction, CorrectionContinue, ErrorRecoveryOpen, ErrorRecoveryClose
+        Asign, Unasign, TransCorrection, FinalCorrection, LinkTransaction, CorrectionContinue, ErrorRecoveryOpen, ErrorRecoveryClose,
+        // The names that the PSS5000 controller gives its operations.
+        Start, Stop, Unauthorize, PrepayReserve, PausingResume, EnableKeyboard, UnblockProdCmd, BlockProdCmdUnauthorize
     }
 
     /// <summary>
@@ -52,7 +56,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         OutdoorAuthorizationFailure,
 
         // The name that the Wayne Fusion controller gives a pump waiting for payment.
-        PaymentRequired
+        PaymentRequired,
+        // The names that the PSS5000 controller gives its substates.
+        Cover, FuellingNotAllowed, SelectedGradeUnavailable
     }
 
     /// <summary>
@@ -69,7 +75,10 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
 
         // The names that the WelleRo simulator gives its transactions.
         Fuelling,
-        PresetVolume
+        PresetVolume,
+
+        // The names that the PSS5000 controller gives its transactions.
+        Normal, MoneyPreset, VolumePreset
     }
 
     /// <summary>
@@ -97,6 +106,9 @@ namespace MelriVik.NAV.Opos.Forecourt_Objects {
         DriveOff = 3,
 
         // The name that the WelleRo simulator gives a drive-off.
-        DriveoffRemove
+        DriveoffRemove,
+
+        // The name that the PSS5000 controller gives a cleared transaction.
+        Delete
     }
 }
