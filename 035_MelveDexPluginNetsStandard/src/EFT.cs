@@ -3,7 +3,6 @@ using MelveDex.Domain;
 using MelveDex.Plugin.Nets.Standard.ComBridge;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
-using MelveDex.Domain.Utils.Converter;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

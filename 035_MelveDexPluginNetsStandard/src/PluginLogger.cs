@@ -1,4 +1,5 @@
 using MelveDex.Core;
+using MelveDex.Domain;
 
 namespace MelveDex.Plugin.Nets.Standard
 {
