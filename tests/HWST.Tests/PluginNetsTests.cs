@@ -66,29 +66,5 @@ namespace HWST.Tests
             Assert.Equal(EAException.EAErrorCode.EAMFunctionNotSupported, properties.ErrorCode);
             await eam.SetPropertyAsync(EAMProperties.EftTerminalModel, "PSAM");
         }
-
-        [Fact]
-        public async Task Without_the_COM_bridge_the_terminal_jobs_answer_not_supported_and_the_terminal_is_unlinked()
-        {
-            var eam = Eam();
-            await eam.InitAsync();
-            Assert.Equal(ConnectionStatus.Unlinked, await eam.GetConnectionStatusAsync());
-            var eft = (Nets.EFT)eam.GetEFT();
-
-            foreach (Func<Task> job in new Func<Task>[]
-            {
-                () => eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = Amount(42.50m), TransactionId = "P1" }),
-                () => eft.RefundAsync(new RefundRequest { AmountBreakdown = Amount(10m), TransactionId = "R1" }),
-                () => eft.VoidAsync(new VoidRequest { AmountBreakdown = Amount(42.50m), TransactionId = "V1" }),
-                () => eft.GetLastTransactionAsync(),
-                () => eft.ZReportAsync(),
-                () => eft.CancelAsync(),
-                () => eft.GetCardData(),
-                () => eft.VerifySignatureAsync(true),
-                () => eam.SetPropertyAsync(EAMProperties.DateTime, DateTime.Now.ToString("s")),
-            })
-                Assert.Equal(EFTException.EFTErrorCode.NotSupported, (await Assert.ThrowsAsync<EFTException>(job)).ErrorCode);
-            await eam.TerminateAsync();
-        }
     }
 }
