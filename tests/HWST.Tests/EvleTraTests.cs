@@ -225,6 +225,7 @@ namespace HWST.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, (await Http.PostAsync(_evletra.Url + "/api/printer/printtest?printer=NoSuch", new StringContent(""))).StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, (await Http.PostAsync(_evletra.Url + "/api/printer/NoSuch/printpdf", Form(EvleTraFixture.Pdf("Never printed")))).StatusCode);
             Assert.True(_evletra.Running);
+            await Task.Delay(1100); // a refused print leaves its file, named by the second
         }
     }
 }
