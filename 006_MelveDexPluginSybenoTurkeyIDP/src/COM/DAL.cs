@@ -28,7 +28,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             ImpProDLL.Imp_GetInterfaceID(Interfaces[0], szInterfaceID, (uint) szInterfaceID.Length);
 
             // The id argument is passed on but CreateInterface never reads it.
-            CreateInterface(settingsService.GetValueString(SettingType.IpAddress),
+            CreateInterface(settingsService.GetValueString(SettingType.CapitaCom_IpAdress),
                 id);
         }
 
@@ -62,9 +62,9 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             // IsTcpConnection.
             var jsonString = JsonConvert.SerializeObject(new ST_INTERFACE_XML_DATA
             {
-                szPortName = "\\\\.\\" + settingsService.GetValueString(SettingType.ExternalAccessoryProtocol),
+                szPortName = "\\\\.\\" + settingsService.GetValueString(SettingType.CapitaCom_COMPort),
                 szIP = ip,
-                Port = settingsService.GetValueInt(SettingType.TcpPort),
+                Port = settingsService.GetValueInt(SettingType.CapitaCom_MainPort),
                 RetryCounter = 3,
                 IpRetryCount = 3,
                 AckTimeOut = 3000,
@@ -72,7 +72,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
                 InterCharacterTimeOut = 100,
                 BaudRate = 115200,
                 ByteSize = 8,
-                IsTcpConnection = settingsService.GetValueBool(SettingType.Tcp) ? (byte) 0 : (byte) 1,
+                IsTcpConnection = settingsService.GetValueBool(SettingType.CapitaCom_USB) ? (byte) 0 : (byte) 1,
             });
             // CheckForError handles any non-success code from the update.
             ResponseHandler.CheckForError(Json_ImpProDLL.Json_Imp_UpdateInterfaceXmlDataByHandle(CurrentInterface,

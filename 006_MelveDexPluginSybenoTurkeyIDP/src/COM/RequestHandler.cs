@@ -2,6 +2,7 @@ using System;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using Newtonsoft.Json;
+using ExternalAccessoryManagement = MelveDex.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
 {
@@ -68,10 +69,10 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             TransObj.Amount = (uint)(request.AmountBreakdown.TotalAmount * 100);
             TransObj.TransCurrency = (ushort)request.AmountBreakdown.CurrencyCode;
             TransObj.szTransUniqueID = request.TransactionId;
-            TransObj.stPrintInfo.HugeFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.ReceiptMaxCharactersPerLine);
-            TransObj.stPrintInfo.MediumFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.ReceiptMaxCharactersPerLine);
-            TransObj.stPrintInfo.SmallFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.ReceiptMaxCharactersPerLine);
-            TransObj.szCompanyHash = settingsService.GetValueString(ExternalAccessoryManagement.SettingType.EFTLauncherKey);
+            TransObj.stPrintInfo.HugeFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.Misc_ReceiptLineWidth);
+            TransObj.stPrintInfo.MediumFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.Misc_ReceiptLineWidth);
+            TransObj.stPrintInfo.SmallFontCharCount = (byte) settingsService.GetValueInt(ExternalAccessoryManagement.SettingType.Misc_ReceiptLineWidth);
+            TransObj.szCompanyHash = settingsService.GetValueString(ExternalAccessoryManagement.SettingType.CapitaCom_CompanyHash);
             TransObj.szEcrSicilNo = "MELVEDEX";
             TransObj.szEcrSerialNumber = "12345";
             TransObj.szEcrModel = "MELVEDEX";

@@ -2,7 +2,6 @@ using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
-using MelveDex.Domain.ExternalAccessoryManagement.DeviceDoctor;
 using System;
 using System.Collections.Generic;
 using System.Text;
