@@ -2,6 +2,7 @@ using System;
 using MelveDex.Core;
 using MelveDex.Domain;
 using MelveDex.Domain.ExternalAccessoryManagement;
+using ExternalAccessoryManagement = MelveDex.Domain.ExternalAccessoryManagement;
 
 #pragma warning disable CS1591 // Disable warnings for missing XML comments on this internal class
 
@@ -24,9 +25,11 @@ namespace MelveDex.Plugin.Transbank.Standard
             // "123" passes while "-1" or "40000" throws.
             settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.SHOP_ID, Description = "Store", DefaultValue = 123, Type = ExternalAccessoryManagement.DataType.SHORTINTEGER, VerifyValue = ValidateIDShort, Required = true, SensitiveData = false, IsReadOnly = false });
             settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.POS_NUMBER, Description = "POS Number", DefaultValue = 123, Type = ExternalAccessoryManagement.DataType.SHORTINTEGER, VerifyValue = ValidateIDShort, Required = true, SensitiveData = false, IsReadOnly = false });
+            settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.ExtAccessoryPINPadPort, Description = "PIN pad COM port number", DefaultValue = 1, Type = ExternalAccessoryManagement.DataType.SHORTINTEGER, VerifyValue = ValidateIDShort, Required = true, SensitiveData = false, IsReadOnly = false });
+            settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.ExtAccessoryBaudRate, Description = "PIN pad baud rate", DefaultValue = 9600, Type = ExternalAccessoryManagement.DataType.SHORTINTEGER, VerifyValue = ValidateIDShort, Required = true, SensitiveData = false, IsReadOnly = false });
             // Defaults to false, so the transaction ID is used as the receipt number only when
             // this is turned on.
-            settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.USE_TRANSACTIONID_AS_RECEIPTNUMBER, Description = "Use Transaction ID as receipt number (numero boleta)", DefaultValue = false, Type = ExternalAccessoryManagement.DataType.BOOLEAN, VerifyValue = SettingsService.ValidateBool, Required = true, SensitiveData = false, IsReadOnly = false });
+            settingsService.AddSetting(new Setting() { Key = ExternalAccessoryManagement.SettingType.ExtAccessoryBoletaNumber, Description = "Use Transaction ID as receipt number (numero boleta)", DefaultValue = false, Type = ExternalAccessoryManagement.DataType.BOOLEAN, VerifyValue = SettingsService.ValidateBool, Required = true, SensitiveData = false, IsReadOnly = false });
             return settingsService;
         }
         
