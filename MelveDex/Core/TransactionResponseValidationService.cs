@@ -19,8 +19,8 @@ namespace MelveDex.Core
                 logger?.Log(LoggingLevel.Warning, $"The response is for a {response.TransactionType}, not for the {transactionType} asked for; it is set to {transactionType}.");
                 response.TransactionType = transactionType;
             }
-            // A recall of the last transaction's receipts (GET_LAST_TRANSACTION) authorizes nothing of its own.
-            if (response.AuthorizationStatus != AuthorizationStatus.Approved || transactionType == TransactionType.GET_LAST_TRANSACTION)
+            // A recall of the last transaction's receipts (GET_LAST_TRANSACTION, LAST) authorizes nothing of its own.
+            if (response.AuthorizationStatus != AuthorizationStatus.Approved || transactionType == TransactionType.GET_LAST_TRANSACTION || transactionType == TransactionType.LAST)
                 return;
             if (string.IsNullOrEmpty(response.Ids?.EFTTransactionId))
                 throw new EFTException(EFTException.EFTErrorCode.ValidationError, "An approved transaction has no EFT transaction id.");
