@@ -26,7 +26,6 @@ namespace Interop.SCTCLiente
         void set_ValorEntero(string nombre, short valor);
         int get_ValorEnteroLargo(string nombre);
         void set_ValorEnteroLargo(string nombre, int valor);
-        long get_ValorEnteroLargoLargo(string nombre);
         void set_ValorEnteroLargoLargo(string nombre, long valor);
     }
 
@@ -203,7 +202,6 @@ namespace Interop.SCTCLiente
         public void set_ValorEntero(string nombre, short valor) => values[nombre] = (long)valor;
         public int get_ValorEnteroLargo(string nombre) => (int)Number(nombre);
         public void set_ValorEnteroLargo(string nombre, int valor) => values[nombre] = (long)valor;
-        public long get_ValorEnteroLargoLargo(string nombre) => Number(nombre);
         public void set_ValorEnteroLargoLargo(string nombre, long valor) => values[nombre] = valor;
 
         private void Message(string text) => values["MensajeRespuesta"] = text;
