@@ -25,6 +25,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.Moneris, id => new Plugin.Moneris.Standard.EAManagement(id) },
             { ExternalAccessoryType.Worldpay, id => new Plugin.Worldpay.Standard.EAManagement(id) },
             { ExternalAccessoryType.Sybeno, id => new Plugin.Sybeno.Turkey.IDP.EAManagement(id) },
+            { ExternalAccessoryType.Transbank, id => new Plugin.Transbank.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
