@@ -10,13 +10,13 @@ namespace MelveDex.Plugin.Nets.Baxi
     /// Owns the single BaxiCtrl instance and routes its events to the shared EventHandler; every
     /// public method except UnloadBaxi expects LoadBaxi to have succeeded first.
     /// </summary>
-    class DAL
+    class BaxiDataAccess
     {
         internal Core.SettingsService settingsService;
         BaxiCtrl baxi;
         internal EventHandler eventHandler;
 
-        internal DAL(ISettingsService settingsService, EventHandler eventHandler)
+        internal BaxiDataAccess(ISettingsService settingsService, EventHandler eventHandler)
         {
             // The cast means only the concrete Core.SettingsService is accepted; any other
             // ISettingsService throws InvalidCastException here.
