@@ -100,8 +100,9 @@ namespace BBS.BAXI
                 var result = Authorise(args, cancelled);
                 Raise(OnDisplayText, new DisplayTextEventArgs { DisplayText = result.Result == 0 ? "APPROVED" : result.RejectionReason.ToUpperInvariant() });
                 Raise(OnPrintText, new PrintTextEventArgs { PrintText = lastReceipt });
-                Raise(OnLocalMode, result);
+                // The terminal takes the next request as soon as it has reported this result.
                 lock (gate) busy = false;
+                Raise(OnLocalMode, result);
                 Raise(OnTerminalReady, new TerminalReadyEventArgs());
             });
             return 1;
@@ -124,6 +125,8 @@ namespace BBS.BAXI
             }
             Run(() =>
             {
+                // The terminal takes the next request as soon as it has reported this result.
+                lock (gate) busy = false;
                 switch (args.AdmCode)
                 {
                     case AdmSettlement:
@@ -144,7 +147,6 @@ namespace BBS.BAXI
                         Raise(OnError, new BaxiErrorEventArgs { ErrorCode = 7101, ErrorString = "Unknown administration code " + args.AdmCode });
                         break;
                 }
-                lock (gate) busy = false;
                 Raise(OnTerminalReady, new TerminalReadyEventArgs());
             });
             return 1;
