@@ -26,6 +26,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.Worldpay, id => new Plugin.Worldpay.Standard.EAManagement(id) },
             { ExternalAccessoryType.Sybeno, id => new Plugin.Sybeno.Turkey.IDP.EAManagement(id) },
             { ExternalAccessoryType.Transbank, id => new Plugin.Transbank.Standard.EAManagement(id) },
+            { ExternalAccessoryType.NetsBaxi, id => new Plugin.Nets.Baxi.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
