@@ -8,7 +8,8 @@ using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using Newtonsoft.Json;
-using OptomanyService;
+using MelveDex.Plugin.Velletix.Standard.VelletixService;
+using OptomanyService = MelveDex.Plugin.Velletix.Standard.VelletixService;
 
 namespace MelveDex.Plugin.Velletix.Standard
 {

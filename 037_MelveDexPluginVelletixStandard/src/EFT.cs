@@ -10,6 +10,7 @@ using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.Velletix.Standard.VelletixService;
+using TransactionDetails = MelveDex.Plugin.Velletix.Standard.VelletixService.TransactionDetails;
 using Newtonsoft.Json;
 
 namespace MelveDex.Plugin.Velletix.Standard

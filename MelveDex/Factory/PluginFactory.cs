@@ -24,6 +24,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.Shift4, id => new Plugin.Shift4.Standard.EAManagement(id) },
             { ExternalAccessoryType.Moneris, id => new Plugin.Moneris.Standard.EAManagement(id) },
             { ExternalAccessoryType.Worldpay, id => new Plugin.Worldpay.Standard.EAManagement(id) },
+            { ExternalAccessoryType.Staticoptomatic, id => new Plugin.Velletix.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)
