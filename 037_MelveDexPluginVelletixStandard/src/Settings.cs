@@ -20,7 +20,7 @@ namespace MelveDex.Plugin.Velletix.Standard
                                                    DataType.Int, SettingsService.ValidateInt, true));
             settingsService.AddSetting(new Setting(SettingType.ResponseMaxCharacterCountPer, "Receipt width", 40,
                                                    DataType.Int, SettingsService.ValidateReceiptLineWidth, true));
-            settingsService.AddSetting(new Setting(SettingType.PEDVoiceAuthorisationTransFlag, "Voice authorisation", false,
+            settingsService.AddSetting(new Setting(SettingType.PEDVoiceAuthorisationTransFlag, "Voice authorisation", true,
                                                    DataType.Bool, SettingsService.ValidateBool, true));
             return settingsService;
         }
