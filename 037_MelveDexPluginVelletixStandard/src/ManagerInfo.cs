@@ -41,7 +41,8 @@ namespace MelveDex.Plugin.Velletix.Standard
 
         public bool ActionNeeded => Status == Status.ActionRequired;
 
-        public bool IsLastMessage => Status == Status.Finished;
+        /// <summary>The transaction has ended, or waits for a decision of the POS other than its payment.</summary>
+        public bool IsLastMessage => Status == Status.Finished || (ActionNeeded && ReasonCode != ReasonCode.PaymentRequired);
 
         public ManagerInfo(TransactionManager manager)
         {

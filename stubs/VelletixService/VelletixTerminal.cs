@@ -2,7 +2,7 @@
 // machines lack: a ServiceHost (plain SOAP over HTTP, which Mono can host) on 127.0.0.1 that simulates
 // the terminal behind it. A transaction asks for its payment, then "reads the card" for a moment (it can
 // be cancelled meanwhile) and settles it: the amount is echoed, totals over 1000.00 are declined, the rest
-// approved with an auth code of its own.
+// approved with an auth code of its own; a sale over 500.00 first waits for the POS to verify the signature.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +35,7 @@ namespace VelletixServiceStub
         // Core status, status and reason codes as the plug-in reads them.
         private const int LoggedOff = 10, LoggedOn = 12;
         private const int Processing = 1, ActionRequired = 2, Finished = 3;
-        private const int PaymentRequired = 2, TransactionProcessed = 3, Cancelled = 9, Completed = 37;
+        private const int PaymentRequired = 2, TransactionProcessed = 3, Cancelled = 9, SignatureRequired = 23, Completed = 37;
 
         private readonly object sync = new object();
         private readonly List<TransactionManager> managers = new List<TransactionManager>();
@@ -179,9 +179,20 @@ namespace VelletixServiceStub
             }
         }
 
-        public void ProcessingDecisionMadeCardholderSignatureVerification(bool decision) => throw new FaultException("No signature verification pending");
+        public void ProcessingDecisionMadeCardholderSignatureVerification(bool decision)
+        {
+            lock (sync)
+            {
+                var manager = managers.FirstOrDefault(m => m.Status.ReasonCode == SignatureRequired)
+                              ?? throw new FaultException("No signature verification pending");
+                Finish(manager, decision, 3);
+            }
+        }
 
-        public void ProcessingDecisionMadePaymentResultConfirmation(bool decision) => throw new FaultException("No payment result confirmation pending");
+        /// <summary>The result is confirmed with the signature decision; nothing is left to confirm.</summary>
+        public void ProcessingDecisionMadePaymentResultConfirmation(bool decision)
+        {
+        }
 
         public void ProcessingDecisionMadeVoiceReferral(VoiceReferralDetails details) => throw new FaultException("No voice referral pending");
 
@@ -195,43 +206,68 @@ namespace VelletixServiceStub
                 if (manager.Status.Status == Finished)
                     return;
                 var approved = amount.TotalAmount <= 1000m;
-                var authCode = approved ? random.Next(100000, 1000000).ToString() : null;
-                var kind = manager.Transaction.AuthorizationType == 1 ? "REFUND" : "SALE";
+                var signature = approved && amount.TotalAmount > 500m && manager.Transaction.AuthorizationType != 1;
                 var pan = $"************{random.Next(0, 10000):D4}";
-                string[] Lines(string copy) => new[]
-                {
-                    "VELLETIX STAND-IN", copy, kind, $"CARD {pan}",
-                    $"AMOUNT {amount.TotalAmount:0.00}",
-                    approved ? $"AUTH CODE {authCode}" : "DECLINED",
-                    $"REF {manager.Transaction.CardAcceptorTransactionReference}"
-                };
-                ReceiptPrintData Receipt(int type, string copy) => new ReceiptPrintData
-                {
-                    ReceiptType = type,
-                    ReceiptData = new ReceiptData
-                    {
-                        Outcome = new ReceiptOutcome { TransactionOutcome = approved ? 1 : 2 },
-                        CardholderVerificationMethod = 2,
-                        ReceiptLines = Lines(copy)
-                    }
-                };
                 manager.Transaction.Amount = amount;
                 manager.Transaction.Payments = new[]
                 {
                     new Payment
                     {
                         Id = paymentId,
-                        CardDetails = new CardDetails { CardSchemeName = "VISA", ExpiryDateMM = "12", ExpiryDateYY = "29", StarredPrimaryAccountNumber = pan },
-                        PrintReceipts = new PrintReceipts { ReceiptPrintData = new[] { Receipt(2, "MERCHANT COPY"), Receipt(1, "CUSTOMER COPY") } }
+                        CardDetails = new CardDetails { CardSchemeName = "VISA", ExpiryDateMM = "12", ExpiryDateYY = "29", StarredPrimaryAccountNumber = pan }
                     }
                 };
-                manager.Status = new TransactionManagerStatus
+                if (signature)
                 {
-                    Status = Finished,
-                    ReasonCode = Completed,
-                    Description = approved ? "Approved" : "Declined"
-                };
+                    manager.Transaction.Payments[0].PrintReceipts = Receipts(manager, 0, 3, "SIGNATURE REQUIRED");
+                    manager.Status = new TransactionManagerStatus
+                    {
+                        Status = ActionRequired,
+                        ReasonCode = SignatureRequired,
+                        Description = "Verify signature",
+                        StatusData = new PaymentManagerProcessing { ReasonCode = SignatureRequired }
+                    };
+                }
+                else
+                {
+                    Finish(manager, approved, 2);
+                }
             }
+        }
+
+        /// <summary>Ends the payment, approved with an auth code of its own or declined, and prints its receipts.</summary>
+        private void Finish(TransactionManager manager, bool approved, int verificationMethod)
+        {
+            var result = approved ? $"AUTH CODE {random.Next(100000, 1000000)}" : "DECLINED";
+            manager.Transaction.Payments[0].PrintReceipts = Receipts(manager, approved ? 1 : 2, verificationMethod, result);
+            manager.Status = new TransactionManagerStatus
+            {
+                Status = Finished,
+                ReasonCode = Completed,
+                Description = approved ? "Approved" : "Declined"
+            };
+        }
+
+        private static PrintReceipts Receipts(TransactionManager manager, int outcome, int verificationMethod, string result)
+        {
+            var transaction = manager.Transaction;
+            ReceiptPrintData Receipt(int type, string copy) => new ReceiptPrintData
+            {
+                ReceiptType = type,
+                ReceiptData = new ReceiptData
+                {
+                    Outcome = new ReceiptOutcome { TransactionOutcome = outcome },
+                    CardholderVerificationMethod = verificationMethod,
+                    ReceiptLines = new[]
+                    {
+                        "VELLETIX STAND-IN", copy, transaction.AuthorizationType == 1 ? "REFUND" : "SALE",
+                        $"CARD {transaction.Payments[0].CardDetails.StarredPrimaryAccountNumber}",
+                        $"AMOUNT {transaction.Amount.TotalAmount:0.00}", result,
+                        $"REF {transaction.CardAcceptorTransactionReference}"
+                    }
+                }
+            };
+            return new PrintReceipts { ReceiptPrintData = new[] { Receipt(2, "MERCHANT COPY"), Receipt(1, "CUSTOMER COPY") } };
         }
 
         private TransactionManager Find(string id) =>

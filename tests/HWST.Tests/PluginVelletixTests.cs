@@ -112,6 +112,27 @@ namespace HWST.Tests
         }
 
         [Fact]
+        public async Task ASaleOver500WaitsForTheSignatureToBeVerified()
+        {
+            var eft = await Eft("VX5");
+            var pending = await eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = Amount(600m), TransactionId = "S1" });
+            Assert.Equal(ResultCode.ActionRequired, pending.ResultCode);
+            Assert.Equal(AuthorizationStatus.PendingVoid, pending.AuthorizationStatus);
+            Assert.Equal(VerificationType.Check, Assert.Single(pending.VerificationInfo).VerificationType);
+
+            var signed = await ((ISignatureVerification)eft).VerifySignatureAsync(true);
+            Assert.Equal(AuthorizationStatus.Authorized, signed.AuthorizationStatus);
+            Assert.Equal(EFTVerificationMethod.Signature, signed.VerificationMethod);
+            Assert.Equal(600m, signed.AmountBreakdown.TotalAmount);
+            Assert.Contains("AUTH CODE", signed.CustomerReceipt.GetReceiptText());
+
+            await eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = Amount(700m), TransactionId = "S2" });
+            var refused = await ((ISignatureVerification)eft).VerifySignatureAsync(false);
+            Assert.Equal(AuthorizationStatus.Declined, refused.AuthorizationStatus);
+            Assert.Contains("DECLINED", refused.CustomerReceipt.GetReceiptText());
+        }
+
+        [Fact]
         public async Task CancelStopsThePurchaseWhileTheCardIsRead()
         {
             // A terminal that takes 5 s to read the card.
