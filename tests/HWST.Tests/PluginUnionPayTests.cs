@@ -128,6 +128,8 @@ namespace HWST.Tests
 
             var second = await eft.PurchaseAsync(Purchase(5m, "UP3-P2", "134567890123456789"));
             Assert.Equal("QRC|WXZF", second.CardDetails.CardIssuer);
+            // A QR purchase's AdditionalId carries the "QR" marker twice (ProcessResponse and QRPurchaseAsync both add
+            // it) and the QR void strips it once, so the void is given the trace number with one marker.
             var voided = await eft.VoidAsync(new VoidRequest
             {
                 AmountBreakdown = Amount(5m), TransactionId = "UP3-V1", TenderType = TenderType.QREndorsed,
