@@ -150,7 +150,7 @@ namespace MelveDex.Plugin.SytaRen.Standard
                         }
                         PluginLogger.Log(LoggingLevel.Normal, "Response: " + lastTrans);
 
-                        response = ProcessResponse.GetTransactionResponse(lastTrans, TransactionType.GetLastTransaction);
+                        response = ProcessResponse.GetTransactionResponse(lastTrans, TransactionType.LastTransactionInquiry);
                         TransactionResponseValidationService.ValidateTransactionResponse(response, TransactionType.GetLastTransaction, this, PluginLogger.GetLogHandle());
 
                         return response;
@@ -493,10 +493,10 @@ namespace MelveDex.Plugin.SytaRen.Standard
         /// </summary>
         /// <param name="r">Received from payAPI object</param>
         /// <returns>Receipt object</returns>
-        Receipt ConvertToReceipt(string r, ReceiptType type, bool mandatory)
+        global::MelveDex.Domain.EFT.Receipt ConvertToReceipt(string r, ReceiptType type, bool mandatory)
         {
             PluginLogger.Log(LoggingLevel.Debug, string.Format("ConvertToReceipt({0},{1})", r, type.ToString()));
-            Receipt receipt = new Receipt(type, mandatory);
+            var receipt = new global::MelveDex.Domain.EFT.Receipt(type, mandatory);
             receipt.Lines = new List<ReceiptLine>();
 
             // Assumes the reply has at least seven ';'-separated fields, with the report text in

@@ -17,31 +17,31 @@ namespace MelveDex.Plugin.SytaRen.Standard
                     "SytaRen stationary can connect through TCP connection or with USB. Both connections require the PC it is setup on to install drivers.",
                     DataType.String,
                     value => false,
-                    allowEdit: true, allowView: false, reCreateOnUpgrade: true));
+                    true, false, true));
 
             settingsService.AddSetting(
                 new Setting(SettingType.ReleaseDateSettingType, "Release date", new DateTime(2019, 01, 22),
                     DataType.Date,
                     SettingsService.ValidateDate, true, false,
-                    reCreateOnUpgrade: true));
+                    true));
 
             //Standard specific settings
             settingsService.AddSetting(
-                new Setting(SettingType.ConnectionTypeSettingType, "Connection type", ConnectionType.TCP, DataType.Enum,
+                new Setting(SettingType.ConnectionType, "Connection type", ConnectionType.TCP, DataType.Enum,
                     ValidateConnectionType, true, false, false));
 
             settingsService.AddSetting(
-                new Setting(SettingType.IPSettingType, "IP Address", "127.0.0.1", DataType.String,
+                new Setting(SettingType.IP, "IP Address", "127.0.0.1", DataType.String,
                     SettingsService.ValidateIP, true, false, false));
 
             settingsService.AddSetting(
-                new Setting(SettingType.PortSettingType, "Port", 40001, DataType.Int,
+                new Setting(SettingType.Port, "Port", 40001, DataType.Int,
                     SettingsService.ValidatePort, true, false, false));
 
             // The timeout is registered with allowEdit false, so it stays at 90 seconds unless
             // changed elsewhere.
             settingsService.AddSetting(
-                new Setting(SettingType.TimeoutSettingType, "Socket timeout in seconds", 90, DataType.Int,
+                new Setting(SettingType.Timeout, "Socket timeout in seconds", 90, DataType.Int,
                     SettingsService.ValidateTimeout, false, false, false));
             
             return settingsService;

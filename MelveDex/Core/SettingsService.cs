@@ -43,6 +43,8 @@ namespace MelveDex.Core
 
         public bool GetValueBool(SettingType key) => Convert.ToBoolean(Get(key).Value, CultureInfo.InvariantCulture);
 
+        public ConnectionType GetValueConnectionType(SettingType key) => (ConnectionType)Enum.Parse(typeof(ConnectionType), GetValueString(key));
+
         /// <summary>Changes a setting that may be changed, to a value that its rule accepts, and keeps it.</summary>
         public void UpdateValue(SettingType key, object value)
         {

@@ -12,6 +12,7 @@ namespace MelveDex.Domain
         string GetValueString(SettingType key);
         int GetValueInt(SettingType key);
         bool GetValueBool(SettingType key);
+        ConnectionType GetValueConnectionType(SettingType key);
         List<Setting> GetAllSettings();
         void UpdateValue(SettingType key, object value);
     }

@@ -30,6 +30,14 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
         Unlinked
     }
 
+    /// <summary>How a plug-in reaches its terminal.</summary>
+    public enum ConnectionType
+    {
+        TCP,
+        USB,
+        BluetoothSPP
+    }
+
     /// <summary>The key of a plug-in setting; names that differ only in case are one key.</summary>
     public enum SettingType
     {
