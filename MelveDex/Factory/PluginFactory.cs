@@ -17,6 +17,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.LanleNia, id => new Plugin.LanleNia.Standard.EAManagement(id) },
             { ExternalAccessoryType.LanleNiaPAX, id => new Plugin.LanleNia.PAX.Standard.EAManagement(id) },
             { ExternalAccessoryType.IxdaraIp, id => new Plugin.Ixdara.UK.Standard.EAManagement(id) },
+            { ExternalAccessoryType.IxdaraNet, id => new Plugin.Ixdara.Israel.Standard.EAManagement(id) },
             { ExternalAccessoryType.EFTPosNZ, id => new Plugin.EFTPosNZ.EAManagement(id) },
             { ExternalAccessoryType.NetworkInternational, id => new Plugin.NetworkInternational.EAManagement(id) },
             { ExternalAccessoryType.DalmeroWeblinkPax, id => new Plugin.Dalmero.Weblink.Pax.Standard.EAManagement(id) },

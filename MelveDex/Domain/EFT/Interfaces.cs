@@ -128,6 +128,16 @@ namespace MelveDex.Domain.EFT
     {
     }
 
+    /// <summary>The gift card service a plug-in hands out (043's GiftCard).</summary>
+    public interface IGiftCardService
+    {
+    }
+
+    /// <summary>Imported statically by 043 (<c>using static MelveDex.Domain.EFT.Device</c>); it uses no member of it.</summary>
+    public static class Device
+    {
+    }
+
     public interface ISignature
     {
         Task<Signature> SignatureCapture(string displayText);

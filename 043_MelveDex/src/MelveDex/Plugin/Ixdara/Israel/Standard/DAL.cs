@@ -159,11 +159,11 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             return result;
         }
 
-        public async Task<EFT.ReportResponse> EndofDayTransaction(int receiptWidth)
+        public async Task<global::MelveDex.Domain.EFT.ReportResponse> EndofDayTransaction(int receiptWidth)
         {
             // Settlement is asked for the batch id stored under LastBatchID; if nothing was
             // stored, the id comes from the store's default.
-            MX.Commands.Admin.EOD endOfDayCommand = new MX.Commands.Admin.EOD(keyValueStoreService.GetInt(EFT.ParamName.LastBatchID.ToString()));
+            MX.Commands.Admin.EOD endOfDayCommand = new MX.Commands.Admin.EOD(keyValueStoreService.GetInt(global::MelveDex.Domain.EFT.ParamName.LastBatchID.ToString()));
             await Task.Run(() =>
             {
                 PluginLogger.Log(LoggingLevel.Info, "EndofDayTransaction request:\n" + endOfDayCommand.RequestModel.ToXml());
@@ -177,7 +177,7 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             return ResponseHandler.ProcessZReport(endOfDayCommand.Response, receiptWidth);
         }
 
-        public async Task<EFT.Signature> SignatureCapture(string displayText)
+        public async Task<global::MelveDex.Domain.EFT.Signature> SignatureCapture(string displayText)
         {
             // The first argument, 60, is passed to the signature command as fixed.
             MX.Commands.Device.SIGNATURE signatureCommand = new MX.Commands.Device.SIGNATURE(60, displayText);
@@ -199,12 +199,12 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             if (!IsSessionOpen())//Make sure that a session is open
             {
                 PluginLogger.Log(LoggingLevel.Error, "No session active");
-                throw new EFT.EFTException(EFT.EFTException.EFTErrorCode.AbortTransaction, "No session active");
+                throw new global::MelveDex.Domain.EFT.EFTException(global::MelveDex.Domain.EFT.EFTException.EFTErrorCode.AbortTransaction, "No session active");
             }
 
             // Passing null request and ids with the default transaction type asks only for the
             // card's options, not for a priced transaction.
-            MX.Commands.Payment.DISCOVERY discoveryCommand = RequestHandler.CreateDiscoveryRequest(null, null, default(EFT.TransactionType));
+            MX.Commands.Payment.DISCOVERY discoveryCommand = RequestHandler.CreateDiscoveryRequest(null, null, default(global::MelveDex.Domain.EFT.TransactionType));
             await Task.Run(() =>
            {
                PluginLogger.Log(LoggingLevel.Info, "\n" + discoveryCommand.RequestModel.ToXml());
@@ -242,7 +242,7 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             if (!IsSessionOpen())//Make sure that a session is open
             {
                 PluginLogger.Log(LoggingLevel.Error, "No session active");
-                throw new EFT.EFTException(EFT.EFTException.EFTErrorCode.AbortTransaction, "No session active");
+                throw new global::MelveDex.Domain.EFT.EFTException(global::MelveDex.Domain.EFT.EFTException.EFTErrorCode.AbortTransaction, "No session active");
             }
 
             MX.Commands.Payment.DISCOVERY discoveryCommand = RequestHandler.CreateDiscoveryRequest();
@@ -299,7 +299,7 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             });
         }
 
-        public async Task<EFT.TransactionResponse> ProcessDiscovery(EFT.BaseRequest request, EFT.TransactionIdentification originalIds, EFT.TransactionType transType)
+        public async Task<global::MelveDex.Domain.EFT.TransactionResponse> ProcessDiscovery(global::MelveDex.Domain.EFT.BaseRequest request, global::MelveDex.Domain.EFT.TransactionIdentification originalIds, global::MelveDex.Domain.EFT.TransactionType transType)
         {
             MX.Commands.Payment.DISCOVERY discoveryCommand = RequestHandler.CreateDiscoveryRequest(request, originalIds, transType);
             await Task.Run(() =>
@@ -332,7 +332,7 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             return ResponseHandler.ProcessDiscoveryResponse(discoveryCommand.Response, request, transType);
         }
 
-        public async Task<EFT.TransactionResponse> ProcessAuthorize(EFT.BaseRequest request, EFT.TransactionIdentification LastOriginalIds, EFT.Installments installments, EFT.TransactionType transType)
+        public async Task<global::MelveDex.Domain.EFT.TransactionResponse> ProcessAuthorize(global::MelveDex.Domain.EFT.BaseRequest request, global::MelveDex.Domain.EFT.TransactionIdentification LastOriginalIds, global::MelveDex.Domain.EFT.Installments installments, global::MelveDex.Domain.EFT.TransactionType transType)
         {
             MX.Commands.Payment.AUTHORIZE authorizeCommand = RequestHandler.CreateAuthorizeRequest(request, LastOriginalIds, installments, transType);
             await Task.Run(() =>
@@ -349,14 +349,14 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             // when details came back.
             if (authorizeCommand.Response.TRANSACTION_DETAILS != null)
             {
-                keyValueStoreService.AddOrUpdateString(EFT.ParamName.UID.ToString(), authorizeCommand.Response.TRANSACTION_DETAILS.UID);
+                keyValueStoreService.AddOrUpdateString(global::MelveDex.Domain.EFT.ParamName.UID.ToString(), authorizeCommand.Response.TRANSACTION_DETAILS.UID);
             };
 
             PluginLogger.Log(LoggingLevel.Info, "\n" + authorizeCommand.Response.RowData.ToString());
             return ResponseHandler.ProcessAuthorizeResponse(authorizeCommand.Response, request, transType, settingsService, keyValueStoreService);
         }
 
-        public async Task<EFT.TransactionResponse> ProcessGetTransaction(EFT.TransactionType transType)
+        public async Task<global::MelveDex.Domain.EFT.TransactionResponse> ProcessGetTransaction(global::MelveDex.Domain.EFT.TransactionType transType)
         {
             MX.Commands.Report.LAST_AUTH lastAuthCommand = new MX.Commands.Report.LAST_AUTH();
             await Task.Run(() =>
