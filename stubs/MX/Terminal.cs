@@ -100,7 +100,8 @@ namespace MX
             string original = request.Element("TRANS_ID")?.Value ?? request.Element("UID")?.Value;
             string code;
             var details = Details(request, new XElement("MASKED_PAN", "458045******1234"), new XElement("CARD_EXPIRY", "1229"));
-            if (amount > 1000.00m) { code = "003"; text = "Declined"; }
+            if (original != null && !journal.Any(d => d.Element("UID")?.Value == original || d.Element("TRANS_ID")?.Value == original)) { code = "004"; text = "OriginalNotFound"; }
+            else if (amount > 1000.00m) { code = "003"; text = "Declined"; }
             else
             {
                 code = "000"; text = "Approved";
