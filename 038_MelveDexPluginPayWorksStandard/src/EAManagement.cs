@@ -4,6 +4,7 @@ using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using Payworks.PayClient;
 using Payworks.PayClient.Devices;
+using Device = Payworks.PayClient.Devices.Device; // the framework also holds a Device (MelveDex.Domain.EFT)
 using Payworks.PayClient.FrameworkBridge;
 using System;
 using System.Collections.Generic;
