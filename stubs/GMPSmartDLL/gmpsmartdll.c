@@ -27,6 +27,8 @@ static unsigned stan_counter = 0, paired = 0, items = 0;
 static struct payment pays[MAX_PAY];
 static unsigned npays = 0;
 static unsigned long long x_total = 0;
+static char xml_data[2048] = "{}";
+static char iface_id[64] = "";
 
 /* A Windows path "C:\a\b" as the Unix path "/a/b". */
 static void unix_path(const char *in, char *out, size_t len)
@@ -77,7 +79,11 @@ void SetXmlFilePath(const char *path)
 {
     unix_path(path, xml_path, sizeof xml_path);
     FILE *f = fopen(xml_path, "r");
-    if (f) { if (fscanf(f, "<GMP><Interface handle=\"%u\"", &iface) != 1) iface = 0; fclose(f); }
+    if (f)
+    {
+        if (fscanf(f, "<GMP><Interface handle=\"%u\" id=\"%63[^\"]\">%2047[^<]", &iface, iface_id, xml_data) < 1) iface = 0;
+        fclose(f);
+    }
 }
 
 unsigned Json_FP3_CreateInterface(unsigned *phInt, const char *id, unsigned char type, const char *json)
@@ -85,6 +91,8 @@ unsigned Json_FP3_CreateInterface(unsigned *phInt, const char *id, unsigned char
     (void)type;
     iface = 1;
     *phInt = iface;
+    snprintf(xml_data, sizeof xml_data, "%s", json);
+    snprintf(iface_id, sizeof iface_id, "%s", id);
     FILE *f = fopen(xml_path, "w");
     if (f) { fprintf(f, "<GMP><Interface handle=\"%u\" id=\"%s\">%s</Interface></GMP>\n", iface, id, json); fclose(f); }
     return 0;
@@ -180,6 +188,33 @@ unsigned Json_FP3_Call(const char *fn, unsigned hInt, unsigned long long hTrx, c
         int n = snprintf(out, max, "{\"resp\":");
         n += payment_json(out + n, max - n, &p);
         snprintf(out + n, max - n, "}");
+        return 0;
+    }
+    if (!strcmp(fn, "FP3_ReversePayment"))
+    {
+        /* A reversal (refund) inside the open ticket, recorded as one of its payments. */
+        unsigned amount = json_uint(in, "payAmount");
+        if (amount > LIMIT) return ERR_DECLINED;
+        if (npays >= MAX_PAY) return ERR_BAD_INDEX;
+        new_payment(amount, &pays[npays++]);
+        x_total -= amount;
+        ticket_json(out, max);
+        return 0;
+    }
+    if (!strcmp(fn, "FP3_GetInterfaceXmlDataByHandle"))
+    {
+        snprintf(out, max, "{\"data\":%s}", xml_data);
+        return 0;
+    }
+    if (!strcmp(fn, "FP3_UpdateInterfaceXmlDataByHandle"))
+    {
+        /* The arguments are [data]: the stored data becomes data, in the XML file too. */
+        size_t n = strlen(in);
+        if (n < 2 || n - 2 >= sizeof xml_data) return ERR_UNKNOWN;
+        memcpy(xml_data, in + 1, n - 2);
+        xml_data[n - 2] = 0;
+        FILE *f = fopen(xml_path, "w");
+        if (f) { fprintf(f, "<GMP><Interface handle=\"%u\" id=\"%s\">%s</Interface></GMP>\n", iface, iface_id, xml_data); fclose(f); }
         return 0;
     }
     if (!strcmp(fn, "FP3_VoidPayment"))

@@ -60,6 +60,25 @@ namespace HWST.Tests
             Assert.Equal(purchase.Ids.EFTTransactionId, voided.Ids.EFTTransactionId);
             Assert.Throws<EFTArgumentException>(() => dal.GetPayment(Request<VoidRequest>(30m, "999999"), TransactionType.Void, "T1"));
             dal.FinishTransaction();
+
+            // Other banking refunds are reversed inside an open ticket.
+            dal.StartTransaction();
+            var other = Request<RefundRequest>(5m);
+            other.TenderType = TenderType.OtherBanking;
+            var reversed = dal.GetPayment(other, TransactionType.Refund, "T1");
+            Assert.Equal(TransactionType.PurchaseReturn, reversed.TransactionType);
+            Assert.Equal(AuthorizationStatus.Approved, reversed.AuthorizationStatus);
+            Assert.Equal(5m, reversed.AmountBreakdown.TotalAmount);
+            dal.FinishTransaction();
+        }
+
+        [Fact]
+        public void PairingAndPing()
+        {
+            var dal = Open();
+            dal.Pair("COM3").Wait();
+            Assert.True(dal.IsPaired());
+            Assert.True(dal.Ping());
         }
 
         [Fact]
