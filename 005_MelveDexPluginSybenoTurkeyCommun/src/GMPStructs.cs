@@ -10,7 +10,6 @@ namespace MelveDex.Plugin.Sybeno.Turkey.Communication
 
     class ST_PAYMENT
     {
-        public uint typeOfPayment;
         public uint payAmount;
         public ST_BANK_PAYMENT stBankPayment;
     }
@@ -23,7 +22,6 @@ namespace MelveDex.Plugin.Sybeno.Turkey.Communication
 
     class ST_PAYMENT_REQUEST
     {
-        public uint typeOfPayment;
         public uint subtypeOfPayment;
         public uint payAmount;
         public uint stanNo;
