@@ -85,6 +85,9 @@ namespace MelriVik.NAV
 
         public void Start()
         {
+            ServiceBehaviorAttribute behavior = m_serviceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            if (behavior.UseSynchronizationContext && System.Threading.SynchronizationContext.Current != null)
+                m_serviceHost.Description.Behaviors.Add(new SynchronizationContextBehavior(System.Threading.SynchronizationContext.Current));
             try
             {
                 m_serviceHost.Open();

@@ -8,7 +8,7 @@ using NLog;
 namespace MelriVik.NAV
 {
     /// <summary>
-    /// This class connects to the local virtual device services over duplex HTTP and re-raises
+    /// This class connects to the local virtual device services over duplex TCP and re-raises
     /// their callbacks as the public handler fields below. Each field is null until something
     /// subscribes.
     /// </summary>
@@ -57,7 +57,10 @@ namespace MelriVik.NAV
 
             // One binding is shared by every case. The 60-second send timeout also bounds how long
             // the connection check can block.
-            WSDualHttpBinding binding = new WSDualHttpBinding();
+            // Duplex over TCP, with text messages and no security: Mono's WCF has no duplex HTTP
+            // binding, gives each TCP listener its own port (so each device has one), and its binary
+            // encoder loses its session dictionary on larger messages.
+            CustomBinding binding = new CustomBinding(new TextMessageEncodingBindingElement(), new TcpTransportBindingElement());
             binding.SendTimeout = TimeSpan.FromSeconds(60);
 
             switch (deviceType)
@@ -65,7 +68,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.Drawer:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/Drawer");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8711/MelriVik/NAV/VirtualDevices/Drawer");
                         // The callback is built before the channel so its InstanceContext can be
                         // passed in. The channel is assigned to it right after creation because
                         // its event methods call back into the device.
@@ -87,7 +90,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.LineDisplay:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/LineDisplay");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8712/MelriVik/NAV/VirtualDevices/LineDisplay");
                         // Display and Scale have no callback contract here, so they use a plain
                         // ChannelFactory with no InstanceContext.
                         IDisplay channel = ChannelFactory<IDisplay>.CreateChannel(binding, endpointAdd);
@@ -104,7 +107,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.Printer:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/Printer");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8713/MelriVik/NAV/VirtualDevices/Printer");
                         PrinterCallback cb = new PrinterCallback(this);
                         IPrinter channel = DuplexChannelFactory<IPrinter>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.Printer = channel;
@@ -121,7 +124,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.Scanner:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/Scanner");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8714/MelriVik/NAV/VirtualDevices/Scanner");
                         ScannerCallback cb = new ScannerCallback(this);
                         IScanner channel = DuplexChannelFactory<IScanner>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.Scanner = channel;
@@ -138,7 +141,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.Scale:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/Scale");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8715/MelriVik/NAV/VirtualDevices/Scale");
                         IScale channel = ChannelFactory<IScale>.CreateChannel(binding, endpointAdd);
                         channel.GetDeviceName();
                         returnValue = channel;
@@ -155,7 +158,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.DallasKey:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/DallasKey");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8716/MelriVik/NAV/VirtualDevices/DallasKey");
                         DallasKeyCallback cb = new DallasKeyCallback(this);
                         IDallasKey channel = DuplexChannelFactory<IDallasKey>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.DallasKey = channel;
@@ -175,7 +178,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.KeyLock:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/KeyLock");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8717/MelriVik/NAV/VirtualDevices/KeyLock");
                         KeyLockCallback cb = new KeyLockCallback(this);
                         IKeyLock channel = DuplexChannelFactory<IKeyLock>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.KeyLock = channel;
@@ -191,7 +194,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.MSR:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/MSR");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8718/MelriVik/NAV/VirtualDevices/MSR");
                         MSRCallback cb = new MSRCallback(this);
                         IMSR channel = DuplexChannelFactory<IMSR>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.MSR = channel;
@@ -208,7 +211,7 @@ namespace MelriVik.NAV
                 case DeviceTypes.EFT:
                     try
                     {
-                        EndpointAddress endpointAdd = new EndpointAddress(@"http://localhost:8711/MelriVik/NAV/VirtualDevices/EFT");
+                        EndpointAddress endpointAdd = new EndpointAddress(@"net.tcp://localhost:8719/MelriVik/NAV/VirtualDevices/EFT");
                         EFTCallback cb = new EFTCallback(this);
                         IPay channel = DuplexChannelFactory<IPay>.CreateChannel(new InstanceContext(cb), binding, endpointAdd);
                         cb.Pay = channel;
@@ -236,7 +239,9 @@ namespace MelriVik.NAV
         /// The callback classes all use Reentrant concurrency and UseSynchronizationContext =
         /// false. Reentrant allows a callback to call the service while it is running. Without a
         /// synchronization context, callbacks run on WCF threads rather than the UI thread, so
-        /// event handlers may be invoked on a background thread.
+        /// event handlers may be invoked on a background thread. Mono's duplex channel reads the
+        /// service's answers on the thread that runs a callback, so the callbacks hand their work,
+        /// with its calls back into the service, to a task of its own.
         /// </summary>
         [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant, UseSynchronizationContext = false)]
         public class ScannerCallback : IScannerCallback
@@ -257,17 +262,20 @@ namespace MelriVik.NAV
             /// </summary>
             public void OnDataEvent(int dataCount, string scanDataLabel, int scanDataType, string scanData)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = Scanner.GetDeviceID();
-                devInfo.DeviceName = Scanner.GetDeviceName();
-                devInfo.DeviceTypes = Scanner.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = Scanner.GetDeviceID();
+                    devInfo.DeviceName = Scanner.GetDeviceName();
+                    devInfo.DeviceTypes = Scanner.GetDeviceType();
 
-                // The handler is copied into a local before the null check, so a subscriber
-                // removed between the check and the call cannot cause a null invocation.
-                var handler = _client.VirtualScannerDataEvent;
-                // The sender is a dynamic ExpandoObject, not this callback, so handlers read
-                // DeviceID, DeviceName and DeviceTypes by name at runtime.
-                handler?.Invoke(devInfo, new ScannerEventArgs(dataCount, scanDataLabel, scanDataType, scanData));
+                    // The handler is copied into a local before the null check, so a subscriber
+                    // removed between the check and the call cannot cause a null invocation.
+                    var handler = _client.VirtualScannerDataEvent;
+                    // The sender is a dynamic ExpandoObject, not this callback, so handlers read
+                    // DeviceID, DeviceName and DeviceTypes by name at runtime.
+                    handler?.Invoke(devInfo, new ScannerEventArgs(dataCount, scanDataLabel, scanDataType, scanData));
+                });
             }
 
         }
@@ -290,13 +298,16 @@ namespace MelriVik.NAV
             /// </summary>
             public void OnDataEvent(string deviceId, string electronicKeyValue, int keyPosition)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = KeyLock.GetDeviceID();
-                devInfo.DeviceName = KeyLock.GetDeviceName();
-                devInfo.DeviceTypes = KeyLock.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = KeyLock.GetDeviceID();
+                    devInfo.DeviceName = KeyLock.GetDeviceName();
+                    devInfo.DeviceTypes = KeyLock.GetDeviceType();
 
-                var handler = _client.VirtualKeyLockDataEvent;
-                handler?.Invoke(devInfo, new KeyLockEventArgs(deviceId, electronicKeyValue, keyPosition));
+                    var handler = _client.VirtualKeyLockDataEvent;
+                    handler?.Invoke(devInfo, new KeyLockEventArgs(deviceId, electronicKeyValue, keyPosition));
+                });
             }
 
         }
@@ -315,13 +326,16 @@ namespace MelriVik.NAV
 
             public void OnDataEvent(string deviceId, string data)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = DallasKey.GetDeviceID();
-                devInfo.DeviceName = DallasKey.GetDeviceName();
-                devInfo.DeviceTypes = DallasKey.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = DallasKey.GetDeviceID();
+                    devInfo.DeviceName = DallasKey.GetDeviceName();
+                    devInfo.DeviceTypes = DallasKey.GetDeviceType();
 
-                var handler = _client.VirtualDallasKeyDataEvent;
-                handler?.Invoke(devInfo, new DallasKeyEventArgs(deviceId, data));
+                    var handler = _client.VirtualDallasKeyDataEvent;
+                    handler?.Invoke(devInfo, new DallasKeyEventArgs(deviceId, data));
+                });
             }
 
         }
@@ -340,15 +354,18 @@ namespace MelriVik.NAV
 
             public void OnDataEvent(object sender, MSREventArgs args)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = MSR.GetDeviceID();
-                devInfo.DeviceName = MSR.GetDeviceName();
-                devInfo.DeviceTypes = MSR.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = MSR.GetDeviceID();
+                    devInfo.DeviceName = MSR.GetDeviceName();
+                    devInfo.DeviceTypes = MSR.GetDeviceType();
 
-                var handler = _client.VirtualMSRDataEvent;
-                // The MSR event args arrive from the service already built and are forwarded
-                // unchanged. Only the sender is replaced with the device info.
-                handler?.Invoke(devInfo, args);
+                    var handler = _client.VirtualMSRDataEvent;
+                    // The MSR event args arrive from the service already built and are forwarded
+                    // unchanged. Only the sender is replaced with the device info.
+                    handler?.Invoke(devInfo, args);
+                });
             }
 
         }
@@ -394,13 +411,16 @@ namespace MelriVik.NAV
 
             public void OnDataEvent(string message)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = Pay.GetDeviceID();
-                devInfo.DeviceName = Pay.GetDeviceName();
-                devInfo.DeviceTypes = Pay.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = Pay.GetDeviceID();
+                    devInfo.DeviceName = Pay.GetDeviceName();
+                    devInfo.DeviceTypes = Pay.GetDeviceType();
 
-                var handler = _client.VirtualEFTDataEvent;
-                handler?.Invoke(devInfo, new EFTEventArgs(message));
+                    var handler = _client.VirtualEFTDataEvent;
+                    handler?.Invoke(devInfo, new EFTEventArgs(message));
+                });
             }
 
         }
@@ -419,13 +439,16 @@ namespace MelriVik.NAV
 
             public void OnDataEvent(string message)
             {
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = Printer.GetDeviceID();
-                devInfo.DeviceName = Printer.GetDeviceName();
-                devInfo.DeviceTypes = Printer.GetDeviceType();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = Printer.GetDeviceID();
+                    devInfo.DeviceName = Printer.GetDeviceName();
+                    devInfo.DeviceTypes = Printer.GetDeviceType();
 
-                var handler = _client.VirtualPrinterDataEvent;
-                handler?.Invoke(devInfo, new PrinterEventArgs(message));
+                    var handler = _client.VirtualPrinterDataEvent;
+                    handler?.Invoke(devInfo, new PrinterEventArgs(message));
+                });
             }
         }
 
@@ -443,19 +466,22 @@ namespace MelriVik.NAV
 
             public void OnStatusUpdateEvent(int drawerPosition)
             {
-                // This reads the open state from the device at the moment of the update, alongside
-                // the position the service pushed.
-                dynamic devInfo = new System.Dynamic.ExpandoObject();
-                devInfo.DeviceID = Drawer.GetDeviceID();
-                devInfo.DeviceName = Drawer.GetDeviceName();
-                // This member is DeviceType, singular, while the other callbacks set DeviceTypes.
-                // Handlers that read the member by name must use the spelling for the event they
-                // handle. This sender also carries DrawerOpened.
-                devInfo.DeviceType = Drawer.GetDeviceType();
-                devInfo.DrawerOpened = Drawer.IsDrawerOpen();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    // This reads the open state from the device at the moment of the update, alongside
+                    // the position the service pushed.
+                    dynamic devInfo = new System.Dynamic.ExpandoObject();
+                    devInfo.DeviceID = Drawer.GetDeviceID();
+                    devInfo.DeviceName = Drawer.GetDeviceName();
+                    // This member is DeviceType, singular, while the other callbacks set DeviceTypes.
+                    // Handlers that read the member by name must use the spelling for the event they
+                    // handle. This sender also carries DrawerOpened.
+                    devInfo.DeviceType = Drawer.GetDeviceType();
+                    devInfo.DrawerOpened = Drawer.IsDrawerOpen();
 
-                var handler = _client.VirtualDrawerPositionUpdateEvent;
-                handler?.Invoke(devInfo, new DrawerEventArgs(drawerPosition));
+                    var handler = _client.VirtualDrawerPositionUpdateEvent;
+                    handler?.Invoke(devInfo, new DrawerEventArgs(drawerPosition));
+                });
             }
 
         }

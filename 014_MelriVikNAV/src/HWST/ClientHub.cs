@@ -175,7 +175,7 @@ namespace MelriVik.NAV.HWST
 
         public void EnableSwipe(string deviceID)
         {
-            _hardwareStation.DeviceService.MSR(deviceID).EnableMSR();
+            _hardwareStation.DeviceService.MSR(deviceID, this.Context.ConnectionId).EnableMSR();
         }
 
         public void DisableSwipe(string deviceID)

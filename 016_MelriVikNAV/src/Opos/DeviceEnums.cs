@@ -294,7 +294,15 @@ namespace MelriVik.NAV.Opos
 		FONT_TYPE_WIDE_HIGH = WideHigh,
 		FONT_TYPE_ITALIC = Italic,
 		FONT_TYPE_BITMAP = Image,
-		FONT_TYPE_BARCODE = Barcode
+		FONT_TYPE_BARCODE = Barcode,
+
+		// The names that the virtual printer gives them.
+		FONT_NORMAL = Normal,
+		FONT_BOLD = Bold,
+		FONT_WIDE = Wide,
+		FONT_HIGH = High,
+		FONT_WIDE_HIGH = WideHigh,
+		FONT_ITALIC = Italic
 	}
 
 	/// <summary>

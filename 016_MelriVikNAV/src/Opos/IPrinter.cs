@@ -44,10 +44,11 @@ namespace MelriVik.NAV.Opos {
         bool EndPrintJob(bool pCutPaper);
 
         /// <summary>
-        /// Only the four-argument overload is exposed remotely; the shorter ones are local
-        /// conveniences.
+        /// Each overload is an operation of its own, since the HWST prints with all three.
         /// </summary>
+        [OperationContract(Name = "PrintNormalText")]
         bool PrintNormal(int station, string text);
+        [OperationContract(Name = "PrintNormalFont")]
         bool PrintNormal(int station, string text, FontType fontType);
         [OperationContract]
         bool PrintNormal(int station, string text, FontType fontType, string design);

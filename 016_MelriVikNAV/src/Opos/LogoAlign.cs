@@ -10,6 +10,10 @@ namespace MelriVik.NAV.Opos
         Right = 2,
 
         LOGO_ALIGN_CENTER = Center,
-        LOGO_ALIGN_RIGHT = Right
+        LOGO_ALIGN_RIGHT = Right,
+
+        // The names that the virtual printer gives them.
+        CENTER = Center,
+        RIGHT = Right
     }
 }

@@ -65,6 +65,7 @@ namespace MelriVik.NAV.Opos
                 StartDallasKey("VIRTUAL_DK1");
                 StartMSR("VIRTUAL_MSR1");
                 StartKeyLock("VIRTUAL_AUTH1");
+                StartEFT("VIRTUAL_EFT1");
             }
             catch (Exception ex)
             {

@@ -13,6 +13,10 @@ namespace MelriVik.NAV.Opos.Objects
         None = 5,
         WaitingForInput = 6,
         Pending = 7,
-        FatalError = 8
+        FatalError = 8,
+        // The virtual EFT's outcomes.
+        Completed = 9,
+        Failed = 10,
+        NoAuth = 11
     }
 }

@@ -133,6 +133,10 @@ namespace MelriVik.NAV.Opos.Objects
         /// client. A null request leaves them at defaults. Data and Message are never copied and
         /// start empty on every response.
         /// </summary>
+        protected BaseResponse()
+        {
+        }
+
         protected BaseResponse(IHWSTCommObject request)
         {
             if (request == null) return;
@@ -182,6 +186,13 @@ namespace MelriVik.NAV.Opos.Objects
         public List<Verification> Verification { get; set; } = new List<Verification>();
 
         public EFTTransactionResponse(IHWSTCommObject request) : base(request)
+        {
+        }
+
+        /// <summary>
+        /// For the WCF serializer, which carries it inside an EFTResponse from a virtual EFT.
+        /// </summary>
+        public EFTTransactionResponse()
         {
         }
 

@@ -9,6 +9,11 @@ namespace MelriVik.NAV.Opos.Objects
         PURCHASE = 1,
         REFUND = 2,
         VOID = 3,
-        OFFLINEPURCHASE = 4
+        OFFLINEPURCHASE = 4,
+        // The virtual EFT's requests.
+        Authorize = 5,
+        BlackListPan = 6,
+        Credit = 7,
+        Void = 8
     }
 }

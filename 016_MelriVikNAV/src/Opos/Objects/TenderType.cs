@@ -19,6 +19,9 @@ namespace MelriVik.NAV.Opos.Objects
         Token = 11,
         Deferred = 12,
         CMR = 13,
-        FSA = 14
+        FSA = 14,
+        // The virtual EFT's tenders: any tender asked for, and a credit card.
+        AllTypes = 15,
+        CreditCard = 16
         }
 }
