@@ -16,7 +16,6 @@ namespace MelriVik.NAV.VirtualDevices
     /// </summary>
     public class OposControl : UserControl, IShareableDevice, IOposDevice, IDevice
     {
-        protected const int OPOS_S_CLOSED = (int)OposConstants.OPOS_S_CLOSED;
         protected const int OPOS_S_IDLE = (int)OposConstants.OPOS_S_IDLE;
         protected const int OPOS_S_BUSY = (int)OposConstants.OPOS_S_BUSY;
 

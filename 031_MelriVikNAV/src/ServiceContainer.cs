@@ -85,6 +85,7 @@ namespace MelriVik.NAV
 
         public void Start()
         {
+            // Mono's WCF leaves UseSynchronizationContext unheeded; the behaviour does what it asks.
             ServiceBehaviorAttribute behavior = m_serviceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
             if (behavior.UseSynchronizationContext && System.Threading.SynchronizationContext.Current != null)
                 m_serviceHost.Description.Behaviors.Add(new SynchronizationContextBehavior(System.Threading.SynchronizationContext.Current));
