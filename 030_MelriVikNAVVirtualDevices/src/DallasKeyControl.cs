@@ -61,9 +61,9 @@ namespace MelriVik.NAV.VirtualDevices
         }
 
         /// <summary>
-        /// Reads a key, as the operator's button does.
+        /// Reads the key the operator typed.
         /// </summary>
-        public void Touch(string key)
+        private void Touch(string key)
         {
             OnDataEvent?.Invoke(this, new DallasKeyEventArgs(DeviceID, key));
             m_callback?.OnDataEvent(DeviceID, key);

@@ -75,9 +75,9 @@ namespace MelriVik.NAV.VirtualDevices
         }
 
         /// <summary>
-        /// Turns the key, as the operator's list does.
+        /// Turns the key to the position the operator chose.
         /// </summary>
-        public void Turn(int keyPosition)
+        private void Turn(int keyPosition)
         {
             lock (m_turned)
             {

@@ -33,14 +33,6 @@ namespace MelriVik.NAV.VirtualDevices
             get { return CharacterSet.ToString(); }
         }
 
-        /// <summary>
-        /// The text shown, one line per row.
-        /// </summary>
-        public string DisplayedText
-        {
-            get { return new string(m_rows[0]) + Environment.NewLine + new string(m_rows[1]); }
-        }
-
         public override bool LoadConfigXml(string configXml)
         {
             DisplayConfig config = (DisplayConfig)Config.LoadFromXml(configXml, typeof(DisplayConfig));
@@ -80,9 +72,12 @@ namespace MelriVik.NAV.VirtualDevices
             return true;
         }
 
+        /// <summary>
+        /// Shows the rows, one line each.
+        /// </summary>
         private new void Show()
         {
-            string text = DisplayedText;
+            string text = new string(m_rows[0]) + Environment.NewLine + new string(m_rows[1]);
             OnUI(() => lblDisplay.Text = text);
         }
 

@@ -72,9 +72,9 @@ namespace MelriVik.NAV.VirtualDevices
         }
 
         /// <summary>
-        /// Swipes a card with these tracks, as the operator's button does.
+        /// Swipes a card with the tracks the operator typed.
         /// </summary>
-        public bool Swipe(string track1, string track2, string track3)
+        private bool Swipe(string track1, string track2, string track3)
         {
             if (!m_swipeEnabled)
             {

@@ -63,9 +63,9 @@ namespace MelriVik.NAV.VirtualDevices
         }
 
         /// <summary>
-        /// Scans a code as the operator's button does.
+        /// Scans the code the operator typed.
         /// </summary>
-        public bool Scan(string code)
+        private bool Scan(string code)
         {
             if (!m_scanEnabled)
             {
