@@ -9,7 +9,7 @@ using MelveDex.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Plugin.SytaRen.Standard
 {
-    public class EFT : IEFT
+    public class EFT : IEFT, IPED, IReport
     {
         readonly EAManagement eaManagement;
 

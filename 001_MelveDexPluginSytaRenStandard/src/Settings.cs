@@ -27,7 +27,7 @@ namespace MelveDex.Plugin.SytaRen.Standard
 
             //Standard specific settings
             settingsService.AddSetting(
-                new Setting(SettingType.ConnectionType, "Connection type", ConnectionType.TCP, DataType.Enum,
+                new Setting(SettingType.ConnectionType, "Connection type", ConnectionType.TCP, DataType.ConnectionType,
                     ValidateConnectionType, true, false, false));
 
             settingsService.AddSetting(

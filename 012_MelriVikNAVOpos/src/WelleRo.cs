@@ -75,7 +75,7 @@ namespace MelriVik.NAV.Opos
         {
         }
 
-        // The simulator has no controller to open, claim or check, and its pumps report no errors.
+        // The simulator has no controller to open, claim or check.
         public bool OpenDevice()
         {
             return true;
@@ -109,11 +109,23 @@ namespace MelriVik.NAV.Opos
 
         public string FpReadError(int fpId)
         {
-            return "";
+            return forecourt.GetFuellingPointById(fpId).Error;
         }
 
+        /// <summary>
+        /// Clears the pump's error; a pump in Error returns to IdleLocked.
+        /// </summary>
         public void FpClearError(int fpId)
         {
+            FuellingPoint fp = forecourt.GetFuellingPointById(fpId);
+            fp.Error = "";
+            if (fp.State == FuellingPointState.Error)
+            {
+                fp.State = FuellingPointState.IdleLocked;
+                fp.AvailableOperations.Clear();
+                fp.AvailableOperations = GetAvailableOperations(fp.State);
+                PumpStatusChange(fp);
+            }
         }
 
         /// <summary>

@@ -93,6 +93,21 @@ namespace MelriVik.NAV.Opos
             }
         }
 
+        private void WatchPort(object serialPort)
+        {
+            var port = (SerialPort)serialPort;
+            try
+            {
+                while (port.IsOpen)
+                {
+                    if (port.BytesToRead > 0)
+                        m_serialPort_DataReceived(port, null);
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
+            catch (Exception) { /* The port was closed. */ }
+        }
+
         private void m_serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             LogDebug("Data received...");
@@ -1246,6 +1261,9 @@ namespace MelriVik.NAV.Opos
 
                 m_lastAction = DeviceAction.OPEN;
                 m_serialPort.Open();
+                // Mono's SerialPort never raises DataReceived; there the port is watched for data instead.
+                if (Type.GetType("Mono.Runtime") != null)
+                    new System.Threading.Thread(WatchPort) { IsBackground = true }.Start(m_serialPort);
                 m_state = OposState.OPOS_S_IDLE;
             }
             catch (System.IO.IOException ex)

@@ -30,6 +30,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.NetsBaxi, id => new Plugin.Nets.Baxi.EAManagement(id) },
             { ExternalAccessoryType.Staticoptomatic, id => new Plugin.Velletix.Standard.EAManagement(id) },
             { ExternalAccessoryType.UnionPay, id => new Plugin.UnionPay.EAManagement(id) },
+            { ExternalAccessoryType.SytaRen, id => new Plugin.SytaRen.Standard.EAManagement(id) },
         };
 
         public IEAManagement GetEAM(ExternalAccessoryType type, string deviceId)

@@ -40,7 +40,30 @@ namespace HWST.Tests
                 Assert.Equal(FuellingPointState.PrepayReserved, (await hub.Invoke<Forecourt>("GetForecourt", "FC9")).FuellingPoints.Single(p => p.Id == 3).State);
                 await hub.Invoke("Unreserve", "FC9", 3);
                 Assert.Equal(FuellingPointState.IdleLocked, (await hub.Invoke<Forecourt>("GetForecourt", "FC9")).FuellingPoints.Single(p => p.Id == 3).State);
-                Assert.Equal("", await hub.Invoke<string>("FpReadError", "FC9", 4));
+            }
+        }
+
+        /// <summary>The simulator starts pump 3 in Error (with no text); cleared, it is idle and takes a preset.</summary>
+        [Fact]
+        public async Task APumpInErrorIsReadAndClearedThenTakesAPreset()
+        {
+            HardwareStation.Instance.DeviceService.CreateDevice(DeviceTypes.Forecourt, "FC8", "FC8");
+            using (var connection = _hwst.Connect("ForecourtHub", out IHubProxy hub))
+            {
+                var pumpEvents = new System.Collections.Concurrent.ConcurrentQueue<Newtonsoft.Json.Linq.JObject>();
+                hub.On<string, Newtonsoft.Json.Linq.JObject>("pumpStatusChangeEvent", (forecourtId, e) => pumpEvents.Enqueue(e));
+                FuellingPoint Pump3() => hub.Invoke<Forecourt>("GetForecourt", "FC8").Result.FuellingPoints.Single(p => p.Id == 3);
+                Assert.Equal(FuellingPointState.Error, Pump3().State);
+                Assert.Equal("", await hub.Invoke<string>("FpReadError", "FC8", 3));
+
+                await hub.Invoke("FpClearError", "FC8", 3);
+                Assert.Equal(FuellingPointState.IdleLocked, Pump3().State);
+                Assert.DoesNotContain(FuellingPointOperation.ClearError, Pump3().AvailableOperations);
+                await Task.Delay(500);
+                Assert.Contains(pumpEvents, e => (int)e["PumpId"] == 3 && (string)e["State"] == "IdleLocked");
+
+                await hub.Invoke("FpPresetAmount", "FC8", 3, "POS1", 15m);
+                Assert.Equal(FuellingPointState.Authorized, Pump3().State);
             }
         }
     }

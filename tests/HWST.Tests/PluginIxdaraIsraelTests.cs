@@ -7,7 +7,9 @@ using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Factory.Standard2;
+using Microsoft.AspNet.SignalR.Client;
 using Xunit;
+using Opos = MelriVik.NAV.Opos.Objects;
 using IsraelEFT = MelveDex.Plugin.Ixdara.Israel.Standard.EFT;
 
 namespace HWST.Tests
@@ -23,7 +25,13 @@ namespace HWST.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "mx-" + Guid.NewGuid().ToString("N"));
         private IEAManagement _eam;
 
-        public PluginIxdaraIsraelTests() => Directory.CreateDirectory(_folder);
+        private readonly HardwareStationFixture _hwst;
+
+        public PluginIxdaraIsraelTests(HardwareStationFixture hwst)
+        {
+            _hwst = hwst;
+            Directory.CreateDirectory(_folder);
+        }
 
         public void Dispose()
         {
@@ -41,6 +49,39 @@ namespace HWST.Tests
             var eft = (IsraelEFT)_eam.GetEFT();
             Assert.Equal(SessionResponse.OK, await eft.StartSessionAsync("S1"));
             return eft;
+        }
+
+        /// <summary>
+        /// A purchase as a POS takes it: the EFT device made through the HWST (its gateway folder set in its settings),
+        /// then HardwareHub's session, where the POS answers the credit-term question (eftHub's purchase closes its
+        /// session before the question can be answered).
+        /// </summary>
+        [Fact]
+        public async Task PurchaseThroughTheHardwareStation()
+        {
+            var service = MelriVik.NAV.HWST.HardwareStation.Instance.DeviceService;
+            service.CreateEFTDevice("ISR1", MelriVik.NAV.EFTConfig.EFTType.MelveDex, @"\MelriVik\LSHardwareStation\Devices\MelveDex\MelveDex.dll",
+                "MelriVik.NAV.Opos.MelveDex", (int)ExternalAccessoryType.IxdaraNet);
+            var config = (MelriVik.NAV.EFTConfig)service.GetConfig(MelriVik.NAV.Opos.DeviceTypes.EFT, "ISR1");
+            config.Settings.Single(s => s.Key == "FilePath").Value = _folder;
+            service.ReloadDevice(config);
+            using (var connection = _hwst.Connect("HardwareHub", out IHubProxy hub))
+            {
+                var request = new Opos.EFTTransactionRequest
+                {
+                    DeviceID = "ISR1", ClientID = "POS1", TransactionId = "H1", ManualSessionControl = true,
+                    AmountBreakdown = new Opos.AmountBreakdown { TotalAmount = 42.50m, CurrencyCode = "ILS" }
+                };
+                Assert.Equal(Opos.SessionResponse.Success, (await hub.Invoke<Opos.EFTTransactionResponse>("StartSession", request)).SessionResponse);
+                var asked = await hub.Invoke<Opos.EFTTransactionResponse>("Purchase", request);
+                Assert.Equal(Opos.AuthorizationStatus.WaitingForInput, asked.AuthorizationStatus);
+                request.OriginalTransactionIds = asked.IDs;
+                request.Verification = new List<Opos.Verification> { new Opos.Verification { VerificationType = Opos.VerificationType.SingleSelection, Value = 1 } };
+                var purchase = await hub.Invoke<Opos.EFTTransactionResponse>("Verify", request);
+                Assert.Equal(Opos.AuthorizationStatus.Approved, purchase.AuthorizationStatus);
+                Assert.Equal(42.50m, purchase.AmountBreakdown.TotalAmount);
+                await hub.Invoke<Opos.EFTTransactionResponse>("FinishSession", request);
+            }
         }
 
         private static AmountBreakdown Amount(decimal total) => new AmountBreakdown { TotalAmount = total, CurrencyCode = CurrencyCode.ILS };

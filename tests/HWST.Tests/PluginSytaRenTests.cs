@@ -3,20 +3,25 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
+using MelriVik.NAV;
+using MelriVik.NAV.HWST;
+using Microsoft.AspNet.SignalR.Client;
 using Xunit;
+using Opos = MelriVik.NAV.Opos.Objects;
 using SytaRen = MelveDex.Plugin.SytaRen.Standard;
 
 namespace HWST.Tests
 {
     /// <summary>
-    /// The SytaRen Standard plug-in (001), a fragment: it has its EFT but no EAManagement of its own (the one written
-    /// for it gives EFT its settings and payAPI object), so the factory does not create it and these tests drive its EFT
-    /// directly, over the TCP path, against the payAPI stand-in's simulated terminal: amounts over 1000.00 are declined.
+    /// The SytaRen Standard plug-in (001) over the payAPI stand-in's simulated terminal (amounts over 1000.00 are
+    /// declined): a purchase through the HWST's eftHub, then its EFT's other jobs, over the TCP path.
     /// </summary>
     [Collection("HWST")]
     public class PluginSytaRenTests
     {
-        public PluginSytaRenTests(HardwareStationFixture hwst) { }
+        private readonly HardwareStationFixture _hwst;
+
+        public PluginSytaRenTests(HardwareStationFixture hwst) { _hwst = hwst; }
 
         private static SytaRen.EFT Eft() => new SytaRen.EFT(new SytaRen.EAManagement(Guid.NewGuid().ToString("N")));
 
@@ -28,22 +33,25 @@ namespace HWST.Tests
 
         private static string Text(Receipt receipt) => string.Join("\n", receipt.Lines.Select(l => l.Line));
 
+        /// <summary>A purchase as a POS takes it: the EFT device made through the HWST, then eftHub.</summary>
         [Fact]
-        public async Task PurchaseIsApprovedUpTo1000AndDeclinedAbove()
+        public async Task PurchaseThroughTheEftHubIsApprovedUpTo1000AndDeclinedAbove()
         {
-            var eft = Eft();
-            var sale = await eft.PurchaseAsync(Request<PurchaseRequest>(12.50m, "P1"));
-            Assert.Equal(AuthorizationStatus.Approved, sale.AuthorizationStatus);
-            Assert.Equal(ResultCode.Approved, sale.ResultCode);
-            Assert.Equal(12.50m, sale.AmountBreakdown.TotalAmount);
-            Assert.Equal(CurrencyCode.EUR, sale.AmountBreakdown.CurrencyCode);
-            Assert.Equal("P1", sale.Ids.TransactionId);
-            Assert.False(string.IsNullOrEmpty(sale.Ids.EFTTransactionId));
-            Assert.Contains("AMOUNT EUR 12.50", Text(sale.CustomerReceipt));
+            HardwareStation.Instance.DeviceService.CreateEFTDevice("SYTA1", EFTConfig.EFTType.MelveDex, @"\MelriVik\LSHardwareStation\Devices\MelveDex\MelveDex.dll",
+                "MelriVik.NAV.Opos.MelveDex", (int)global::MelveDex.Domain.ExternalAccessoryManagement.ExternalAccessoryType.SytaRen);
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            {
+                var amount = new Opos.AmountBreakdown { TotalAmount = 12.50m, CurrencyCode = "EUR" };
+                var sale = await hub.Invoke<Opos.EFTResponse>("Purchase", "SYTA1", amount, "P1", "");
+                Assert.Equal(Opos.AuthorizationStatus.Approved, sale.AuthorizationStatus);
+                Assert.Equal(12.50m, sale.AmountBreakdown.TotalAmount);
+                Assert.False(string.IsNullOrEmpty(sale.TransactionId));
+                Assert.Contains("AMOUNT EUR 12.50", sale.CustomerReceipt.Values);
 
-            var big = await eft.PurchaseAsync(Request<PurchaseRequest>(1000.01m, "P2"));
-            Assert.Equal(AuthorizationStatus.Declined, big.AuthorizationStatus);
-            Assert.Equal(1000.01m, big.AmountBreakdown.TotalAmount);
+                amount.TotalAmount = 1000.01m;
+                var big = await hub.Invoke<Opos.EFTResponse>("Purchase", "SYTA1", amount, "P2", "");
+                Assert.Equal(Opos.AuthorizationStatus.Declined, big.AuthorizationStatus);
+            }
         }
 
         [Fact]

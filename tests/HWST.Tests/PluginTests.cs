@@ -7,7 +7,9 @@ using MelriVik.NAV.HWST;
 using MelriVik.NAV.Opos;
 using MelriVik.NAV.Opos.Objects;
 using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Accessory = global::MelveDex.Domain.ExternalAccessoryManagement.ExternalAccessoryType;
 
 namespace HWST.Tests
 {
@@ -44,6 +46,37 @@ namespace HWST.Tests
         }
 
         private static AmountBreakdown Amount(decimal total) => new AmountBreakdown { TotalAmount = total, CurrencyCode = "EUR" };
+
+        /// <summary>
+        /// Each accessory type that the factory makes a plug-in for makes an EFT device through the management hub, as
+        /// the portal does: the device starts its plug-in, whose EFT must be a terminal (IPED) to 027. The devices are
+        /// not opened, so no terminal at a default address is reached.
+        /// </summary>
+        [Fact]
+        public async Task EveryPluginOfTheFactoryMakesAnEFTDevice()
+        {
+            var factory = new global::MelveDex.Factory.Standard2.PluginFactory();
+            bool Made(Accessory type)
+            {
+                try { return factory.GetEAM(type, "PROBE") != null; }
+                catch (global::MelveDex.Domain.ExternalAccessoryManagement.EAException) { return false; }
+            }
+            var types = Enum.GetValues(typeof(Accessory)).Cast<Accessory>().Distinct().Where(Made).ToList();
+            Assert.Contains(Accessory.IxdaraNet, types);
+            Assert.Contains(Accessory.SytaRen, types);
+            using (var connection = _hwst.Connect("ManagementHub", out IHubProxy hub))
+            {
+                foreach (var type in types)
+                {
+                    var id = "EVERY" + (int)type;
+                    await hub.Invoke("CreateEFTDevice", id, EFTConfig.EFTType.MelveDex, MelveDexDll, "MelriVik.NAV.Opos.MelveDex", (int)type);
+                    var config = await hub.Invoke<JObject>("GetDeviceConfig", DeviceTypes.EFT, id);
+                    Assert.Equal((int)type, (int)config["PaymentProvider"]);
+                    Assert.NotEmpty(config["Settings"]);
+                    await hub.Invoke("DeleteDevice", DeviceTypes.EFT, id);
+                }
+            }
+        }
 
         [Fact]
         public async Task PurchaseRefundVoidAndDeclineGoThroughThePlugin()

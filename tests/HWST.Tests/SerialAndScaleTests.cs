@@ -30,15 +30,20 @@ namespace HWST.Tests
         }
 
         [Fact]
-        public async Task SerialDeviceIsOpenedWrittenToAndClosed()
+        public async Task SerialDeviceIsOpenedWrittenToReadFromAndClosed()
         {
             using (var pty = new PtyPair(_hwst.DataFolder, "ttySER1"))
             using (var connection = _hwst.Connect("clientHub", out IHubProxy hub))
             {
+                var received = new TaskCompletionSource<string>();
+                hub.On<JObject, string>("serialDeviceDataEvent", (sender, data) => received.TrySetResult(data));
                 await Load(hub, DeviceTypes.SerialDevice, "SER1", "SerialPortName", pty.Port);
                 await hub.Invoke("OpenSerialPort", "SER1");
                 await hub.Invoke("WriteToSerialPort", "SER1", "TOTAL 12.50");
                 Assert.Equal("TOTAL 12.50", pty.ReadPeer(11));
+                pty.WritePeer("WEIGHT 1.250\r\n");
+                Assert.True(received.Task.Wait(TimeSpan.FromSeconds(10)), "no serialDeviceDataEvent");
+                Assert.Equal("WEIGHT 1.250\r\n", received.Task.Result);
                 await hub.Invoke("CloseSerialPort", "SER1");
             }
         }

@@ -237,7 +237,7 @@ namespace MelveDex.Domain.ExternalAccessoryManagement
         BOOLEAN = 2,
         Decimal = 3,
         Negative = 4,
-        Enum = 6
+        ConnectionType = 6
     }
 
     /// <summary>The properties of an accessory.</summary>

@@ -18,7 +18,7 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
     /// fields, so VerifyAsync and GetLastTransactionAsync act on the last transaction started.
     /// Calls to one instance must not overlap.
     /// </summary>
-    public class EFT : IEFT
+    public class EFT : IEFT, IPED, ISession, ICancel, ISignature, ICardData, IReport, IVerification
     {
         private readonly EAManagement eam;
         /// <summary>
