@@ -40,6 +40,19 @@ namespace MelveDex.Plugin.Nets.Standard
                 IsReadOnly = true
             });
 
+            // The COM port the DAL opens the terminal on.
+            settingsService.AddSetting(new Setting()
+            {
+                Key = SettingType.ComPort,
+                Description = "Terminal COM port",
+                DefaultValue = 1,
+                Type = DataType.Integer,
+                VerifyValue = SettingsService.ValidateInt,
+                Required = true,
+                SensitiveData = false,
+                IsReadOnly = false
+            });
+
             // The load limit reuses the timeout validator, so it accepts any non-negative integer.
             settingsService.AddSetting(new Setting()
             {

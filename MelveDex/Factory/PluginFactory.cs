@@ -28,6 +28,7 @@ namespace MelveDex.Factory.Standard2
             { ExternalAccessoryType.Sybeno, id => new Plugin.Sybeno.Turkey.IDP.EAManagement(id) },
             { ExternalAccessoryType.Transbank, id => new Plugin.Transbank.Standard.EAManagement(id) },
             { ExternalAccessoryType.NetsBaxi, id => new Plugin.Nets.Baxi.EAManagement(id) },
+            { ExternalAccessoryType.Nets, id => new Plugin.Nets.Standard.EAManagement(id) },
             { ExternalAccessoryType.Staticoptomatic, id => new Plugin.Velletix.Standard.EAManagement(id) },
             { ExternalAccessoryType.UnionPay, id => new Plugin.UnionPay.EAManagement(id) },
         };

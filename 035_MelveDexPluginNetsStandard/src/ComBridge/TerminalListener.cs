@@ -1,6 +1,7 @@
 using MelveDex.Domain;
 using MelveDex.Domain.EFT;
 using MelveDex.Domain.ExternalAccessoryManagement;
+using NetsComBridge;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -52,6 +53,47 @@ namespace MelveDex.Plugin.Nets.Standard.ComBridge
         private Dictionary<string, string> reversalCardInformation { get; set; }
         public bool FlushDone { get; set; }
         public TransactionResponse GetTransactionResponse { get; }
+
+        /// <summary>
+        /// Takes the bridge and the two handlers of a ComBridgeEvent, and attaches each Api_* handler to the bridge's
+        /// event of the same name. The terminal's times are Central European.
+        /// </summary>
+        public TerminalListener(Api api, ComBridgeEventHandler comBridgeEvent, ComBridgeConnectEventHandler comBridgeConnectEvent)
+        {
+            ComBridgeEvent = comBridgeEvent;
+            ComBridgeConnectEvent = comBridgeConnectEvent;
+            cetZone = TimeZoneInfo.FindSystemTimeZoneById(Environment.OSVersion.Platform == PlatformID.Win32NT ? "Central European Standard Time" : "CET");
+            signal = new SemaphoreSlim(0);
+            TransactionResponse = new TransactionResponse();
+
+            api.hashValue += Api_hashValue;
+            api.ClockSyncDone += Api_ClockSyncDone;
+            api.VerifySignatureRequest += Api_VerifySignatureRequest;
+            api.SystemOpenDone += Api_SystemOpenDone;
+            api.SystemCloseDone += Api_SystemCloseDone;
+            api.TransactionAmountInfo += Api_TransactionAmountInfo;
+            api.StateChange += Api_StateChange;
+            api.ReconciliationReportDone += Api_ReconciliationReportDone;
+            api.LocalVerificationDone += Api_LocalVerificationDone;
+            api.LocalPinDone += Api_LocalPinDone;
+            api.CheckReversal += Api_CheckReversal;
+            api.CardData += Api_CardData;
+            api.AuthorizationDone += Api_AuthorizationDone;
+            api.MakeChoice += Api_MakeChoice;
+            api.PreviousTransactionStatusDone += Api_PreviousTransactionStatusDone;
+            api.ErrorOccured += Api_ErrorOccured;
+            api.ReadyForCommit += Api_ReadyForCommit;
+            api.JournalData += Api_JournalData;
+            api.PrintData += Api_PrintData;
+            api.CheckStopListRequest += Api_CheckStopListRequest;
+            api.CheckCardInsertedCorrectly += Api_CheckCardInsertedCorrectly;
+            api.TransactionDone += Api_TransactionDone;
+            api.TransactionData += Api_TransactionData;
+            api.TerminalDisplayContent += Api_TerminalDisplayContent;
+            api.OpenTerminalDone += Api_OpenTerminalDone;
+            api.FlushDone += Api_FlushDone;
+            api.CloseTerminalDone += Api_CloseTerminalDone;
+        }
 
         private void Api_hashValue(int schemeID, int saltVersion, int algorithmID, object hash)
         {
