@@ -1,70 +1,130 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading.Tasks;
-using MelveDex.Domain;
-using MelveDex.Domain.EFT;
-using MelveDex.Domain.ExternalAccessoryManagement;
+using MelriVik.NAV;
+using MelriVik.NAV.HWST;
+using MelriVik.NAV.Opos;
+using MelriVik.NAV.Opos.Objects;
+using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json.Linq;
 using Xunit;
-using Nets = MelveDex.Plugin.Nets.Standard;
 
 namespace HWST.Tests
 {
     /// <summary>
-    /// The Nets Standard (PSAM) plug-in (035), a fragment: its DAL, which drives the vendor's COM bridge, is missing and
-    /// the bridge's exchange is nowhere in the code, so the factory does not create it. These tests drive its own
-    /// EAManagement and EFT: the checks the EFT makes before the terminal, the jobs it refuses itself, and the
-    /// NotSupported answer of every terminal job while no bridge is there.
+    /// Payments through the EFT device over the payment framework (027) with the Nets Standard plug-in (035), over the
+    /// stand-in of its COM bridge (stubs/NetsComBridge), whose simulated terminal echoes the amount, declines over
+    /// 1000.00 and approves the rest with ids of its own.
     /// </summary>
     [Collection("HWST")]
     public class PluginNetsTests
     {
-        public PluginNetsTests(HardwareStationFixture hwst) { }
+        private const string MelveDexDll = @"\MelriVik\LSHardwareStation\Devices\MelveDex\MelveDex.dll";
+        private const int Nets = 24;
+        private readonly HardwareStationFixture _hwst;
 
-        private static Nets.EAManagement Eam() => new Nets.EAManagement(Guid.NewGuid().ToString("N"));
+        public PluginNetsTests(HardwareStationFixture hwst) { _hwst = hwst; }
 
-        private static AmountBreakdown Amount(decimal total, CurrencyCode currency = CurrencyCode.DKK) =>
-            new AmountBreakdown { TotalAmount = total, CurrencyCode = currency };
+        /// <summary>The EFT device as the management portal creates it, its terminal's COM port set in its settings.</summary>
+        private static void CreateDevice(string id, int comPort)
+        {
+            HardwareStation.Instance.DeviceService.CreateEFTDevice(id, EFTConfig.EFTType.MelveDex, MelveDexDll, "MelriVik.NAV.Opos.MelveDex", Nets);
+            var config = (EFTConfig)HardwareStation.Instance.DeviceService.GetConfig(DeviceTypes.EFT, id);
+            config.Settings.Single(s => s.Key == "ComPort").Value = comPort;
+            HardwareStation.Instance.DeviceService.ReloadDevice(config);
+        }
+
+        private static AmountBreakdown Amount(decimal total) => new AmountBreakdown { TotalAmount = total, CurrencyCode = "DKK" };
 
         [Fact]
-        public async Task Purchase_refund_and_void_check_their_requests_before_the_terminal()
+        public async Task PurchaseLastTransactionVoidRefundAndDeclineGoThroughThePlugin()
         {
-            var eft = (Nets.EFT)Eam().GetEFT();
+            CreateDevice("NETS1", 3);
+            var progress = new ConcurrentBag<string>();
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            {
+                hub.On<JObject, JObject>("eftDataEvent", (sender, e) => progress.Add(e.ToString()));
+                var purchase = await hub.Invoke<EFTResponse>("Purchase", "NETS1", Amount(42.50m), "P1", "");
+                Assert.Equal(AuthorizationStatus.Approved, purchase.AuthorizationStatus);
+                Assert.Equal(42.50m, purchase.AmountBreakdown.TotalAmount);
+                Assert.Contains("AMOUNT DKK 42.50", purchase.CustomerReceipt.Values);
+                Assert.Contains("MERCHANT COPY", purchase.MerchantReceipt.Values);
+                Assert.Contains(purchase.CustomerReceipt.Values, l => l.StartsWith("AUTH CODE "));
 
-            var negative = await Assert.ThrowsAsync<EFTArgumentException>(() => eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = Amount(-1m), TransactionId = "N1" }));
-            Assert.Equal(ParamName.Amount, negative.ParamName);
-            var tooLarge = await Assert.ThrowsAsync<EFTArgumentException>(() => ((IOfflineEFT)eft).PurchaseOfflineAsync(new PurchaseRequest { AmountBreakdown = Amount(21474836m), TransactionId = "N2" }));
-            Assert.Equal(ParamName.Amount, tooLarge.ParamName);
-            var noCurrency = await Assert.ThrowsAsync<EFTArgumentException>(() => eft.RefundAsync(new RefundRequest { AmountBreakdown = Amount(10m, CurrencyCode.XXX), TransactionId = "N3" }));
-            Assert.Equal(ParamName.CurrencyCode, noCurrency.ParamName);
-            var noId = await Assert.ThrowsAsync<EFTArgumentException>(() => eft.VoidAsync(new VoidRequest { AmountBreakdown = Amount(10m), TransactionId = "" }));
-            Assert.Equal(ParamName.TransactionId, noId.ParamName);
+                var last = await hub.Invoke<EFTResponse>("GetLastTransaction", "NETS1");
+                Assert.Equal(purchase.TransactionId, last.TransactionId);
+                Assert.Equal(purchase.CustomerReceipt, last.CustomerReceipt);
+
+                var voided = await hub.Invoke<EFTResponse>("Void", "NETS1", Amount(42.50m), TenderType.Credit, "P2", purchase.TransactionId, "");
+                Assert.Equal(AuthorizationStatus.Approved, voided.AuthorizationStatus);
+                Assert.Contains("REVERSAL", voided.CustomerReceipt.Values);
+                Assert.Equal(purchase.CardNumber, voided.CardNumber);
+
+                var refund = await hub.Invoke<EFTResponse>("Refund", "NETS1", Amount(10m), TenderType.Credit, "P3", "", "");
+                Assert.Equal(AuthorizationStatus.Approved, refund.AuthorizationStatus);
+                Assert.Contains("REFUND", refund.MerchantReceipt.Values);
+
+                var declined = await hub.Invoke<EFTResponse>("Purchase", "NETS1", Amount(1000.01m), "P4", "");
+                Assert.Equal(AuthorizationStatus.Declined, declined.AuthorizationStatus);
+                Assert.Contains("DECLINED", declined.CustomerReceipt.Values);
+
+                await hub.Invoke<ReportResponse>("GetZReport", "NETS1");
+                Assert.Contains(progress, p => p.Contains("Insert card DKK 42.50"));
+                Assert.Contains(progress, p => p.Contains("Flush done"));
+            }
         }
 
         [Fact]
-        public async Task Verification_checks_the_voice_authorisation_number_and_type()
+        public async Task SignatureOfAnOfflinePurchaseAndVoiceReferralOver500AreAnsweredThroughTheHub()
         {
-            var eft = (Nets.EFT)Eam().GetEFT();
+            CreateDevice("NETS3", 4);
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            {
+                var offline = await hub.Invoke<EFTResponse>("OfflinePurchase", "NETS3", Amount(20m), "Q1");
+                Assert.Equal(ResultCode.SignNeed, offline.ResultCode);
+                Assert.Contains(offline.MerchantReceipt.Values, l => l.StartsWith("SIGNATURE"));
+                var signed = await hub.Invoke<EFTResponse>("VerifySignature", "NETS3", true);
+                Assert.Equal(AuthorizationStatus.Approved, signed.AuthorizationStatus);
+                Assert.Equal(ResultCode.Success, signed.ResultCode);
 
-            var missing = await Assert.ThrowsAsync<EFTException>(() => eft.ConfirmVoiceAuthenticationAsync(""));
-            Assert.Equal(EFTException.EFTErrorCode.AuthorisationNumberMissing, missing.ErrorCode);
-            var tooLong = await Assert.ThrowsAsync<EFTException>(() => eft.VerifyAsync(new List<Verification> { new Verification { VerificationType = VerificationType.VoiceAuthorisation, Value = "1234567" } }, null));
-            Assert.Equal(EFTException.EFTErrorCode.InvalidArgument, tooLong.ErrorCode);
-            var cardData = await Assert.ThrowsAsync<EFTException>(() => eft.VerifyAsync(new List<Verification> { new Verification { VerificationType = VerificationType.CardData, Value = true } }, null));
-            Assert.Equal(EFTException.EFTErrorCode.NotSupported, cardData.ErrorCode);
-            var none = await Assert.ThrowsAsync<EFTException>(() => eft.VerifyAsync(new List<Verification>(), null));
-            Assert.Equal(EFTException.EFTErrorCode.InvalidArgument, none.ErrorCode);
+                var referral = await hub.Invoke<EFTResponse>("Purchase", "NETS3", Amount(600m), "Q2", "");
+                Assert.Equal(ResultCode.VoiceNeed, referral.ResultCode);
+                var authorised = await hub.Invoke<EFTResponse>("ConfirmVoiceAuthentication", "NETS3", "123456");
+                Assert.Equal(AuthorizationStatus.Approved, authorised.AuthorizationStatus);
+                Assert.Contains("AUTH CODE 123456", authorised.CustomerReceipt.Values);
+            }
         }
 
         [Fact]
-        public async Task X_report_and_properties_are_refused_and_other_properties_ignored()
+        public async Task CancelEndsThePurchaseWaitingForTheCard()
         {
-            var eam = Eam();
+            CreateDevice("NETS4", 5);
+            var progress = new ConcurrentBag<string>();
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            using (var other = _hwst.Connect("eftHub", out IHubProxy cancelHub))
+            {
+                hub.On<JObject, JObject>("eftDataEvent", (sender, e) => progress.Add(e.ToString()));
+                var purchase = hub.Invoke<EFTResponse>("Purchase", "NETS4", Amount(30m), "C1", "");
+                for (int i = 0; i < 50 && !progress.Any(p => p.Contains("Insert card DKK 30.00")); i++)
+                    await Task.Delay(20);
+                await cancelHub.Invoke("Cancel", "NETS4");
+                var cancelled = await purchase;
+                Assert.Equal(AuthorizationStatus.Cancelled, cancelled.AuthorizationStatus);
+                Assert.Equal("(487) Cancelled", cancelled.Message);
+            }
+        }
 
-            var x = await Assert.ThrowsAsync<EFTException>(() => ((Nets.EFT)eam.GetEFT()).XReportAsync());
-            Assert.Equal(EFTException.EFTErrorCode.NotSupported, x.ErrorCode);
-            var properties = Assert.IsType<EAException>(Record.Exception(() => { eam.GetPropertiesAsync(); }));
-            Assert.Equal(EAException.EAErrorCode.EAMFunctionNotSupported, properties.ErrorCode);
-            await eam.SetPropertyAsync(EAMProperties.EftTerminalModel, "PSAM");
+        [Fact]
+        public async Task AJobWhileTheTerminalIsNotOpenIsRefused()
+        {
+            // No terminal answers on COM0, so the device opens without one.
+            CreateDevice("NETS2", 0);
+            using (var connection = _hwst.Connect("eftHub", out IHubProxy hub))
+            {
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => hub.Invoke<EFTResponse>("Purchase", "NETS2", Amount(5m), "E1", ""));
+                Assert.Contains("The terminal is not open", error.Message);
+            }
         }
     }
 }
