@@ -31,7 +31,8 @@ namespace NetsComBridge
 
         private readonly object gate = new object();
         private string psamId = "";
-        private bool waitingForCard, cancelled;
+        private bool waitingForCard;
+        private volatile bool cancelled;
         private Action<string> pendingVoiceReferral;
         private Action<bool> pendingSignature;
 
