@@ -5,6 +5,7 @@
  * the terminal link set by Json_Imp_UpdateInterfaceXmlDataByHandle (TCP: szIP, Port) and passes each JSON call
  * to the terminal as one line "<function> <json>\n"; the terminal (sybeno_terminal.py) answers "<code> <json>\n".
  */
+#include <errno.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -72,6 +73,8 @@ static unsigned int call_terminal(const char *fn, const char *json, char *out, u
     size_t sent = 0;
     while (sent < len - 1) {
         ssize_t k = send(s, req + sent, len - 1 - sent, 0);
+        if (k < 0 && errno == EINTR)
+            continue;
         if (k <= 0)
             break;
         sent += (size_t)k;
@@ -82,7 +85,10 @@ static unsigned int call_terminal(const char *fn, const char *json, char *out, u
     for (;;) {
         if (got + 1 >= cap)
             rsp = realloc(rsp, cap *= 2);
+        /* Mono's garbage collector stops threads with signals, which end a recv with a timeout (EINTR). */
         ssize_t k = recv(s, rsp + got, cap - got - 1, 0);
+        if (k < 0 && errno == EINTR)
+            continue;
         if (k <= 0)
             break;
         got += (size_t)k;
