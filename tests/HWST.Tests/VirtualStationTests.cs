@@ -271,10 +271,14 @@ namespace HWST.Tests
             var amount = new AmountBreakdown { TotalAmount = 12.5m, CurrencyCode = "ISK" };
             Assert.Equal("Virtual Pinpad not active", eft.Purchase(amount, "T1").Message);
 
+            // The pin pad opens over the window at 44,44, a second window named as the button that opens it; as an
+            // operator, the test accepts once it shows the amount (at 54,79), since the pin pad takes no answer before.
             _window.Click(776, 649);
-            Thread.Sleep(1000);
+            for (int i = 0; i < 50 && _window.X("xdotool", "search --name 'Virtual PinPad'").Trim().Split('\n').Length < 2; i++)
+                Thread.Sleep(200);
             var purchase = Task.Run(() => eft.Purchase(amount, "T2"));
-            Thread.Sleep(1000);
+            for (int i = 0; i < 50 && _window.Pixels(54, 79, 334, 109, 236, 233, 216) == 0; i++)
+                Thread.Sleep(200);
             _window.Click(121, 209);
             Assert.True(purchase.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(AuthorizationStatus.Completed, purchase.Result.AuthorizationStatus);
