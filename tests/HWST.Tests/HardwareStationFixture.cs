@@ -87,6 +87,9 @@ namespace HWST.Tests
             _whitelistedWebApp.Stop();
             _portal.Stop();
             _blacklistedPortal.Stop();
+            // The station outlives its fixture in this process (the forecourt simulator goes on fuelling), so its log is
+            // closed before its folder is deleted.
+            NLog.LogManager.Shutdown();
             Directory.Delete(DataFolder, true);
         }
     }
