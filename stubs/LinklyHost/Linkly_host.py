@@ -176,6 +176,9 @@ HOST = Host()
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
+    # As a web host does: an HTTP/1.0 answer closes its connection, which the client may already be sending on again.
+    protocol_version = 'HTTP/1.1'
+
     def log_message(self, *args):
         pass
 
