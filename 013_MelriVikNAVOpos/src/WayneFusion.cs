@@ -1,4 +1,5 @@
 using MelriVik.NAV.Opos.Forecourt_Objects;
+using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -263,7 +264,11 @@ namespace MelriVik.NAV.Opos
 
         public Forecourt_Objects.Forecourt GetForecourt()
         {
-            return forecourt;
+            // A copy taken under the lock: the caller serializes it while the controller's messages change the forecourt.
+            lock (forecourtLock)
+            {
+                return JsonConvert.DeserializeObject<Forecourt_Objects.Forecourt>(JsonConvert.SerializeObject(forecourt));
+            }
         }
 
         public void Initialize()
@@ -956,7 +961,10 @@ namespace MelriVik.NAV.Opos
                         fp.Grades.Add(forecourt.GetGradeById(nozzleProductId));
                     }
                 }
-                forecourt.FuellingPoints.Add(fp);
+                lock (forecourtLock)
+                {
+                    forecourt.FuellingPoints.Add(fp);
+                }
             }
             // Get Fp States
             lock (forecourtLock)

@@ -340,5 +340,31 @@ namespace HWST.Tests
                 Assert.Equal(123, held.LockId);
             }
         }
+
+        /// <summary>
+        /// SignalR writes a hub's result after the hub method has returned, while the controller's messages go on
+        /// changing the pumps; a result that fails to serialize is never answered and the client waits for ever.
+        /// </summary>
+        [Fact]
+        public async Task TheForecourtIsReadWholeWhileThePumpsChange()
+        {
+            Create("WF10");
+            using (var connection = _hwst.Connect("ForecourtHub", out IHubProxy hub))
+            {
+                await Connected(hub, "WF10");
+                var driver = HardwareStation.Instance.DeviceService.Forecourt("WF10");
+                var changes = Task.Run(() =>
+                {
+                    for (int i = 0; i < 1000; i++)
+                    {
+                        driver.FpClose(1);
+                        driver.FpOpen(1);
+                    }
+                });
+                while (!changes.IsCompleted)
+                    Newtonsoft.Json.JsonConvert.SerializeObject(driver.GetForecourt());
+                await changes;
+            }
+        }
     }
 }
