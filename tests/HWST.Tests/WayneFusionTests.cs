@@ -248,7 +248,7 @@ namespace HWST.Tests
                 var sale = (await Sales(hub, "WF5", 4, 1)).Single();
                 Assert.True(sale.Volume > 0 && sale.Volume < 40m);
                 Assert.Equal(2.049m, sale.Price);
-                Assert.Equal(Math.Round(sale.Volume * 2.049m, 2), sale.Amount);
+                Assert.Equal(Math.Round(sale.Volume * 2.049m, 2, MidpointRounding.AwayFromZero), sale.Amount); // the controller rounds half up
 
                 // An authorisation cancelled before the nozzle is lifted leaves no sale.
                 await hub.Invoke("FpAuthorize", "WF5", 1, "POS1");
