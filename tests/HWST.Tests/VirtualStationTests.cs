@@ -28,8 +28,9 @@ namespace HWST.Tests
 
         public VirtualStationFixture()
         {
-            Display = ":" + Enumerable.Range(90, 50).First(n => !File.Exists("/tmp/.X11-unix/X" + n));
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", Display + " -screen 0 1280x1024x24") { UseShellExecute = false });
+            // Xvfb picks a free display itself (a killed one leaves its socket and lock file behind) and writes its number.
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24") { UseShellExecute = false, RedirectStandardOutput = true });
+            Display = ":" + _xvfb.StandardOutput.ReadLine();
             string exe = typeof(VirtualStationFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "SoltaLiaHost").Value;
             Thread.Sleep(1000);
             var info = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
