@@ -11,6 +11,7 @@ using MelriVik.NAV.HWST;
 using MelriVik.NAV.Opos;
 using MelriVik.NAV.Opos.Forecourt_Objects;
 using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -362,7 +363,7 @@ namespace HWST.Tests
                     }
                 });
                 while (!changes.IsCompleted)
-                    Newtonsoft.Json.JsonConvert.SerializeObject(driver.GetForecourt());
+                    JsonConvert.SerializeObject(driver.GetForecourt());
                 await changes;
             }
         }
