@@ -116,7 +116,7 @@ namespace MelveDex.Plugin.EFTPosNZ
                 }
 
                 // Progress update from terminal
-                if (responseArr.Length > 2 && responseArr[1] == "DSP" && progressUpdate != null)
+                if (responseArr.Length > 3 && responseArr[1] == "DSP" && progressUpdate != null)
                 {
                     var msg = responseArr[3];
                     PluginLogger.Log(LoggingLevel.Trace, $"PublishProgressUpdate(): Message={msg}");
