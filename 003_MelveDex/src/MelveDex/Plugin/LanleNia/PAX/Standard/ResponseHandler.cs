@@ -102,10 +102,10 @@ namespace MelveDex.Plugin.LanleNia.PAX.Standard
             }
             catch (Exception ex)
             {
-                // If the JSON was the literal null, the model is null here and this line throws
-                // NullReferenceException.
-                PluginLogger.Log(LoggingLevel.Error, model.ErrorMessage);
-                throw new EFTException(EFTException.EFTErrorCode.EftErrorUnexpected, model.ErrorMessage, ex);
+                // If the JSON was the literal null, the model is null here and no error message
+                // is available.
+                PluginLogger.Log(LoggingLevel.Error, model?.ErrorMessage);
+                throw new EFTException(EFTException.EFTErrorCode.EftErrorUnexpected, model?.ErrorMessage, ex);
             }
         }
 
