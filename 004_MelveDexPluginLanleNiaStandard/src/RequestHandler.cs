@@ -98,7 +98,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
 
         public static string CreateFinalizePreAuthRequest(FinalizePreAuthRequest melveDexRequest)
         {
-            string rawRequest = TransactionType.Completion + Separators.FieldSeparator;
+            string rawRequest = TransactionType.Completion;
 
             if (UseUniquePOSId && !string.IsNullOrEmpty(melveDexRequest.TransactionId))
             {
