@@ -25,8 +25,7 @@ namespace MelveDex.Plugin.LanleNia.Standard
             {
                 try
                 {
-                    // The received text is the whole 1024-byte buffer, so the NUL padding after
-                    // the data is stripped before parsing.
+                    // Any NUL in a field is stripped before parsing.
                     var cleanedResponse = field.Replace("\0", "");
 
                     if (!string.IsNullOrEmpty(cleanedResponse))

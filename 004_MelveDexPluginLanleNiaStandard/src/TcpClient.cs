@@ -59,11 +59,15 @@ namespace MelveDex.Plugin.LanleNia.Standard
         {
             // block by default until it receives something
             var dataReceived = new byte[1024];
-            // One read of at most 1024 bytes. The byte count is ignored, so the result is always
-            // 1024 characters, padded with NULs.
-            clientSocket.Receive(dataReceived);
+            // One read of at most 1024 bytes.
+            // Only the bytes actually read are decoded.
+            int bytesRead = clientSocket.Receive(dataReceived);
+            if (bytesRead == 0)
+            {
+                throw new SocketException((int)SocketError.ConnectionReset);
+            }
 
-            return Encoding.ASCII.GetString(dataReceived);
+            return Encoding.ASCII.GetString(dataReceived, 0, bytesRead);
         }
     }
 }

@@ -105,6 +105,7 @@ namespace HWST.Tests
                 var z = await hub.Invoke<ReportResponse>("GetZReport", "LANLENIA1");
                 Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "501:3");
                 Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "502:-1000");
+                Assert.Contains(z.Receipt.Lines.Values, l => l.Line == "402:BATCH CLOSED");
             }
         }
 
