@@ -100,6 +100,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try
             {
+                this.authClient.DefaultRequestHeaders.Accept.Clear();
                 this.authClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 HttpContent contentPair = new StringContent(request, Encoding.UTF8, "application/json");
 
@@ -152,6 +153,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try
             {
+                this.authClient.DefaultRequestHeaders.Accept.Clear();
                 this.authClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 HttpContent contentToken = new StringContent(request, Encoding.UTF8, "application/json");
 
@@ -204,6 +206,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try 
             {
+                apiClient.DefaultRequestHeaders.Accept.Clear();
                 apiClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 apiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 HttpContent content = new StringContent(request, Encoding.UTF8, "application/json");
@@ -308,6 +311,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try
             {
+                apiClient.DefaultRequestHeaders.Accept.Clear();
                 apiClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 apiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 // This content is never sent, because the status query is a GET without a body.
@@ -344,6 +348,11 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
             catch (Exception ex)
             {
                 PluginLogger.Log(LoggingLevel.Error, string.Format("ProcessTransactionStatusRequestAsync exception: {0}", ex));
+                if (!throwException)
+                {
+                    this.httpStatusMessage = ex.Message;
+                    return string.Empty;
+                }
                 throw new EFTException(EFTException.EFTErrorCode.Unknown, "Failed while processing transaction status", ex);
             }
         }
@@ -362,6 +371,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try
             {
+                apiClient.DefaultRequestHeaders.Accept.Clear();
                 apiClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 apiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 HttpContent content = new StringContent(request, Encoding.UTF8, "application/json");
@@ -410,6 +420,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             try
             {
+                apiClient.DefaultRequestHeaders.Accept.Clear();
                 apiClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 apiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 HttpContent content = new StringContent(request, Encoding.UTF8, "application/json");
