@@ -1184,6 +1184,8 @@ namespace MelriVik.NAV.Opos
             request.TransactionType = TransactionType.PreAuth;
             var response = ProcessRequest2(MethodInfo.GetCurrentMethod().Name, request);
             
+			if (response.Token == null)
+				return response;
 			if (preAuthResponses.ContainsKey(response.Token))
 				preAuthResponses[response.Token] = response;
 			else
@@ -1212,7 +1214,8 @@ namespace MelriVik.NAV.Opos
 				return ErrorTransactionResponse(request ,"Preauth transaction with token [" + request.Token + "] was not found.", AuthorizationStatus.Declined);
 			}
 			var response = ProcessRequest2(MethodInfo.GetCurrentMethod().Name, request);
-			preAuthResponses[response.Token] = response;
+			if (response.Token != null)
+				preAuthResponses[response.Token] = response;
 			return response;
 		}
 
