@@ -19,6 +19,7 @@ namespace MelriVik.NAV.Opos
         private Forecourt_Objects.Forecourt forecourt;
         private bool pumpFirstLoad, forecourtFirstLoad;
         private bool transferMode;
+        private readonly object driveOffLock = new object();
         public PSS5000() : base()
         {
             fc = new PSS_Forecourt_Lib.Forecourt();
@@ -324,7 +325,10 @@ namespace MelriVik.NAV.Opos
 
         public Forecourt_Objects.Forecourt GetForecourt()
         {
-            return forecourt;
+            lock (driveOffLock)
+            {
+                return JsonConvert.DeserializeObject<Forecourt_Objects.Forecourt>(JsonConvert.SerializeObject(forecourt));
+            }
         }
 
         public bool OpenDevice()
@@ -409,15 +413,25 @@ namespace MelriVik.NAV.Opos
 
         /// <summary>
         /// Runs forever on the background thread started by Initialize, scanning every five
-        /// seconds. It walks the same lists the controller callbacks modify, without any locking.
+        /// seconds. It walks copies, taken under a lock, of the lists the controller callbacks modify.
         /// </summary>
         private void CheckDriveOff()
         {
             while (true)
             {
-                foreach (Forecourt_Objects.FuellingPoint fuellingPoint in forecourt.FuellingPoints)
+                List<Forecourt_Objects.FuellingPoint> fuellingPoints;
+                lock (driveOffLock)
                 {
-                    foreach (Forecourt_Objects.FuellingPointTransaction transaction in fuellingPoint.Transactions)
+                    fuellingPoints = forecourt.FuellingPoints.ToList();
+                }
+                foreach (Forecourt_Objects.FuellingPoint fuellingPoint in fuellingPoints)
+                {
+                    List<Forecourt_Objects.FuellingPointTransaction> transactions;
+                    lock (driveOffLock)
+                    {
+                        transactions = fuellingPoint.Transactions.ToList();
+                    }
+                    foreach (Forecourt_Objects.FuellingPointTransaction transaction in transactions)
                     {
                         // A transaction is flagged once, ten minutes after its finish time, for as
                         // long as it stays in the list. Time is measured against local time,
@@ -547,7 +561,10 @@ namespace MelriVik.NAV.Opos
                         continue;
                     }
                     Forecourt_Objects.FuellingPointTransaction transaction = PSS5000TransToLSTrans(pssFpt);
-                    forecourt.GetFuellingPointById(Fp.Id).Transactions.Add(transaction);
+                    lock (driveOffLock)
+                    {
+                        forecourt.GetFuellingPointById(Fp.Id).Transactions.Add(transaction);
+                    }
                     NewTransaction(transaction);
                 }
                 else
@@ -605,7 +622,10 @@ namespace MelriVik.NAV.Opos
             }
             // Removal happens last so that the Delete events above could still read each
             // transaction's fields.
-            forecourt.GetFuellingPointById(Fp.Id).Transactions.RemoveAll(t => TransToDelete.Contains(t.TransSeqId));
+            lock (driveOffLock)
+            {
+                forecourt.GetFuellingPointById(Fp.Id).Transactions.RemoveAll(t => TransToDelete.Contains(t.TransSeqId));
+            }
         }
 
         private void fc_FuellingPointStatusChanged(PSS_Forecourt_Lib.FuellingPoint Fp, byte ActSmId, FpMainStates MainState, byte SubState, byte LockId)
@@ -638,7 +658,10 @@ namespace MelriVik.NAV.Opos
                         grade.Price = (decimal)pssFp.GetInfo().GradePrices[fpGradeOption.GradeId].Price;
                         fp.Grades.Add(grade);
                     }
-                    forecourt.FuellingPoints.Add(fp);
+                    lock (driveOffLock)
+                    {
+                        forecourt.FuellingPoints.Add(fp);
+                    }
                 }
 
                 pumpFirstLoad = false;
