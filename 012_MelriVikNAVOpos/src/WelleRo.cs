@@ -266,9 +266,11 @@ namespace MelriVik.NAV.Opos
         public void FpPrepayCancel(int fpId, string posId, decimal amount, int gradeId)
         {
             FuellingPoint fp = forecourt.GetFuellingPointById(fpId);
-            // Presets and grade are left on the pump here. Any running prepay thread stops at its
+            // The prepaid amount and grade are cleared here. Any running prepay thread stops at its
             // state check because the pump is no longer in PrepayAmountSet.
             fp.State = FuellingPointState.IdleLocked;
+            fp.PresetAmount = 0;
+            fp.AuthorizedGradeId = 0;
             fp.AvailableOperations.Clear();
             fp.AvailableOperations = GetAvailableOperations(fp.State);
             PumpStatusChange(fp);
@@ -628,7 +630,8 @@ namespace MelriVik.NAV.Opos
                 fuellingPoint.PresetVolume = 0;
                 fuellingPoint.PresetAmount = 0;
 
-                fuellingPoint.State = FuellingPointState.IdleLocked;
+                if (fuellingPoint.State != FuellingPointState.EmergencyStop && fuellingPoint.State != FuellingPointState.Stopped)
+                    fuellingPoint.State = FuellingPointState.IdleLocked;
                 fuellingPoint.AvailableOperations.Clear();
                 fuellingPoint.AvailableOperations = GetAvailableOperations(fuellingPoint.State);
                 // The transaction is stored before the events are raised, so a handler that looks
@@ -659,7 +662,8 @@ namespace MelriVik.NAV.Opos
 
                 Thread.Sleep((int)fpt.Volume * 400);
 
-                fuellingPoint.State = FuellingPointState.IdleLocked;
+                if (fuellingPoint.State != FuellingPointState.EmergencyStop && fuellingPoint.State != FuellingPointState.Stopped)
+                    fuellingPoint.State = FuellingPointState.IdleLocked;
                 fuellingPoint.AvailableOperations.Clear();
                 fuellingPoint.AvailableOperations = GetAvailableOperations(fuellingPoint.State);
 
@@ -700,10 +704,11 @@ namespace MelriVik.NAV.Opos
             // each; 20.75 litres runs for 8000 ms.
             Thread.Sleep((int) qty * 400);
 
-            fuellingPoint.State = FuellingPointState.IdleLocked;
+            if (fuellingPoint.State != FuellingPointState.EmergencyStop && fuellingPoint.State != FuellingPointState.Stopped)
+                fuellingPoint.State = FuellingPointState.IdleLocked;
             fuellingPoint.AvailableOperations.Clear();
             fuellingPoint.AvailableOperations = GetAvailableOperations(fuellingPoint.State);
-            // PresetAmount is cleared only when the fuelling ends. Until then GetRandomPumpId
+            // PresetAmount is cleared when the fuelling ends or by FpPrepayCancel. Until then GetRandomPumpId
             // keeps choosing this pump for random fuellings, and CreateFuelling turns those away
             // because the pump is not IdleLocked or Authorized.
             fuellingPoint.PresetAmount = 0;

@@ -40,6 +40,10 @@ namespace HWST.Tests
                 Assert.Equal(FuellingPointState.PrepayReserved, (await hub.Invoke<Forecourt>("GetForecourt", "FC9")).FuellingPoints.Single(p => p.Id == 3).State);
                 await hub.Invoke("Unreserve", "FC9", 3);
                 Assert.Equal(FuellingPointState.IdleLocked, (await hub.Invoke<Forecourt>("GetForecourt", "FC9")).FuellingPoints.Single(p => p.Id == 3).State);
+
+                await hub.Invoke("FpPrepayAmount", "FC9", 4, "POS1", 10m, 1, "T1", 1);
+                await hub.Invoke("FpPrepayCancel", "FC9", 4, "POS1", 10m, 1);
+                Assert.Equal(0m, (await hub.Invoke<Forecourt>("GetForecourt", "FC9")).FuellingPoints.Single(p => p.Id == 4).PresetAmount);
             }
         }
 
