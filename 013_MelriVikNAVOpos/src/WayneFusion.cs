@@ -118,7 +118,7 @@ namespace MelriVik.NAV.Opos
 
         public void Connect(string hostName, int port)
         {
-            if (!client.BeginConnect(hostName, 4710, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(3)))
+            if (!client.BeginConnect(hostName, port, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(3)))
             {
                 _logger.Error("Unable to connect to controller " + hostName + ":" + port);
             }
@@ -217,7 +217,7 @@ namespace MelriVik.NAV.Opos
             XmlDocument xmlDoc = GetXml(IFSFMessageType.Authorize);
             XmlNode authMessage = xmlDoc.SelectSingleNode("ServiceRequest/POSdata/DeviceClass[@Type='FP']");
             authMessage.Attributes.GetNamedItem("DeviceID").Value = fpId.ToString();
-            authMessage.SelectSingleNode("MaxTrxAmount").InnerText = amount.ToString();
+            authMessage.SelectSingleNode("MaxTrxAmount").InnerText = amount.ToString(CultureInfo.InvariantCulture);
             authMessage.SelectSingleNode("MaxTrxVolume").InnerText = "0";
             authMessage.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value = "";
             authMessage.SelectSingleNode("ReleasedProducts/Product").Attributes.GetNamedItem("ProductNo").Value = gradeId.ToString();
@@ -438,7 +438,7 @@ namespace MelriVik.NAV.Opos
          
                     byte[] lenBytes = new byte[4];
 
-                    clientStm.Read(lenBytes, 0, lenBytes.Length);
+                    ReadFully(lenBytes);
 
                     if (BitConverter.IsLittleEndian)
                         lenBytes = lenBytes.Reverse().ToArray();
@@ -448,7 +448,7 @@ namespace MelriVik.NAV.Opos
                         throw new InvalidDataException("Invalid message length " + lenEBCDIC);
 
                     byte[] flag = new byte[2];
-                    clientStm.Read(flag, 0, flag.Length);
+                    ReadFully(flag);
 
                     string msg;
                     byte[] buffer = new byte[Math.Min(lenEBCDIC, 4096)];
@@ -474,6 +474,7 @@ namespace MelriVik.NAV.Opos
                     {
                         Console.WriteLine("Empty message received!!!");
                     }
+                    triesLeft = 3;
                 }
                 catch (Exception ex)
                 {
@@ -483,6 +484,18 @@ namespace MelriVik.NAV.Opos
                         break;
                     triesLeft--;
                 }
+            }
+        }
+
+        private void ReadFully(byte[] buffer)
+        {
+            int offset = 0;
+            while (offset < buffer.Length)
+            {
+                int numBytesRead = clientStm.Read(buffer, offset, buffer.Length - offset);
+                if (numBytesRead == 0)
+                    throw new EndOfStreamException("Connection closed while reading message");
+                offset += numBytesRead;
             }
         }
 
@@ -827,12 +840,33 @@ namespace MelriVik.NAV.Opos
                     //try and if not reconnect 
                     connected = false;
                     stopThreads = true;
+                    if (listenerThread != null)
+                        listenerThread.Abort();
+                    if (heartbeatThread != null)
+                        heartbeatThread.Abort();
+                    client.Close();
                     while (!connected)
                     {
                         client = new TcpClient();
-                        if (!client.BeginConnect(IPAddress, Port, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(8)))
+                        IAsyncResult connectResult = client.BeginConnect(IPAddress, Port, null, null);
+                        bool reconnected = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(8));
+                        if (reconnected)
+                        {
+                            try
+                            {
+                                client.EndConnect(connectResult);
+                            }
+                            catch (Exception)
+                            {
+                                // A refused attempt ends at once; it waits as long as one that times out.
+                                reconnected = false;
+                                Thread.Sleep(TimeSpan.FromSeconds(8));
+                            }
+                        }
+                        if (!reconnected)
                         {
                             _logger.Error("Unable to connect to controller " + IPAddress + " :" + Port);
+                            client.Close();
                         }
                         else
                         {
@@ -1126,14 +1160,17 @@ namespace MelriVik.NAV.Opos
         {
             while (true)
             {
-                foreach (FuellingPoint p in forecourt.FuellingPoints)
+                lock (forecourtLock)
                 {
-                    foreach (FuellingPointTransaction t in p.Transactions)
+                    foreach (FuellingPoint p in forecourt.FuellingPoints)
                     {
-                        if ((DateTime.Now - t.EndTime).Minutes >= 10)
+                        foreach (FuellingPointTransaction t in p.Transactions)
                         {
-                            p.DriveOff = true;
-                            PumpStatusChange(p);
+                            if ((DateTime.Now - t.EndTime).Minutes >= 10)
+                            {
+                                p.DriveOff = true;
+                                PumpStatusChange(p);
+                            }
                         }
                     }
                 }
@@ -1179,8 +1216,8 @@ namespace MelriVik.NAV.Opos
             XmlNode volumeV = authMessage.SelectSingleNode("MaxTrxVolume");
 
             authMessage.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value = forecourt.GetFuellingPointById(fpId).ActivePriceGroupId.ToString();
-            maxamount.InnerText = amount.ToString();
-            volumeV.InnerText = volume.ToString();
+            maxamount.InnerText = amount.ToString(CultureInfo.InvariantCulture);
+            volumeV.InnerText = volume.ToString(CultureInfo.InvariantCulture);
             authMessage.SelectSingleNode("ReleasedProducts").InnerXml = "";
             authMessage.SelectSingleNode("LockFuelSaleTrx").InnerText = "false";
             authMessage.SelectSingleNode("ReleaseToken").InnerText = "00";
@@ -1211,6 +1248,11 @@ namespace MelriVik.NAV.Opos
                 case "Locked":
                     lock (forecourtLock)
                     {
+                        if (fpt == null)
+                        {
+                            CreateNewTransaction(t);
+                            return;
+                        }
                         int lockingDeviceId = Convert.ToInt32(t.SelectSingleNode("LockingApplicationSender").InnerText);
                         fpt.LockId = lockingDeviceId;
                         TransactionStatusChange(fpt, FuellingPointTransactionOperation.Lock);
@@ -1220,8 +1262,11 @@ namespace MelriVik.NAV.Opos
                 case "Cleared":
                     lock (forecourtLock)
                     {
-                        forecourt.GetFuellingPointById(fpId).Transactions.Remove(fpt);
-                        TransactionStatusChange(fpt, FuellingPointTransactionOperation.Clear);
+                        if (fpt != null)
+                        {
+                            forecourt.GetFuellingPointById(fpId).Transactions.Remove(fpt);
+                            TransactionStatusChange(fpt, FuellingPointTransactionOperation.Clear);
+                        }
                     }
                     break;
 

@@ -19,7 +19,7 @@ namespace HWST.Tests
 {
     /// <summary>
     /// The Wayne Fusion controller (013) through ForecourtHub, against its stand-in (stubs/WayneFusionController) on port
-    /// 4710, where 013 always connects: 3 grades, 2 fuel modes, 4 pumps (odd ones self service, even ones full service).
+    /// 4710, the port the configuration names: 3 grades, 2 fuel modes, 4 pumps (odd ones self service, even ones full service).
     /// What a customer does at a pump is given on the stand-in's control port.
     /// </summary>
     [Collection("HWST")]
