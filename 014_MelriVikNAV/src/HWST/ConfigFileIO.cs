@@ -212,7 +212,7 @@ namespace MelriVik.NAV.HWST
         }
 
         public void UpdateDeviceConfig(IOposDevice oldDevice, DeviceConfig conf) =>
-            UpdateDeviceConfig(oldDevice.GetDeviceID(), conf);
+            UpdateDeviceConfig(oldDevice.GetDeviceID(), conf, conf == null ? "" : CreateDeviceConfigFilename(conf.DeviceType, oldDevice.GetDeviceID()));
 
         public void UpdateDeviceConfig(string oldDeviceID, DeviceConfig conf, string configFileName = "")
         {
@@ -322,14 +322,15 @@ namespace MelriVik.NAV.HWST
         public void DeleteAllDeviceConfigs()
         {
             // GetAllDevicesInfo returns a copy, so removing manifest entries inside the loop is
-            // allowed. Directory.Delete is non-recursive and throws if any file is left in the
-            // folder.
+            // allowed. Directory.Delete is recursive, so files missing from the manifest are removed
+            // too, and the empty folder is created again for later scans.
             foreach (var device in GetAllDevicesInfo())
             {
                 RemoveFromManifest(device.DeviceID);
                 File.Delete(_devicePath + "\\" + device.FileName);
             }
-            Directory.Delete(_devicePath);
+            Directory.Delete(_devicePath, true);
+            Directory.CreateDirectory(_devicePath);
         }
 
         /// <summary>
