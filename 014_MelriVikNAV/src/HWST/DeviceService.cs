@@ -180,8 +180,17 @@ namespace MelriVik.NAV.HWST
                 Log.Instance.Debug($"Initiating {configurations.Count} device{(configurations.Count == 1 ? "" : "s")}...");
                 foreach (DeviceConfig config in configurations)
                 {
+                    if (config == null)
+                        continue;
                     Log.Instance.Debug($"Initiating [{config.DeviceType}:{config.DeviceID}]");
-                    CreateDevice(config);
+                    try
+                    {
+                        CreateDevice(config);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Instance.Error(ex, $"[{config.DeviceType}:{config.DeviceID}]");
+                    }
                 }
 
                 Log.Instance.Debug("Initiating devices finished.");
