@@ -114,5 +114,24 @@ namespace HWST.Tests
                 Assert.Contains("Lock mismatch", error.Message);
             }
         }
+
+        [Fact]
+        public async Task TheTerminalIsFreeAgainWhenTheClientOfAnAutomaticSessionDisconnects()
+        {
+            using (var other = Connect("PAY5", "HardwareHub", null, out IHubProxy otherHub))
+            using (var first = new HubConnection(_hwst.Url, false))
+            {
+                // The station hears of a client's disconnect through the eftHub.
+                var hub = first.CreateHubProxy("HardwareHub");
+                first.CreateHubProxy("eftHub");
+                await first.Start();
+                var session = await hub.Invoke<EFTTransactionResponse>("StartSession", new EFTTransactionRequest { DeviceID = "PAY5", ClientID = "POS1", TransactionId = "S3" });
+                Assert.Equal(SessionResponse.Success, session.SessionResponse);
+                first.Stop();
+
+                session = await otherHub.Invoke<EFTTransactionResponse>("StartSession", new EFTTransactionRequest { DeviceID = "PAY5", ClientID = "POS2", TransactionId = "S4" });
+                Assert.Equal(SessionResponse.Success, session.SessionResponse);
+            }
+        }
     }
 }

@@ -187,6 +187,11 @@ namespace MelriVik.NAV.HWST
                         Log.Instance.Error("Failed to disengage lock");
                     }
                 }
+                else
+                {
+                    // The successful WaitOne(0) consumed the signal, so it is restored here.
+                    _resetEvent.Set();
+                }
             }
         }
 
