@@ -794,7 +794,7 @@ namespace MelriVik.NAV.HWST
                         }
                         else if (dir == 1)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000102); //PTR_RP_RIGHT90
+                            iNewRotation = Convert.ToInt32(0x0000000101); //PTR_RP_RIGHT90
                         }
                         else if (dir == 2)
                         {
@@ -802,7 +802,7 @@ namespace MelriVik.NAV.HWST
                         }
                         else if (dir == 3)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000101); //PTR_RP_LEFT90
+                            iNewRotation = Convert.ToInt32(0x0000000102); //PTR_RP_LEFT90
                         }
                         if (iNewRotation != -1 && iNewRotation != prevRotation)
                         {
