@@ -153,7 +153,7 @@ namespace EvleTra {
 
             // compose file path
             string filePath = tempDirectory + @"\" +
-                              (string.IsNullOrEmpty(docName) ? DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") : docName);
+                              (string.IsNullOrEmpty(docName) ? DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + "_" + Guid.NewGuid().ToString("N") : docName);
 
             if (!filePath.EndsWith(".pdf")) {
                 filePath += ".pdf";
