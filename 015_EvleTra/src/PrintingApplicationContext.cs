@@ -204,7 +204,7 @@ namespace EvleTra {
         }
 
         private void OnShowNotifications(object sender, EventArgs e) {
-            _notifySetting = _showNotifications.Checked ? NotificationOptions.NotifyAll : NotificationOptions.NotifyNone;
+            _notifySetting = _showNotifications.Checked ? NotificationOptions.NotifyNone : NotificationOptions.NotifyAll;
             _showNotifications.Text = "Show Notifications";
             _showNotifications.Checked = !_showNotifications.Checked;
         }
