@@ -12,10 +12,9 @@ namespace MelriVik.NAV.Opos
     public class DallasKey : Device, IDisposable, IDallasKey, IOposDevice, IDevice, ICustomProperty
     {
         /// <summary>
-        /// Static, so every instance shares one port; constructing a second DallasKey replaces the
-        /// port and handler of the first.
+        /// Each instance owns its own port and handler.
         /// </summary>
-        private static SerialPort m_dallasKey;
+        private SerialPort m_dallasKey;
         private bool m_claimed;
         /// <summary>
         /// Occurs when data events occur.
@@ -159,7 +158,7 @@ namespace MelriVik.NAV.Opos
                     {
                         // Values are converted to the property's type, so "9600" sets BaudRate to
                         // 9600; a failed conversion is logged and returns false.
-                        pinfo.SetValue(this, Convert.ChangeType(value, pinfo.PropertyType), null);
+                        pinfo.SetValue(this, pinfo.PropertyType.IsEnum ? (value is string ? Enum.Parse(pinfo.PropertyType, (string)value) : Enum.ToObject(pinfo.PropertyType, value)) : Convert.ChangeType(value, pinfo.PropertyType), null);
                     }
                     return true;
                 }

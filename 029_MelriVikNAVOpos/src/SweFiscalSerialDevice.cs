@@ -1187,7 +1187,7 @@ namespace MelriVik.NAV.Opos
                     }
                     else
                     {
-                        property.SetValue(this, Convert.ChangeType(value, property.PropertyType), null);
+                        property.SetValue(this, property.PropertyType.IsEnum ? (value is string ? Enum.Parse(property.PropertyType, (string)value) : Enum.ToObject(property.PropertyType, value)) : Convert.ChangeType(value, property.PropertyType), null);
                     }
                     return true;
                 }
