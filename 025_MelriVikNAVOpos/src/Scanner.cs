@@ -139,14 +139,14 @@ namespace MelriVik.NAV.Opos
 
         public bool EnableForScan()
         {
-            // Result codes of these calls are not checked here, so this method returns true
-            // whatever happens. Failures only show through m_lastAction and the last result.
+            // Only the results of ClearInput and EnableDevice are checked; a failure of either
+            // returns false.
             ClearInputProperties();
 
             // clear Input (buffers)
-            ClearInput();
+            if (!ClearInput()) return false;
 
-            EnableDevice();
+            if (!EnableDevice()) return false;
 
             DataEventEnabled = true;
 

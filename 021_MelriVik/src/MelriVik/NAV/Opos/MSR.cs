@@ -154,9 +154,9 @@ namespace MelriVik.NAV.Opos
         {
             // ClearInput runs first so track data left over from an earlier swipe is thrown away
             // before the device is enabled again.
-            ClearInput();
+            if (!ClearInput()) return false;
             m_lastAction = DeviceAction.EnableForSwipe;
-            EnableDevice();
+            if (!EnableDevice()) return false;
             // The DataEventEnabled setter runs here rather than a direct assignment, so
             // FreezeEvents is released together with it.
             DataEventEnabled = true;
