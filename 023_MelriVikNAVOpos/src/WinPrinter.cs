@@ -742,11 +742,14 @@ namespace MelriVik.NAV.Opos
 
         public bool EndPrintJob(bool pCutPaper, string folderPath, string documentName, string fileType)
         {
+            bool printToFile = m_printToFile;
             PrintToFile = true;
             FolderPath = folderPath;
             DocumentName = documentName;
             FileType = fileType;
-            return EndPrintJob(pCutPaper);
+            bool result = EndPrintJob(pCutPaper);
+            PrintToFile = printToFile;
+            return result;
         }
 
         private Size GetPrintAreaSize()
@@ -824,6 +827,12 @@ namespace MelriVik.NAV.Opos
                 }
                 else if (line.FontType == FontType.FONT_TYPE_BARCODE)
                     height += m_barcodeHeightMM;
+                else if (line.FontType == FontType.FONT_TYPE_BITMAP)
+                {
+                    int bitmapNo;
+                    if (int.TryParse(line.Design, out bitmapNo) && m_imageList.ContainsKey(bitmapNo) && m_imageList[bitmapNo] != null)
+                        height += GetImageRectangleMM(m_imageList[bitmapNo], m_paperWidthMM - m_printLeftMargin - m_printRightMargin, m_xdpi, m_ydpi, 0).Height + 2;
+                }
                 else
                     height += PointsToMM(font.Size);
 
@@ -1284,6 +1293,8 @@ namespace MelriVik.NAV.Opos
                     m_lastError = "Printer [" + m_windowsPrinterName + "] is not available.";
                     return false;
                 }
+                m_pdPrint.PrintPage -= m_pdPrint_PrintPage;
+                m_pdPrint.PrintPage += m_pdPrint_PrintPage;
                 m_opened = true;
                 SetState(OposConstants.DeviceState.Idle);
                 return true;
