@@ -259,7 +259,7 @@ namespace MelriVik.NAV.Opos
             // A timeout of 0 falls back to the configured seconds, and 10000 ms is used if that is
             // also 0. A value under 1000 is taken as seconds, so a caller cannot ask for a wait
             // shorter than one second.
-            if (timeout == 0) timeout = ReadWeightTimeoutSeconds * 1000;
+            if (timeout == 0) timeout = ReadWeightTimeoutSeconds;
             if (timeout == 0) timeout = 10000; //Default, if value is still 0 here
             if (timeout < 0) timeout = -1; //Invalid timeout given, ignore timeout
             else if (timeout < 1000) //Used to be a number of seconds, now we reqiure milliseconds
