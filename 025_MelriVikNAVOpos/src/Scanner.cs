@@ -335,15 +335,16 @@ namespace MelriVik.NAV.Opos
             get
             {
                 // Drops a fixed prefix from the decoded label. For example, index 3 on "ABC12345"
-                // gives "12345". Zero or a negative value returns the whole label. The index must
-                // not exceed the label length, or Substring throws ArgumentOutOfRangeException.
-                if (m_scanDataLabelStartIndex > 0)
+                // gives "12345". Zero or a negative value returns the whole label. A label shorter
+                // than the index is also returned whole.
+                string label = m_scanner.ScanDataLabel;
+                if (m_scanDataLabelStartIndex > 0 && label != null && label.Length >= m_scanDataLabelStartIndex)
                 {
-                    return m_scanner.ScanDataLabel.Substring(m_scanDataLabelStartIndex);
+                    return label.Substring(m_scanDataLabelStartIndex);
                 }
                 else
                 {
-                    return m_scanner.ScanDataLabel;
+                    return label;
                 }
             }
         }
