@@ -394,7 +394,7 @@ namespace MelveDex.Plugin.UnionPay
         }
 
 
-        // Initiate a re-print of the last receipt and return the raw response data from the terminal
+        // Request a specific transaction from the terminal and return the raw response data from the terminal
         public async Task<string> GetRawTransactionAsync(TransactionIdentification transactionIdentification)
         {   
             PluginLogger.Log(LoggingLevel.Information, $"{nameof(GetRawTransactionAsync)}()");
@@ -403,7 +403,7 @@ namespace MelveDex.Plugin.UnionPay
             {
                 return await Task.Run(() =>
                 {
-                    var terminalRequest = RequestHandler.CreateReprintRequest();
+                    var terminalRequest = RequestHandler.CreateGetTransactionRequest(transactionIdentification);
 
                     // Construct a new byte array for the response
                     var dataReceived = new byte[2048];

@@ -165,8 +165,7 @@ namespace MelveDex.Plugin.UnionPay
             // The lookup is keyed on TransactionId; AdditionalId only chooses between the QR and
             // bank-card application.
             uRequest.TransactionId = FrontOfArray(ids.TransactionId, uRequest.TransactionId);
-            // AdditionalId must not be null here, or Contains throws.
-            if (ids.AdditionalId.Contains("QR"))
+            if (ids.AdditionalId?.Contains("QR") == true)
             {
                 PluginLogger.Log(LoggingLevel.Debug, "Getting a QR Transaction");
                 uRequest.ApplicationType = RequestItems.ApplicationType.QRCode.ToCharArray();

@@ -104,7 +104,9 @@ namespace HWST.Tests
             var found = await ((IGetTransaction)eft).GetTransactionAsync(new TransactionIdentification { TransactionId = "UP2-P1", AdditionalId = purchase.Ids.AdditionalId });
             Assert.Equal(purchase.Ids.EFTTransactionId, found.Ids.EFTTransactionId);
             Assert.Equal(20m, found.AmountBreakdown.TotalAmount);
-            Assert.StartsWith("00", await ((IGetTransaction)eft).GetRawTransactionAsync(new TransactionIdentification { TransactionId = "UP2-P1" }));
+            var raw = await ((IGetTransaction)eft).GetRawTransactionAsync(new TransactionIdentification { TransactionId = "UP2-P1" });
+            Assert.StartsWith("00", raw);
+            Assert.Contains(purchase.Ids.EFTTransactionId, raw);
         }
 
         [Fact]
