@@ -27,13 +27,13 @@ namespace MelveDex.Plugin.UnionPay
 
 
         }
-        public System.Threading.Tasks.Task PrintAsync()
+        public async System.Threading.Tasks.Task PrintAsync()
         {
             MelveDex.Plugin.UnionPay.PluginLogger.Log(LoggingLevel.Info, "Reprint()");
 
             try
             {
-                return System.Threading.Tasks.Task.Run(() =>
+                await System.Threading.Tasks.Task.Run(() =>
                 {
                     // Scaricamento ultima ricevuta
                     char[] acDati = MelveDex.Plugin.UnionPay.RequestHandler.CreateReprintRequest();
