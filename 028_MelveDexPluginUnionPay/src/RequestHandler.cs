@@ -208,12 +208,18 @@ namespace MelveDex.Plugin.UnionPay
         }
 
         /// <summary>
-        /// Fills the fields shared by all amount-bearing requests; AmountBreakdown must not be
-        /// null.
+        /// Fills the fields shared by all amount-bearing requests; a null AmountBreakdown is
+        /// refused.
         /// </summary>
         private static UnionRequest CreateBaseRequest(BaseRequest payRequest)
         {
             var uRequest = new UnionRequest();
+
+            if (payRequest.AmountBreakdown == null)
+            {
+                throw new EFTArgumentException(EFTException.EFTErrorCode.MissingRequestParam, ParamName.AmountBreakdown,
+                    "AmountBreakdown can't be null");
+            }
 
             ValidateAmountBreakdown(payRequest.AmountBreakdown);
             uRequest.Amount = HandleAmount(payRequest.AmountBreakdown.TotalAmount, uRequest.Amount);
