@@ -213,7 +213,7 @@ namespace MelriVik.NAV.Opos
                 ResponseList.Add(DataIn.Substring(1, 1)); // Add (p)ositive or (n)egativ response to list..
             }
             //Received a NACK
-            else if (DataIn[1] == NACK)
+            else if (DataIn.Length < 2 || DataIn[1] == NACK)
             {
                 return false;
             }
