@@ -140,7 +140,7 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         private long[] ADJUSTMENT_PERCENT = new long[] { AT_PERCENTAGE_DISCOUNT, AT_PERCENTAGE_SURCHARGE, AT_COUPON_PERCENTAGE_DISCOUNT };
         /// <summary>
-        /// Only payment descriptions in this list add the total into m_cash, the drawer figure
+        /// Only payment descriptions in this list add the payment into m_cash, the drawer figure
         /// printed on X and Z reports.
         /// </summary>
         private string[] PAYMENTLINES_CASH = new string[] { PaymentLineType.Cash };
@@ -1026,7 +1026,7 @@ namespace MelriVik.NAV.VirtualDevices
                     if (CapDoubleWidth && Convert.ToBoolean(m_trailerLines[i][1]) == true)
                         widthEsc += PrinterFunctions.Instance.EscWide;
 
-                    string line = widthEsc;
+                    string line = widthEsc + m_trailerLines[i][0];
 
                     PrintNormal(FiscalReceiptStationMap, line);
                 }
@@ -1294,9 +1294,9 @@ namespace MelriVik.NAV.VirtualDevices
             decimal discountAmount = amount;
             if (ADJUSTMENT_PERCENT.Contains(adjustmentType))
             {
-                // amount has already been converted by ConvertToDecimal here, so the 10^6 divisor
-                // acts on the converted value.
-                discountAmount = TotalizerReceipt.Net * (amount / 1000000);
+                // amount has already been converted by ConvertToDecimal here, so only the
+                // percent divisor of 100 remains.
+                discountAmount = TotalizerReceipt.Net * (amount / 100);
             }
 
             int sign;
@@ -1320,7 +1320,7 @@ namespace MelriVik.NAV.VirtualDevices
 
         /// <summary>
         /// A receipt may take several PrintRecTotal calls for split payments. Each payment adds to
-        /// Paid, and the resulting state depends on how payment compares with total and net.
+        /// Paid, and the resulting state depends on how payment compares with total.
         /// </summary>
         public bool PrintRecTotal(decimal total, decimal payment, string description)
         {
@@ -1355,19 +1355,19 @@ namespace MelriVik.NAV.VirtualDevices
 
             }
 
-            // Cash totals add to the drawer figure only for sales receipts whose description
+            // Cash payments add to the drawer figure only for sales receipts whose description
             // exactly matches a predefined cash line.
             if (FiscalReceiptType == RT_SALES && 
                 CapPredefinedPaymentLines &&
                 PAYMENTLINES_CASH.Contains(description))
             {
-                m_cash += total;
+                m_cash += payment;
             }
 
             TotalizerReceipt.Paid += payment;
-            // Exact payment of the net closes the receipt for ending. This is tested before the
-            // zero and over-payment cases.
-            if (TotalizerReceipt.Net == payment)
+            // Exact payment of the outstanding total closes the receipt for ending. This is tested
+            // before the zero and over-payment cases.
+            if (payment == total)
             {
                 PrintNormal(FiscalReceiptStationMap, Justify(description,
                     payment.ToString(CURRENCY_FORMAT)));
