@@ -451,7 +451,9 @@ namespace MelriVik.NAV.VirtualDevices
                 m_flowLayout.SuspendLayout();
                 for (; nCount > m_iMaxItems; nCount--)
                 {
+                    Control removed = m_flowLayout.Controls[0];
                     m_flowLayout.Controls.RemoveAt(0);
+                    DisposeRemovedControl(removed);
                 }
 
                 m_flowLayout.ResumeLayout();
@@ -466,11 +468,32 @@ namespace MelriVik.NAV.VirtualDevices
                 m_flowLayoutSlip.SuspendLayout();
                 for (; nCount > m_iMaxItems; nCount--)
                 {
+                    Control removed = m_flowLayoutSlip.Controls[0];
                     m_flowLayoutSlip.Controls.RemoveAt(0);
+                    DisposeRemovedControl(removed);
                 }
 
                 m_flowLayoutSlip.ResumeLayout();
             }
+        }
+
+        private void DisposeRemovedControl(Control control)
+        {
+            PictureBox pb = control as PictureBox;
+            if (pb != null && pb.Image != null && Array.IndexOf(m_flashedImages, pb.Image) < 0)
+            {
+                Image image = pb.Image;
+                pb.Image = null;
+                image.Dispose();
+            }
+            Label lb = control as Label;
+            if (lb != null && lb.Font != Control.DefaultFont)
+            {
+                Font font = lb.Font;
+                lb.Font = null;
+                font.Dispose();
+            }
+            control.Dispose();
         }
 
         public override bool CheckHealth(int level, out string result)
