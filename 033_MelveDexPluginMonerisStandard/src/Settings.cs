@@ -265,7 +265,7 @@ namespace MelveDex.Plugin.Moneris.Standard
             }
             if (meth == IntegrationMethod.Postback || meth == IntegrationMethod.Both)
             {
-                if (string.IsNullOrWhiteSpace(postbackUrl))
+                if (postbackUrl != null && string.IsNullOrWhiteSpace(postbackUrl))
                 {
                     PluginLogger.Log(LoggingLevel.Error, "Postback Url can't be empty when Integration Method is Postback or Both");
                     throw new EAException(EAException.EAErrorCode.ConfigurationSettingsError, "Postback Url can't be empty when Integration Method is Postback or Both.");
