@@ -114,7 +114,16 @@ namespace MelveDex.Plugin.Nets.Baxi
                     AdministrationArgs args = RequestHandler.CreateGetLastTransactionRequest(operID);
 
                     PluginLogger.Log(LoggingLevel.Debug, "GetLastRawTransactionDataAsync() GetLastTransactionRequest: " + StringFormat(args));
-                    eam.dal.SendAdministrationRequest(args);
+                    var ret = eam.dal.SendAdministrationRequest(args);
+
+                    if (ret == 0)
+                    {
+                        eventHandler.taskHandler.TerminateAllTasks();
+
+                        eam.dal.HandleMethodRejected();
+
+                        throw new EFTException("Could not get last raw transaction data");
+                    }
 
                     var result = eventHandler.taskHandler.GetRawTransactionResult();
 
@@ -162,7 +171,16 @@ namespace MelveDex.Plugin.Nets.Baxi
                     AdministrationArgs argsGetLastTransactionRequest = RequestHandler.CreateGetLastTransactionRequest(operID);
 
                     PluginLogger.Log(LoggingLevel.Debug, "GetLastTransactionAsync() GetLastReceiptRequest: " + StringFormat(argsGetLastReceiptRequest));
-                    eam.dal.SendAdministrationRequest(argsGetLastReceiptRequest);
+                    var receiptRet = eam.dal.SendAdministrationRequest(argsGetLastReceiptRequest);
+
+                    if (receiptRet == 0)
+                    {
+                        eventHandler.taskHandler.TerminateAllTasks();
+
+                        eam.dal.HandleMethodRejected();
+
+                        throw new EFTException("Could not get last transaction");
+                    }
 
                     eventHandler.taskHandler.GetTerminalReadyEvent();
 
@@ -171,7 +189,16 @@ namespace MelveDex.Plugin.Nets.Baxi
                     eventHandler.taskHandler.StartTerminalReadyEventTask();
                     
                     PluginLogger.Log(LoggingLevel.Debug, "GetLastTransactionAsync() GetLastTransactionRequest: " + StringFormat(argsGetLastTransactionRequest));
-                    eam.dal.SendAdministrationRequest(argsGetLastTransactionRequest);
+                    var transactionRet = eam.dal.SendAdministrationRequest(argsGetLastTransactionRequest);
+
+                    if (transactionRet == 0)
+                    {
+                        eventHandler.taskHandler.TerminateAllTasks();
+
+                        eam.dal.HandleMethodRejected();
+
+                        throw new EFTException("Could not get last transaction");
+                    }
 
                     var lastTransactionResult = eventHandler.taskHandler.GetTransactionResult();
 
