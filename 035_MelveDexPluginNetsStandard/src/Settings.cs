@@ -94,15 +94,14 @@ namespace MelveDex.Plugin.Nets.Standard
         }
 
         /// <summary>
-        /// Text that does not parse as an integer leaves timeout at 0, which passes; only a parsed
-        /// negative number throws. A null value throws on ToString before any check.
+        /// Text that does not parse as an integer throws, as does a parsed negative number. A null
+        /// value throws on ToString before any check.
         /// </summary>
         private static bool ValidateTimeoutValue(object value)
         {
             int timeout;
-            // The parse result is ignored, so "abc" is treated as 0 and accepted.
-            int.TryParse(value.ToString(), out timeout);
-            if (timeout < 0)
+            // Text that does not parse as an integer, such as "abc", is rejected.
+            if (!int.TryParse(value.ToString(), out timeout) || timeout < 0)
             {
                 throw new ArgumentException("Timeout value must be a positive integer");
             }
