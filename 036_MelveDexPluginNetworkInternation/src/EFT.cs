@@ -85,9 +85,12 @@ namespace MelveDex.Plugin.NetworkInternational
                 return res;
             } catch (EngineException)
             {
-                // Cancel runs while the DAL is still connected, so CancelAsync only sets the flag
-                // and sends nothing. Refund and void send the cancel request directly.
-                await CancelAsync();
+                // While connected, a cancel for the in-flight terminal transaction is sent directly,
+                // as refund and void do, before the engine error is rethrown.
+                if (eam.DAL.Connected)
+                    await eam.DAL.SendAndReceive(RequestHandler.CreateCancelRequest());
+                else
+                    await CancelAsync();
                 throw;
             }
             catch (Exception e)
