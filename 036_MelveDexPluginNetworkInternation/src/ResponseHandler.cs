@@ -234,13 +234,13 @@ namespace MelveDex.Plugin.NetworkInternational
             res.AuthorizationStatus = canceled ? AuthorizationStatus.Failure : GetAuthStatus(trans);
             res.ResultCode = GetResultCode(trans);
 
-            // The server returns the total in minor units, so it is divided by 100, mirroring
+            // The server returns the amounts in minor units, so they are divided by 100, mirroring
             // RequestHandler.ParseAmount. For example "1234" becomes 12.34.
             res.AmountBreakdown = new AmountBreakdown
             {
                 TotalAmount = (AmountService.ParseAmount(trans.Amount) / 100),
-                TipAmount = AmountService.ParseAmount(trans.TipAmount),
-                CashbackAmount = AmountService.ParseAmount(trans.Cashback),
+                TipAmount = (AmountService.ParseAmount(trans.TipAmount) / 100),
+                CashbackAmount = (AmountService.ParseAmount(trans.Cashback) / 100),
                 CurrencyCode = CurrencyCodeService.Instance.GetCurrencyCode(trans.Currency)
             };
 
