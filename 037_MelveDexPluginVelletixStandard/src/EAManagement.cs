@@ -310,8 +310,8 @@ namespace MelveDex.Plugin.Velletix.Standard
         }
 
         /// <summary>
-        /// Builds display text for pending updates and the log upload state. Keys are added with
-        /// Dictionary.Add, so each key can hold only one value per call.
+        /// Builds display text for pending updates and the log upload state. Each key holds only
+        /// one value per call, so a later pending update replaces the text of an earlier one.
         /// </summary>
         public async Task<Dictionary<EAMProperties, string>> GetPropertiesAsync()
         {
@@ -327,21 +327,22 @@ namespace MelveDex.Plugin.Velletix.Standard
                     {
                         foreach (var pendingUpdateInformation in updateManager.PendingUpdateInformation)
                         {
-                            properties.Add(EAMProperties.PendingUpdateAvailable, "PENDING UPDATE");
-                            properties.Add(EAMProperties.DeviceId,
-                                "Device ID: " + pendingUpdateInformation.DeviceId);
-                            properties.Add(EAMProperties.DownloadType,
-                                "Download Type: " + pendingUpdateInformation.DownloadType);
-                            properties.Add(EAMProperties.EarliestApplicationDate,
-                                pendingUpdateInformation.EarliestApplicationDate.ToString());
-                            properties.Add(EAMProperties.LatestApplicationDate,
-                                pendingUpdateInformation.LatestApplicationDate.ToString());
-                            properties.Add(EAMProperties.Version,
-                                "Version: " + pendingUpdateInformation.Version);
+                            properties[EAMProperties.PendingUpdateAvailable] = "PENDING UPDATE";
+                            properties[EAMProperties.DeviceId] =
+                                "Device ID: " + pendingUpdateInformation.DeviceId;
+                            properties[EAMProperties.DownloadType] =
+                                "Download Type: " + pendingUpdateInformation.DownloadType;
+                            properties[EAMProperties.EarliestApplicationDate] =
+                                pendingUpdateInformation.EarliestApplicationDate.ToString();
+                            properties[EAMProperties.LatestApplicationDate] =
+                                pendingUpdateInformation.LatestApplicationDate.ToString();
+                            properties[EAMProperties.Version] =
+                                "Version: " + pendingUpdateInformation.Version;
                         }
                     }
 
-                    if (updateManager.PendingUpdateInformation == null || updateManager.PendingUpdateInformation.Length == 0)
+                    if ((updateManager.PendingUpdateInformation == null || updateManager.PendingUpdateInformation.Length == 0)
+                        && !properties.ContainsKey(EAMProperties.PendingUpdateAvailable))
                     {
                         properties.Add(EAMProperties.PendingUpdateAvailable, "NO PENDING UPDATES");
                     }
@@ -432,19 +433,26 @@ namespace MelveDex.Plugin.Velletix.Standard
             catch (EndpointNotFoundException e)
             {
                 PluginLogger.Log(LoggingLevel.Error, "Error in log on: " + e);
-                throw new EAException(EAException.EAErrorCode.noconnection,
-                    "Could not establish connection with the terminal");
+                ErrorHandler.ProcessException(new EAException(EAException.EAErrorCode.noconnection,
+                    "Could not establish connection with the terminal"), "LogOn()");
             }
             catch (Exception e)
             {
                 // The status lookup only adds detail to the log. It can itself throw if the
                 // service is unreachable.
-                var coreStatus = await Service.RetrieveStatusAsync();
                 PluginLogger.Log(LoggingLevel.Error, "Error in log on: " + e);
-                PluginLogger.Log(LoggingLevel.Trace, "Axept CoreStatus: " + coreStatus);
+                try
+                {
+                    var coreStatus = await Service.RetrieveStatusAsync();
+                    PluginLogger.Log(LoggingLevel.Trace, "Axept CoreStatus: " + coreStatus);
+                }
+                catch (Exception statusError)
+                {
+                    PluginLogger.Log(LoggingLevel.Trace, "Axept CoreStatus unavailable: " + statusError);
+                }
                 OnConnectionStatusChanged(ConnectionStatus.Disconnected);
-                throw new EAException(EAException.EAErrorCode.noconnection,
-                    "Could not establish connection with the terminal", e);
+                ErrorHandler.ProcessException(new EAException(EAException.EAErrorCode.noconnection,
+                    "Could not establish connection with the terminal", e), "LogOn()");
             }
         }
 
