@@ -184,8 +184,13 @@ namespace MelveDex.Plugin.LorsaDex.PAX
             
             response = await ExecuteAsync(restRequest, client);
             
-            // The details call is not status-checked, so a non-200 body is deserialized as Details
-            // as it stands.
+            // A non-200 details response is reported as an error rather than read as Details.
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                PluginLogger.Log(LoggingLevel.Error, "Could not get transaction details, response: " + response.Content);
+                throw new EAException(EAException.EAErrorCode.ConnectionError, "Failed to get transaction details");
+            }
+
             Details details = JsonConvert.DeserializeObject<Details>(response.Content);
 
             PluginLogger.Log(LoggingLevel.Information, "Response: " + details.ToString());
@@ -207,8 +212,8 @@ namespace MelveDex.Plugin.LorsaDex.PAX
             Task timeoutTask = Task.Delay(timeout);
             while (transactionStatus.transactionState.state == "Pending")
             {
-                // A 401 during polling is not refreshed; its body is deserialized like any other
-                // and the loop goes on while the state reads "Pending".
+                // A 401 during polling gets a new login and one retry; any other non-200 body
+                // ends polling with an error.
                 Task<IRestResponse> httpTask = client.ExecuteAsync(restRequest);
 
                 if (await Task.WhenAny(httpTask, timeoutTask) == timeoutTask)
@@ -218,6 +223,17 @@ namespace MelveDex.Plugin.LorsaDex.PAX
                 }
 
                 IRestResponse response = await httpTask;
+
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    response = await HandleUnauthorizedAsync(null, restRequest, client);
+                }
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    PluginLogger.Log(LoggingLevel.Error, "Polling failed, response: " + response.Content);
+                    throw new EAException(EAException.EAErrorCode.ConnectionError, "Failed to get transaction state");
+                }
 
                 transactionStatus = JsonConvert.DeserializeObject<TransactionStatus>(response.Content);
 
