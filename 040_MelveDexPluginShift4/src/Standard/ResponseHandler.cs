@@ -313,6 +313,12 @@ namespace MelveDex.Plugin.Shift4.Standard
             JSON.Response.Error result = errorResult.Result?.FirstOrDefault()?.Error;
             TransactionResponse lsResponse = null;
 
+            if (result == null)
+            {
+                PluginLogger.Log(LoggingLevel.Error, "Error reply contained no error entry");
+                throw new EFTException(EFTException.EFTErrorCode.GeneralError, "Unexpected result received. See log for more details");
+            }
+
             string message = $"ErrorCode: {result.PrimaryCode}-{result.SecondaryCode} {result.ShortText} - {result.LongText}";
 
             PluginLogger.Log(LoggingLevel.Error, message);
