@@ -63,6 +63,8 @@ namespace MelveDex.Plugin.Transbank.Standard
             {
                 // Failures are logged and swallowed, so the caller always gets a completed task.
                 PluginLogger.Log(LoggingLevel.ERROR, "Something failed in Init: " + e);
+                DAL = null;
+                OnConnectionStatusChanged(ConnectionStatus.ERROR);
                 return Task.CompletedTask;
             }
         }
