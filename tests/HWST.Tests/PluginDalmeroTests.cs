@@ -157,6 +157,7 @@ namespace HWST.Tests
             Assert.Equal(42.50m, voided.AmountBreakdown.TotalAmount);
             Assert.NotEqual(purchase.Ids.EFTTransactionId, voided.Ids.EFTTransactionId);
             Assert.True(HasLine(voided.CustomerReceipt, "REVERSAL"));
+            Assert.Equal(TransactionType.Void, (await eft.GetLastTransactionAsync()).TransactionType);
 
             // The reversal names no transaction: the terminal's last one is already reversed.
             var again = await eft.VoidAsync(new VoidRequest { TransactionId = "V2", OriginalIds = purchase.Ids });

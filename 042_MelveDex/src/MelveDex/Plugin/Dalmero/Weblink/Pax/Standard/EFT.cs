@@ -171,6 +171,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard
                 ResponseHandler.ProcessStatusCode(response, ProgressUpdate);
 
                 string transactionId = ResponseHandler.ProcessTransactionResponse(response);
+                eam.keyValueStoreService.AddOrUpdateString(SettingType.TransactionId.ToString(), transactionId);
 
 
                 IRestRequest getRequest = RequestHandler.CreateGetTransactionRequest(transactionId, settingsService, kvstore);
