@@ -357,7 +357,8 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
         /// <summary>
         /// Drives the login handshake until the terminal reports Ready, then returns true. Returns
-        /// false only when admin confirmation leaves the status at UnexpectedLogin. Every request
+        /// false when a login leaves the status at LoginRequired or admin confirmation leaves it
+        /// at UnexpectedLogin. Every request
         /// is followed by a fresh status read, and the next pass acts on that status.
         /// </summary>
         private async Task<bool> PollStatus(StatusCodes statusCode)
@@ -377,6 +378,10 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                         PluginLogger.Log(LoggingLevel.Debug, "Performing Login for user " + userInput);
                         await dal.Send(RequestHandler.CreatePairRequest(userInput, tranRef));
                         statusCode = ResponseHandler.ParseStatusCode(await dal.GetStatus(), out msg);
+                        if (statusCode == StatusCodes.LoginRequired)
+                        {
+                            return false;
+                        }
                         break;
 
                     case StatusCodes.UnexpectedLogin:
@@ -404,6 +409,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                         statusCode = ResponseHandler.ParseStatusCode(await dal.GetStatus(), out msg);
                         break;
                     default:
+                        statusCode = ResponseHandler.ParseStatusCode(await dal.GetStatus(), out msg);
                         break;
                 }
 
