@@ -45,15 +45,16 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             transactionResponse.Ids.TransactionDateTime = GetUTCTime(array[9]);
             transactionResponse.EftMessage = array[17];
 
-            // Fields 18 and 19 are read only when the reply carries more than 18 fields. Shorter
-            // replies keep the default verification method and currency.
+            // Field 18 is read only when the reply carries more than 18 fields, and field 19 only
+            // when it carries more than 19. Shorter replies keep the default verification method
+            // and currency.
             if (array.Length > 18)
             {
                 transactionResponse.VerificationMethod = GetVerificationMethod(array[18]);
 
                 // An empty currency field leaves the currency code unset rather than passing an
                 // empty string to the lookup.
-                if (!string.IsNullOrEmpty(array[19]))
+                if (array.Length > 19 && !string.IsNullOrEmpty(array[19]))
                 {
                     transactionResponse.AmountBreakdown.CurrencyCode = CurrencyCodeService.Instance.GetCurrencyCode(array[19]);
                 }
