@@ -164,9 +164,10 @@ namespace MelveDex.Plugin.Worldpay.Standard
                 catch (Exception e)
                 {
                     PluginLogger.Log(LoggingLevel.Error, ToString() + $".StartBulkListeningOnPort().ERROR: {LocalIPAddress}:{LocalMessagePort} {e}");
+                    ThreadActive = false;
                     throw new EAException(EAException.EAErrorCode.CommError, "Could not communicate with the terminal", e);
                 }
-                // Cleared only when the loop ends without an exception.
+                // Cleared when the loop ends, with or without an exception.
                 ThreadActive = false;
             });
         }
@@ -235,6 +236,7 @@ namespace MelveDex.Plugin.Worldpay.Standard
                 catch (Exception e)
                 {
                     PluginLogger.Log(LoggingLevel.Error, ToString() + $".StartByteListeningOnPort.ERROR: {e}");
+                    ThreadActive = false;
                     throw new EAException(EAException.EAErrorCode.CommError, "Could not communicate with the terminal", e);
                 }
                 ThreadActive = false;
