@@ -360,10 +360,16 @@ namespace MelveDex.Plugin.Worldpay.Standard
                         {
                             PluginLogger.Log(LoggingLevel.Verbose, "Process has ended, wait for receipts for 2 sec");
 
+                            // Hold the waiting request open until the receipt delay has passed.
+                            ProcessEnded = false;
+                            var pending = ResponseConstructor;
+
                             Task.Run(
                                 async () =>
                                 {
                                     await Task.Delay(2000);
+                                    if (ResponseConstructor == pending)
+                                        ProcessEnded = true;
                                 });
                         }
                     }
