@@ -133,6 +133,7 @@ namespace MelveDex.Plugin.Worldpay.Standard
                 // number.
                 if (string.IsNullOrEmpty(response.CardDetails?.CardNumber))
                 {
+                    response.CardDetails = response.CardDetails ?? new CardDetails();
                     var tmpRequest = (FinalizePreAuthRequest)request;
                     response.CardDetails.CardNumber = tmpRequest.CardDetails?.CardNumber;
                     response.CardDetails.CardExpiryDate = tmpRequest.CardDetails?.CardExpiryDate;
