@@ -587,7 +587,7 @@ namespace MelveDex.Plugin.Worldpay.Standard.WorldpayResponse
                     return "AVS details required";
 
                 default:
-                    return authorizationCode.ToString();
+                    return authorizationCode;
             }
         }
         #endregion
