@@ -47,12 +47,12 @@ namespace MelveDex.Plugin.Linkly.Cloud
 
         private static bool ValidateUsername(object value)
         {
-            return IsEmpty(value, "Username");
+            return ValidateNotEmpty(value, "Username");
         }
 
         private static bool ValidatePassword(object value)
         {
-            return IsEmpty(value, "Password");
+            return ValidateNotEmpty(value, "Password");
         }
 
         private static bool ValidatePOSID(object value)
@@ -76,7 +76,7 @@ namespace MelveDex.Plugin.Linkly.Cloud
 
         private static bool ValidateMerchant(object value)
         {
-            return IsEmpty(value, "Merchant");
+            return ValidateNotEmpty(value, "Merchant");
         }
 
         private static bool ValidateApplication(object value)
@@ -115,10 +115,10 @@ namespace MelveDex.Plugin.Linkly.Cloud
         }
 
         /// <summary>
-        /// Despite the name, this returns true for a non-empty value and throws for an empty one. A
+        /// Returns true for a non-empty value and throws for an empty one. A
         /// null value throws NullReferenceException from ToString().
         /// </summary>
-        private static bool IsEmpty(object value, string message)
+        private static bool ValidateNotEmpty(object value, string message)
         {
             if (value.ToString().Length == 0)
             {
