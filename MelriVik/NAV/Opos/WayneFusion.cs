@@ -1066,13 +1066,13 @@ namespace MelriVik.NAV.Opos
         void UpdateFuellingPointMode(XmlDocument xml)
         {
             XmlNode deviceClassNode = xml.SelectSingleNode("ServiceResponse/FDCdata/DeviceClass[@Type='FP']");
-            int pumpNo;
+            int priceGroupId;
 
             lock (forecourtLock)
             {
                 FuellingPoint fp = forecourt.GetFuellingPointById(Convert.ToInt32(deviceClassNode.Attributes.GetNamedItem("DeviceID").Value));
-                pumpNo = Convert.ToInt32(deviceClassNode.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value);
-                fp.ActivePriceGroupId = pumpNo;
+                priceGroupId = Convert.ToInt32(deviceClassNode.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value);
+                fp.ActivePriceGroupId = priceGroupId;
             }
         }
 
@@ -1107,7 +1107,7 @@ namespace MelriVik.NAV.Opos
             string pumpStateNo = deviceClassNode.SelectSingleNode("DeviceState").InnerText;
             string pumpLocker = deviceClassNode.SelectSingleNode("LockingApplicationSender").InnerText;
 
-            FuellingPointState newLSState = ConvertISFSStateToLSState(pumpStateNo, pumpLocker);
+            FuellingPointState newLSState = ConvertIFSFStateToLSState(pumpStateNo, pumpLocker);
 
             // Update concurrent dictionary state
             pumpStates.AddOrUpdate(
@@ -1185,7 +1185,7 @@ namespace MelriVik.NAV.Opos
             string pumpStateNo = deviceClassNode.SelectSingleNode("DeviceState").InnerText;
             string pumpLocker = deviceClassNode.SelectSingleNode("LockingApplicationSender").InnerText;
 
-            FuellingPointState newLSState = ConvertISFSStateToLSState(pumpStateNo, pumpLocker);
+            FuellingPointState newLSState = ConvertIFSFStateToLSState(pumpStateNo, pumpLocker);
 
             // Update concurrent dictionary state
             pumpStates.AddOrUpdate(
@@ -1293,7 +1293,7 @@ namespace MelriVik.NAV.Opos
         #endregion
 
         #region STATE MACHINE
-        FuellingPointState ConvertISFSStateToLSState(string state, string pumpLocker)
+        FuellingPointState ConvertIFSFStateToLSState(string state, string pumpLocker)
         {
             switch (state)
             {
@@ -1378,7 +1378,7 @@ namespace MelriVik.NAV.Opos
 
         void CreateNewTransaction(XmlNode t)
         {
-            CultureInfo invariantCulture = new CultureInfo("en-us");
+            CultureInfo enUsCulture = new CultureInfo("en-us");
             string auth = t.SelectSingleNode("AuthorisationApplicationSender").InnerText;
             FuellingPointTransaction fpt = new FuellingPointTransaction();
             fpt.FuellingPointId = Convert.ToInt32(t.Attributes.GetNamedItem("DeviceID").Value);
@@ -1388,14 +1388,14 @@ namespace MelriVik.NAV.Opos
             fpt.ServiceModeId = Convert.ToInt32(t.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value);
             fpt.PriceGroupId = Convert.ToInt32(t.SelectSingleNode("FuelMode").Attributes.GetNamedItem("ModeNo").Value);
             fpt.Grade = forecourt.GetGradeById(Convert.ToInt32(t.SelectSingleNode("ProductNo").InnerText));
-            fpt.Amount = Convert.ToDecimal(t.SelectSingleNode("Amount").InnerText, invariantCulture);
-            fpt.Volume = Convert.ToDecimal(t.SelectSingleNode("Volume").InnerText, invariantCulture);
-            fpt.Price = Convert.ToDecimal(t.SelectSingleNode("UnitPrice").InnerText, invariantCulture);
+            fpt.Amount = Convert.ToDecimal(t.SelectSingleNode("Amount").InnerText, enUsCulture);
+            fpt.Volume = Convert.ToDecimal(t.SelectSingleNode("Volume").InnerText, enUsCulture);
+            fpt.Price = Convert.ToDecimal(t.SelectSingleNode("UnitPrice").InnerText, enUsCulture);
             fpt.StartTime = Convert.ToDateTime(t.SelectSingleNode("StartTimeStamp").InnerText);
             fpt.EndTime = Convert.ToDateTime(t.SelectSingleNode("EndTimeStamp").InnerText);
             if (!String.IsNullOrEmpty(t.SelectSingleNode("MaxTrxAmount").InnerText))
             {
-                fpt.PresetAmount = Convert.ToDecimal(t.SelectSingleNode("MaxTrxAmount").InnerText, invariantCulture);
+                fpt.PresetAmount = Convert.ToDecimal(t.SelectSingleNode("MaxTrxAmount").InnerText, enUsCulture);
             }
 
             forecourt.GetFuellingPointById(fpt.FuellingPointId).Add(fpt);
