@@ -19,8 +19,8 @@ namespace MelriVik.NAV
             {
                 if (_logger == null)
                 {
-                    var currentUserPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    SetLogger(currentUserPath + @"\MelriVik\LS Hardware Station\hwstlog");
+                    var commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                    SetLogger(commonAppDataPath + @"\MelriVik\LS Hardware Station\hwstlog");
                 }
                 return _logger;
             }

@@ -7,67 +7,67 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
     class Json_ImpProDLL
     {
         #region DLL Imports
-        const string Json_Imp_CreateInterfacePath = @"C:\MelveDex\Sybeno\ImpProDLL.dll";
+        const string ImpProDLLPath = @"C:\MelveDex\Sybeno\ImpProDLL.dll";
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_CreateInterface", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_CreateInterface", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_CreateInterface(ref uint phInt,
                                                         byte[] szID,
                                                         byte IsDefault,
                                                         byte[] szJsonXmlData);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_GetInterfaceXmlDataByID", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_GetInterfaceXmlDataByID", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_GetInterfaceXmlDataByID(byte[] szID,
                                                                    byte[] szJsonInterfaceXmlData,
                                                                    uint JsonMaxLen);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_GetInterfaceXmlDataByHandle", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_GetInterfaceXmlDataByHandle", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_GetInterfaceXmlDataByHandle(uint hInt,
                                                                        byte[] pstInterfaceXmlData,
                                                                        int JsonMaxLen);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_UpdateInterfaceXmlDataByID", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_UpdateInterfaceXmlDataByID", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_UpdateInterfaceXmlDataByID(byte[] szID,
                                                                       byte[] pstInterfaceXmlData);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_UpdateInterfaceXmlDataByHandle", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_UpdateInterfaceXmlDataByHandle", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_UpdateInterfaceXmlDataByHandle(uint hInt,
                                                                           byte[] pstInterfaceXmlData);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_GetGlobalXmlData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_GetGlobalXmlData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_GetGlobalXmlData(byte[] pstGlobalXmlData,
                                                             int JsonMaxLen);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_UpdateGlobalXmlData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_UpdateGlobalXmlData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint Json_Imp_UpdateGlobalXmlData(byte[] pstGlobalXmlData);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_GetBankList", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_GetBankList", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern uint Json_Imp_GetBankList(uint hInt,
                                                             byte[] szJsonBankList_Out,
                                                             uint szJsonBankListLen_Out,
                                                             uint TimeoutInMiliseconds);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_GetBankInfo", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_GetBankInfo", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern uint Json_Imp_GetBankInfo(uint hInt,
                                                         ushort BankBkmID,
                                                         byte[] szJsonBankInfo_Out,
                                                         uint szJsonBankInfoLen_Out,
                                                         uint TimeoutInMiliseconds);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_ExecuteTransactionStep", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_ExecuteTransactionStep", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern uint Json_Imp_ExecuteTransactionStep(uint hInt,
                                                                        byte[] szJsonTrans,
                                                                        byte[] szJsonTrans_Out,
                                                                        uint szJsonTransLen_Out,
                                                                        uint TimeoutInMiliseconds);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_LastTransactionLookup", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_LastTransactionLookup", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern uint Json_Imp_LastTransactionLookup(uint hInt,                         
                                                                       byte[] szJsonTrans,
                                                                       byte[] szJsonTrans_Out,
                                                                       uint szJsonTransLen_Out,
                                                                       uint TimeoutInMiliseconds);
 
-        [DllImport(Json_Imp_CreateInterfacePath, EntryPoint = "Json_Imp_ReverseTransaction", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(ImpProDLLPath, EntryPoint = "Json_Imp_ReverseTransaction", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern uint Json_Imp_ReverseTransaction(uint hInt,
                                                                 byte[] szTransUniqueID,
                                                                 byte[] szJsonReverseTransactionInfo,
