@@ -793,12 +793,12 @@ namespace MelriVik.NAV.Opos
         {
             foreach (var item in transCollection)
             {
-                PSS_Forecourt_Lib.FuellingPointTransaction i = item as PSS_Forecourt_Lib.FuellingPointTransaction;
+                PSS_Forecourt_Lib.FuellingPointTransaction transaction = item as PSS_Forecourt_Lib.FuellingPointTransaction;
                 // Assumes every item in the collection is a transaction; any other item would make
                 // the cast yield null and throw here.
-                if (i.TransSeqNo == transSeqId)
+                if (transaction.TransSeqNo == transSeqId)
                 {
-                    return i;
+                    return transaction;
                 }
             }
             return null;

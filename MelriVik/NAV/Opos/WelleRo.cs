@@ -475,7 +475,7 @@ namespace MelriVik.NAV.Opos
         private void MockFuellings()
         {
             Random rnd = new Random();
-            int transSeqTemp = 1;
+            int nextTransSeqId = 1;
 
             while (true)
             {
@@ -485,13 +485,13 @@ namespace MelriVik.NAV.Opos
                 fpt.Amount = rnd.Next(20, 60) + ((decimal)rnd.Next(00, 99) / 100);
                 fpt.StartTime = DateTime.Now;
                 int gradeNumber = rnd.Next(1, 4);
-                int fuellingPumpTemp = GetRandomPumpId(rnd);
+                int pumpId = GetRandomPumpId(rnd);
                 fpt.Grade = forecourt.GetGradeById(gradeNumber);
-                fpt.FuellingPointId = fuellingPumpTemp;
+                fpt.FuellingPointId = pumpId;
                 fpt.NozzleId = gradeNumber;
                 fpt.TransactionType = TransactionType.Fuelling;
                 fpt.Price = forecourt.GetGradeById(gradeNumber).Price;
-                fpt.TransSeqId = transSeqTemp;
+                fpt.TransSeqId = nextTransSeqId;
                 // Volume is derived from amount and price, rounded to two decimals; 39.00 at 1.95
                 // gives 20.00 litres.
                 fpt.Volume = decimal.Round(fpt.Amount / fpt.Price, 2);
@@ -503,7 +503,7 @@ namespace MelriVik.NAV.Opos
                 // one for each attempt, even when CreateFuelling discards it, so stored
                 // transactions can have gaps in TransSeqId.
                 Thread.Sleep(rnd.Next(25000, 50000));
-                transSeqTemp++;
+                nextTransSeqId++;
             }
         }
 
