@@ -510,11 +510,11 @@ namespace MelveDex.Plugin.Linkly.Cloud.Dal
 
             // Descendants walks the whole tree, so matching properties are masked at any nesting
             // depth.
-            var fileProperties = jsonObject.Descendants()
+            var matchingProperties = jsonObject.Descendants()
                 .OfType<JProperty>()
                 .Where(p => propsToMask.Contains(p.Name));
 
-            foreach (var prop in fileProperties)
+            foreach (var prop in matchingProperties)
             {
                 // The value is replaced whatever its type, so objects and arrays under a masked
                 // name are replaced by the string as well.

@@ -27,9 +27,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Model.Request
                 PairCode = pin
             };
 
-            var pairMsgRequest = JsonConvert.SerializeObject(pairRequest);
-
-            return pairMsgRequest;
+            return JsonConvert.SerializeObject(pairRequest);
         }
 
         /// <summary>
@@ -51,9 +49,7 @@ namespace MelveDex.Plugin.Linkly.Cloud.Model.Request
                 PosVendorId = settingsService.GetValueString(SettingType.PosVendorId)
             };
 
-            var tokenMsgRequest = JsonConvert.SerializeObject(tokenRequest);
-
-            return tokenMsgRequest;
+            return JsonConvert.SerializeObject(tokenRequest);
         }
 
         /// <summary>
@@ -95,16 +91,16 @@ namespace MelveDex.Plugin.Linkly.Cloud.Model.Request
             transactionRequest.Request.PurchaseAnalysisData = new PurchaseAnalysisData();
             // Only purchases carry the PLB flag and the tip setting. Only refunds carry RFN. Other
             // request types get neither.
-            if (transRequest is PurchaseRequest request)
+            if (transRequest is PurchaseRequest purchaseRequest)
             {
-                transactionRequest.Request.PurchaseAnalysisData.PLB = request.EnablePLB ? "1" : "0";
+                transactionRequest.Request.PurchaseAnalysisData.PLB = purchaseRequest.EnablePLB ? "1" : "0";
                 transactionRequest.Request.EnableTip = settingsService.GetValueBool(SettingType.EnableTip);
             }
-            else if (transRequest is RefundRequest request1)
+            else if (transRequest is RefundRequest refundRequest)
             {
                 // RFN is null when the refund has no original IDs, so no original EFT transaction
                 // reference is sent.
-                transactionRequest.Request.PurchaseAnalysisData.RFN = request1.OriginalIds?.EFTTransactionId;
+                transactionRequest.Request.PurchaseAnalysisData.RFN = refundRequest.OriginalIds?.EFTTransactionId;
             }
 
             // PAT is set to "1" for every transaction type, after the type-specific fields.
