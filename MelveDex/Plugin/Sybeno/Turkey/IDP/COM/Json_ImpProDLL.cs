@@ -87,7 +87,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
         {
 
             byte[] JsonOut = new byte[50000];
-            uint ret = (uint)Json_Imp_GetInterfaceXmlDataByID(szID, JsonOut, (uint)JsonOut.Length);
+            uint ret = Json_Imp_GetInterfaceXmlDataByID(szID, JsonOut, (uint)JsonOut.Length);
             if (ret != 0xF025u)
             {
                 string strJsonOut = IMP_Tools.GetStringFromBytes(JsonOut);
@@ -100,7 +100,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
         public static uint Imp_GetInterfaceXmlDataByHandle(uint hInt, ref ST_INTERFACE_XML_DATA stXmlData)
         {
             byte[] JsonOut = new byte[50000];
-            uint ret = (uint)Json_Imp_GetInterfaceXmlDataByHandle(hInt, JsonOut, JsonOut.Length);
+            uint ret = Json_Imp_GetInterfaceXmlDataByHandle(hInt, JsonOut, JsonOut.Length);
             if (ret != 0xF025u)
             {
                 string strJsonOut = IMP_Tools.GetStringFromBytes(JsonOut);

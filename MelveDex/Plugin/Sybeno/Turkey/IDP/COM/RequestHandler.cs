@@ -97,7 +97,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             stOriginalTransData.AuthorizedBankBkmID = additionalObj.BankId;
             stOriginalTransData.szBatch = ids.BatchNumber;
             stOriginalTransData.szTransUniqueID = ids.TransactionId;
-            stOriginalTransData.TransType = 0x01;
+            stOriginalTransData.TransType = Constants.TranType.SALE;
             stOriginalTransData.szTransactionDateTime = additionalObj.TransactionDate;
             stOriginalTransData.szMerchantID = additionalObj.MerchantId;
             stOriginalTransData.szTerminalID = additionalObj.TerminalId;
@@ -110,7 +110,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
         {
             PluginLogger.Log(LoggingLevel.Information, "Creating purchase request");
             ST_TRANS TransObj = CreateBaseRequest(request, settingsService);
-            TransObj.TransType = 0x01;
+            TransObj.TransType = Constants.TranType.SALE;
             TransObj.TransOptionFlags = 0x00000C4A;
                                        
             TransObj.SubTransType = 0xFF;
@@ -124,7 +124,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             PluginLogger.Log(LoggingLevel.Information, "Creating refund request");
             ST_TRANS TransObj = CreateBaseRequest(request, settingsService);
             TransObj.TransType = 0x05;
-            TransObj.SubTransType = Convert.ToByte(7);
+            TransObj.SubTransType = 7;
             TransObj.TransOptionFlags = 0x00000E03;
             ushort bankId;
             TransObj.stOriginalTransData = GetOriginalData(request.OriginalIds, out bankId);
@@ -141,7 +141,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
             ushort bankId;
             TransObj.stOriginalTransData = GetOriginalData(request.OriginalIds, out bankId);
             TransObj.ForceBankBkmID = bankId;
-            TransObj.stOriginalTransData.Amount = (uint)(((BaseRequest)request).AmountBreakdown.TotalAmount * 100);
+            TransObj.stOriginalTransData.Amount = (uint)(request.AmountBreakdown.TotalAmount * 100);
             return TransObj;
         }
 

@@ -158,11 +158,11 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
                 if ((stLine.LineProperty & Constants.ReceiptProperty.BOLD_PRINT) > 0)
                 {
                     rLine.TextWeight = TextWeight.Bold;
-                    if ((byte)stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_NORMAL)
+                    if (stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_NORMAL)
                     {
                         rLine.TextSize = TextSize.Small;
                     }
-                    else if ((byte)stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_DOUBLE)
+                    else if (stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_DOUBLE)
                     {
                         rLine.TextSize = TextSize.Medium;
                     }
@@ -173,11 +173,11 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
                 }
                 else
                 {
-                    if ((byte)stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_NORMAL)
+                    if (stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_NORMAL)
                     {
                         rLine.TextSize = TextSize.Small;
                     }
-                    else if ((byte)stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_DOUBLE)
+                    else if (stLine.LineFormat == Constants.ReceiptFormat.RECEIPT_FORMAT_DOUBLE)
                     {
                         rLine.TextSize = TextSize.Large;
                     }
@@ -425,7 +425,7 @@ namespace MelveDex.Plugin.Sybeno.Turkey.IDP.COM
                     // usage.
                     if (stTrans.TransType == Constants.TranType.SALE || stTrans.TransType == Constants.TranType.POINT_SALE || stTrans.TransType == Constants.TranType.PURE_POINT_CANCEL || stTrans.TransType == Constants.TranType.POINT_SALE_CANCEL)
                     {
-                        stTrans.PointUsageScenario = Convert.ToByte(Constants.PointUsageScenario.POINT_US_SCENE_BANK_DECISION);
+                        stTrans.PointUsageScenario = Constants.PointUsageScenario.POINT_US_SCENE_BANK_DECISION;
                     }
                     break;
                 case Constants.ResultCode.TRAN_STATUS_INFO_REQUEST:
