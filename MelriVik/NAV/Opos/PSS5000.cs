@@ -573,7 +573,7 @@ namespace MelriVik.NAV.Opos
                     // Unlock, and any other value as Lock by that POS.
                     if (fpTransaction.LockId != pssFpt.TransLockId)
                     {
-                        fpTransaction.LockId = (int)pssFpt.TransLockId;
+                        fpTransaction.LockId = pssFpt.TransLockId;
                         if (pssFpt.TransLockId == 0)
                         {
                             TransactionStatusChange(fpTransaction, FuellingPointTransactionOperation.Unlock);
@@ -998,8 +998,7 @@ namespace MelriVik.NAV.Opos
         }
         private Forecourt_Objects.FuellingPoint PSS5000FuellingPointToLSFuellingPoint(PSS_Forecourt_Lib.FuellingPoint pssFp)
         {
-            Forecourt_Objects.FuellingPoint fp = new Forecourt_Objects.FuellingPoint(pssFp.Id);
-            return fp;
+            return new Forecourt_Objects.FuellingPoint(pssFp.Id);
         }
     }
 }

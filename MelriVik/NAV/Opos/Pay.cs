@@ -24,7 +24,7 @@ namespace MelriVik.NAV.Opos
         private bool useEncryption = true;
         private List<string> EncryptionOptionCaption = new List<string>{"AED", "3DES", "RSA"};
         private int encryptionOption = 0;
-        private decimal versionNo = (decimal)3.3;
+        private decimal versionNo = 3.3m;
         
         private EFTResponse _lastTransaction;
         private int _nextDemoNumber = 0;
@@ -140,14 +140,13 @@ namespace MelriVik.NAV.Opos
         {
             LogDebug(MethodInfo.GetCurrentMethod().Name + ": " + msg);
 
-            var result = new EFTResponse 
+            return new EFTResponse 
             { 
                 ResultCode = ResultCode.Error,
                 AuthorizationStatus = authStatus,
                 ClientId = transactionId,
                 Message = msg
             };
-            return result;
         }
         
         private EFTResponse ProcessRequest(string requestType, AmountBreakdown amountBreakdown, string transactionId, TenderType tenderType, string eftTransactionId, EFTResponse originalResponse = null)
@@ -857,13 +856,12 @@ namespace MelriVik.NAV.Opos
         {
             LogDebug(MethodInfo.GetCurrentMethod().Name + ": " + msg);
 
-            var result = new EFTTransactionResponse(request)
+            return new EFTTransactionResponse(request)
             { 
                 ResultCode = ResultCode.Error,
                 AuthorizationStatus = authStatus,
                 Message = msg
             };
-            return result;
         }
         
         EFTTransactionResponse IPay2.Purchase(EFTTransactionRequest request)
