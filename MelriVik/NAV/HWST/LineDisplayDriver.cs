@@ -59,9 +59,9 @@ namespace MelriVik.NAV.HWST
                 {
                     // Sharing defaults to 0 and is changed to 1 only when ShareDevice is set.
                     display.DeviceID = deviceConfig.DeviceID;
-                    ((IShareableDevice)display).DeviceSharing = 0;
+                    display.DeviceSharing = OposDeviceProperty.Exlusive;
                     if (deviceConfig.ShareDevice)
-                        ((IShareableDevice)display).DeviceSharing = 1;
+                        display.DeviceSharing = OposDeviceProperty.Shared;
                     display.CharacterSet = deviceConfig.DisplayCharacterSet;
                 }
 

@@ -315,19 +315,19 @@ namespace MelriVik.NAV.HWST
                 }
                 else
                 {
-                    printer.DeviceSharing = 0;
+                    printer.DeviceSharing = OposDeviceProperty.Exlusive;
                     if (currConfig.ShareDevice)
                     {
-                        printer.DeviceSharing = 1;
+                        printer.DeviceSharing = OposDeviceProperty.Shared;
                     }
-                    Int32 oldClaimTimeoutSec = currConfig.ClaimTimeoutSec;
-                    if (oldClaimTimeoutSec > 0)
+                    Int32 claimTimeout = currConfig.ClaimTimeoutSec;
+                    if (claimTimeout > 0)
                     {
-                        if (oldClaimTimeoutSec > 10)
+                        if (claimTimeout > 10)
                         {
                             Log.Instance.Warn("Printer Claim Timeout is set to longer than 10 seconds...");
                         }
-                        printer.ClaimTimeout = oldClaimTimeoutSec * 1000;
+                        printer.ClaimTimeout = claimTimeout * 1000;
                     }
                     printer.CharacterSet = currConfig.CharacterSet;
                     printer.LogoType = (LogoType)currConfig.LogoType;
@@ -417,7 +417,7 @@ namespace MelriVik.NAV.HWST
                         }
                     }
                 }
-                if (!currConfig.Virtual && printer.DeviceSharing > 0)
+                if (!currConfig.Virtual && printer.DeviceSharing > OposDeviceProperty.Exlusive)
                 {
                     return true;
                 }
@@ -539,7 +539,7 @@ namespace MelriVik.NAV.HWST
             try
             {
                 buffer = ConvertDataTableToInt32(buffer);
-                int prevRotation = Convert.ToInt32(0x0000000001);
+                int prevRotation = (int)OposPrinter.PTR_RP_NORMAL;
                 bool success = true;
                 bool doubleHeightLanguage = buffer.Columns.Contains("FontType");
                 int bindex = 0;
@@ -674,20 +674,20 @@ namespace MelriVik.NAV.HWST
                             Int32.TryParse(strBarcodeType, out nBarcodeType);
                         }
 
-                        Int32 nBarcodeCenter = -13;
-                        if (HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos", nBarcodeCenter) == 0)
+                        Int32 textPosition = (int)OposPrinter.PTR_BC_TEXT_BELOW;
+                        if (HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos", textPosition) == 0)
                         {
-                            nBarcodeCenter = -11;
+                            textPosition = (int)OposPrinter.PTR_BC_TEXT_NONE;
                         }
-                        else if (HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos", nBarcodeCenter) == 1)
+                        else if (HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos", textPosition) == 1)
                         {
-                            nBarcodeCenter = -12;
+                            textPosition = (int)OposPrinter.PTR_BC_TEXT_ABOVE;
                         }
 
                         if (!Printer.PrintBarcode(station, pretext + (String)buffer.Rows[i]["Text"],
                             HardwareProfileTable.ReadInt(buffer.Rows[i], "Width"),
                             HardwareProfileTable.ReadInt(buffer.Rows[i], "Height"),
-                            nBarcodeType, nBarcodeCenter))
+                            nBarcodeType, textPosition))
                         {
                             success = false;
                         }
@@ -790,19 +790,19 @@ namespace MelriVik.NAV.HWST
                         Int32 dir = HardwareProfileTable.ReadInt(buffer.Rows[i], "Width");
                         if (dir == 0)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000001); //PTR_RP_NORMAL
+                            iNewRotation = (int)OposPrinter.PTR_RP_NORMAL;
                         }
                         else if (dir == 1)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000101); //PTR_RP_RIGHT90
+                            iNewRotation = (int)OposPrinter.PTR_RP_RIGHT90;
                         }
                         else if (dir == 2)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000103); //PTR_RP_ROTATE180
+                            iNewRotation = (int)OposPrinter.PTR_RP_ROTATE180;
                         }
                         else if (dir == 3)
                         {
-                            iNewRotation = Convert.ToInt32(0x0000000102); //PTR_RP_LEFT90
+                            iNewRotation = (int)OposPrinter.PTR_RP_LEFT90;
                         }
                         if (iNewRotation != -1 && iNewRotation != prevRotation)
                         {
@@ -841,7 +841,7 @@ namespace MelriVik.NAV.HWST
                                 }
                             }
 
-                            LogoAlign nbcenterx = (LogoAlign)HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos");
+                            LogoAlign alignment = (LogoAlign)HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos");
                             Int32 LogoNick;
                             if (Printer.IsVirtual() == false)
                             {
@@ -852,7 +852,7 @@ namespace MelriVik.NAV.HWST
                                 LogoNick = 1 + bindex;
                             }
                             bindex++;
-                            if (Printer.SetBitmap(LogoNick, station, sPath, nbcenterx))
+                            if (Printer.SetBitmap(LogoNick, station, sPath, alignment))
                             {
                                 if (!Printer.PrintBitmap(station, LogoNick))
                                 {
@@ -899,7 +899,7 @@ namespace MelriVik.NAV.HWST
                                 }
                             }
 
-                            LogoAlign nbcenterx = (LogoAlign)HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos");
+                            LogoAlign alignment = (LogoAlign)HardwareProfileTable.ReadInt(buffer.Rows[i], "BCPos");
                             Int32 LogoNick;
                             if (Printer.IsVirtual() == false)
                             {
@@ -910,7 +910,7 @@ namespace MelriVik.NAV.HWST
                                 LogoNick = 1 + bindex;
                             }
                             bindex++;
-                            if (Printer.SetBitmap(LogoNick, station, tempFilePath, nbcenterx))
+                            if (Printer.SetBitmap(LogoNick, station, tempFilePath, alignment))
                             {
                                 if (!Printer.PrintBitmap(station, LogoNick))
                                 {
@@ -952,7 +952,7 @@ namespace MelriVik.NAV.HWST
                     OposDeviceException odex = ex as OposDeviceException;
                     if(odex != null)
                     {
-                        if (odex.ErrorCode == 108)
+                        if (odex.ErrorCode == OposConstants.OPOS_E_OFFLINE)
                         {
                             Log.Instance.Error("Error code 108 received. Device is not online or not reachable and a retry will not be attempted.");
                             Log.Instance.Error(odex);
