@@ -22,7 +22,7 @@ namespace MelriVik.NAV
                 // Clear runs during base construction, before PrinterType is set. At that point
                 // PrinterType is 0, so the OPOS defaults are used. After changing PrinterType,
                 // call SetDefaultImplDLL and SetDefaultImplType to match.
-                if (PrinterType == 4)
+                if (PrinterType == (int)Opos.PrinterType.WinPrinter)
                     return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\MelriVik\LSHardwareStation\Devices\OPOS\LSOposPrinterWin.dll";
                 return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\MelriVik\LSHardwareStation\Devices\OPOS\LSOposPrinter.dll"; 
             }
@@ -32,7 +32,7 @@ namespace MelriVik.NAV
         {
             get
             {
-                if (PrinterType == 4)
+                if (PrinterType == (int)Opos.PrinterType.WinPrinter)
                     return "MelriVik.NAV.Opos.WinPrinter";
                 return "MelriVik.NAV.Opos.Printer";
             }
@@ -87,7 +87,7 @@ namespace MelriVik.NAV
             DeviceType = DeviceTypes.Printer;
             IsFiscal = false;
             // The default type 1 selects the OPOS printer implementation.
-            PrinterType = 1;
+            PrinterType = (int)Opos.PrinterType.OPOS;
             CharacterSet = 0;
             LogoType = 0;
             BitmapNo = 1;

@@ -93,7 +93,7 @@ namespace MelriVik.NAV.HWST
                 switch (config)
                 {
                     case PrinterConfig printerConfig:
-                        printerConfig.PrinterType = winPrinter ? 4 : 1;
+                        printerConfig.PrinterType = winPrinter ? (int)PrinterType.WinPrinter : (int)PrinterType.OPOS;
                         break;
                     case SerialDeviceConfig serialDeviceConfig:
                         serialDeviceConfig.SerialPortName = config.DeviceName.ToUpper();
