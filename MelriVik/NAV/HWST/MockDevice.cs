@@ -37,13 +37,13 @@ namespace MelriVik.NAV.HWST
         /// </summary>
         public bool OpenDevice()
         {
-            State = 2;
+            State = (int)OposConstants.OPOS_S_IDLE;
             return true;
         }
 
         public bool CloseDevice()
         {
-            State = 1;
+            State = (int)OposConstants.OPOS_S_CLOSED;
             return true;
         }
 

@@ -141,13 +141,13 @@ namespace MelriVik.NAV.Opos
             // encode their text.
             if (EncodingIsSupported(m_characterSet))
             {
-                // With nibble conversion on, text reaches the control through DecimalEncodeString
+                // With decimal conversion on, text reaches the control through DecimalEncodeString
                 // rather than as a plain string.
-                BinaryConversion = 2; //OPOS_BC_NIBBLE
+                BinaryConversion = (int)OposConstants.OPOS_BC_DECIMAL;
             }
             else
             {
-                BinaryConversion = 0; //OPOS_BC_NONE
+                BinaryConversion = (int)OposConstants.OPOS_BC_NONE;
             }
             m_display.BinaryConversion = BinaryConversion;
             if (IsError(m_display.ResultCode, m_display.ResultCodeExtended))
@@ -195,7 +195,7 @@ namespace MelriVik.NAV.Opos
         {
             // Close is attempted only in the idle state. The COM object is released in every case,
             // so no method on this instance may touch m_display after Dispose.
-            if (State == 2) //OPOS_S_IDLE
+            if (State == OposConstants.OPOS_S_IDLE)
                 CloseDevice();
             System.Runtime.InteropServices.Marshal.ReleaseComObject(m_display);
         }

@@ -225,7 +225,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         public void Dispose()
         {
-            if (State == 2)
+            if (State == OposConstants.OPOS_S_IDLE)
             {
                 CloseDevice();
             }

@@ -207,7 +207,7 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         public void Dispose()
         {
-            if (DeviceState == 2)
+            if (DeviceState == OposConstants.OPOS_S_IDLE)
                 CloseDevice();
 
             Marshal.ReleaseComObject(m_keylock);

@@ -335,7 +335,7 @@ namespace MelriVik.NAV.Opos
             // BinaryConversion is 2 when the character set's encoding is supported, and 0
             // otherwise. It decides whether PrintNormal and PrintBarcode decimal-encode their text
             // before sending it.
-            BinaryConversion = (EncodingIsSupported(m_characterSet)) ? 2 : 0;
+            BinaryConversion = (EncodingIsSupported(m_characterSet)) ? (int)OposConstants.OPOS_BC_DECIMAL : (int)OposConstants.OPOS_BC_NONE;
             m_lastAction = DeviceAction.BinaryConversion;
             m_printer.BinaryConversion = BinaryConversion;
             if (IsError(m_printer.ResultCode, m_printer.ResultCodeExtended))
@@ -534,7 +534,7 @@ namespace MelriVik.NAV.Opos
         public Boolean PrintBitmap(int station, int bitmapNo)
         {
             m_lastAction = DeviceAction.PrintBitMap;
-            m_printer.BinaryConversion = 0;
+            m_printer.BinaryConversion = (int)OposConstants.OPOS_BC_NONE;
             String esc = ESC + "|" + bitmapNo.ToString() + "B";
             m_printer.PrintNormal(station, esc);
             if (IsError(m_printer.ResultCode, m_printer.ResultCodeExtended))
@@ -557,7 +557,7 @@ namespace MelriVik.NAV.Opos
             m_lastAction = DeviceAction.PrintBitMap;
             // BinaryConversion is forced to 0 so the raw control bytes built below reach the
             // device unchanged; it is set back to the stored value only when PrintNormal succeeds.
-            m_printer.BinaryConversion = 0;
+            m_printer.BinaryConversion = (int)OposConstants.OPOS_BC_NONE;
             String esc = "";
 
             int data = 1;
