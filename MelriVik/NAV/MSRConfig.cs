@@ -67,19 +67,19 @@ namespace MelriVik.NAV
             SetMsrReadDefaultValues();
             if (MsrReadTrack1 == true)
             {
-                tracksToRead |= 0x0001;
+                tracksToRead |= (int)OPOSMSR.MSR_TR_1;
             }
             if (MsrReadTrack2 == true)
             {
-                tracksToRead |= 0x0002;
+                tracksToRead |= (int)OPOSMSR.MSR_TR_2;
             }
             if (MsrReadTrack3 == true)
             {
-                tracksToRead |= 0x0004;
+                tracksToRead |= (int)OPOSMSR.MSR_TR_3;
             }
             if (MsrReadTrack4 == true)
             {
-                tracksToRead |= 0x0008;
+                tracksToRead |= (int)OPOSMSR.MSR_TR_4;
             }
 
             // If all flags are false, the last nonzero mask is kept, or 0 if there was none.

@@ -123,7 +123,7 @@ namespace MelriVik.NAV.Opos
         protected bool IsError(int errorNo, int errorNoExtended)
         {
             // Zero is success. The earlier error information is kept.
-            if (errorNo == 0) return false;
+            if (errorNo == OposConstants.OPOS_SUCCESS) return false;
 
             // Clears the earlier error first so that text left from it does not mix with the new
             // one.
@@ -250,7 +250,7 @@ namespace MelriVik.NAV.Opos
         /// <summary>
         /// OPOS power state
         /// </summary>
-        public virtual int PowerState { get { return 2000; } }
+        public virtual int PowerState { get { return (int)OposConstants.OPOS_PS_UNKNOWN; } }
 
         /// <summary>
         /// The base class always reports the closed state. Subclasses override it.

@@ -49,11 +49,10 @@ namespace MelriVik.NAV.Opos
         /// </summary>
         public override void SetExtendedErrorText(int errorNoExtended)
         {
-            // Codes 205 and 206 are matched as plain numbers, next to the named MSR constants. Any
-            // code not listed leaves the last extended error text unchanged.
-            if (errorNoExtended == 205)
+            // Any code not listed leaves the last extended error text unchanged.
+            if (errorNoExtended == OPOSMSR.OPOS_EMSR_DEVICE_AUTHENTICATION_FAILED)
                 m_lastErrorExtended = Resources.MSRDeviceAuthenticationFailed;
-            else if (errorNoExtended == 206)
+            else if (errorNoExtended == OPOSMSR.OPOS_EMSR_DEVICE_DEAUTHENTICATION_FAILED)
                 m_lastErrorExtended = Resources.MSRDeviceDeAuthorizationFailed;
             else if (errorNoExtended == OPOSMSR.OPOS_EMSR_END)
                 m_lastErrorExtended = Resources.EndSentinelError;

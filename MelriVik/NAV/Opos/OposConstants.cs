@@ -238,7 +238,7 @@ namespace MelriVik.NAV.Opos
         {
 
             // if no error - leave the message as it is
-            if (resultCode == 0)
+            if (resultCode == OPOS_SUCCESS)
             {
                 return false;
             }
