@@ -314,29 +314,29 @@ namespace MelriVik.NAV.Opos
                         string barcode = line.Text;
                         TYPE typ = TYPE.UNSPECIFIED;
 
-                        if (barcodeType.Equals(104))
+                        if (barcodeType.Equals((int)OposPrinter.PTR_BCS_EAN13))
                         {
                             typ = TYPE.EAN13;
                         }
-                        else if (barcodeType.Equals(108))
+                        else if (barcodeType.Equals((int)OposPrinter.PTR_BCS_Code39))
                         {
                             typ = TYPE.CODE39;
                         }
-                        else if (barcodeType.Equals(110))
+                        else if (barcodeType.Equals((int)OposPrinter.PTR_BCS_Code128))
                         {
                             typ = TYPE.CODE128;
                         }
-                        else if (barcodeType.Equals(123))
+                        else if (barcodeType.Equals((int)OposPrinter.PTR_BCS_Code128_Parsed))
                         {
                             typ = TYPE.CODE128;
                             if (barcode.StartsWith("{A"))
                                 barcode = barcode.Substring(2); // remove "{A" 
                         }
-                        else if (barcodeType.Equals(101))
+                        else if (barcodeType.Equals((int)OposPrinter.PTR_BCS_UPCA))
                         {
                             typ = TYPE.UPCA;
                         }
-                        else if (barcodeType.Equals(102))
+                        else if (barcodeType.Equals((int)OposPrinter.PTR_BCS_UPCE))
                         {
                             typ = TYPE.UPCE;
                         }
@@ -345,7 +345,7 @@ namespace MelriVik.NAV.Opos
                             continue;
                         }
                         
-                        if (textPosition.Equals(-12)) // Above
+                        if (textPosition.Equals((int)OposPrinter.PTR_BC_TEXT_ABOVE))
                         {
                             PrintBarcodeLabel(barcode, g, ref currY);
                         }
@@ -366,7 +366,7 @@ namespace MelriVik.NAV.Opos
                         myBarcode.DrawBarcode(g, barcodeCurrX, currY);
                         currY += m_barcodeHeightMM + m_lineSpacingMM;
                         
-                        if (textPosition.Equals(-13)) // Below
+                        if (textPosition.Equals((int)OposPrinter.PTR_BC_TEXT_BELOW))
                         {
                             PrintBarcodeLabel(barcode, g, ref currY);
                         }
