@@ -27,9 +27,7 @@ namespace EvleTra {
                 if(args != null && args.Length > 0) {
 
                     foreach(string arg in args) {
-                        var a = arg.ToLower();
-
-                        switch(a) {
+                        switch(arg.ToLower()) {
                             case "notifynone":
                             case "notify=none":
                                 context.SetNotification(NotificationOptions.NotifyNone);

@@ -25,7 +25,7 @@ namespace MelriVik.NAV.HWST
         public void LoadDevice(dynamic config)
         {
             Type type = Config.DeviceTypeToConfigType(config.DeviceType.ToString());
-            var deviceConfig = (DeviceConfig)Convert.ChangeType(config.ToObject(type), type);
+            var deviceConfig = (DeviceConfig)config.ToObject(type);
 
             _hardwareStation.DeviceService.GetDeviceDriver(deviceConfig.DeviceType, deviceConfig.DeviceID, this.Context.ConnectionId, deviceConfig);
         }

@@ -78,8 +78,8 @@ namespace MelriVik.NAV.HWST
             if (string.IsNullOrEmpty(deviceID))
                 deviceID = deviceName;
 
-            Log.Instance.Debug($"[{deviceType}:{deviceID}] {"deviceName"}:{deviceName}, " +
-                      $"{"useCustomDLL"}:{useCustomDLL}, {"implementationDLL"}:{implementationDLL}, " +
+            Log.Instance.Debug($"[{deviceType}:{deviceID}] deviceName:{deviceName}, " +
+                      $"useCustomDLL:{useCustomDLL}, implementationDLL:{implementationDLL}, " +
                       "implementationType:" + implementationType + ", " +
                       (winPrinter ? "winPrinter" : "") + " " + (virtualDevice ? "virtualDevice" : ""));
 
@@ -118,8 +118,8 @@ namespace MelriVik.NAV.HWST
             }
             catch (Exception ex)
             {
-                Log.Instance.Error(ex, $"[{deviceType}:{deviceID}] {"deviceName"}:{deviceName}, " +
-                      $"{"useCustomDLL"}:{useCustomDLL}, {"implementationDLL"}:{implementationDLL}, " +
+                Log.Instance.Error(ex, $"[{deviceType}:{deviceID}] deviceName:{deviceName}, " +
+                      $"useCustomDLL:{useCustomDLL}, implementationDLL:{implementationDLL}, " +
                       "implementationType:" + implementationType + ", " +
                       (winPrinter ? "winPrinter" : "") + " " + (virtualDevice ? "virtualDevice" : ""));
                 throw;
@@ -246,10 +246,10 @@ namespace MelriVik.NAV.HWST
                     throw new Exception("Implementation DLL and type name must not be empty");
 
                 var asm = Assembly.LoadFrom(implDll);
-                Type type1 = asm.GetType(implType);
-                if (type1 == null)
+                Type paymentType = asm.GetType(implType);
+                if (paymentType == null)
                     throw new Exception("LoadAssembly Failed - Implementation type not recognized");
-                var paymentObj = (IPay)Activator.CreateInstance(type1, paymentProvider);
+                var paymentObj = (IPay)Activator.CreateInstance(paymentType, paymentProvider);
                 paymentObj.DeviceName = id;
                 paymentObj.DeviceID = id;
                 return paymentObj;
@@ -689,12 +689,12 @@ namespace MelriVik.NAV.HWST
                 }
                 else
                 {
-                    using (var key2 = Registry.LocalMachine.OpenSubKey($"Software\\Wow6432Node\\OLEforRetail\\ServiceOPOS\\{oposdevice}\\", false))
+                    using (var wow64Key = Registry.LocalMachine.OpenSubKey($"Software\\Wow6432Node\\OLEforRetail\\ServiceOPOS\\{oposdevice}\\", false))
                     {
-                        if (key2 != null)
+                        if (wow64Key != null)
                         {
-                            oposProductListNames = key2.GetSubKeyNames().ToList();
-                            key2.Close();
+                            oposProductListNames = wow64Key.GetSubKeyNames().ToList();
+                            wow64Key.Close();
                         }
                     }
                 }
@@ -717,8 +717,7 @@ namespace MelriVik.NAV.HWST
             var providerMethodInfo = classType.GetMethod("GetPaymentProviders");
             if (providerMethodInfo != null)
             {
-                var providerDictionary = providerMethodInfo.Invoke(null, null) as Dictionary<string, int>;
-                return providerDictionary;
+                return providerMethodInfo.Invoke(null, null) as Dictionary<string, int>;
             }
             else
             {

@@ -29,9 +29,7 @@ namespace MelriVik.NAV.HWST
         {
             // The result is returned unchanged; whatever GetDeviceInfo does for an unknown ID
             // reaches the client as is.
-            var result = _hardwareStation.DeviceService.GetDeviceInfo(id);
-
-            return result;
+            return _hardwareStation.DeviceService.GetDeviceInfo(id);
         }
     }
 }

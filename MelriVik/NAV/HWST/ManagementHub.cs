@@ -65,7 +65,7 @@ namespace MelriVik.NAV.HWST
         public void SetDeviceConfig(Newtonsoft.Json.Linq.JObject conf)
         {
             var type = Config.DeviceTypeToConfigType((string)(conf["DeviceType"]));
-            var config = (DeviceConfig)Convert.ChangeType(conf.ToObject(type), type);
+            var config = (DeviceConfig)conf.ToObject(type);
             _hardwareStation.DeviceService.ReloadDevice(config);
         }
 

@@ -169,8 +169,7 @@ namespace MelriVik.NAV.HWST
                     throw new OposDeviceException("Device [" + DeviceID + "] has not been loaded");
                 }
 
-                var weightInfo = new WeightInfo();
-                weightInfo = Scale.ReadWeightEx(timeout, weightUnit, description, unitPrice, tareWeight);
+                var weightInfo = Scale.ReadWeightEx(timeout, weightUnit, description, unitPrice, tareWeight);
 
                 // A failed weighing is returned to the caller with its error text rather than
                 // thrown.

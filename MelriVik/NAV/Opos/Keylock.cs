@@ -107,7 +107,7 @@ namespace MelriVik.NAV.Opos
                     // Byte arrays are passed through unchanged because Convert.ChangeType cannot
                     // convert them.
                     if (value is byte[])
-                        prop.SetValue(this, (object)value, null);
+                        prop.SetValue(this, value, null);
                     else
                         prop.SetValue(this, Convert.ChangeType(value, prop.PropertyType), null);
 

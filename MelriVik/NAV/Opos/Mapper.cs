@@ -228,7 +228,7 @@ namespace MelriVik.NAV.Opos
                     Key = Enum.GetName(typeof(global::MelveDex.Domain.ExternalAccessoryManagement.SettingType), setting.Key),
                     Required = setting.Required,
                     SensitiveData = setting.SensitiveData,
-                    Type = IsBasicSettingDataType(setting.Type) ? (Setting.DataType)setting.Type : (Setting.DataType)(-1),
+                    Type = IsBasicSettingDataType(setting.Type) ? (Setting.DataType)setting.Type : Setting.DataType.Option,
                     Value = IsBasicSettingDataType(setting.Type) ? setting.Value : (object)(int)setting.Value,
                     Options = IsBasicSettingDataType(setting.Type) ? new List<string>() : GetDataTypeOptions(setting.Type)
                 };
@@ -1028,12 +1028,10 @@ namespace MelriVik.NAV.Opos
                 }
 
                 // Value is assigned after construction, so it is not taken from the constructor.
-                var temp = new global::MelveDex.Domain.ExternalAccessoryManagement.Setting(key, setting.Description, setting.DefaultValue, (global::MelveDex.Domain.ExternalAccessoryManagement.DataType)setting.Type, null, setting.Required, setting.SensitiveData, setting.IsReadOnly)
+                result.Add(new global::MelveDex.Domain.ExternalAccessoryManagement.Setting(key, setting.Description, setting.DefaultValue, (global::MelveDex.Domain.ExternalAccessoryManagement.DataType)setting.Type, null, setting.Required, setting.SensitiveData, setting.IsReadOnly)
                 {
                     Value = setting.Value
-                };
-
-                result.Add(temp);
+                });
             }
 
             return result;
