@@ -7,7 +7,7 @@ namespace MelriVik.NAV.HWST
     {
         void LoadDeviceConfigs();
 
-        DeviceConfig GetDeviceConfig(DeviceTypes stringToDeviceType, string getDeviceID);
+        DeviceConfig GetDeviceConfig(DeviceTypes deviceType, string deviceID);
 
         IEnumerable<DeviceConfig> GetDeviceConfigsByName(List<string> deviceNames, out List<string> notFound);
 

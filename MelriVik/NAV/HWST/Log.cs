@@ -54,12 +54,12 @@ namespace MelriVik.NAV.HWST
         {
             if (LogManager.Configuration == null) { throw new Exception("Logging configuration is missing. Unable to continue."); }
             if (files < 1) { throw new Exception("Max log files to keep can not be less than 1"); }
-            FileTarget target = LogManager.Configuration.FindTargetByName<FileTarget>("logfilehwst");
-            FileTarget target2 = LogManager.Configuration.FindTargetByName<FileTarget>("logfileeft");
-            if (target == null) { throw new Exception("HWST target not found. Unable to continue"); }
-            if (target2 == null) { throw new Exception("EFT target not found. Unable to continue"); }
-            LogManager.Configuration.FindTargetByName<FileTarget>("logfilehwst").MaxArchiveFiles = files;
-            LogManager.Configuration.FindTargetByName<FileTarget>("logfileeft").MaxArchiveFiles = files;
+            FileTarget hwstTarget = LogManager.Configuration.FindTargetByName<FileTarget>("logfilehwst");
+            FileTarget eftTarget = LogManager.Configuration.FindTargetByName<FileTarget>("logfileeft");
+            if (hwstTarget == null) { throw new Exception("HWST target not found. Unable to continue"); }
+            if (eftTarget == null) { throw new Exception("EFT target not found. Unable to continue"); }
+            hwstTarget.MaxArchiveFiles = files;
+            eftTarget.MaxArchiveFiles = files;
             _logger.Info(String.Format("Max log files to keep set to {0}", files));
         }
 
