@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Object = MelriVik.NAV.Opos.Objects;
+using OposObjects = MelriVik.NAV.Opos.Objects;
 
 namespace MelriVik.NAV.Opos
 {
@@ -90,18 +90,18 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.AmountBreakdown"/> to <see cref="Object.AmountBreakdown"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.AmountBreakdown"/> to <see cref="OposObjects.AmountBreakdown"/>
         /// </summary>
         /// <param name="amountBreakdown"></param>
         /// <returns></returns>
-        public static Object.AmountBreakdown Convert(global::MelveDex.Domain.EFT.AmountBreakdown amountBreakdown)
+        public static OposObjects.AmountBreakdown Convert(global::MelveDex.Domain.EFT.AmountBreakdown amountBreakdown)
         {
             try
             {
                 // A null input is logged as a warning and returns null instead of throwing, so
                 // optional amount data on a response does not abort the whole conversion.
                 if (amountBreakdown != null)
-                    return new Object.AmountBreakdown()
+                    return new OposObjects.AmountBreakdown()
                     {
                         TotalAmount = amountBreakdown.TotalAmount,
                         CashbackAmount = amountBreakdown.CashbackAmount,
@@ -125,17 +125,17 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.CardDetails"/> to <see cref="Object.CardDetails"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.CardDetails"/> to <see cref="OposObjects.CardDetails"/>
         /// </summary>
         /// <param name="cardDetails"></param>
         /// <returns></returns>
-        private static Object.CardDetails Convert(global::MelveDex.Domain.EFT.CardDetails cardDetails)
+        private static OposObjects.CardDetails Convert(global::MelveDex.Domain.EFT.CardDetails cardDetails)
         {
             try
             {
                 // Same null policy as AmountBreakdown: warn and return null.
                 if (cardDetails != null)
-                    return new Object.CardDetails()
+                    return new OposObjects.CardDetails()
                     {
                         CardExpiryDate = cardDetails.CardExpiryDate,
                         CardIssuer = cardDetails.CardIssuer,
@@ -153,18 +153,18 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionIdentification"/> to <see cref="Object.TransactionIdentification"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionIdentification"/> to <see cref="OposObjects.TransactionIdentification"/>
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
-        private static Object.TransactionIdentification Convert(global::MelveDex.Domain.EFT.TransactionIdentification ids)
+        private static OposObjects.TransactionIdentification Convert(global::MelveDex.Domain.EFT.TransactionIdentification ids)
         {
             try
             {
                 // MerchantOrderId is mapped in this direction only. The reverse converter below
                 // does not copy it.
                 if (ids != null)
-                    return new Object.TransactionIdentification()
+                    return new OposObjects.TransactionIdentification()
                     {
                         AdditionalId = ids.AdditionalId,
                         EFTTransactionId = ids.EFTTransactionId,
@@ -185,17 +185,17 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.Signature"/> to a <see cref="Object.Signature"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.Signature"/> to a <see cref="OposObjects.Signature"/>
         /// </summary>
         /// <param name="signature"></param>
         /// <returns></returns>
-        public static Object.Signature Convert(global::MelveDex.Domain.EFT.Signature signature)
+        public static OposObjects.Signature Convert(global::MelveDex.Domain.EFT.Signature signature)
         {
             try
             {
                 // Unlike the other single-object converters, this has no null guard. A null
                 // signature throws NullReferenceException, which is logged and rethrown.
-                return new Object.Signature()
+                return new OposObjects.Signature()
                 {
                     SignatureData = signature.SignatureData,
                     MimeType = signature.MimeType,
@@ -268,18 +268,18 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.ReportResponse"/> to a <see cref="Object.ReportResponse"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.ReportResponse"/> to a <see cref="OposObjects.ReportResponse"/>
         /// </summary>
         /// <param name="res"></param>
         /// <param name="resType"></param>
         /// <returns></returns>
-        public static Object.ReportResponse Convert(global::MelveDex.Domain.EFT.ReportResponse res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Report)
+        public static OposObjects.ReportResponse Convert(global::MelveDex.Domain.EFT.ReportResponse res, OposObjects.Receipt.ReceiptType resType = OposObjects.Receipt.ReceiptType.Report)
         {
             try
             {
                 // A null res throws here. A null res.Receipt is handled by the receipt converter,
                 // which returns an empty receipt of resType.
-                return new Object.ReportResponse()
+                return new OposObjects.ReportResponse()
                 {
                     Receipt = Convert(res.Receipt, resType)
                 };
@@ -292,25 +292,25 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.Receipt"/> to a <see cref="Object.Receipt"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.Receipt"/> to a <see cref="OposObjects.Receipt"/>
         /// </summary>
         /// <param name="res"></param>
         /// <param name="resType"></param>
         /// <returns></returns>
-        public static Object.Receipt Convert(global::MelveDex.Domain.EFT.Receipt res, Object.Receipt.ReceiptType resType = Object.Receipt.ReceiptType.Customer)
+        public static OposObjects.Receipt Convert(global::MelveDex.Domain.EFT.Receipt res, OposObjects.Receipt.ReceiptType resType = OposObjects.Receipt.ReceiptType.Customer)
         {
             try
             {
                 // A missing receipt becomes an empty receipt tagged with the caller's type instead
                 // of null, so callers never get a null receipt from this converter.
                 if (res is null)
-                    return new Object.Receipt()
+                    return new OposObjects.Receipt()
                     {
                         Type = resType
                     };
 
                 // When a receipt is present, its own ReceiptType is used and resType is ignored.
-                var receipt = new Object.Receipt()
+                var receipt = new OposObjects.Receipt()
                 {
                     Type = (MelriVik.NAV.Opos.Objects.Receipt.ReceiptType)res.ReceiptType,
                 };
@@ -320,7 +320,7 @@ namespace MelriVik.NAV.Opos
                 var i = 1;
                 foreach (var line in res.Lines)
                 {
-                    receipt.Lines.Add(i++, new Object.ReceiptLine()
+                    receipt.Lines.Add(i++, new OposObjects.ReceiptLine()
                     {
                         Line = line.Line,
                         TextSize = (MelriVik.NAV.Opos.Objects.TextSize)line.TextSize,
@@ -340,12 +340,12 @@ namespace MelriVik.NAV.Opos
         // eft transaction and eft response
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionResponse"/> to a <see cref="Object.EFTTransactionResponse"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionResponse"/> to a <see cref="OposObjects.EFTTransactionResponse"/>
         /// </summary>
         /// <param name="response"></param>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static Object.EFTTransactionResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response, Object.IHWSTCommObject request)
+        public static OposObjects.EFTTransactionResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response, OposObjects.IHWSTCommObject request)
         {
             try
             {
@@ -353,7 +353,7 @@ namespace MelriVik.NAV.Opos
                 // AdditionalData and CustomerSignature are never null: a missing signature becomes
                 // one with empty strings. A null VerificationInfo makes the Verification converter
                 // throw. A null response throws.
-                return new Object.EFTTransactionResponse(request)
+                return new OposObjects.EFTTransactionResponse(request)
                 {
                     IDs = Convert(response.Ids),
                     CardDetails = Convert(response.CardDetails),
@@ -363,18 +363,18 @@ namespace MelriVik.NAV.Opos
                     AmountBreakdown = Convert(response.AmountBreakdown),
 
                     VerificationMethod = (MelriVik.NAV.Opos.Objects.EFTVerificationMethod)response.VerificationMethod,
-                    CustomerReceipt = Convert(response.CustomerReceipt, Object.Receipt.ReceiptType.Customer),
-                    MerchantReceipt = Convert(response.MerchantReceipt, Object.Receipt.ReceiptType.Merchant),
+                    CustomerReceipt = Convert(response.CustomerReceipt, OposObjects.Receipt.ReceiptType.Customer),
+                    MerchantReceipt = Convert(response.MerchantReceipt, OposObjects.Receipt.ReceiptType.Merchant),
                     TenderType = (MelriVik.NAV.Opos.Objects.TenderType)response.TenderType,
                     TransactionType = (MelriVik.NAV.Opos.Objects.TransactionType)response.TransactionType,
                     Token = response.Token,
                     Verification = Convert(response.VerificationInfo),
-                    AdditionalData = response.AdditionalData?.Select(x => new Object.KeyValue<string, string>()
+                    AdditionalData = response.AdditionalData?.Select(x => new OposObjects.KeyValue<string, string>()
                     {
                         Key = x.Key,
                         Value = x.Value,
-                    }).ToList() ?? new List<Object.KeyValue<string, string>>(),
-                    CustomerSignature = new Object.Signature()
+                    }).ToList() ?? new List<OposObjects.KeyValue<string, string>>(),
+                    CustomerSignature = new OposObjects.Signature()
                     {
                         MimeType = response.CustomerSignature?.MimeType ?? "",
                         SignatureData = response.CustomerSignature?.SignatureData ?? "",
@@ -390,28 +390,28 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.Verification"/> to a <see cref="Object.Verification"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.Verification"/> to a <see cref="OposObjects.Verification"/>
         /// </summary>
         /// <param name="verification"></param>
         /// <returns></returns>
-        public static Object.Verification Convert(global::MelveDex.Domain.EFT.Verification verification)
+        public static OposObjects.Verification Convert(global::MelveDex.Domain.EFT.Verification verification)
         {
             try
             {
                 // AcceptedValues entries are flattened to KeyValue pairs, with the accepted value
                 // as Key and its display text as Value. Missing values give an empty list, not
                 // null.
-                return new Object.Verification()
+                return new OposObjects.Verification()
                 {
                     DataType = (MelriVik.NAV.Opos.Objects.DataType)verification.DataType,
                     DisplayText = verification.DisplayText,
                     Value = verification.Value,
                     VerificationType = (MelriVik.NAV.Opos.Objects.VerificationType)verification.VerificationType,
-                    AcceptedValues = verification.AcceptedValues?.Select(x => new Object.KeyValue<int, string>()
+                    AcceptedValues = verification.AcceptedValues?.Select(x => new OposObjects.KeyValue<int, string>()
                     {
                         Key = x.Value,
                         Value = x.DisplayText,
-                    }).ToList() ?? new List<Object.KeyValue<int, string>>()
+                    }).ToList() ?? new List<OposObjects.KeyValue<int, string>>()
                 };
             }
             catch (Exception e)
@@ -422,11 +422,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a list of <see cref="MelveDex.Domain.EFT.Verification"/> to a list of <see cref="Object.Verification"/>
+        /// Converts a list of <see cref="MelveDex.Domain.EFT.Verification"/> to a list of <see cref="OposObjects.Verification"/>
         /// </summary>
         /// <param name="verifications"></param>
         /// <returns></returns>
-        public static List<Object.Verification> Convert(List<global::MelveDex.Domain.EFT.Verification> verifications)
+        public static List<OposObjects.Verification> Convert(List<global::MelveDex.Domain.EFT.Verification> verifications)
         {
             try
             {
@@ -445,15 +445,15 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.CardReadDetails"/> to a <see cref="Object.CardReadDetails"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.CardReadDetails"/> to a <see cref="OposObjects.CardReadDetails"/>
         /// </summary>
         /// <param name="crd"></param>
         /// <returns></returns>
-        public static Object.CardReadDetails Convert(global::MelveDex.Domain.EFT.CardReadDetails crd)
+        public static OposObjects.CardReadDetails Convert(global::MelveDex.Domain.EFT.CardReadDetails crd)
         {
             // Has no try/catch or null guard. A null crd throws straight to the caller without
             // being logged.
-            return new Object.CardReadDetails()
+            return new OposObjects.CardReadDetails()
             {
                 CardExpiryDate = crd.CardExpiryDate,
                 CardIssuer = crd.CardIssuer,
@@ -465,11 +465,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionResponse"/> to a <see cref="Object.EFTResponse"/>
+        /// Converts a <see cref="MelveDex.Domain.EFT.TransactionResponse"/> to a <see cref="OposObjects.EFTResponse"/>
         /// </summary>
         /// <param name="response"></param>
         /// <returns></returns>
-        public static Object.EFTResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response)
+        public static OposObjects.EFTResponse Convert(global::MelveDex.Domain.EFT.TransactionResponse response)
         {
             try
             {
@@ -482,7 +482,7 @@ namespace MelriVik.NAV.Opos
                 // TransactionTime is the local time at conversion, not the terminal's time. The
                 // terminal's value goes to TransactionDateTime further down. MerchantId is always
                 // empty here.
-                var eftTransaction = new Object.EFTResponse()
+                var eftTransaction = new OposObjects.EFTResponse()
                 {
                     AuthorizationStatus = (MelriVik.NAV.Opos.Objects.AuthorizationStatus)response.AuthorizationStatus,
                     Message = response.EftMessage,
@@ -510,7 +510,7 @@ namespace MelriVik.NAV.Opos
                 eftTransaction.TransactionDateTime = response.Ids.TransactionDateTime;
                 eftTransaction.BatchNumber = response.Ids.BatchNumber;
 
-                eftTransaction.CustomerSignature = (response.CustomerSignature != null) ? new Object.Signature()
+                eftTransaction.CustomerSignature = (response.CustomerSignature != null) ? new OposObjects.Signature()
                 {
                     MimeType = response.CustomerSignature.MimeType,
                     SignatureData = response.CustomerSignature.SignatureData
@@ -518,7 +518,7 @@ namespace MelriVik.NAV.Opos
 
                 // Unlike the AmountBreakdown converter, this inline copy leaves PointAmount unset
                 // and does not log when the breakdown is null.
-                eftTransaction.AmountBreakdown = (response.AmountBreakdown != null) ? new Object.AmountBreakdown()
+                eftTransaction.AmountBreakdown = (response.AmountBreakdown != null) ? new OposObjects.AmountBreakdown()
                 {
                     TotalAmount = response.AmountBreakdown.TotalAmount,
                     TaxAmount = response.AmountBreakdown.TaxAmount,
@@ -545,11 +545,11 @@ namespace MelriVik.NAV.Opos
         // eft transaction request conv
 
         /// <summary>
-        /// Converts a <see cref="Object.AmountBreakdown"/> to a <see cref="MelveDex.Domain.EFT.AmountBreakdown"/>
+        /// Converts a <see cref="OposObjects.AmountBreakdown"/> to a <see cref="MelveDex.Domain.EFT.AmountBreakdown"/>
         /// </summary>
         /// <param name="amountBreakdown"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.AmountBreakdown Convert(Object.AmountBreakdown amountBreakdown)
+        public static global::MelveDex.Domain.EFT.AmountBreakdown Convert(OposObjects.AmountBreakdown amountBreakdown)
         {
             try
             {
@@ -594,11 +594,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.TransactionDetails"/> to a <see cref="MelveDex.Domain.EFT.TransactionDetails"/>
+        /// Converts a <see cref="OposObjects.TransactionDetails"/> to a <see cref="MelveDex.Domain.EFT.TransactionDetails"/>
         /// </summary>
         /// <param name="transactionDetails"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.TransactionDetails Convert(Object.TransactionDetails transactionDetails)
+        public static global::MelveDex.Domain.EFT.TransactionDetails Convert(OposObjects.TransactionDetails transactionDetails)
         {
             try
             {
@@ -624,11 +624,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.TransactionIdentification"/> to a <see cref="MelveDex.Domain.EFT.TransactionIdentification"/>
+        /// Converts a <see cref="OposObjects.TransactionIdentification"/> to a <see cref="MelveDex.Domain.EFT.TransactionIdentification"/>
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.TransactionIdentification Convert(Object.TransactionIdentification ids)
+        public static global::MelveDex.Domain.EFT.TransactionIdentification Convert(OposObjects.TransactionIdentification ids)
         {
             try
             {
@@ -654,11 +654,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.CardDetails"/> to a <see cref="MelveDex.Domain.EFT.CardDetails"/>
+        /// Converts a <see cref="OposObjects.CardDetails"/> to a <see cref="MelveDex.Domain.EFT.CardDetails"/>
         /// </summary>
         /// <param name="cardDetails"></param>
         /// <returns></returns>
-        private static global::MelveDex.Domain.EFT.CardDetails Convert(Object.CardDetails cardDetails)
+        private static global::MelveDex.Domain.EFT.CardDetails Convert(OposObjects.CardDetails cardDetails)
         {
             try
             {
@@ -681,11 +681,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.PurchaseRequest"/>
+        /// Converts a <see cref="OposObjects.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.PurchaseRequest"/>
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.PurchaseRequest PurchaseRequest(OposObjects.EFTTransactionRequest request)
         {
             try
             {
@@ -724,11 +724,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.VoidRequest"/>
+        /// Converts a <see cref="OposObjects.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.VoidRequest"/>
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(OposObjects.EFTTransactionRequest request)
         {
             try
             {
@@ -759,11 +759,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.RefundRequest"/>
+        /// Converts a <see cref="OposObjects.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.RefundRequest"/>
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(OposObjects.EFTTransactionRequest request)
         {
             try
             {
@@ -794,11 +794,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.FinalizePreAuthRequest"/>
+        /// Converts a <see cref="OposObjects.EFTTransactionRequest"/> to a <see cref="MelveDex.Domain.EFT.FinalizePreAuthRequest"/>
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.EFTTransactionRequest request)
+        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(OposObjects.EFTTransactionRequest request)
         {
             try
             {
@@ -830,11 +830,11 @@ namespace MelriVik.NAV.Opos
         // add external accessory conv
 
         /// <summary>
-        /// Converts a <see cref="Object.LineItem"/> to a <see cref="MelveDex.Domain.ExternalAccessoryManagement.LineItem"/>
+        /// Converts a <see cref="OposObjects.LineItem"/> to a <see cref="MelveDex.Domain.ExternalAccessoryManagement.LineItem"/>
         /// </summary>
         /// <param name="lineItem"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.ExternalAccessoryManagement.LineItem Convert(Object.LineItem lineItem)
+        public static global::MelveDex.Domain.ExternalAccessoryManagement.LineItem Convert(OposObjects.LineItem lineItem)
         {
             try
             {
@@ -876,11 +876,11 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a <see cref="Object.ReceiptLine"/> to a <see cref="MelveDex.Domain.EFT.ReceiptLine"/>
+        /// Converts a <see cref="OposObjects.ReceiptLine"/> to a <see cref="MelveDex.Domain.EFT.ReceiptLine"/>
         /// </summary>
         /// <param name="receiptLine"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.ReceiptLine Convert(Object.ReceiptLine receiptLine)
+        public static global::MelveDex.Domain.EFT.ReceiptLine Convert(OposObjects.ReceiptLine receiptLine)
         {
             try
             {
@@ -899,16 +899,16 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a list of <see cref="Object.LineItem"/> to a list of <see cref="MelveDex.Domain.ExternalAccessoryManagement.LineItem"/>
+        /// Converts a list of <see cref="OposObjects.LineItem"/> to a list of <see cref="MelveDex.Domain.ExternalAccessoryManagement.LineItem"/>
         /// </summary>
         /// <param name="lineItems"></param>
         /// <returns></returns>
-        public static List<global::MelveDex.Domain.ExternalAccessoryManagement.LineItem> Convert(List<Object.LineItem> lineItems)
+        public static List<global::MelveDex.Domain.ExternalAccessoryManagement.LineItem> Convert(List<OposObjects.LineItem> lineItems)
         {
             // No try/catch. A null list throws unlogged. Element failures are logged by the
             // single-item converter.
             List<global::MelveDex.Domain.ExternalAccessoryManagement.LineItem> result = new List<global::MelveDex.Domain.ExternalAccessoryManagement.LineItem>();
-            lineItems.ForEach((Object.LineItem lineItem) =>
+            lineItems.ForEach((OposObjects.LineItem lineItem) =>
             {
                 result.Add(Convert(lineItem));
             });
@@ -916,16 +916,16 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a list of <see cref="Object.ReceiptLine"/> to a list of <see cref="MelveDex.Domain.EFT.ReceiptLine"/>
+        /// Converts a list of <see cref="OposObjects.ReceiptLine"/> to a list of <see cref="MelveDex.Domain.EFT.ReceiptLine"/>
         /// </summary>
         /// <param name="receiptLines"></param>
         /// <returns></returns>
-        public static List<global::MelveDex.Domain.EFT.ReceiptLine> Convert(List<Object.ReceiptLine> receiptLines)
+        public static List<global::MelveDex.Domain.EFT.ReceiptLine> Convert(List<OposObjects.ReceiptLine> receiptLines)
         {
             // Same shape as the LineItem list: a null list throws, and an empty list gives an
             // empty result.
             List<global::MelveDex.Domain.EFT.ReceiptLine> result = new List<global::MelveDex.Domain.EFT.ReceiptLine>();
-            receiptLines.ForEach((Object.ReceiptLine receiptLine) =>
+            receiptLines.ForEach((OposObjects.ReceiptLine receiptLine) =>
             {
                 result.Add(Convert(receiptLine));
             });
@@ -935,11 +935,11 @@ namespace MelriVik.NAV.Opos
         // verifications conv
 
         /// <summary>
-        /// Converts a <see cref="Object.Verification"/> to a <see cref="MelveDex.Domain.EFT.Verification"/>
+        /// Converts a <see cref="OposObjects.Verification"/> to a <see cref="MelveDex.Domain.EFT.Verification"/>
         /// </summary>
         /// <param name="verification"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.Verification Convert(Object.Verification verification)
+        public static global::MelveDex.Domain.EFT.Verification Convert(OposObjects.Verification verification)
         {
             try
             {
@@ -961,16 +961,16 @@ namespace MelriVik.NAV.Opos
         }
 
         /// <summary>
-        /// Converts a list of <see cref="Object.Verification"/> to a list of <see cref="MelveDex.Domain.EFT.Verification"/>
+        /// Converts a list of <see cref="OposObjects.Verification"/> to a list of <see cref="MelveDex.Domain.EFT.Verification"/>
         /// </summary>
         /// <param name="verifications"></param>
         /// <returns></returns>
-        public static List<global::MelveDex.Domain.EFT.Verification> Convert(List<Object.Verification> verifications)
+        public static List<global::MelveDex.Domain.EFT.Verification> Convert(List<OposObjects.Verification> verifications)
         {
             try
             {
                 // An empty input again becomes one null element because of DefaultIfEmpty.
-                return verifications.Select((Object.Verification verification) =>
+                return verifications.Select((OposObjects.Verification verification) =>
                 {
                     return Convert(verification);
                 }).DefaultIfEmpty().ToList();
@@ -986,11 +986,11 @@ namespace MelriVik.NAV.Opos
         // notification conv
 
         /// <summary>
-        /// Converts a <see cref="Object.Notification"/> to a <see cref="MelveDex.Domain.EFT.Notification"/>
+        /// Converts a <see cref="OposObjects.Notification"/> to a <see cref="MelveDex.Domain.EFT.Notification"/>
         /// </summary>
         /// <param name="notification"></param>
         /// <returns></returns>
-        public static global::MelveDex.Domain.EFT.Notification Convert(Object.Notification notification)
+        public static global::MelveDex.Domain.EFT.Notification Convert(OposObjects.Notification notification)
         {
             try
             {
@@ -1049,7 +1049,7 @@ namespace MelriVik.NAV.Opos
             };
         }
 
-        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
+        public static global::MelveDex.Domain.EFT.VoidRequest VoidRequest(OposObjects.AmountBreakdown amountBreakdown, OposObjects.TenderType tenderType, string transactionId, string eftTransactionId)
         {
             // The nested OriginalIds initializer assigns into the object the constructor creates,
             // without replacing it. It relies on VoidRequest creating OriginalIds itself; if that
@@ -1069,7 +1069,7 @@ namespace MelriVik.NAV.Opos
 
 
         }
-        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(Object.AmountBreakdown amountBreakdown, Object.TenderType tenderType, string transactionId, string eftTransactionId)
+        public static global::MelveDex.Domain.EFT.RefundRequest RefundRequest(OposObjects.AmountBreakdown amountBreakdown, OposObjects.TenderType tenderType, string transactionId, string eftTransactionId)
         {
             // As in VoidRequest, OriginalIds must already be created by the RefundRequest
             // constructor, and it reuses transactionId as the original id.
@@ -1090,7 +1090,7 @@ namespace MelriVik.NAV.Opos
         /// OriginalIds is filled in place, so FinalizePreAuthRequest must create it. The new
         /// request gets no TransactionId of its own.
         /// </summary>
-        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(Object.AmountBreakdown amountBreakdown, string token, string originalTransactionId, string originalEFTTransactionId)
+        public static global::MelveDex.Domain.EFT.FinalizePreAuthRequest FinalizePreAuthRequest(OposObjects.AmountBreakdown amountBreakdown, string token, string originalTransactionId, string originalEFTTransactionId)
         {
             return new global::MelveDex.Domain.EFT.FinalizePreAuthRequest()
             {
