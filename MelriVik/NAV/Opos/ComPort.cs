@@ -96,28 +96,26 @@ namespace MelriVik.NAV.Opos
             string DataToSend = "";
             ASCIIEncoding asciiencode = new ASCIIEncoding();
 
-            byte[] Bytea1 = new byte[1]; //Start of text
-            Bytea1[0] = STX; // 02
+            byte[] stxBytes = new byte[1]; //Start of text
+            stxBytes[0] = STX; // 02
 
-            byte[] Bytea3 = new byte[1]; //End of text
-            Bytea3[0] = ETX; // 03
+            byte[] etxBytes = new byte[1]; //End of text
+            etxBytes[0] = ETX; // 03
 
-            string DummyString = asciiencode.GetString(Bytea1);
-            byte[] Byteb;
+            byte[] dataBytes;
 
             //Build string from list
             for (int i = 0; i < ListToSend.Count; i++)
             {
                 DataToSend += ListToSend[i];
             }
-            Byteb = asciiencode.GetBytes(DataToSend.ToCharArray());
-            DataToSend = asciiencode.GetString(Bytea1) + asciiencode.GetString(Byteb) + asciiencode.GetString(Bytea3);
+            dataBytes = asciiencode.GetBytes(DataToSend.ToCharArray());
+            DataToSend = asciiencode.GetString(stxBytes) + asciiencode.GetString(dataBytes) + asciiencode.GetString(etxBytes);
 
             //Add checksum on byte to end of string.
-            int iii = CheckSum(DataToSend);
-            byte[] Byteh = asciiencode.GetBytes(DataToSend.ToCharArray());
+            int checksum = CheckSum(DataToSend);
             // Uppercase hex, padded to two digits, so 10 gives "A" and then "0A".
-            string CS_String = iii.ToString("X");
+            string CS_String = checksum.ToString("X");
             while (CS_String.Length < 2)
             { CS_String = "0" + CS_String; }
             DataToSend = DataToSend + CS_String; // add checksum to data. it's encapsulated by the STX and ETX. <STX><Data><ETX><CheckSum>
@@ -146,14 +144,14 @@ namespace MelriVik.NAV.Opos
             // appended below.
             if (bytesToRead > 2)
             {
-                if (bytes[0] == 0x2) //Start of Text.
+                if (bytes[0] == STX) //Start of Text.
                 {
                     // A chunk starting with STX begins a new reply, so earlier text is dropped.
                     ReceivinginProgress = true;
                     ReceivedInfo = "";
                 }
                 // ETX is expected third from the end, followed only by the two checksum digits.
-                if (bytes[bytesToRead - 3] == 0x3) // End of Text
+                if (bytes[bytesToRead - 3] == ETX) // End of Text
                 {
                     ReceivinginProgress = false;
                 }
@@ -165,7 +163,6 @@ namespace MelriVik.NAV.Opos
             // the latest chunk.
             ReceivedInfo = ReceivedInfo + receivedstring;
 
-            int ee = receivedstring.Length;
             if (receivedstring.Length > 2)
             {
                 char[] a = new char[2] { '1', '2' };
@@ -196,14 +193,14 @@ namespace MelriVik.NAV.Opos
         {
             if (DataIn.Length > 2)
             {
-                string CS_String = DataIn.Substring(DataIn.Length - 2);
-                int checksum1234 = CheckSum(DataIn.Substring(0, DataIn.Length - 2));
-                string CS_String1122 = checksum1234.ToString("X");
-                while (CS_String1122.Length < 2)
-                { CS_String1122 = "0" + CS_String1122; }
+                string receivedChecksum = DataIn.Substring(DataIn.Length - 2);
+                int computedChecksum = CheckSum(DataIn.Substring(0, DataIn.Length - 2));
+                string computedChecksumHex = computedChecksum.ToString("X");
+                while (computedChecksumHex.Length < 2)
+                { computedChecksumHex = "0" + computedChecksumHex; }
                 // The comparison is case-sensitive, so the unit must send the checksum as
                 // uppercase hex.
-                if (CS_String1122 != CS_String)
+                if (computedChecksumHex != receivedChecksum)
                 {
                     return false;
                 }
