@@ -307,11 +307,11 @@ namespace MelveDex.Plugin.UnionPay
             AmountService.ValidateAmountExceedingUIntValue(ParamName.Amount, amount);
 
             // Terminal require that the settled amount must have 2 decimal places
-            var x = (int)(amount * 100);
+            var minorUnits = (int)(amount * 100);
 
             // BackOfArray does no length check; a value longer than 12 digits gives a negative
             // start index and throws.
-            return BackOfArray(x.ToString(), array);
+            return BackOfArray(minorUnits.ToString(), array);
         }
 
         private static void CheckIfAmountIsMissing(AmountBreakdown ab)
@@ -376,10 +376,8 @@ namespace MelveDex.Plugin.UnionPay
                         param.ToString() + " is too long, it needs to be " + length + " long");
                 }
 
-                int diff = id.Length;
-
                 // id must be length
-                if (diff < length)
+                if (id.Length < length)
                 {
                     PluginLogger.Log(LoggingLevel.Debug, "id is too short adding 0 in front");
 

@@ -85,7 +85,7 @@ namespace MelveDex.Plugin.UnionPay
         {
             StringBuilder info = new StringBuilder();
             // Fill in the info string what length all the value should have
-            info.Append(LoggingHelper(TransactionType.Length, "AT"));
+            info.Append(LoggingHelper(ApplicationType.Length, "AT"));
             info.Append(LoggingHelper(PosId.Length, "PosId"));
             info.Append(LoggingHelper(OperId.Length, "OperId"));
             info.Append(LoggingHelper(TransactionType.Length, "TT"));

@@ -6,7 +6,7 @@ namespace MelveDex.Plugin.UnionPay
     /// <summary>
     /// Wraps a terminal reply as named fields. Offsets below are byte positions in the raw GB2312
     /// reply. Decoding turns each two-byte Chinese character into one char, so every offset after a
-    /// Chinese field is shifted left by the running count kept in ret.
+    /// Chinese field is shifted left by the running count kept in hanCharCount.
     /// </summary>
     public class UnionResponse
     {
@@ -41,7 +41,7 @@ namespace MelveDex.Plugin.UnionPay
             try
             {
                 fullResponse = Encoding.GetEncoding(DAL.Encoding).GetString(unionResponse);
-                int ret;
+                int hanCharCount;
                 // A reply shorter than 795 characters throws here and surfaces as the parse error
                 // below.
                 string strPack = fullResponse.Substring(0, 795);
@@ -54,41 +54,41 @@ namespace MelveDex.Plugin.UnionPay
                 amountOut = strPack.Substring(32, 12).Replace(" ", ""); //transaction amount
 
                 //xxxxxxxxxxx (First 40) 
-                ret = GetHanNumFromString(strPack.Substring(44, 40)); //number of Chinese char’s in Global[44] 
+                hanCharCount = GetHanNumFromString(strPack.Substring(44, 40)); //number of Chinese char’s in Global[44] 
                 // Example: 5 Chinese characters and 30 ASCII bytes in this 40-byte field decode to
-                // 35 chars. So ret is 5, the explanation is Substring(44, 35) and the merchant
+                // 35 chars. So hanCharCount is 5, the explanation is Substring(44, 35) and the merchant
                 // number starts at 79 instead of 84.
                 respChin =
-                    strPack.Substring(44, 40 - ret).Replace(" ", ""); //transaction explanation (return from bank)31 
-                merchantNo = strPack.Substring(84 - ret, 15).Replace(" ", ""); //merchant no 16 
-                terminalNo = strPack.Substring(99 - ret, 8).Replace(" ", ""); //terminal no 24 
-                batchNo = strPack.Substring(107 - ret, 6).Replace(" ", ""); //batch no 30 
-                tradeDate = strPack.Substring(113 - ret, 4).Replace(" ", ""); //transaction data MMDD for normal transaction
+                    strPack.Substring(44, 40 - hanCharCount).Replace(" ", ""); //transaction explanation (return from bank)31 
+                merchantNo = strPack.Substring(84 - hanCharCount, 15).Replace(" ", ""); //merchant no 16 
+                terminalNo = strPack.Substring(99 - hanCharCount, 8).Replace(" ", ""); //terminal no 24 
+                batchNo = strPack.Substring(107 - hanCharCount, 6).Replace(" ", ""); //batch no 30 
+                tradeDate = strPack.Substring(113 - hanCharCount, 4).Replace(" ", ""); //transaction data MMDD for normal transaction
                 //transaction data YYMM for swipe card transaction(only for taxation transaction) 
-                tradeTime = strPack.Substring(117 - ret, 6).Replace(" ", ""); //transaction time HHmmss 36 
-                tradeRef = strPack.Substring(123 - ret, 12).Replace(" ", ""); //reference number 
-                authCode = strPack.Substring(135 - ret, 6).Replace(" ", ""); //authorization code 
-                setDate = strPack.Substring(141 - ret, 4).Replace(" ", ""); //entry data of any bank sent card 
-                lrcOut = strPack.Substring(145 - ret, 3).Replace(" ", ""); //information returned from POS to PC 
+                tradeTime = strPack.Substring(117 - hanCharCount, 6).Replace(" ", ""); //transaction time HHmmss 36 
+                tradeRef = strPack.Substring(123 - hanCharCount, 12).Replace(" ", ""); //reference number 
+                authCode = strPack.Substring(135 - hanCharCount, 6).Replace(" ", ""); //authorization code 
+                setDate = strPack.Substring(141 - hanCharCount, 4).Replace(" ", ""); //entry data of any bank sent card 
+                lrcOut = strPack.Substring(145 - hanCharCount, 3).Replace(" ", ""); //information returned from POS to PC 
 
                 //xxxxxx (next 200)
-                ret = ret + GetHanNumFromString(strPack.Substring(154 - ret, 200)); //Global[160-tTrack2Len]- 200 
+                hanCharCount = hanCharCount + GetHanNumFromString(strPack.Substring(154 - hanCharCount, 200)); //Global[160-tTrack2Len]- 200 
 
-                tenderType = strPack.Substring(160 - ret, 3).Replace(" ", ""); //transaction type (crdt/chq) 3 or 2
+                tenderType = strPack.Substring(160 - hanCharCount, 3).Replace(" ", ""); //transaction type (crdt/chq) 3 or 2
 
                 //xxxxxxxxxx (next 50) 460
-                ret = ret + GetHanNumFromString(strPack.Substring(340 - ret, 50));
-                // Each later scan adds to ret, so a single subtraction corrects for all Chinese
+                hanCharCount = hanCharCount + GetHanNumFromString(strPack.Substring(340 - hanCharCount, 50));
+                // Each later scan adds to hanCharCount, so a single subtraction corrects for all Chinese
                 // text counted so far.
-                erpOrderNo = strPack.Substring(460 - ret, 50).Replace(" ", "");
+                erpOrderNo = strPack.Substring(460 - hanCharCount, 50).Replace(" ", "");
 
                 //xxxx  +50) 513
-                transactionStatus = strPack.Substring(513 - ret, 1).Replace(" ", "");
+                transactionStatus = strPack.Substring(513 - hanCharCount, 1).Replace(" ", "");
 
                 //xxxxxxxxxx (next 50) 
-                ret = ret + GetHanNumFromString(strPack.Substring(482 - ret, 50));
+                hanCharCount = hanCharCount + GetHanNumFromString(strPack.Substring(482 - hanCharCount, 50));
 
-                cardIssuer = strPack.Substring(792 - ret, 3).Replace(" ", ""); //Shanghai card 3 
+                cardIssuer = strPack.Substring(792 - hanCharCount, 3).Replace(" ", ""); //Shanghai card 3 
 
             }
             catch (Exception e)
