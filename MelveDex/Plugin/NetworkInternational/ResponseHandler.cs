@@ -356,7 +356,7 @@ namespace MelveDex.Plugin.NetworkInternational
         private static Receipt MapToReceiptLines(List<NIReceiptLine> niLines, ReceiptType type, int receiptWidth)
         {
             Receipt receipt = new Receipt(type);
-            string foo = "";
+            string receiptText = "";
             // Handle receipt lines
             foreach (var line in niLines)
             {
@@ -385,9 +385,9 @@ namespace MelveDex.Plugin.NetworkInternational
                 receiptLine.Line = ReceiptService.AlignLine(line.TextLeft, line.Text, line.TextRight, receiptWidth);
                 receipt.Lines.Add(receiptLine);
                 // Lines are collected so the whole receipt is written as a single log entry.
-                foo += $"{receiptLine.Line}\n";
+                receiptText += $"{receiptLine.Line}\n";
             }
-            PluginLogger.Log(LoggingLevel.Detail, $"Receipt:\n{foo}");
+            PluginLogger.Log(LoggingLevel.Detail, $"Receipt:\n{receiptText}");
             return receipt;
         }
 

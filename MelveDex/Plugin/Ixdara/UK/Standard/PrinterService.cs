@@ -56,8 +56,6 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                         break;
                 }
 
-                string solution;
-
                 await eam.Connect();
                 await eam.dal.Send(RequestHandler.CreateGetReceiptRequest(receiptType));
                 // Keeps reading status messages until the receipt of the requested kind arrives; a
@@ -69,7 +67,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                     if (code == StatusCodes.MerchantReceipt || code == StatusCodes.CustomerReceipt)
                     {
                         receipt = (Receipt)ResponseHandler.ProcessReceipt(receiptType, status,
-                            eam.settingsService.GetValueInt(SettingType.ReceiptWidth), out solution);
+                            eam.settingsService.GetValueInt(SettingType.ReceiptWidth), out _);
                     }
 
                     // With PrintingReceiptOnly set, a Ready status ends the wait even when no

@@ -99,7 +99,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             {
                 UKReportData xmlData;
 
-                System.Xml.Serialization.XmlSerializer reader = new System.Xml.Serialization.XmlSerializer(typeof(UKReportData));
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(UKReportData));
 
                 // The report XML is the fifth field with its "XML=" prefix removed. System.Xml
                 // only accepts an XML 1.0 declaration, so a 1.1 declaration is rewritten to 1.0
@@ -109,7 +109,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 using (System.IO.StringReader stringReader = new System.IO.StringReader(xml))
                 using (System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(stringReader, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore, XmlResolver = null }))
                 {
-                    xmlData = (UKReportData)reader.Deserialize(xmlReader);
+                    xmlData = (UKReportData)serializer.Deserialize(xmlReader);
                 }
 
                 // Report text arrives as one string with ';' between lines. Each piece becomes one
@@ -317,21 +317,21 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
             try
             {
-                UKReceiptData _xml;
+                UKReceiptData receiptData;
 
-                System.Xml.Serialization.XmlSerializer reader = new System.Xml.Serialization.XmlSerializer(typeof(UKReceiptData));
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(UKReceiptData));
                 string xml = GetResultValue(response, 4).Replace("XML=", "");
 
                 using (System.IO.StringReader stringReader = new System.IO.StringReader(xml))
                 using (System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(stringReader, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore, XmlResolver = null }))
                 {
-                    _xml = (UKReceiptData)reader.Deserialize(xmlReader);
+                    receiptData = (UKReceiptData)serializer.Deserialize(xmlReader);
                 }
 
-                transactionId = _xml.Reference;
+                transactionId = receiptData.Reference;
 
                 // Flags are compared as exact lowercase "true". "True" or "1" do not match.
-                if (_xml.Duplicate == "true")
+                if (receiptData.Duplicate == "true")
                 {
                     receipt.Lines.Add(new ReceiptLine()
                     {
@@ -346,7 +346,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(_xml.Header, string.Empty, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(receiptData.Header, string.Empty, string.Empty, receiptWidth)
                 });
 
                 receipt.Lines.Add(new ReceiptLine()
@@ -355,35 +355,35 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(_xml.CardScheme, string.Empty, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(receiptData.CardScheme, string.Empty, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(_xml.PAN, string.Empty, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(receiptData.PAN, string.Empty, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("Expiry:", string.Empty, _xml.AppExp, receiptWidth)
+                    Line = ReceiptService.AlignLine("Expiry:", string.Empty, receiptData.AppExp, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(_xml.TxnType, string.Empty, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(receiptData.TxnType, string.Empty, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(_xml.CaptureMethod, string.Empty, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(receiptData.CaptureMethod, string.Empty, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(string.Empty, _xml.CreditDebitMessage, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(string.Empty, receiptData.CreditDebitMessage, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("Amount:", string.Empty, (_xml.CurrencyAbbreviation + _xml.Amount), receiptWidth)
+                    Line = ReceiptService.AlignLine("Amount:", string.Empty, (receiptData.CurrencyAbbreviation + receiptData.Amount), receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("TOTAL:", string.Empty, (_xml.CurrencyAbbreviation + _xml.Total), receiptWidth)
+                    Line = ReceiptService.AlignLine("TOTAL:", string.Empty, (receiptData.CurrencyAbbreviation + receiptData.Total), receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
@@ -391,13 +391,13 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(string.Empty, _xml.CVM, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(string.Empty, receiptData.CVM, string.Empty, receiptWidth)
                 });
 
                 // Signature slips get an "X" and a signature rule and are always marked mandatory.
                 // ProcessTransactionResponse relies on this mark. A missing ReceiptType element
                 // throws here, and the catch below leaves the slip cut short at this point.
-                if (_xml.ReceiptType.ToLower().Contains("signature"))
+                if (receiptData.ReceiptType.ToLower().Contains("signature"))
                 {
                     receipt.Lines.Add(new ReceiptLine()
                     {
@@ -417,28 +417,28 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(string.Empty, _xml.KeepText1, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(string.Empty, receiptData.KeepText1, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(string.Empty, _xml.KeepText2, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(string.Empty, receiptData.KeepText2, string.Empty, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("PTID:", string.Empty, _xml.PTID, receiptWidth)
+                    Line = ReceiptService.AlignLine("PTID:", string.Empty, receiptData.PTID, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("MID:", string.Empty, _xml.MID, receiptWidth)
+                    Line = ReceiptService.AlignLine("MID:", string.Empty, receiptData.MID, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("TID:", string.Empty, _xml.TID, receiptWidth)
+                    Line = ReceiptService.AlignLine("TID:", string.Empty, receiptData.TID, receiptWidth)
                 });
 
-                if (!string.IsNullOrEmpty(_xml.TxnDateTime))
+                if (!string.IsNullOrEmpty(receiptData.TxnDateTime))
                 {
-                    string[] timestamp = _xml.TxnDateTime.Split(' ');
+                    string[] timestamp = receiptData.TxnDateTime.Split(' ');
 
                     // Date and time lines are printed only when the value splits on a space into
                     // exactly two parts. Any other shape prints neither line.
@@ -460,7 +460,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 {
                     receipt.Lines.Add(new ReceiptLine()
                     {
-                        Line = ReceiptService.AlignLine("EFTSN:", string.Empty, _xml.EFTSN, receiptWidth)
+                        Line = ReceiptService.AlignLine("EFTSN:", string.Empty, receiptData.EFTSN, receiptWidth)
                     });
                 }
 
@@ -471,7 +471,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
                 // The token registration block is printed only when the account-on-file flag is
                 // exactly "true".
-                if (_xml.AccountOnFile == "true")
+                if (receiptData.AccountOnFile == "true")
                 {
                     receipt.Lines.Add(new ReceiptLine()
                     {
@@ -483,11 +483,11 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                     });
                     receipt.Lines.Add(new ReceiptLine()
                     {
-                        Line = ReceiptService.AlignLine("Result:", string.Empty, _xml.TokenRegistrationResult, receiptWidth)
+                        Line = ReceiptService.AlignLine("Result:", string.Empty, receiptData.TokenRegistrationResult, receiptWidth)
                     });
                     receipt.Lines.Add(new ReceiptLine()
                     {
-                        Line = ReceiptService.AlignLine("Token ID:", string.Empty, _xml.TokenID, receiptWidth)
+                        Line = ReceiptService.AlignLine("Token ID:", string.Empty, receiptData.TokenID, receiptWidth)
                     });
                     receipt.Lines.Add(new ReceiptLine()
                     {
@@ -497,19 +497,19 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("Authcode", string.Empty, _xml.AuthCode, receiptWidth)
+                    Line = ReceiptService.AlignLine("Authcode", string.Empty, receiptData.AuthCode, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("Ref:", string.Empty, _xml.Reference, receiptWidth)
+                    Line = ReceiptService.AlignLine("Ref:", string.Empty, receiptData.Reference, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("AID", string.Empty, _xml.AID, receiptWidth)
+                    Line = ReceiptService.AlignLine("AID", string.Empty, receiptData.AID, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine("App Seq:", string.Empty, _xml.AppSeq, receiptWidth)
+                    Line = ReceiptService.AlignLine("App Seq:", string.Empty, receiptData.AppSeq, receiptWidth)
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
@@ -521,7 +521,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 });
                 receipt.Lines.Add(new ReceiptLine()
                 {
-                    Line = ReceiptService.AlignLine(string.Empty, _xml.Footer, string.Empty, receiptWidth)
+                    Line = ReceiptService.AlignLine(string.Empty, receiptData.Footer, string.Empty, receiptWidth)
                 });
 
             }
@@ -598,14 +598,14 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
         public static TransactionResponse CreateVoiceVerificationResponse(string status, string authCode, KeyValueStoreService keyValueStoreService)
         {
-            var resonse = string.Empty;
+            var voiceReferralInfo = string.Empty;
 
             // Without a new status, the referral text saved by an earlier call is shown again,
             // with "" when nothing was stored. The message then shown describes the auth code
             // format instead.
             if (string.IsNullOrEmpty(status))
             {
-                resonse = keyValueStoreService.GetString(SettingType.VERIFY_VOICE_AUTHCODE.ToString(), string.Empty);
+                voiceReferralInfo = keyValueStoreService.GetString(SettingType.VERIFY_VOICE_AUTHCODE.ToString(), string.Empty);
 
                 TransactionResponse response = new TransactionResponse()
                 {
@@ -617,7 +617,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                         new Verification
                         {
                             DataType = DataType.Alphanumeric,
-                            DisplayText = "Voice Referral info:\n" + resonse,
+                            DisplayText = "Voice Referral info:\n" + voiceReferralInfo,
                             VerificationType = VerificationType.VerifyVoiceAuthCode
                         }
                     }
@@ -632,8 +632,8 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                 // Drops the first 24 characters of the status and turns ';' into line breaks. The
                 // result is stored so a later call with no status can show it again. A status
                 // shorter than 24 characters throws ArgumentOutOfRangeException.
-                resonse = status.Remove(0, 24).Replace(";", "\n");
-                keyValueStoreService.AddOrUpdateString(SettingType.VERIFY_VOICE_AUTHCODE.ToString(), resonse);
+                voiceReferralInfo = status.Remove(0, 24).Replace(";", "\n");
+                keyValueStoreService.AddOrUpdateString(SettingType.VERIFY_VOICE_AUTHCODE.ToString(), voiceReferralInfo);
                 TransactionResponse response = new TransactionResponse()
                 {
                     ResultCode = ResultCode.Failed,
@@ -644,7 +644,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                         new Verification
                         {
                             DataType = DataType.Alphanumeric,
-                            DisplayText = "Voice Referral info:\n" + resonse,
+                            DisplayText = "Voice Referral info:\n" + voiceReferralInfo,
                             VerificationType = VerificationType.VerifyVoiceAuthCode
                         }
                     }
