@@ -373,10 +373,10 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
                     case StatusCodes.LoginRequired:
                         // Credentials are read from settings on every pass, so a repeated login
                         // sends the current values.
-                        string userInput = settingsService.GetValueString(SettingType.IxdaraUk_UserInput);
-                        string tranRef = settingsService.GetValueString(SettingType.IxdaraUk_TranRef);
-                        PluginLogger.Log(LoggingLevel.Debug, "Performing Login for user " + userInput);
-                        await dal.Send(RequestHandler.CreatePairRequest(userInput, tranRef));
+                        string userName = settingsService.GetValueString(SettingType.IxdaraUk_UserInput);
+                        string password = settingsService.GetValueString(SettingType.IxdaraUk_TranRef);
+                        PluginLogger.Log(LoggingLevel.Debug, "Performing Login for user " + userName);
+                        await dal.Send(RequestHandler.CreatePairRequest(userName, password));
                         statusCode = ResponseHandler.ParseStatusCode(await dal.GetStatus(), out msg);
                         if (statusCode == StatusCodes.LoginRequired)
                         {
