@@ -51,17 +51,17 @@ namespace MelveDex.Plugin.Shift4.Standard
                 return HandleError(result, baseRequest, type);
             }
 
-            EFTResponse x = JsonConvert.DeserializeObject<EFTResponse>(response.Content);
+            EFTResponse eftResponse = JsonConvert.DeserializeObject<EFTResponse>(response.Content);
 
             TransactionResponse lsResponse = new TransactionResponse();
 
             // Extra results are only logged. The try block keeps a malformed second entry from
             // failing an otherwise usable reply.
-            if (x.Result.Count > 1)
+            if (eftResponse.Result.Count > 1)
             {
                 try
                 {
-                    PluginLogger.Log(LoggingLevel.Warning, $"More then one transaction was recieved [1]. Amount: {x.Result[1].Amount?.ToString()} invoice: {x.Result[1].Transaction.Invoice}");
+                    PluginLogger.Log(LoggingLevel.Warning, $"More then one transaction was recieved [1]. Amount: {eftResponse.Result[1].Amount?.ToString()} invoice: {eftResponse.Result[1].Transaction.Invoice}");
                 }
                 catch (Exception e)
                 {
@@ -69,7 +69,7 @@ namespace MelveDex.Plugin.Shift4.Standard
                 }                
             }
 
-            JSON.Response.PurchaseResult result1 = x.Result[0];
+            JSON.Response.PurchaseResult purchaseResult = eftResponse.Result[0];
 
             lsResponse.TransactionType = type;
 
@@ -77,22 +77,22 @@ namespace MelveDex.Plugin.Shift4.Standard
             // sale flag.
             if (type == TransactionType.Unknown)
             {
-                lsResponse.TransactionType = GetTransactionType(result1.Transaction.SaleFlag);
+                lsResponse.TransactionType = GetTransactionType(purchaseResult.Transaction.SaleFlag);
             }
 
-            lsResponse.AmountBreakdown.TotalAmount = result1.Amount.Total;
-            lsResponse.AmountBreakdown.TaxAmount = result1.Amount.Tax;
-            lsResponse.AmountBreakdown.TipAmount = result1.Amount.Tip;
+            lsResponse.AmountBreakdown.TotalAmount = purchaseResult.Amount.Total;
+            lsResponse.AmountBreakdown.TaxAmount = purchaseResult.Amount.Tax;
+            lsResponse.AmountBreakdown.TipAmount = purchaseResult.Amount.Tip;
             lsResponse.AmountBreakdown.CurrencyCode = currencyCode;
 
-            lsResponse.CardDetails.CardNumber = result1.Card.Number;
-            lsResponse.CardDetails.CardIssuer = GetCardType(result1.Card.Type);
+            lsResponse.CardDetails.CardNumber = purchaseResult.Card.Number;
+            lsResponse.CardDetails.CardIssuer = GetCardType(purchaseResult.Card.Type);
 
-            lsResponse.Token = result1.Card.Token.Value;
+            lsResponse.Token = purchaseResult.Card.Token.Value;
 
             // This runs before the EBT check so that an EBT request keeps EBT even when the entry
             // mode sets credit or debit tender.
-            lsResponse = GetVerificationMethod(result1.Card.EntryMode, lsResponse);
+            lsResponse = GetVerificationMethod(purchaseResult.Card.EntryMode, lsResponse);
 
             // Keep EBT type from request
             if (baseRequest.TenderType == TenderType.EBT)
@@ -100,7 +100,7 @@ namespace MelveDex.Plugin.Shift4.Standard
                 lsResponse.TenderType = TenderType.EBT;
             }
 
-            lsResponse.AuthorizationStatus = GetAuthStatus(result1.Transaction.ResponseCode);
+            lsResponse.AuthorizationStatus = GetAuthStatus(purchaseResult.Transaction.ResponseCode);
 
             // Both IDs come from the request. No gateway identifier is copied into them.
             lsResponse.Ids.TransactionId = baseRequest.TransactionId;
@@ -108,8 +108,8 @@ namespace MelveDex.Plugin.Shift4.Standard
 
             // A missing or unreadable receipt does not fail the transaction. GetReceipt then
             // returns a receipt holding a single error line.
-            lsResponse.CustomerReceipt = GetReceipt(result1.Receipt, ReceiptType.Customer, lsResponse);
-            lsResponse.MerchantReceipt = GetReceipt(result1.Receipt, ReceiptType.Merchant, lsResponse);
+            lsResponse.CustomerReceipt = GetReceipt(purchaseResult.Receipt, ReceiptType.Customer, lsResponse);
+            lsResponse.MerchantReceipt = GetReceipt(purchaseResult.Receipt, ReceiptType.Merchant, lsResponse);
 
             return lsResponse;
         }
