@@ -96,8 +96,7 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard.Com
         {
             try
             {
-                var deserialize = JsonConvert.DeserializeObject<DalmeroStatusResponse>(response);
-                return deserialize;
+                return JsonConvert.DeserializeObject<DalmeroStatusResponse>(response);
             }
             catch (Exception e)
             {
@@ -160,9 +159,9 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard.Com
                 transactionResponse.AmountBreakdown.CurrencyCode = CurrencyCodeService.Instance.GetCurrencyCode(dalmeroResponse.TransCurrencyCode);
                 // Converts minor units back and adds tip and cashback into the total, mirroring
                 // the split in RequestHandler: 950 + 100 + 200 becomes 12.50.
-                transactionResponse.AmountBreakdown.TotalAmount = (decimal)((dalmeroResponse.AmountTrans + (dalmeroResponse.AmountGratuity + dalmeroResponse.AmountCashback)) / 100);
-                transactionResponse.AmountBreakdown.CashbackAmount = (decimal)(dalmeroResponse.AmountCashback / 100);
-                transactionResponse.AmountBreakdown.TipAmount = (decimal)(dalmeroResponse.AmountGratuity / 100);
+                transactionResponse.AmountBreakdown.TotalAmount = (dalmeroResponse.AmountTrans + (dalmeroResponse.AmountGratuity + dalmeroResponse.AmountCashback)) / 100;
+                transactionResponse.AmountBreakdown.CashbackAmount = dalmeroResponse.AmountCashback / 100;
+                transactionResponse.AmountBreakdown.TipAmount = dalmeroResponse.AmountGratuity / 100;
                 transactionResponse.CardDetails.CardIssuer = GetCardIssuer(dalmeroResponse.CardTypeExtra, dalmeroResponse.CardScheme);
                 transactionResponse.CardDetails.CardExpiryDate = dalmeroResponse.CardExpiryDate;
                 transactionResponse.CardDetails.CardNumber = dalmeroResponse.CardPan;
@@ -362,21 +361,21 @@ namespace MelveDex.Plugin.Dalmero.Weblink.Pax.Standard.Com
             {
                 foreach (var status in statusListWithoutSquareBrackets)
                 {
-                    string s;
+                    string statusJson;
                     if (!status.Contains("}"))
                     {
-                        s = status + "}";
+                        statusJson = status + "}";
                     }
                     else
                     {
-                        s = status;
+                        statusJson = status;
                     }
 
-                    var statusResponse = ProcessStatusResponse(s);
+                    var statusResponse = ProcessStatusResponse(statusJson);
 
                     if (!statusList.Contains(statusResponse.StatusDescription))
                     {
-                        PluginLogger.Log(LoggingLevel.Info, s);
+                        PluginLogger.Log(LoggingLevel.Info, statusJson);
                         statusList.Add(statusResponse.StatusDescription);
                         PublishProgressUpdate(statusResponse.StatusDescription);
                     }
