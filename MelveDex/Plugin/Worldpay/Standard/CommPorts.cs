@@ -142,7 +142,7 @@ namespace MelveDex.Plugin.Worldpay.Standard
                             // decodes as NUL characters. Everything after the last newline is
                             // dropped, so a read of "A\nB\n" followed by NULs yields "A\nB".
                             var bytes = new Byte[tcpClient.ReceiveBufferSize];
-                            nStream.Read(bytes, 0, (int)tcpClient.ReceiveBufferSize);
+                            nStream.Read(bytes, 0, tcpClient.ReceiveBufferSize);
                             var response = Encoding.UTF8.GetString(bytes);
 
                             int realTextLength = response.LastIndexOf('\n');

@@ -154,10 +154,10 @@ namespace MelveDex.Plugin.Worldpay.Standard
                 PluginLogger.Log(LoggingLevel.Error, "Amount can't be less than zero");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.InvalidAmount, paramName, "Amount can't be less than zero.");
             }
-            else if (amount >= (decimal)21474836)
+            else if (amount >= 21474836)
             {
-                PluginLogger.Log(LoggingLevel.Error, "Amount can't be larger than " + ((decimal)21474836).ToString());
-                throw new EFTArgumentException(EFTException.EFTErrorCode.InvalidAmount, paramName, "Amount can't be larger than " + ((decimal)21474836).ToString());
+                PluginLogger.Log(LoggingLevel.Error, "Amount can't be larger than " + 21474836.ToString());
+                throw new EFTArgumentException(EFTException.EFTErrorCode.InvalidAmount, paramName, "Amount can't be larger than " + 21474836.ToString());
             }
         }
 

@@ -421,27 +421,27 @@ namespace MelveDex.Plugin.Worldpay.Standard.WorldpayResponse
             {
                 if (!string.IsNullOrWhiteSpace(rawReponseLine))
                 {
-                    string[] s = rawReponseLine.Split('=');
+                    string[] parts = rawReponseLine.Split('=');
                     try
                     {
                         // Joins everything after the first '=' back together, e.g. "48=A=B" gives
                         // "A=B"; parts equal to the key text are dropped as well.
-                        if (s.Length > 2)
+                        if (parts.Length > 2)
                         {
                             string longString = string.Empty;
-                            foreach (var str in s)
+                            foreach (var str in parts)
                             {
-                                if (!str.Equals(s[0]))
+                                if (!str.Equals(parts[0]))
                                 {
                                     longString += ((longString.Length > 0) ? "=" : string.Empty) + str;
                                 }
 
                             }
-                            retVal.Add(s[0], longString);
+                            retVal.Add(parts[0], longString);
                         }
                         else
                         {
-                            retVal.Add(s[0], s[1]);
+                            retVal.Add(parts[0], parts[1]);
                         }
 
                     }
@@ -480,9 +480,9 @@ namespace MelveDex.Plugin.Worldpay.Standard.WorldpayResponse
         /// </summary>
         private string GetEFTMessage(string authorizationCode)
         {
-            Int32.TryParse(authorizationCode, out int s);
+            Int32.TryParse(authorizationCode, out int statusCode);
 
-            switch (s)
+            switch (statusCode)
             {
                 case 1:
                     return "Approved Online";
