@@ -126,8 +126,8 @@ namespace MelriVik.NAV.VirtualDevices
         /// Left and right columns together make 40, the same as RECEIPT_WIDTH, so a line built by
         /// Justify fills the receipt width exactly when both parts fit.
         /// </summary>
-        private int LEFT_WIDTH = (int)Math.Round((double)20);
-        private int RIGHT_WIDTH = (int)Math.Round((double)20);
+        private int LEFT_WIDTH = 20;
+        private int RIGHT_WIDTH = 20;
         private long[] AVAILABLE_ADJUSTMENT_TYPES = new long[] { AT_AMOUNT_DISCOUNT, AT_AMOUNT_SURCHARGE, AT_PERCENTAGE_DISCOUNT, AT_PERCENTAGE_SURCHARGE, AT_COUPON_AMOUNT_DISCOUNT, AT_COUPON_PERCENTAGE_DISCOUNT };
         /// <summary>
         /// Any adjustment type in this list lowers the total, and any type not in it raises it.
@@ -272,8 +272,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             // Remove any fractions not supported by a fiscal printer.
             // This will round down what the user entered.
-            var x = Math.Floor(value);
-            return x / (decimal)Math.Pow(10, AmountDecimalPlaces);
+            return Math.Floor(value) / (decimal)Math.Pow(10, AmountDecimalPlaces);
         }
 
         /// <summary>
@@ -326,7 +325,7 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         private bool StationExists(int station)
         {
-            if (m_stationMap.ContainsKey((int)station))
+            if (m_stationMap.ContainsKey(station))
                 return SetResult(OPOS_SUCCESS);
 
             return SetResult(OPOS_E_ILLEGAL);
@@ -1387,10 +1386,10 @@ namespace MelriVik.NAV.VirtualDevices
                                                             payment.ToString(CURRENCY_FORMAT)));
                 if (CapChangeDue)
                     PrintNormal(FiscalReceiptStationMap, Justify(ChangeDue,
-                        (((decimal)-1) * (payment - total)).ToString(CURRENCY_FORMAT)));
+                        (-1 * (payment - total)).ToString(CURRENCY_FORMAT)));
                 else
                     PrintNormal(FiscalReceiptStationMap, Justify("Return",
-                        (((decimal)-1) * (payment - total)).ToString(CURRENCY_FORMAT)));
+                        (-1 * (payment - total)).ToString(CURRENCY_FORMAT)));
 
                 PrinterState = PS_FISCAL_RECEIPT_ENDING;
             }
@@ -1468,7 +1467,7 @@ namespace MelriVik.NAV.VirtualDevices
 
             PrintPreLine();
             PrintNormal(FiscalReceiptStationMap, Justify(description,
-                ((decimal)-1*amount).ToString(CURRENCY_FORMAT) + vatString));
+                (-1 * amount).ToString(CURRENCY_FORMAT) + vatString));
             PrintPostLine();
 
             return true;

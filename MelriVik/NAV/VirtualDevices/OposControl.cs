@@ -45,7 +45,7 @@ namespace MelriVik.NAV.VirtualDevices
         public int State { get { return m_deviceState; } }
         public int CapPowerReporting { get { return (int)OposConstants.OPOS_PR_NONE; } }
         public int PowerNotify { get { return (int)OposConstants.OPOS_PN_DISABLED; } }
-        public int PowerState { get { return 2000; } }
+        public int PowerState { get { return (int)OposConstants.OPOS_PS_UNKNOWN; } }
 
         /// <summary>
         /// Takes the identity, claim timeout and properties profile from the HWST's configuration.

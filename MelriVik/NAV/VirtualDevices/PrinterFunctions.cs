@@ -137,7 +137,7 @@ namespace MelriVik.NAV.VirtualDevices
             txtControle.Font = new Font("Courier New", fontSize, fontStyle);
             txtControle.AutoSize = true;
 
-            txtControle.Anchor = ((AnchorStyles)((AnchorStyles.Left | AnchorStyles.Right)));
+            txtControle.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             txtControle.Text = text;
             control.Controls.Add(txtControle);
             // Scrolling to the maximum keeps the newest printed line in view, as on a real printer
@@ -228,7 +228,7 @@ namespace MelriVik.NAV.VirtualDevices
             centerlabel.AutoSize = true;
 
 
-            centerlabel.Anchor = ((AnchorStyles)((AnchorStyles.Left | AnchorStyles.Right)));
+            centerlabel.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             control.Controls.Add(centerlabel);
             control.VerticalScroll.Value = control.VerticalScroll.Maximum;
 

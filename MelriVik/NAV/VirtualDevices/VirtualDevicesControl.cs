@@ -44,7 +44,7 @@ namespace MelriVik.NAV.VirtualDevices
         public bool InitFiscalPrinter()
         {
             ShowForm();
-            ((ReceiptForm)m_form).AddFiscalPrinter();
+            m_form.AddFiscalPrinter();
 
             return true;
         }
@@ -55,7 +55,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideFiscalPrinter();
+                    m_form.HideFiscalPrinter();
                 }
             }
             catch (Exception e)
@@ -72,7 +72,7 @@ namespace MelriVik.NAV.VirtualDevices
         public bool InitPrinter(int PrinterNumber)
         {
             ShowForm();
-            ((ReceiptForm)m_form).AddPrinter();
+            m_form.AddPrinter();
 
             return true;
         }
@@ -83,7 +83,7 @@ namespace MelriVik.NAV.VirtualDevices
         public bool InitEFT()
         {
             ShowForm();
-            ((ReceiptForm)m_form).AddEFT();
+            m_form.AddEFT();
 
             return true;
         }
@@ -172,7 +172,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddLineDisplay();
+                m_form.AddLineDisplay();
             }
             catch (Exception e)
             {
@@ -190,7 +190,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideLineDisplay();
+                    m_form.HideLineDisplay();
                 }
             }
             catch (Exception e)
@@ -209,7 +209,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             try
             {
-                ((ReceiptForm)m_form).DisplayTextAt(row, column, text);
+                m_form.DisplayTextAt(row, column, text);
             }
             catch (Exception e)
             {
@@ -226,7 +226,7 @@ namespace MelriVik.NAV.VirtualDevices
 		{
             try
             {
-                ((ReceiptForm)m_form).Purchase("",amount,curencyCode);
+                m_form.Purchase("",amount,curencyCode);
             }
             catch (Exception e)
             {
@@ -241,7 +241,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddMSR();
+                m_form.AddMSR();
             }
             catch (Exception e)
             {
@@ -259,7 +259,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideMSR();
+                    m_form.HideMSR();
                 }
             }
             catch (Exception e)
@@ -279,7 +279,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddScanner(deviceID);
+                m_form.AddScanner(deviceID);
             }
             catch (Exception e)
             {
@@ -300,7 +300,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideScanners();
+                    m_form.HideScanners();
                 }
             }
             catch (Exception e)
@@ -318,7 +318,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideScanner(deviceID);
+                    m_form.HideScanner(deviceID);
                 }
             }
             catch (Exception e)
@@ -336,7 +336,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             try
             {
-                ((ReceiptForm)m_form).EnableScanner("");
+                m_form.EnableScanner("");
             }
             catch (Exception e)
             {
@@ -350,7 +350,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             try
             {
-                ((ReceiptForm)m_form).DisableScanner("");
+                m_form.DisableScanner("");
             }
             catch (Exception e)
             {
@@ -367,7 +367,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             try
             {
-                ((ReceiptForm)m_form).EnableMSR();
+                m_form.EnableMSR();
             }
             catch (Exception e)
             {
@@ -381,7 +381,7 @@ namespace MelriVik.NAV.VirtualDevices
         {
             try
             {
-                ((ReceiptForm)m_form).DisableMSR();
+                m_form.DisableMSR();
             }
             catch (Exception e)
             {
@@ -396,7 +396,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddKeyLock();
+                m_form.AddKeyLock();
             }
             catch (Exception e)
             {
@@ -414,7 +414,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideKeyLock();
+                    m_form.HideKeyLock();
                 }
             }
             catch (Exception e)
@@ -432,9 +432,9 @@ namespace MelriVik.NAV.VirtualDevices
         {
             get {
                 if (m_form == null || m_form.IsDisposed)
-                    return 1;
+                    return OPOSKeyLock.LOCK_KP_LOCK;
                         
-                return ((ReceiptForm)m_form).KeyLockState;
+                return m_form.KeyLockState;
                 }
         }
 
@@ -446,7 +446,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddDrawer(drawerID);
+                m_form.AddDrawer(drawerID);
             }
             catch (Exception e)
             {
@@ -464,7 +464,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideDrawer();
+                    m_form.HideDrawer();
                 }
             }
             catch (Exception e)
@@ -483,7 +483,7 @@ namespace MelriVik.NAV.VirtualDevices
 
             // Queries the drawer registered under the empty ID, which InitDrawer registers by
             // default.
-            return ((ReceiptForm)m_form).IsDrawerOpen("");
+            return m_form.IsDrawerOpen("");
         }
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).OpenDrawer("");
+                    m_form.OpenDrawer("");
                 }
             }
             catch (Exception e)
@@ -511,7 +511,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddScale();
+                m_form.AddScale();
             }
             catch (Exception e)
             {
@@ -529,7 +529,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideScale();
+                    m_form.HideScale();
                 }
             }
             catch (Exception e)
@@ -545,7 +545,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddToneIndicator();
+                m_form.AddToneIndicator();
             }
             catch (Exception e)
             {
@@ -563,7 +563,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideToneIndicator();
+                    m_form.HideToneIndicator();
                 }
             }
             catch (Exception e)
@@ -579,7 +579,7 @@ namespace MelriVik.NAV.VirtualDevices
             try
             {
                 ShowForm();
-                ((ReceiptForm)m_form).AddDallasKey();
+                m_form.AddDallasKey();
             }
             catch (Exception e)
             {
@@ -597,7 +597,7 @@ namespace MelriVik.NAV.VirtualDevices
             {
                 if (m_form != null && !m_form.IsDisposed)
                 {
-                    ((ReceiptForm)m_form).HideDallasKey();
+                    m_form.HideDallasKey();
                 }
             }
             catch (Exception e)
@@ -614,27 +614,27 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         public IFiscalPrinter FiscalPrinter
         {
-          get { return ((ReceiptForm)m_form).FiscalPrinter;}
+          get { return m_form.FiscalPrinter;}
         }
 
         public IPrinter Printer
         {
-            get { return ((ReceiptForm)m_form).Printer; }
+            get { return m_form.Printer; }
         }
 
         public IDisplay Linedisplay
         {
-            get { return ((ReceiptForm)m_form).Linedisplay; }
+            get { return m_form.Linedisplay; }
         }
 
         public IMSR Msr
         {
-            get { return ((ReceiptForm)m_form).Msr; }
+            get { return m_form.Msr; }
         }
 
         public IScanner Scanner
         {
-            get { return ((ReceiptForm)m_form).Scanner; }
+            get { return m_form.Scanner; }
         }
 
 
@@ -643,17 +643,17 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         public IScanner GetScanner(String deviceID)
         {
-            return ((ReceiptForm)m_form).GetScanner(deviceID);
+            return m_form.GetScanner(deviceID);
         }
 
         public IKeyLock KeyLock
         {
-            get { return ((ReceiptForm)m_form).KeyLock; }
+            get { return m_form.KeyLock; }
         }
 
         public IDrawer Drawer
         {
-            get { return ((ReceiptForm)m_form).Drawer; }
+            get { return m_form.Drawer; }
         }
 
         /// <summary>
@@ -661,29 +661,29 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         public IDrawer GetDrawer(String drawerID)
         {
-            return ((ReceiptForm)m_form).GetDrawer(drawerID);
+            return m_form.GetDrawer(drawerID);
         }
 
 
         public IScale Scale
         {
-            get { return ((ReceiptForm)m_form).Scale; }
+            get { return m_form.Scale; }
         }
 
         public IToneIndicator ToneIndicator
         {
-            get { return ((ReceiptForm)m_form).ToneIndicator; }
+            get { return m_form.ToneIndicator; }
         }
 
         public IDallasKey DallasKey
         {
-            get { return ((ReceiptForm)m_form).DallasKey; }
+            get { return m_form.DallasKey; }
         }
 
 
         public IPay EFT
         {
-            get { return ((ReceiptForm)m_form).EFT; }
+            get { return m_form.EFT; }
         }
 
         /// <summary>
