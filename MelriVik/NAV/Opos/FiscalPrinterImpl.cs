@@ -60,10 +60,10 @@ namespace MelriVik.NAV.Opos {
         /// <summary>
         /// Initializes the Implementation class.
         /// </summary>
-        /// <param name="m_fp">Pointer to the IFiscalPrinter Interface object.</param>
+        /// <param name="fiscalPrinter">Pointer to the IFiscalPrinter Interface object.</param>
         /// <returns>true=success, false=fail</returns>
-        public bool SetFiscalPrinter(IFiscalPrinter m_fp) {
-            this.m_printer = m_fp;
+        public bool SetFiscalPrinter(IFiscalPrinter fiscalPrinter) {
+            this.m_printer = fiscalPrinter;
             return true;
             }
 

@@ -100,8 +100,8 @@ namespace MelriVik.NAV.Opos
             lineDisplay.DeviceID = deviceID;
             lineDisplay.DeviceType = "LineDisplay";
             displayServiceRunner = new ServiceContainer<IDisplay, LineDisplayControl>(lineDisplay);
-            ServiceBehaviorAttribute beh2 = displayServiceRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            ServiceBehaviorAttribute behavior = displayServiceRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             displayServiceRunner.Start();
@@ -114,8 +114,8 @@ namespace MelriVik.NAV.Opos
             scale.DeviceID = deviceID;
             scale.DeviceType = "Scale";
             scaleServiceRunner = new ServiceContainer<IScale, ScaleControl>(scale);
-            var beh2 = scaleServiceRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = scaleServiceRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
 
@@ -130,8 +130,8 @@ namespace MelriVik.NAV.Opos
             printer.DeviceID = deviceID;
             printer.DeviceType = "Printer";
             printerRunner = new ServiceContainer<IPrinter, PrinterControl>(printer);
-            var beh2 = printerRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = printerRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
 
@@ -145,8 +145,8 @@ namespace MelriVik.NAV.Opos
             dallasKey.DeviceID = deviceID;
             dallasKey.DeviceType = "DallasKey";
             dallasKeyRunner = new ServiceContainer<IDallasKey, DallasKeyControl>(dallasKey);
-            var beh2 = dallasKeyRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = dallasKeyRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             dallasKeyRunner.Start();
@@ -159,8 +159,8 @@ namespace MelriVik.NAV.Opos
             msr.DeviceID = deviceID;
             msr.DeviceType = "MSR";
             msrRunner = new ServiceContainer<IMSR, MSRControl>(msr);
-            var beh2 = msrRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = msrRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             msrRunner.Start();
@@ -173,8 +173,8 @@ namespace MelriVik.NAV.Opos
             keylock.DeviceID = deviceID;
             keylock.DeviceType = "KeyLock";
             keylockRunner = new ServiceContainer<IKeyLock, KeyLockControl>(keylock);
-            var beh2 = keylockRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = keylockRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             keylockRunner.Start();
@@ -187,8 +187,8 @@ namespace MelriVik.NAV.Opos
             scanner.DeviceID = deviceID;
             scanner.DeviceType = "Scanner";
             scannerRunner = new ServiceContainer<IScanner, ScannerControl>(scanner);
-            var beh2 = scannerRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = scannerRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             scannerRunner.Start();
@@ -201,8 +201,8 @@ namespace MelriVik.NAV.Opos
             eft.DeviceID = deviceID;
             eft.DeviceType = "EFT";
             eftRunner = new ServiceContainer<IPay, EFTControl>(eft);
-            var beh2 = eftRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
-            beh2.InstanceContextMode = InstanceContextMode.Single;
+            var behavior = eftRunner.ServiceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
+            behavior.InstanceContextMode = InstanceContextMode.Single;
 
 
             eftRunner.Start();

@@ -618,8 +618,8 @@ namespace MelriVik.NAV.VirtualDevices
         /// </summary>
         public override bool LoadConfigXml(string configXml)
         {
-            EFTConfig _config = (EFTConfig)MelriVik.NAV.Config.LoadFromXml(configXml, typeof(EFTConfig));
-            base.LoadConfig(_config);
+            EFTConfig config = (EFTConfig)MelriVik.NAV.Config.LoadFromXml(configXml, typeof(EFTConfig));
+            base.LoadConfig(config);
 
             return true;
         }

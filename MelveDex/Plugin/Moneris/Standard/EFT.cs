@@ -382,12 +382,10 @@ namespace MelveDex.Plugin.Moneris.Standard
 
             Dictionary<string, string> cardData = await GetCardData();
 
-            CardReadDetails c = new CardReadDetails
+            return new CardReadDetails
             {
                 KeyValuePairs = cardData
             };
-
-            return c;
         }
 
         /// <summary>

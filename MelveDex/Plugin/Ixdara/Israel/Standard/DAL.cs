@@ -380,10 +380,9 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
             var cmd = new MX.Commands.Admin.STATUS();
             cmd.SendCommand();
             ResponseHandler.CheckForError(cmd.Response, settingsService);
-            var result = cmd.Response;
             // Only the exact string "1" counts as open; any other value, including empty, means no
             // session.
-            return result.IS_SESSION_OPEN == "1" ? true : false;
+            return cmd.Response.IS_SESSION_OPEN == "1";
         }
     }
 }

@@ -464,9 +464,9 @@ namespace MelveDex.Plugin.Ixdara.Israel.Standard
                 }
 
 
-                TransactionResponse response1 = await eam.dal.ProcessAuthorize(lastRequest, LastOriginalIds, installments, lastTransactinType);
-                TransactionResponseValidationService.ValidateTransactionResponse(response1, lastTransactinType, this, PluginLogger.GetLogHandle());
-                return response1;
+                TransactionResponse authorizeResponse = await eam.dal.ProcessAuthorize(lastRequest, LastOriginalIds, installments, lastTransactinType);
+                TransactionResponseValidationService.ValidateTransactionResponse(authorizeResponse, lastTransactinType, this, PluginLogger.GetLogHandle());
+                return authorizeResponse;
             }
             catch (EngineException)
             {

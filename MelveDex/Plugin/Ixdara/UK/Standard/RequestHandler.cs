@@ -28,8 +28,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
 
         public static string CreateContinueTransactionRequest(ActionIds actionId = ActionIds.ContinueTransaction)
         {
-            var result = new StringBuilder($"CONTTXN,{actionId.ToString("d")}");
-            return result.ToString();
+            return $"CONTTXN,{actionId.ToString("d")}";
         }
 
         public static string CreateContinueTransactionRequest(ActionIds actionId, string voiceReferalCode)
@@ -41,8 +40,7 @@ namespace MelveDex.Plugin.Ixdara.UK.Standard
             }
             else
             {
-                var result = new StringBuilder($"CONTTXN,{actionId.ToString("d")},AUTHCODE={voiceReferalCode}");
-                return result.ToString();
+                return $"CONTTXN,{actionId.ToString("d")},AUTHCODE={voiceReferalCode}";
             }
         }
 
