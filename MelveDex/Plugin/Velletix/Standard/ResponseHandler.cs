@@ -115,8 +115,8 @@ namespace MelveDex.Plugin.Velletix.Standard
         {
             switch(reasonCode)
             {
-				case 23:       // Signature Required
-                case 66:
+				case (int)ReasonCode.SignatureRequired:
+                case (int)ReasonCode.SignatureVerification:
 					transaction.AuthorizationStatus = AuthorizationStatus.PendingVoid;
                     transaction.VerificationInfo.Add(new Verification()
                     {
@@ -125,7 +125,7 @@ namespace MelveDex.Plugin.Velletix.Standard
                         DisplayText = "Please verify signature on receipt matches signature on card"
                     });
                     break;
-                case 25:          //AVS check failed
+                case (int)ReasonCode.AddressVerificationFailed:
 					// The address check result is read from the status data as a
 					// VerifyAddressVerificationResult, so code 25 is handled correctly only when
 					// the service supplies that type there.
@@ -137,7 +137,7 @@ namespace MelveDex.Plugin.Velletix.Standard
                         DisplayText = GetVerificationString((VelletixService.VerifyAddressVerificationResult)paymentManager.StatusData)
                     });
                     break;
-                case 30:          // Call authorisation centre
+                case (int)ReasonCode.VoiceReferral:
 					transaction.AuthorizationStatus = AuthorizationStatus.PendingVoid;
                     transaction.VerificationInfo.Add(new Verification()
                     {
@@ -177,12 +177,12 @@ namespace MelveDex.Plugin.Velletix.Standard
         {
             switch (reasonCode)
             {
-                case 23:
-                case 25:
-                case 30:
-                case 66:
+                case (int)ReasonCode.SignatureRequired:
+                case (int)ReasonCode.AddressVerificationFailed:
+                case (int)ReasonCode.VoiceReferral:
+                case (int)ReasonCode.SignatureVerification:
                     return ResultCode.ActionRequired;
-                case 55:
+                case (int)ReasonCode.NoConnection:
                     PluginLogger.Log(LoggingLevel.Error, "Check internet connection. ReasonCode: 55");
                     return ResultCode.SystemError;
                 default:
