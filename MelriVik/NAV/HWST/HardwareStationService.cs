@@ -66,6 +66,7 @@ namespace MelriVik.NAV.HWST
 
             try
             {
+                HardwareStation.SetInstance(configFileIO, false);
                 StartWebApps(serverConfig);      // Start web hosts.
                 HardwareStation.Instance.Start(serverConfig.LoadVirtualStation);
             }
