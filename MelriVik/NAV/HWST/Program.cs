@@ -45,7 +45,7 @@ namespace MelriVik.NAV.HWST
                 {
                     MessageBox.Show(ex.Message, "Unexpected Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                finally { m.ReleaseMutex(); }
+                finally { m?.ReleaseMutex(); }
             }
         }
 
