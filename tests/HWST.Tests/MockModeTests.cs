@@ -19,5 +19,15 @@ namespace HWST.Tests
             driver.OpenDrawer();
             Assert.True(driver.IsDrawerOpen());
         }
+
+        [Fact]
+        public void MockLineDisplayShowsAShortTextThroughItsDriver()
+        {
+            var driver = (LineDisplayDriver)new DeviceDriverFactory(DeviceTypes.LineDisplay, "MOCK2", "MOCK2", false, true).GetDriver();
+            driver.Config = new DisplayConfig { DeviceID = "MOCK2", DeviceName = "MOCK2" };
+            Assert.True(driver.LoadDevice());
+            driver.DisplayText("Total 12.50");
+            Assert.Equal("Total 12.50", ((MockLineDisplay)driver.Device).displayedTextLine1.TrimEnd());
+        }
     }
 }

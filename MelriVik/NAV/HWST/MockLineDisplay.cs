@@ -20,9 +20,9 @@ namespace MelriVik.NAV.HWST
 
         public bool DisplayText(string text, int attribute)
         {
-            // The text must hold at least 40 characters. Characters 0 to 19 go to row 1 and 20 to
-            // 39 go to row 2, anything after is dropped, and shorter text throws
-            // ArgumentOutOfRangeException.
+            // Characters 0 to 19 go to row 1 and 20 to 39 go to row 2, anything after is dropped,
+            // and shorter text is padded with spaces.
+            text = text.PadRight(40);
             displayedTextLine1 = text.Substring(0, 20);
             displayedTextLine2 = text.Substring(20, 20);
             return true;
