@@ -72,6 +72,8 @@ namespace HWST.Tests
                     var refused = await hub.Invoke<JObject>("DirectIO", DeviceTypes.SerialDevice, "SER2", 1, 0, Request(""));
                     Assert.Equal(991, (int)refused["data"]);
                     Assert.Contains("The request has no ServiceData", (string)refused["stringData"]);
+                    // Settings that are not XML are refused, and no request goes out without them.
+                    await Assert.ThrowsAsync<InvalidOperationException>(() => hub.Invoke<JObject>("DirectIO", DeviceTypes.SerialDevice, "SER2", 1, 0, "<ConnectionSettings>"));
                 }
             }
             finally

@@ -593,6 +593,7 @@ namespace MelriVik.NAV.Opos
             string SerialData = string.Empty;
 
             bool isEtaxRequest = false;
+            bool isSettingsError = false;
 
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -654,9 +655,10 @@ namespace MelriVik.NAV.Opos
             {
                 command = 0;    //Flag for failure
                 strResponse = ex.Message;
+                isSettingsError = true;
             }
 
-            if (!isEtaxRequest)
+            if (!isEtaxRequest && !isSettingsError)
             {
                 //Infrasec request
                 strResponse = SendDataInfrasecSettings(HostAdd, ServicePath, CertData, CertPwd, dataString, ref data);
