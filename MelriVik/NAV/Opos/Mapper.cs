@@ -473,9 +473,8 @@ namespace MelriVik.NAV.Opos
         {
             try
             {
-                // Only the response itself is null-checked. The CardDetails and Ids dereferences
-                // below throw when either is null, while receipts, signature and amounts are
-                // guarded.
+                // A missing CardDetails or Ids leaves their fields null; receipts, signature and
+                // amounts are guarded the same way.
                 if (response is null)
                     return null;
 
@@ -488,13 +487,13 @@ namespace MelriVik.NAV.Opos
                     Message = response.EftMessage,
                     ResultCode = (MelriVik.NAV.Opos.Objects.ResultCode)response.ResultCode,
                     TenderType = (MelriVik.NAV.Opos.Objects.TenderType)response.TenderType,
-                    CardNumber = response.CardDetails.CardNumber,
-                    CardTypeName = response.CardDetails.CardIssuer,
+                    CardNumber = response.CardDetails?.CardNumber,
+                    CardTypeName = response.CardDetails?.CardIssuer,
                     MerchantId = "",
-                    BatchNo = response.Ids.BatchNumber,
-                    TransactionId = response.Ids.EFTTransactionId,
+                    BatchNo = response.Ids?.BatchNumber,
+                    TransactionId = response.Ids?.EFTTransactionId,
                     TransactionTime = DateTime.Now,
-                    ClientId = response.Ids.TransactionId,
+                    ClientId = response.Ids?.TransactionId,
                 };
 
                 eftTransaction.CustomerReceipt = GetReceipt(response.CustomerReceipt?.Lines);
@@ -507,8 +506,8 @@ namespace MelriVik.NAV.Opos
                 eftTransaction.VerificationMethod = (MelriVik.NAV.Opos.Objects.EFTVerificationMethod)response.VerificationMethod;
                 eftTransaction.TransactionType = (MelriVik.NAV.Opos.Objects.TransactionType)response.TransactionType;
                 eftTransaction.Token = response.Token;
-                eftTransaction.TransactionDateTime = response.Ids.TransactionDateTime;
-                eftTransaction.BatchNumber = response.Ids.BatchNumber;
+                eftTransaction.TransactionDateTime = response.Ids?.TransactionDateTime;
+                eftTransaction.BatchNumber = response.Ids?.BatchNumber;
 
                 eftTransaction.CustomerSignature = (response.CustomerSignature != null) ? new OposObjects.Signature()
                 {
