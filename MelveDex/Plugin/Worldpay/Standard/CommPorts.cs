@@ -138,12 +138,12 @@ namespace MelveDex.Plugin.Worldpay.Standard
                     {
                         if (nStream.CanRead && nStream.DataAvailable)
                         {
-                            // One read takes up to ReceiveBufferSize bytes, and the unused tail
-                            // decodes as NUL characters. Everything after the last newline is
-                            // dropped, so a read of "A\nB\n" followed by NULs yields "A\nB".
+                            // One read takes up to ReceiveBufferSize bytes, and only the bytes read
+                            // are decoded. Everything after the last newline is dropped, so a read
+                            // of "A\nB\n" yields "A\nB".
                             var bytes = new Byte[tcpClient.ReceiveBufferSize];
-                            nStream.Read(bytes, 0, tcpClient.ReceiveBufferSize);
-                            var response = Encoding.UTF8.GetString(bytes);
+                            int count = nStream.Read(bytes, 0, tcpClient.ReceiveBufferSize);
+                            var response = Encoding.UTF8.GetString(bytes, 0, count);
 
                             int realTextLength = response.LastIndexOf('\n');
                             if (realTextLength >= 0)
