@@ -66,8 +66,12 @@ namespace HWST.Tests
         }
 
         /// <summary>A line of input to an OPOS stand-in device, as a person would give it.</summary>
-        public void Input(string deviceName, string line) =>
+        public void Input(string deviceName, string line)
+        {
+            // A device that has not been opened yet (or never loads) has not made the folder.
+            Directory.CreateDirectory(Path.Combine(DataFolder, "opos"));
             File.AppendAllText(Path.Combine(DataFolder, "opos", deviceName + ".in"), line + "\n");
+        }
 
         /// <summary>What an OPOS stand-in device was given.</summary>
         public string Output(string deviceName) => File.ReadAllText(Path.Combine(DataFolder, "opos", deviceName + ".out"));
